@@ -1,0 +1,14 @@
+namespace Godot;
+
+public partial class AudioStreamWav : AudioStream
+{
+    public byte[] Data { get; set; }
+    public AudioStreamWav.FormatEnum Format { get; set; }
+    public int MixRate { get; set; }
+    public bool Stereo { get; set; }
+
+    public enum FormatEnum : long
+    {
+        Format16Bits = 1
+    }
+}

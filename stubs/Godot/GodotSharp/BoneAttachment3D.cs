@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class BoneAttachment3D : Node3D
+{
+    public string BoneName { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Godot;
+
+public partial class CanvasLayer : Node
+{
+    public int Layer { get; set; }
+    public bool Visible { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class ColorRect : Control
+{
+    public Color Color { get; set; }
+}

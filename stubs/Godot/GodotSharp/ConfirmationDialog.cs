@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class ConfirmationDialog : AcceptDialog
+{
+    public string CancelButtonText { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public enum Error : long
+{
+    Ok = 0
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public sealed partial class ExportAttribute : System.Attribute
+{
+    public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class GridContainer : Container
+{
+    public int Columns { get; set; }
+}

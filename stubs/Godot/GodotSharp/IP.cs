@@ -1,0 +1,6 @@
+namespace Godot;
+
+public static partial class IP
+{
+    public static string[] GetLocalAddresses() => default;
+}

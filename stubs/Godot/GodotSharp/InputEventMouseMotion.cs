@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class InputEventMouseMotion : InputEventMouse
+{
+    public Vector2 Relative { get; set; }
+}

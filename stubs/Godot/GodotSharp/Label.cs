@@ -1,0 +1,10 @@
+namespace Godot;
+
+public partial class Label : Control
+{
+    public TextServer.AutowrapMode AutowrapMode { get; set; }
+    public HorizontalAlignment HorizontalAlignment { get; set; }
+    public string Text { get; set; }
+    public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
+    public VerticalAlignment VerticalAlignment { get; set; }
+}

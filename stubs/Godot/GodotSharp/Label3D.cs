@@ -1,0 +1,14 @@
+namespace Godot;
+
+public partial class Label3D : GeometryInstance3D
+{
+    public BaseMaterial3D.BillboardModeEnum Billboard { get; set; }
+    public int FontSize { get; set; }
+    public Color Modulate { get; set; }
+    public Color OutlineModulate { get; set; }
+    public int OutlineSize { get; set; }
+    public float PixelSize { get; set; }
+    public int RenderPriority { get; set; }
+    public bool Shaded { get; set; }
+    public string Text { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class Material : Resource
+{
+    public Material NextPass { get; set; }
+}

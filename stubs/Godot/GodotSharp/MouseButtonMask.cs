@@ -1,0 +1,7 @@
+namespace Godot;
+
+[System.Flags]
+public enum MouseButtonMask : long
+{
+    Left = 1
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public sealed partial class NodePath
+{
+    public static implicit operator NodePath(string from) => default;
+}

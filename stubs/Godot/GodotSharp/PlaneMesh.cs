@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class PlaneMesh : PrimitiveMesh
+{
+    public Vector2 Size { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class Popup : Window
+{
+    public event System.Action PopupHide;
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class PrimitiveMesh : Mesh
+{
+    public Material Material { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public static partial class ProjectSettings
+{
+    public static string GlobalizePath(string path) => default;
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public enum PropertyHint : long
+{
+    None = 0
+}

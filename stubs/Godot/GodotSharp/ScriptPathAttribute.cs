@@ -1,0 +1,6 @@
+namespace Godot;
+
+public sealed partial class ScriptPathAttribute : System.Attribute
+{
+    public ScriptPathAttribute(string path) { }
+}

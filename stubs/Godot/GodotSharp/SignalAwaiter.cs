@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class SignalAwaiter
+{
+    public IAwaiter<Variant[]> GetAwaiter() => default;
+}

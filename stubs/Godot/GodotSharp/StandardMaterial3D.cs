@@ -1,0 +1,5 @@
+namespace Godot;
+
+public partial class StandardMaterial3D : BaseMaterial3D
+{
+}

@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class SystemFont : Font
+{
+    public bool FontItalic { get; set; }
+}

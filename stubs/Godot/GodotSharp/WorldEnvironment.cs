@@ -1,0 +1,6 @@
+namespace Godot;
+
+public partial class WorldEnvironment : Node
+{
+    public Environment Environment { get; set; }
+}
