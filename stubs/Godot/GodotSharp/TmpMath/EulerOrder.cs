@@ -1,6 +1,0 @@
-namespace Godot;
-
-public enum EulerOrder : long
-{
-    Yxz = 2
-}

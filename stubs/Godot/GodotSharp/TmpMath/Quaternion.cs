@@ -1,6 +1,0 @@
-namespace Godot;
-
-public partial struct Quaternion
-{
-    public Quaternion(Vector3 arcFrom, Vector3 arcTo) { }
-}

@@ -1,6 +1,0 @@
-namespace Godot;
-
-public partial struct Vector3I
-{
-    public Vector3I(int x, int y, int z) { }
-}
