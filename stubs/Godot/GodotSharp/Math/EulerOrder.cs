@@ -1,0 +1,6 @@
+namespace Godot;
+
+public enum EulerOrder : long
+{
+    Yxz = 2,
+}
