@@ -1,0 +1,3 @@
+namespace Elderfalls.Shared;
+
+public enum Direction { North, East, South, West, NorthEast, SouthEast, SouthWest, NorthWest }
