@@ -2,8 +2,13 @@ namespace Godot;
 
 public static partial class DisplayServer
 {
-    public static DisplayServer.WindowMode WindowGetMode(int windowId = 0) => default;
-    public static void WindowSetMode(DisplayServer.WindowMode mode, int windowId = 0) { }
+    /// <summary>The window's size: the stand-in has one 1280×720 window.</summary>
+    internal const int WindowWidth = 1280, WindowHeight = 720;
+
+    private static WindowMode _mode = WindowMode.Windowed;
+
+    public static DisplayServer.WindowMode WindowGetMode(int windowId = 0) => _mode;
+    public static void WindowSetMode(DisplayServer.WindowMode mode, int windowId = 0) => _mode = mode;
 
     public enum WindowMode : long
     {

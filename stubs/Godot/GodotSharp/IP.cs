@@ -2,5 +2,6 @@ namespace Godot;
 
 public static partial class IP
 {
-    public static string[] GetLocalAddresses() => default;
+    /// <summary>Loopback only: no traffic leaves this machine.</summary>
+    public static string[] GetLocalAddresses() => ["127.0.0.1"];
 }

@@ -1,11 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Godot;
 
 public static partial class OS
 {
-    public static Key FindKeycodeFromString(string @string) => default;
-    public static string[] GetCmdlineUserArgs() => default;
-    public static string GetExecutablePath() => default;
-    public static string GetKeycodeString(Key code) => default;
-    public static bool HasFeature(string tagName) => default;
-    public static Error ShellOpen(string uri) => default;
+    /// <summary>The arguments after "--" on the command line; set by the host or a test.</summary>
+    internal static string[] CmdlineUserArgs { get; set; } = [];
+
+    // The engine's names where they differ from the enum's (the rest are the enum's own names).
+    private static readonly Dictionary<Key, string> KeyNames = new()
+    {
+        [Key.Pageup] = "PageUp", [Key.Pagedown] = "PageDown", [Key.Bracketleft] = "BracketLeft", [Key.Bracketright] = "BracketRight",
+    };
+
+    public static Key FindKeycodeFromString(string @string)
+    {
+        string wanted = @string.Replace(" ", "").ToLowerInvariant();
+        foreach (Key key in Enum.GetValues<Key>())
+            if (key != Key.None && GetKeycodeString(key).Replace(" ", "").ToLowerInvariant() == wanted) return key;
+        return @string.Length == 1 ? (Key)char.ToUpperInvariant(@string[0]) : Key.None;
+    }
+
+    public static string[] GetCmdlineUserArgs() => CmdlineUserArgs.ToArray();
+    public static string GetExecutablePath() => System.Environment.ProcessPath ?? "";
+
+    public static string GetKeycodeString(Key code)
+    {
+        if (KeyNames.TryGetValue(code, out string name)) return name;
+        if (Enum.IsDefined(code) && code != Key.None)
+        {
+            name = code.ToString();
+            if (name.Length == 4 && name.StartsWith("Key")) return name[3..];
+            return name.StartsWith("Kp") && name.Length > 2 ? "Kp " + name[2..] : name;
+        }
+        return code is > Key.None and < (Key)0x10FFFF ? char.ConvertFromUtf32((int)code).ToUpperInvariant() : "";
+    }
+
+    /// <summary>The game runs from its sources, as in the editor.</summary>
+    public static bool HasFeature(string tagName) => tagName == "editor";
+
+    /// <summary>Nothing is opened: the stand-in has no desktop.</summary>
+    public static Error ShellOpen(string uri) => Error.Ok;
 }

@@ -2,7 +2,8 @@ namespace Godot;
 
 public static partial class Performance
 {
-    public static double GetMonitor(Performance.Monitor monitor) => default;
+    /// <summary>Plain values: the managed heap for static memory, 0 for what only a renderer or the tree would count.</summary>
+    public static double GetMonitor(Performance.Monitor monitor) => monitor == Monitor.MemoryStatic ? System.GC.GetTotalMemory(false) : 0;
 
     public enum Monitor : long
     {

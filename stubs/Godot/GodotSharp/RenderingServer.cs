@@ -1,16 +1,17 @@
 namespace Godot;
 
+/// <summary>No renderer: settings are accepted, counters and timings are 0.</summary>
 public static partial class RenderingServer
 {
     public static void DirectionalShadowAtlasSetSize(int size, bool is16Bits) { }
     public static void DirectionalSoftShadowFilterSetQuality(RenderingServer.ShadowQuality quality) { }
-    public static ulong GetRenderingInfo(RenderingServer.RenderingInfo info) => default;
-    public static string GetVideoAdapterName() => default;
+    public static ulong GetRenderingInfo(RenderingServer.RenderingInfo info) => 0;
+    public static string GetVideoAdapterName() => "stand-in";
     public static RenderingDevice.DeviceType GetVideoAdapterType() => default;
     public static void GlobalShaderParameterSet(StringName name, Variant value) { }
     public static void PositionalSoftShadowFilterSetQuality(RenderingServer.ShadowQuality quality) { }
-    public static double ViewportGetMeasuredRenderTimeCpu(Rid viewport) => default;
-    public static double ViewportGetMeasuredRenderTimeGpu(Rid viewport) => default;
+    public static double ViewportGetMeasuredRenderTimeCpu(Rid viewport) => 0;
+    public static double ViewportGetMeasuredRenderTimeGpu(Rid viewport) => 0;
     public static void ViewportSetMeasureRenderTime(Rid viewport, bool enable) { }
 
     public enum RenderingInfo : long

@@ -2,5 +2,5 @@ namespace Godot;
 
 public static partial class ThemeDB
 {
-    public static Font FallbackFont { get; set; }
+    public static Font FallbackFont { get; set; } = new SystemFont();
 }
