@@ -329,7 +329,7 @@ public partial class GroundView : Node3D
             }
 
             dbg.AddRange(c.Items.Select(ItemText));
-            var rare = c.Items.Any(i => Elderfalls.Shared.Items.Get(i) is { Rarity: >= ItemRarity.A });
+            var rare = c.Items.Any(i => Elderfalls.Shared.Items.Get(i) is { Rarity: >= Rarity.Rare });
             GameLog.Post($"Botín de {type.Name.ToLowerInvariant()}: {(dbg.Count > 0 ? string.Join(", ", dbg) : "nada")}.", rare ? GameLog.Rare : GameLog.Loot);
         }
 

@@ -1,0 +1,9 @@
+namespace Elderfalls.Shared;
+
+/// <summary>La rareza de un objeto, de menos a más.</summary>
+public enum Rarity
+{
+    Common,
+    Peculiar,
+    Rare,
+}
