@@ -127,7 +127,7 @@ public partial class World : Node3D
     {
         if (_layers.TryGetValue(floor, out var l)) l.GroundTex = GroundTexture(floor, l.Terrain, l.GroundTex);
     }
-    private ImageTexture GroundTexture(int floor, ShaderMaterial terrain, ImageTexture tex)
+    private ImageTexture GroundTexture(int floor, ShaderMaterial terrain, ImageTexture tex = null)
     {
         var px = new byte[Map.Width * Map.Height];
         var src = Map.GroundOf(floor); // vacío antes del primer build
@@ -241,7 +241,7 @@ public partial class World : Node3D
         return m;
     }
 
-    public static StandardMaterial3D Styled(string albedo, string normal, float scale)
+    public static StandardMaterial3D Styled(string albedo, string normal = null, float scale = 0.5f)
     {
         var m = new StandardMaterial3D
         {
@@ -260,12 +260,13 @@ public partial class World : Node3D
         return m;
     }
 
-    public static ShaderMaterial CutawayStone(string albedo, string normal, float scale, Color tint)
+    public static ShaderMaterial CutawayStone(string albedo, string normal = null, float scale = 0.5f, Color? tint = null)
     {
+        Color c = tint ?? Colors.White;
         var m = new ShaderMaterial { Shader = GD.Load<Shader>("res://shaders/stone_cutaway.gdshader") };
         m.SetShaderParameter("albedo_tex", GD.Load<Texture2D>(albedo));
         m.SetShaderParameter("uv_scale", scale);
-        m.SetShaderParameter("tint", new Vector3(tint.R, tint.G, tint.B));
+        m.SetShaderParameter("tint", new Vector3(c.R, c.G, c.B));
         if (normal != null && Godot.ResourceLoader.Exists(normal))
         {
             m.SetShaderParameter("normal_tex", GD.Load<Texture2D>(normal));

@@ -62,7 +62,7 @@ public partial class World : Node3D
 
     private readonly Dictionary<int, Image> _minimaps = new();
 
-    internal static ModelLibrary.Part qo(Vector3 size, Vector3 at, Material m, Basis? b = null)
+    internal static ModelLibrary.Part Box(Vector3 size, Vector3 at, Material m, Basis? b = null)
     {
         var box = new BoxMesh { Size = size, Material = m };
         return new ModelLibrary.Part(box, new Transform3D(b ?? Basis.Identity, at));

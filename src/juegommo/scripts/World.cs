@@ -39,21 +39,6 @@ public partial class World : Node3D
     private const int FloorsBelow = 3;
     private const int KeptLayers = 7;
 
-    // One floor's bookkeeping, so climbing back to a floor seen before costs little:
-    // its ground and its loaded chunks. Dropped when the floor is long unseen.
-    private sealed partial class FloorLayer
-    {
-        public int Floor;
-        public Node3D Root;
-        public Node3D HouseRoot;
-        public ShaderMaterial Terrain;
-        public ImageTexture GroundTex;
-        public readonly Dictionary<Vector2I, Node3D> Chunks = new();
-
-        // When it was last shown: the hidden floors shown least recently are dropped first.
-        public int LastUsed;
-    }
-
     private int _layerClock;
     private FloorLayer _main;
     private MeshInstance3D _belowShade;
@@ -331,6 +316,9 @@ public partial class World : Node3D
         StartMechanisms();
         RebuildAll();
     }
+
+    /// Forget the stair kinds read from the map, so they are read again when next asked.
+    public void ResetStairCache() => _stairKinds = null;
 
     /// Throw away every streamed chunk so the next frame rebuilds them. The editor
     /// calls this after a bulk change.
