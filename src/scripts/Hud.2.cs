@@ -229,7 +229,7 @@ public partial class Hud : CanvasLayer
                     ? "Ves unos restos humanos."
                     : "Ves los restos de " + Article(Rules.Monsters.TryGetValue(ground.What, out MonsterType type) ? type.Name : ground.What) + ".";
             }
-            else if (Items.Get(ground.What) is ItemDef def)
+            else if (Elderfalls.Shared.Items.Get(ground.What) is ItemDef def)
             {
                 var stats = new List<string>();
                 if (def.Attack > 0) stats.Add($"Atq: {def.Attack}");

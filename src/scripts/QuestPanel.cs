@@ -94,7 +94,7 @@ public partial class QuestPanel : PanelContainer
                     ? "¡Hecho! " + where
                     : $"Mata {(Rules.Monsters.TryGetValue(q.Target ?? "", out var m) ? m.Name.ToLowerInvariant() : q.Target)}: {cur}/{q.Count}",
                 "reach" => cur >= 1 ? "¡Hecho! " + where : "Explora el lugar que te indicaron.",
-                "bring" => $"Lleva {Items.Get(q.Target ?? "")?.Name.ToLowerInvariant() ?? q.Target} a {Where(p, q.FinishedBy)}.",
+                "bring" => $"Lleva {Elderfalls.Shared.Items.Get(q.Target ?? "")?.Name.ToLowerInvariant() ?? q.Target} a {Where(p, q.FinishedBy)}.",
                 _ => "Habla con " + Where(p, q.FinishedBy) + ".",
             };
             lines.Add($"[color=#ffd86a]{q.Name}[/color]\n  {step}");

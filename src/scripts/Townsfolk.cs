@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Elderfalls.Shared;
+using Elderfalls.Shared.Map;
 using Godot;
 
 namespace JuegoMmo;
@@ -133,7 +134,7 @@ public partial class Townsfolk : Creature
                 continue;
             }
             if (World.Map.StairsTarget(candidate.X, candidate.Y, Floor) is not null
-                || World.Map.ObstacleAt(candidate.X, candidate.Y, Floor) == Map.Obstacle.Workbench)
+                || World.Map.ObstacleAt(candidate.X, candidate.Y, Floor) == Obstacle.Workbench)
             {
                 continue;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using Elderfalls.Shared;
+using Elderfalls.Shared.Map;
 using Godot;
 
 namespace JuegoMmo
@@ -231,15 +232,15 @@ namespace JuegoMmo
             };
 
         private bool IsWallAt(int x, int y, int floor)
-            => Map.ObstacleAt(x, y, floor) == Map.Obstacle.Wall;
+            => Map.ObstacleAt(x, y, floor) == Obstacle.Wall;
 
         private bool UnderPlateau(int x, int y, int floor)
         {
             for (var above = floor + 1; Map.HasLevel(above); above++)
             {
                 var cover = Map.GroundAt(x, y, above);
-                if (cover is Map.Ground.Grass or Map.Ground.Tallgrass or Map.Ground.Wildflower
-                    or Map.Ground.Path or Map.Ground.Floor or Map.Ground.Sand or Map.Ground.Water)
+                if (cover is Ground.Grass or Ground.Tallgrass or Ground.Wildflower
+                    or Ground.Path or Ground.Floor or Ground.Sand or Ground.Water)
                     return true;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Elderfalls.Shared;
+using Elderfalls.Shared.Map;
 using Godot;
 
 namespace JuegoMmo;
@@ -14,7 +15,7 @@ public partial class World : Node3D
 		foreach (var layer in _above)
 		{
 			var g = Map.GroundAt(me.Tile.X, me.Tile.Y, layer.Floor);
-			if (g is not (Map.Ground.House or Map.Ground.Bridge) || Map.Houses.Any(h => h.Level == layer.Floor && h.Contains(me.Tile.X, me.Tile.Y))) return true;
+			if (g is not (Ground.House or Ground.Bridge) || Map.Houses.Any(h => h.Level == layer.Floor && h.Contains(me.Tile.X, me.Tile.Y))) return true;
 		}
 		return false;
 	}

@@ -30,8 +30,8 @@ public partial class ItemSlot : Control
     public void Show(string? item)
     {
         _item = item;
-        var def = item is null ? null : Items.Get(item);
-        TooltipText = def is null ? Placeholder : Items.Describe(def);
+        var def = item is null ? null : Elderfalls.Shared.Items.Get(item);
+        TooltipText = def is null ? Placeholder : Elderfalls.Shared.Items.Describe(def);
         QueueRedraw();
     }
 
@@ -39,7 +39,7 @@ public partial class ItemSlot : Control
     // Si devuelve algo, Godot usa esto en lugar del tooltipo plano.
     public override Control? _MakeCustomTooltip(string forText)
     {
-        var def = _item is null ? null : Items.Get(_item);
+        var def = _item is null ? null : Elderfalls.Shared.Items.Get(_item);
         return def is null ? null : ItemCard.Build(def);
     }
 
@@ -69,7 +69,7 @@ public partial class ItemSlot : Control
         var hasArt = UiKit.DrawSlot(this, r);
         if (!hasArt)
             DrawRect(r, new Color(0.1f, 0.09f, 0.08f, 0.9f));
-        var def = _item is null ? null : Items.Get(_item);
+        var def = _item is null ? null : Elderfalls.Shared.Items.Get(_item);
         if (def is null)
         {
             if (!hasArt) DrawRect(r, new Color(0.35f, 0.3f, 0.22f, 0.8f), false, 1);
@@ -79,7 +79,7 @@ public partial class ItemSlot : Control
                     TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound);
             return;
         }
-        var rarity = new Color(Items.RarityColor(def.Rarity));
+        var rarity = new Color(Elderfalls.Shared.Items.RarityColor(def.Rarity));
         if (def.Rarity >= Rarity.Peculiar)
         {
             // velo del color de rareza debajo del icono

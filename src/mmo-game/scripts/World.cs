@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Elderfalls.Shared;
+using Elderfalls.Shared.Map;
 using Godot;
 
 namespace JuegoMmo;
@@ -21,8 +22,8 @@ public partial class World : Node3D
                     continue;
                 int index = ny * Map.Width + nx;
                 var cell = ground[index];
-                if (cell != Map.Ground.Wall
-                    && (obstacles.IsEmpty || obstacles[index] is not (Map.Obstacle.DoorClosed or Map.Obstacle.DoorOpen)))
+                if (cell != Ground.Wall
+                    && (obstacles.IsEmpty || obstacles[index] is not (Obstacle.DoorClosed or Obstacle.DoorOpen)))
                     return true;
             }
         return false;
@@ -60,13 +61,13 @@ public partial class World : Node3D
     /// <summary>The side a torch on this wall tile leans over (it must face ground), or null.</summary>
     private Vector2I? TorchFacing(ReadOnlySpan<Map.Ground> ground, Vector2I t, int floor)
     {
-        if (!Map.InBounds(t.X, t.Y) || ground[t.Y * Map.Width + t.X] != Map.Ground.Wall)
+        if (!Map.InBounds(t.X, t.Y) || ground[t.Y * Map.Width + t.X] != Ground.Wall)
             return null;
         foreach (var dir in Sides)
         {
             var ground2 = t + dir;
             if (Map.InBounds(ground2.X, ground2.Y)
-                && ground[ground2.Y * Map.Width + ground2.X] == Map.Ground.Street
+                && ground[ground2.Y * Map.Width + ground2.X] == Ground.Street
                 && !Map.IsBlocked(ground2.X, ground2.Y, floor))
                 return dir;
         }
@@ -100,7 +101,7 @@ public partial class World : Node3D
     {
         for (int yy = -1; yy <= 1; yy++)
             for (int xx = -1; xx <= 1; xx++)
-                if (Map.InBounds(x + xx, y + yy) && ground[(y + yy) * Map.Width + x + xx] == Map.Ground.Water)
+                if (Map.InBounds(x + xx, y + yy) && ground[(y + yy) * Map.Width + x + xx] == Ground.Water)
                     return true;
         return false;
     }
@@ -115,7 +116,7 @@ public partial class World : Node3D
                 if (!Map.InBounds(x + xx, y + yy))
                     continue;
                 var cell = ground[(y + yy) * Map.Width + x + xx];
-                if (cell is Map.Ground.Street or Map.Ground.Courtyard or Map.Ground.Path or Map.Ground.Dock or Map.Ground.Compound)
+                if (cell is Ground.Street or Ground.Courtyard or Ground.Path or Ground.Dock or Ground.Compound)
                     return true;
             }
         return false;
@@ -249,7 +250,7 @@ public partial class World : Node3D
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] is Map.Ground.Water or Map.Ground.Wall)
+            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] is Ground.Water or Ground.Wall)
                 batch.Add(FloorEdgePath, ModelLibrary.Placement(p, 1, yaw));
         }
     }
@@ -261,7 +262,7 @@ public partial class World : Node3D
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Map.Ground.Water)
+            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Ground.Water)
                 batch.Add(DockEdgePath, ModelLibrary.Placement(p, 1, yaw));
         }
     }
@@ -273,7 +274,7 @@ public partial class World : Node3D
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Map.Ground.Water)
+            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Ground.Water)
                 batch.Add(CurbPath, ModelLibrary.Placement(p, 1, yaw));
         }
     }
@@ -285,18 +286,18 @@ public partial class World : Node3D
     /// </summary>
     private void AddRailings(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, ReadOnlySpan<Map.Obstacle> obstacles, int x, int y, int floor)
     {
-        if (floor <= 0 || ground.IsEmpty || ground[y * Map.Width + x] is not (Map.Ground.Street or Map.Ground.Courtyard or Map.Ground.Path or Map.Ground.Compound))
+        if (floor <= 0 || ground.IsEmpty || ground[y * Map.Width + x] is not (Ground.Street or Ground.Courtyard or Ground.Path or Ground.Compound))
             return;
-        if (!obstacles.IsEmpty && obstacles[y * Map.Width + x] is Map.Obstacle.DoorClosed or Map.Obstacle.DoorOpen)
+        if (!obstacles.IsEmpty && obstacles[y * Map.Width + x] is Obstacle.DoorClosed or Obstacle.DoorOpen)
             return;
         var p = GameConfig.TileToWorld(new Vector2I(x, y));
         WallMaterial(x, y, floor);
         bool rope = Stylized && _ropeZone.Contains((x, y, floor));
-        bool merlon = !rope && Stylized && ground[y * Map.Width + x] == Map.Ground.Compound;
+        bool merlon = !rope && Stylized && ground[y * Map.Width + x] == Ground.Compound;
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (!Map.InBounds(nx, ny) || ground[ny * Map.Width + nx] == Map.Ground.Wall)
+            if (!Map.InBounds(nx, ny) || ground[ny * Map.Width + nx] == Ground.Wall)
                 batch.Add(rope ? RopeRailPath : merlon ? MerlonPath : RailingPath, ModelLibrary.Placement(p, 1, yaw));
         }
     }

@@ -424,8 +424,8 @@ public partial class MapEditor : Control
             p with { X = p.X + dir.X, Y = p.Y + dir.Y });
         if (dir != Vector2I.Zero && key.AltPressed) return EditSelected(p =>
             p with { Ox = p.Ox + dir.X * 0.1f, Oy = p.Oy + dir.Y * 0.1f });
-        if (key.AltPressed && key.Keycode is Key.PageUp or Key.PageDown) return EditSelected(p =>
-            p with { Lift = Mathf.Max(0, p.Lift + (key.Keycode == Key.PageUp ? 0.1f : -0.1f)) });
+        if (key.AltPressed && key.Keycode is Key.Pageup or Key.Pagedown) return EditSelected(p =>
+            p with { Lift = Mathf.Max(0, p.Lift + (key.Keycode == Key.Pageup ? 0.1f : -0.1f)) });
         return false;
     }
 
