@@ -215,7 +215,7 @@ public partial class Hud : CanvasLayer
             text = picked switch
             {
                 Player self when self == player => $"Te ves a ti mismo. Nivel {player.Level}.",
-                Player => "Ves a " + picked.DisplayName + ".",
+                JuegoMmo.Player => "Ves a " + picked.DisplayName + ".",
                 Npc => "Ves a " + picked.DisplayName + ".",
                 Monster or RemoteMonster => "Ves a " + Article(picked.DisplayName) + ".",
                 _ => "Ves a " + picked.DisplayName + "."

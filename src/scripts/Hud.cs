@@ -11,9 +11,6 @@ namespace JuegoMmo;
 /// backpack icon), speech bubbles above creatures and floating damage numbers.
 public partial class Hud : CanvasLayer
 {
-    [Export] public NodePath ViewPath;
-    [Export] public NodePath CameraPath;
-
     public static Hud Instance { get; private set; }
 
     private SubViewportContainer _view;
@@ -70,10 +67,7 @@ public partial class Hud : CanvasLayer
     private VBoxContainer _chatBox;
     private const double GreetInterval = 2;
     public const string PartyTab = "[Grupo]";
-    private readonly List<(Creature, string, double)> _speech = new();
-    private readonly List<(Vector3, string, Color, double)> _floating = new();
-    private (string, double)? _bottom;
-    private static readonly HashSet<string> Told = new();
+    private (string Text, double At)? _bottom;
     private static double? _levelUpAt;
 
     /// Si la línea del chat tiene el teclado.

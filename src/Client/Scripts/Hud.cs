@@ -52,7 +52,7 @@ namespace JuegoMmo
 					// Mobs en rojo, npcs en celeste; miembros del grupo en verde, otros jugadores en amarillo
 					Color col = c switch
 					{
-						Player => Colors.White,
+						JuegoMmo.Player => Colors.White,
 						Npc => new Color(0.4f, 0.8f, 1.0f, 1f),
 						Townsfolk => new Color(0.85f, 0.80f, 0.65f, 1f),
 						Helper => new Color(0.50f, 0.90f, 1.0f, 1f),

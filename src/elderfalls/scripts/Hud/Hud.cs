@@ -11,10 +11,10 @@ public partial class Hud : CanvasLayer
 
     private long _lastExp = -1;
 
-    private readonly List<(Creature who, string text, double expires)> _speech = new();
+    private readonly List<(Creature Who, string Text, double Expires)> _speech = new();
     private readonly List<(Vector3 at, string text, Color color, double expires)> _floating = new();
-    private readonly List<(string peer, RichTextLabel view)> _privates = new();
-    private readonly List<(string text, Color color, double expires)> _center = new();
+    private readonly List<(string Name, RichTextLabel Log)> _privates = new();
+    private readonly List<(string Text, Color Color, double At)> _center = new();
 
     private static readonly Color PlayerSpeech = new(1f, 1f, 0f);
     private static readonly Color NpcSpeech = new(0.37f, 0.85f, 1f);

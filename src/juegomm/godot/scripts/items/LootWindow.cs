@@ -19,7 +19,7 @@ public partial class LootWindow : PanelContainer
 
 	public override void _Ready()
 	{
-		AddThemeStyleboxOverride("panel", Hud.Panel(alpha: 0.55f));
+		AddThemeStyleboxOverride("panel", Hud.Panel(0.55f));
 		MouseFilter = MouseFilterEnum.Stop; // que el clic aquí no llegue al mundo.
 		Visible = false;
 		CustomMinimumSize = new Vector2(224, 0);

@@ -217,7 +217,7 @@ public partial class Hud : CanvasLayer
 	private static Color SpeechColor(Creature who) => who switch
 	{
 		Npc => NpcSpeech,
-		Player or RemotePlayer => PlayerSpeech,
+		JuegoMmo.Player or RemotePlayer => PlayerSpeech,
 		_ => MonsterSpeech
 	};
 
