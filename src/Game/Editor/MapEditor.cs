@@ -56,7 +56,7 @@ public partial class MapEditor : Control
     MeshInstance3D _selBox;
     SubViewport _thumbVp;
     Node3D _thumbModel;
-    (int, CatalogItem)? _thumbPending;
+    (int Row, CatalogItem Item)? _thumbPending;
     int _thumbWait;
     static Texture2D _placeholder;
 

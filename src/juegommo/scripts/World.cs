@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Elderfalls.Shared;
 using Elderfalls.Shared.Map;
 using JuegoMmo.Net;
@@ -319,6 +320,13 @@ public partial class World : Node3D
 
     /// Forget the stair kinds read from the map, so they are read again when next asked.
     public void ResetStairCache() => _stairKinds = null;
+
+    /// The editor's strokes: hand the event on as the mouse would, and wait the frame that takes it.
+    public async Task ReceivedInput(InputEvent e)
+    {
+        Input.ParseInputEvent(e);
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+    }
 
     /// Throw away every streamed chunk so the next frame rebuilds them. The editor
     /// calls this after a bulk change.

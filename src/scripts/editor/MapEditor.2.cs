@@ -25,7 +25,7 @@ public partial class MapEditor : Control
     }
 
     /// <summary>Simula un clic (o un arrastre hasta dragTo) sobre la casilla dada, un fotograma por paso.</summary>
-    private async Task SimulateClick(int x, int y, MouseButton button, (int X, int Y)? dragTo)
+    private async Task ClickCell(int x, int y, MouseButton button, (int X, int Y)? dragTo = null)
     {
         var from = TileToScreen(x, y);
         Input.ParseInputEvent(new InputEventMouseMotion { Position = from, GlobalPosition = from });

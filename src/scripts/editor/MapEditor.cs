@@ -409,7 +409,7 @@ public partial class MapEditor : Control
             var removed = Map.Props[_selected];
             Map.Props.RemoveAt(_selected);
             _selected = -1;
-            CommitChanges(new Rect2I(removed.X, removed.Y, 1, 1), redraw: false);
+            CommitChanges(new Rect2I(removed.X, removed.Y, 1, 1));
             return true;
         }
         // Ctrl+flechas: mueve la pieza 1 casilla (Alt+flechas: desplaza 0,1 dentro de la casilla;
@@ -439,7 +439,7 @@ public partial class MapEditor : Control
         Map.Props[_selected] = after;
         var rect = new Rect2I(Mathf.Min(before.X, after.X), Mathf.Min(before.Y, after.Y),
             Mathf.Abs(before.X - after.X) + 1, Mathf.Abs(before.Y - after.Y) + 1);
-        CommitChanges(rect, redraw: false);
+        CommitChanges(rect);
         _status.Text = $"{after.Model} · ({after.X},{after.Y}) · giro {after.Rot:0}° · escala {after.Scale:0.##}";
         return true;
     }

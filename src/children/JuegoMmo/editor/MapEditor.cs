@@ -34,15 +34,15 @@ public partial class MapEditor : Control
     private static readonly Color PanelBg = new(0.06f, 0.05f, 0.05f, 0.88f);
     private static readonly Color Gold = new(1f, 0.82f, 0.4f, 1f);
 
-    private Vector2 rp(int x, int y) => GetTree().Root.GetFinalTransform()
+    private Vector2 TileToScreen(int x, int y) => GetTree().Root.GetFinalTransform()
         * _camera.ToWindow(_camera.UnprojectPosition(
             new Vector3(x + 0.5f, 0f, y + 0.5f)));
 
     private async Task Stroke(int x, int y, MouseButton button = MouseButton.Left,
         (int x, int y)? dragTo = null)
     {
-        var from = dragTo is { } d ? rp(d.x, d.y) : rp(x, y);
-        var to = rp(x, y);
+        var from = dragTo is { } d ? TileToScreen(d.x, d.y) : TileToScreen(x, y);
+        var to = TileToScreen(x, y);
 
         if (from != to)
             await _world.ReceivedInput(new InputEventMouseMotion
@@ -75,6 +75,6 @@ public partial class MapEditor : Control
         });
     }
 
-    private static ToolDef ToolByLabel(string label) =>
+    private static ToolDef Tool(string label) =>
         Palette().SelectMany(p => p.Item2).First(t => t.Label == label);
 }

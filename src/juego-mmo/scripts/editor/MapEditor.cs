@@ -11,7 +11,7 @@ public partial class MapEditor : Control
     private sealed record Clip(int W, int H, Ground[] Ground, Obstacle[] Obstacles,
         List<PropDef> Props, List<LampDef> Lamps, List<TreeDef> Trees,
         List<SpawnDef> Npcs, List<StairDef> Stairs, List<HouseDef> Houses,
-        List<(int, int)> Roof, List<(int, int, string)> Walls);
+        List<(int X, int Y)> Roof, List<(int X, int Y, string Style)> Walls);
 
     private sealed record CatalogItem(string Kit, string Pack, string Model, string Name,
         string Cat, float Scale);

@@ -1,18 +1,6 @@
-using Elderfalls.Shared.Charm;
-using Elderfalls.Shared.Craft;
-using Elderfalls.Shared.Data;
-using Elderfalls.Shared.Entity;
-using Elderfalls.Shared.Item;
 using Elderfalls.Shared.Map;
-using Elderfalls.Shared.Market;
-using Elderfalls.Shared.Quest;
-using Elderfalls.Shared.World;
 using Godot;
-using JuegoMmo.Audio;
-using JuegoMmo.Engine;
 using JuegoMmo.Net;
-using JuegoMmo.Settings;
-using JuegoMmo.Ui;
 using System;
 using System.IO;
 using System.Linq;
@@ -418,7 +406,7 @@ public partial class MapEditor : Control
     void UpdateCursor()
     {
         var area = _houseStart != null ? RectBetween(_houseStart.Value, _hover)
-                 : _tool.Kind is ToolKind.Ground or ToolKind.Obstacle or ToolKind.Sync or ToolKind.Erase
+                 : _tool.Kind is ToolKind.Ground or ToolKind.Obstacle or ToolKind.Erase
                      ? BrushRect(_hover) : new Rect2I(_hover, Vector2I.One);
         _cursor.Visible = Map.InBounds(_hover.X, _hover.Y);
         _cursor.Scale = new Vector3(area.Size.X, 1, area.Size.Y);
