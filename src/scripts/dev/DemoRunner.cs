@@ -213,6 +213,235 @@ public partial class DemoRunner : Node
         Then(seconds, () => MoveKeys.Forced = null);
     }
 
+    /// <summary>Pone en cola los pasos de cada guion de <c>--demo=nombre[,nombre…]</c>, uno tras otro.
+    /// Un nombre que no se conoce se avisa y se salta.</summary>
+    private void Build(string names)
+    {
+        foreach (var raw in names.Split(','))
+        {
+            var name = raw.Trim();
+            switch (name)
+            {
+                case "chat":
+                    Then(1.0, ChatHello);
+                    Then(2.0, ChatForest);
+                    break;
+                case "bosque":
+                    // Pelea a mano contra lo que haya: sin morir, para que se vea entera.
+                    _immortal = true;
+                    Then(1.0, GoToForest);
+                    Then(1.0, HuntNearest);
+                    Then(4.0, GoToGnome);
+                    Then(1.0, AttackGnome);
+                    Then(4.0, BackToForest);
+                    Then(1.0, AttackAgain);
+                    break;
+                case "hechizo":
+                    Then(1.0, ChatFerro);
+                    Then(2.0, CastHeal);
+                    break;
+                case "mochila llena":
+                    // Como --give: se avisa del cambio y se abre la mochila.
+                    Then(1.0, FillBag);
+                    Then(0, RefreshInventory);
+                    Then(0.5, () => PressCtrl(Key.B));
+                    break;
+                case "mercader":
+                    Then(1.0, GoToMerchant);
+                    Then(1.0, GreetMerchant);
+                    Then(1.5, AskTrade);
+                    Then(1.5, LogTrade);
+                    Then(1.0, PressSell);
+                    break;
+                case "tutorial":
+                    Then(1.0, GreetTutor);
+                    Then(2.0, AskQuest);
+                    break;
+                case "pocion":
+                    // «cazar» enciende _autoHunt: bebe y lanza Sana con poca vida, así que aquí no se es inmortal.
+                    Then(1.0, QuaffPotion);
+                    Then(1.0, StartAutoHunt);
+                    break;
+                case "templo":
+                    Then(1.0, GoToPortal);
+                    Then(1.0, StepIntoPortal);
+                    Then(3.0, JumpUnprepared);
+                    Then(2.0, DieByDamage);
+                    Then(3.0, AcceptDeath);
+                    Then(3.0, QuitAtEnd);
+                    break;
+                case "combate dual":
+                    Then(1.0, GreetFighter);
+                    Then(1.5, AskFight);
+                    Then(1.5, AddSecondAxe);
+                    Then(0, RefreshInventory);
+                    Then(1.0, TargetNearestOnFloor);
+                    Then(3.0, TargetNearest);
+                    Then(5.0, LogTraining);
+                    Then(0.5, AcceptPioQuest);
+                    Then(8.0, TurnInPioQuest);
+                    break;
+                case "restos":
+                    Then(1.0, OpenCorpse);
+                    Then(1.5, DropOnGround);
+                    Then(1.0, MoveGroundItem);
+                    Then(1.5, SpawnLootCorpse);
+                    Then(1.5, TakeOpenItem);
+                    break;
+                case "caceria":
+                    Then(1.0, ChooseHunt);
+                    Then(1.0, CompleteHunt);
+                    Then(1.0, ShowHunts);
+                    break;
+                case "misiones":
+                    Then(1.0, TurnInQuest);
+                    Then(2.0, GoToGuide);
+                    Then(1.0, GreetGuideAgain);
+                    Then(1.5, AskGuideQuest);
+                    Then(2.0, GoToSage);
+                    Then(1.0, GreetSage);
+                    Then(1.5, AskCapsules);
+                    Then(2.0, GoToFarmer);
+                    Then(1.0, GreetFarmer);
+                    Then(1.5, AskFarmerQuest);
+                    Then(1.0, KillTenRats);
+                    Then(1.0, ReportRats);
+                    break;
+                case "grupo":
+                    Then(1.0, ShowParty);
+                    break;
+                case "cofre":
+                    Then(1.0, OpenTowerChest);
+                    Then(6.0, LogChest);   // da tiempo a llegar andando
+                    Then(1.0, GoToChest);
+                    Then(1.0, OpenNearChest);
+                    Then(1.5, OpenNearChestAgain);
+                    Then(1.5, OpenDestinyChests);
+                    Then(2.0, LogAfterPortal);
+                    break;
+                case "cerrar sesión":
+                    Then(1.0, Logout);
+                    break;
+                case "edificio":
+                    Then(1.0, PlaceBuildings);
+                    Then(0.5, PlaceFabProps);
+                    Then(0.5, PlaceStairTiles);
+                    Then(0.5, LightOn);
+                    Then(0.5, SpawnAnimals);
+                    break;
+                case "barco":
+                    Then(1.0, TakeShip);
+                    Then(2.0, GainLevels);
+                    Then(1.0, GreetGuide);
+                    Then(1.5, AskVocation);
+                    Then(1.5, ChooseKnight);
+                    Then(1.5, ConfirmVocation);
+                    Then(1.5, ChatFerroAgain);
+                    Then(2.0, GoToLakeIsland);
+                    Then(1.0, GreetFerryman);
+                    Then(1.5, AskTravel);
+                    Then(1.5, ConfirmTravel);
+                    Then(2.0, BoostKnight);
+                    Then(1.0, AskTravelAgain);
+                    Then(1.5, ConfirmTravelAgain);
+                    break;
+                case "orbe":
+                    Then(1.0, ToggleOrb);
+                    break;
+                case "mapa":
+                    Then(1.0, OpenMapTravel);
+                    break;
+                case "ayudante":
+                    Then(1.0, HireHelper);
+                    Then(1.0, ChatLight);
+                    Then(1.5, OrderAttack);
+                    Then(4.0, LogHelper);
+                    break;
+                case "efectos":
+                    Then(1.0, HealEffect);
+                    Then(1.0, WhirlEffect);
+                    Then(1.0, LevelUpEffect);
+                    Then(1.0, SpawnProjectiles);
+                    Then(1.0, HitAndDeathEffects);
+                    Then(1.0, HasteEffect);
+                    Then(2.0, DieAgain);
+                    break;
+                case "banco":
+                    Then(1.0, OpenBank);
+                    Then(1.0, BankItem);
+                    Then(1.0, BankGold);
+                    break;
+                case "farola":
+                    Then(1.0, ToggleLamp);
+                    break;
+                case "fichas":
+                    Then(1.0, ShowItemCards);
+                    break;
+                case "equipo":
+                    Then(1.0, EquipGear);
+                    Then(1.0, GoToForestAgain);
+                    Then(1.0, TargetAnyNearest);
+                    Then(3.0, AimWand);
+                    Then(3.0, LogAfterShot);
+                    Then(1.0, WearPriestOutfit);
+                    break;
+                case "choza":
+                    // Con servidor y otra ventana abierta.
+                    Then(1.0, GoToHut);
+                    Then(1.0, ChatOtherWindow);
+                    break;
+                case "casa privada":
+                    Then(1.0, GoToPrivateHouse);
+                    Then(1.0, OpenOwnDoor);
+                    Then(1.0, LogRoofs);
+                    break;
+                case "palanca":
+                    Then(1.0, PullLever);
+                    break;
+                case "comer":
+                    Then(1.0, HalfHealth);
+                    Then(0.5, LogSatiety);
+                    Then(1.0, EatBread);
+                    Then(1.0, DrinkAtWell);
+                    break;
+                case "menu":
+                    Then(1.0, FoldQuestPanel);
+                    Then(1.0, OpenSettings);
+                    Then(1.5, PressCtrlT);
+                    Then(1.5, () => PressCtrl(Key.B));
+                    break;
+                case "empujar":
+                    Then(1.0, GoToBarracks);
+                    Then(1.0, PushBarrel);
+                    Then(1.5, PushAnimal);
+                    break;
+                case "andar":
+                    // Teclas, clic y giro; al final, la casilla del cliente contra la del servidor.
+                    Then(1.0, LogStart);
+                    Hold("move_ne", 1.6);
+                    Then(0.5, LogAfterDiagonal);
+                    Hold("move_down", 2.5);
+                    Then(0.5, LogAfterSouth);
+                    Then(0.5, ClickWalk);
+                    Then(1.0, LogClickWalking);
+                    Then(4.0, LogAfterClick);
+                    Then(0.5, TurnWest);
+                    Then(1.0, LogFinal);
+                    break;
+                case "escaleras":
+                    // Sube y baja solo por la escalera más cercana y avisa de los fotogramas lentos.
+                    // Con --pingpong va y viene por cualquier paso de planta.
+                    _autoStairs = true;
+                    _logSlow = true;
+                    _pingPong = OS.GetCmdlineUserArgs().Contains("--pingpong");
+                    break;
+                default:
+                    GD.PushWarning("--demo: guion desconocido " + name);
+                    break;
+            }
+        }
+    }
+
     private Vector2I? FindStairs(WorldMap map)
     {
         Vector2I? best = null;
