@@ -206,6 +206,42 @@ public partial class Hud : CanvasLayer
         player.WalkTo(tile, use);
     }
 
+    // Lo que hace cada clic derecho sobre el mundo: _Input decide qué hay en la casilla
+    // (y anda hasta allí); el trabajo lo hace el Player.
+
+    /// <summary>Clic sobre un NPC: le saluda (un «hola» cada pocos segundos, como escrito en el chat)
+    /// y abre su libro de misiones si tiene algo para ti.</summary>
+    void TalkTo(Player player, Npc npc)
+    {
+        player.FaceTowards(npc.Tile);
+        if (Now >= _greetReadyAt)
+        {
+            _greetReadyAt = Now + GreetInterval;
+            player.Say("hola");
+        }
+        QuestDialog.OpenFor(npc);
+    }
+
+    /// <summary>La marca dorada de un cofre: abrirlo.</summary>
+    static void OpenChest(Player player, Vector2I tile) => player.OpenChest(tile);
+
+    /// <summary>Un cofre de misión o de recompensa en la casilla: abrirlo.</summary>
+    static void UseChest(Player player, Vector2I tile) => player.OpenChest(tile);
+
+    static void Climb(Player player, Vector2I tile) => player.Climb(tile);
+
+    static void ToggleLamp(Player player, Vector2I tile) => player.UseLamp(tile);
+
+    /// <summary>La caja fuerte del banco: abre la ventana del banco.</summary>
+    static void OpenBank(Player player) => player.BankAction("open");
+
+    static void UseMechanism(Player player, Vector2I tile) => player.UseMechanism(tile);
+
+    /// <summary>Un mueble (armario, barril, caja, estantería): registrarlo.</summary>
+    static void UseFurniture(Player player, Vector2I tile) => player.Search(tile);
+
+    static void Mine(Player player, Vector2I tile) => player.Mine(tile);
+
     void Look(Player player, Vector2 screen)
     {
         string text = null;

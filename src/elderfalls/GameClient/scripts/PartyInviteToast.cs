@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using static JuegoMmo.Ui;
 
 namespace JuegoMmo;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Elderfalls.Shared;
 using Godot;
 using JuegoMmo.Net;
-using static JuegoMmo.Ui;
 
 namespace JuegoMmo;
 

@@ -214,6 +214,20 @@ public partial class Hud : CanvasLayer
 	private static string Clean(string text) =>
 		text.Replace("{", "").Replace("}", "").Replace("[", "(").Replace("]", ")");
 
+	/// <summary>
+	/// Las palabras clave que el NPC marca entre llaves («Si quieres, {comerciar}.») se ven en
+	/// KeywordColor y son enlaces: el clic en el registro de NPCs las dice (MetaClicked).
+	/// Cierra el color de la línea (hex) antes de cada una y lo reabre después.
+	/// </summary>
+	private static string Keywords(string text, string hex)
+	{
+		string link = KeywordColor.ToHtml(false);
+		return string.Concat(Regex.Split(text, @"(\{[^{}]+\})").Select(part =>
+			part.Length > 2 && part.StartsWith('{') && part.EndsWith('}')
+				? $"[/color][url={Clean(part)}][color=#{link}]{Clean(part)}[/color][/url][color=#{hex}]"
+				: Clean(part)));
+	}
+
 	private static Color SpeechColor(Creature who) => who switch
 	{
 		Npc => NpcSpeech,
