@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Elderfalls.Shared;
-using Elderfalls.Shared.Net;
 using Godot;
 using JuegoMmo.Items;
 
