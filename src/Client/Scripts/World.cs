@@ -248,4 +248,198 @@ public partial class World
     /// <summary>Streams right away, building whatever is on screen.</summary>
     public void StreamNow() { _urgent = true; UpdateStreaming(); }
     private void BuildChunk(Vector2I chunk) => BuildChunk(chunk, _main, false);
+
+    /// <summary>Builds one chunk of one storey under a node of its own, registered in
+    /// <c>layer.Chunks</c>: the storey's terrain under it, the tiles the terrain has no layer for,
+    /// walls, doors, stairs and the other obstacles, wall torches, edges, curbs and railings, then
+    /// its trees, props and lamps. A patient build never waits on a model still loading: it asks
+    /// for what is missing and returns false, and the chunk is built on a later try. Otherwise it
+    /// builds outright and returns true.</summary>
+    bool BuildChunk(Vector2I chunk, FloorLayer layer, bool patient)
+    {
+        int floor = layer.Floor;
+        var ground = Map.GroundOf(floor);
+        var obstacles = Map.ObstaclesOf(floor);
+        var node = new Node3D { Name = $"Zona{chunk.X}_{chunk.Y}" };
+        var batch = new InstanceBatch();
+        // Seeded by the chunk, so a rebuilt chunk keeps its looks.
+        var rng = new RandomNumberGenerator { Seed = (ulong)(uint)(chunk.X * 73856093 ^ chunk.Y * 19349663 ^ floor * 83492791) };
+        var from = chunk * ChunkSize;
+        var to = new Vector2I(Mathf.Min(from.X + ChunkSize, Map.Width), Mathf.Min(from.Y + ChunkSize, Map.Height));
+        var flat = new Dictionary<Material, List<Vector3>>();
+        void Flat(Material material, Vector3 at)
+        {
+            if (!flat.TryGetValue(material, out var spots)) flat[material] = spots = [];
+            spots.Add(at);
+        }
+        bool stylized = Stylized;
+        (int dx, int dy, float yaw)[] sides = [(0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f)];
+        if (_stairKinds is null)
+        {
+            _stairKinds = new();
+            foreach (var s in Map.Stairs) _stairKinds[(s.X, s.Y, s.Level)] = s;
+        }
+
+        if (!ground.IsEmpty)
+            for (int y = from.Y; y < to.Y; y++) for (int x = from.X; x < to.X; x++)
+            {
+                int i = y * Map.Width + x;
+                var tile = new Vector2I(x, y);
+                var pos = GameConfig.TileToWorld(tile);
+                var g = ground[i];
+                var o = obstacles[i];
+                if (g == Ground.Wall)
+                {
+                    // Solid rock: only the blocks something open can see.
+                    if (!TouchesOpen(ground, obstacles, x, y)) continue;
+                    batch.Add(floor >= 0 ? CliffWallPath : stylized && NearWater(ground, x, y) ? SewerWallPath : CaveWallPath,
+                        ModelLibrary.Placement(pos, 1, 0));
+                    if (WallTorchAt(ground, tile, floor) is { } facing) AddWallTorch(node, batch, pos, facing);
+                    continue;
+                }
+
+                // The ground the terrain has no layer for gets a tile of its own; so does water off the ground floor.
+                var shown = o == Obstacle.Bridge ? Ground.Planks : g;
+                if (shown is Ground.Rug or Ground.Planks or Ground.Flagstone or Ground.InteriorStone or Ground.Toxic or Ground.Lava)
+                    Flat(GroundMaterial(shown), pos + Vector3.Up * 0.005f);
+                else if (floor != 0 && g is Ground.Water or Ground.DeepWater)
+                    Flat(floor < 0 ? _sewerWater : _water, pos + Vector3.Down * 0.15f);
+                if (g == Ground.Tallgrass)
+                    batch.Add(ModelLibrary.PathFor("fab_nature", Pick(GrassTufts, rng)), ModelLibrary.Placement(pos, rng.RandfRange(0.8f, 1.2f), rng.Randf() * 360f));
+                else if (g == Ground.Wildflower)
+                    batch.Add(ModelLibrary.PathFor("fab_nature", Pick(Flowers, rng)), ModelLibrary.Placement(pos, rng.RandfRange(0.8f, 1.2f), rng.Randf() * 360f));
+
+                switch (o)
+                {
+                    case Obstacle.Wall:
+                    {
+                        var style = WallMaterial(x, y, floor);
+                        if (style == "wall" && stylized)
+                            style = floor < 0 ? "dungeon" : WallStyleAt(x, y, floor) == WallStyle.Ashlar ? "ashlar" : "wall";
+                        var post = style switch { "wall" => WallPostPath, "dungeon" => DungeonPostPath, _ => $"proc://{style}_post" };
+                        var arm = style switch { "wall" => WallArmPath, "dungeon" => DungeonArmPath, _ => $"proc://{style}_arm" };
+                        // A wall standing on the wall of the storey below reaches down to it.
+                        bool reach = floor > 0 && IsWallAt(x, y, floor - 1);
+                        batch.Add(post, ModelLibrary.Placement(pos, 1, 0));
+                        if (reach) batch.Add(post + "_ext", ModelLibrary.Placement(pos, 1, 0));
+                        foreach (var (dx, dy, yaw) in sides)
+                        {
+                            if (!IsWallAt(x + dx, y + dy, floor)) continue;
+                            batch.Add(arm, ModelLibrary.Placement(pos, 1, yaw));
+                            if (reach) batch.Add(arm + "_ext", ModelLibrary.Placement(pos, 1, yaw));
+                        }
+                        if (IsWindow(x, y, floor)) AddWindow(batch, pos, x, y, floor, style);
+                        break;
+                    }
+                    case Obstacle.Door or Obstacle.DoorClosed or Obstacle.LockedDoor:
+                        AddDoor(batch, pos, x, y, floor);
+                        break;
+                    case Obstacle.Stairs or Obstacle.StairsDown or Obstacle.StairsUp or Obstacle.ClimbWall:
+                    {
+                        _stairKinds.TryGetValue((x, y, floor), out var stair);
+                        var model = stair?.Kind switch
+                        {
+                            "ladder" => LadderPath,
+                            "rope" => RopeSpotPath,
+                            "hole" => HolePath,
+                            "trapdoor" => TrapdoorPath,
+                            "grate" => GratePath,
+                            "stairsdown" => StairsDownPath,
+                            "stairs" => StairsUpPath,
+                            _ => o is Obstacle.Stairs or Obstacle.StairsDown ? StairsDownPath : StairsUpPath,
+                        };
+                        batch.Add(model, ModelLibrary.Placement(pos, 1, -90f * (stair?.Facing ?? 0)));
+                        break;
+                    }
+                    case Obstacle.Rock or Obstacle.Stone:
+                        batch.Add(floor >= 0 ? CliffWallPath : CaveWallPath, ModelLibrary.Placement(pos, 1, 0));
+                        break;
+                    case Obstacle.Tree:
+                        AddTree(batch, pos, rng.Randf() < 0.5f, rng.RandfRange(0.8f, 1.2f), rng);
+                        break;
+                    case Obstacle.Bush or Obstacle.Hedge:
+                        batch.Add(ModelLibrary.PathFor("fab_nature", Pick(Bushes, rng)), ModelLibrary.Placement(pos, rng.RandfRange(0.8f, 1.2f), rng.Randf() * 360f));
+                        break;
+                }
+
+                if (g is Ground.Floor or Ground.Deck) AddFloorEdges(batch, ground, x, y);
+                if (g is not (Ground.Water or Ground.DeepWater or Ground.Void) && NearWater(ground, x, y))
+                {
+                    if (g == Ground.Dock) AddDockEdges(batch, ground, x, y);
+                    else if (TouchesBuilt(ground, x, y)) AddCurbs(batch, ground, x, y);
+                }
+                AddRailings(batch, ground, obstacles, x, y, floor);
+            }
+
+        layer.Content.TryGetValue(chunk, out var content);
+        if (content is not null)
+        {
+            foreach (var tree in content.Trees)
+                AddTree(batch, GameConfig.TileToWorld(new Vector2I(tree.X, tree.Y)), tree.Pine, tree.Scale, rng, tree.Rot);
+            foreach (var p in content.Props)
+                batch.Add(ModelLibrary.PathFor(p.Kit, p.Model), PropPlacement(p));
+        }
+
+        // Patient: nothing is loaded in this frame; what is missing is asked for and the chunk waits.
+        if (patient && batch.Paths.Any(p => !ModelLibrary.Ready(p)))
+        {
+            ModelLibrary.Prefetch(batch.Paths);
+            node.Free();
+            return false;
+        }
+
+        if (content is not null)
+        {
+            foreach (var p in content.Props)
+            {
+                var fire = FireOn(p.Model);
+                var light = PropLight(p.Model);
+                if (fire is null && light is null) continue;
+                var at = PropPlacement(p).Origin;
+                float height = ModelLibrary.Height(ModelLibrary.PathFor(p.Kit, p.Model)) * p.Scale;
+                var glow = at + Vector3.Up * height;
+                if (fire is not null)
+                {
+                    // The fire burns at its share of the model's height, as big as it says.
+                    var (share, size) = fire.Value;
+                    var flame = Flame.Make(size);
+                    flame.Position = glow = at + Vector3.Up * (height * share);
+                    flame.Emitting = true;
+                    node.AddChild(flame);
+                }
+                if (light is not null)
+                {
+                    var (colour, energy, range) = light.Value;
+                    node.AddChild(BudgetLight(new OmniLight3D { LightColor = colour, LightEnergy = energy, OmniRange = range, Position = glow }, true));
+                }
+            }
+            foreach (var lamp in content.Lamps) AddLamp(node, batch, lamp);
+        }
+
+        batch.Build(node);
+        foreach (var (material, spots) in flat)
+        {
+            var mm = new MultiMesh { TransformFormat = MultiMesh.TransformFormatEnum.Transform3D, Mesh = _floorMesh, InstanceCount = spots.Count };
+            for (int k = 0; k < spots.Count; k++) mm.SetInstanceTransform(k, new Transform3D(Basis.Identity, spots[k]));
+            node.AddChild(new MultiMeshInstance3D { Multimesh = mm, MaterialOverride = material, CastShadow = GeometryInstance3D.ShadowCastingSetting.Off });
+        }
+        // The storey's one terrain, under this chunk.
+        var span = to - from;
+        node.AddChild(new MeshInstance3D
+        {
+            Mesh = _floorMesh,
+            MaterialOverride = layer.Terrain,
+            Scale = new Vector3(span.X, 1, span.Y),
+            Position = new Vector3(from.X + span.X / 2f, 0, from.Y + span.Y / 2f),
+            CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
+        });
+        layer.Root.AddChild(node);
+        layer.Chunks[chunk] = node;
+        return true;
+    }
+
+    /// <summary>Where a prop stands: its tile, nudged and lifted, turned, tilted and scaled.</summary>
+    static Transform3D PropPlacement(PropDef p) => new(
+        Basis.FromEuler(new Vector3(Mathf.DegToRad(p.Pitch), Mathf.DegToRad(p.Rot), Mathf.DegToRad(p.Roll)), EulerOrder.Yxz).Scaled(Vector3.One * p.Scale),
+        GameConfig.TileToWorld(new Vector2I(p.X, p.Y)) + new Vector3(p.Ox, p.Lift, p.Oy));
 }

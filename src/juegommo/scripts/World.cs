@@ -66,15 +66,17 @@ public partial class World : Node3D
     private const float WallHeight = 2.2f;
     private const float WallThickness = 0.3f;
 
-    private static readonly string[] Oaks;
-    private static readonly string[] Pines;
-    private static readonly string[] Bushes;
-    private static readonly string[] GrassTufts;
-    private static readonly string[] Flowers;
+    // Fantastic Nature models (kit "fab_nature": ModelLibrary.PathFor adds the folder and the .fbx).
+    private static readonly string[] Oaks = ["SM_ENV_tree_oak_01", "SM_ENV_tree_oak_02", "SM_ENV_tree_oak_03"];
+    private static readonly string[] Pines = ["SM_ENV_tree_pine_01", "SM_ENV_tree_pine_02", "SM_ENV_tree_pine_03"];
+    private static readonly string[] Bushes = ["SM_ENV_bush_01", "SM_ENV_bush_02", "SM_ENV_bush_03"];
+    private static readonly string[] GrassTufts = ["SM_ENV_grass_01", "SM_ENV_grass_02", "SM_ENV_grass_03"];
+    private static readonly string[] Flowers = ["SM_ENV_flowers_01", "SM_ENV_flowers_02", "SM_ENV_flowers_03"];
 
     private const int WallTorchCell = 6;
     private const string WallTorchPath = FabDungeon + "SM_PROP_torch_wall_dungeon.fbx";
-    private static readonly Vector2I[] Sides;
+    // The four neighbours, north, east, south, west (the order of Direction and StairDef.Facing).
+    private static readonly Vector2I[] Sides = [Vector2I.Up, Vector2I.Right, Vector2I.Down, Vector2I.Left];
     private Dictionary<int, HashSet<Vector2I>> _placedTorches;
     private const float WallTorchTurn = 0f;
 
@@ -112,7 +114,18 @@ public partial class World : Node3D
     private const string FabVillage = "res://assets/fab/fantastic_village/";
     private const string FabInterior = "res://assets/fab/fantastic_interior/models/";
     private const string FabDungeon = "res://assets/fab/fantastic_dungeon/models/";
-    private static readonly (string Albedo, string Normal, Color Tint, float Scale)[] TerrainLayers;
+    // The terrain's layers, in TerrainValue order (1 grass … 7 paving): the textures LayerArray
+    // stacks ("diff" and "nor_gl"), and each layer's tint and scale, as GroundMaterial has them.
+    private static readonly (string Albedo, string Normal, Color Tint, float Scale)[] TerrainLayers =
+    [
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(0.62f, 0.85f, 0.45f), 0.3f),
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(0.75f, 0.6f, 0.45f), 0.3f),
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(1.35f, 1.2f, 0.85f), 0.3f),
+        (Pbr("cobblestone_floor_01", "diff"), Pbr("cobblestone_floor_01", "nor_gl"), new Color(0.7f, 0.68f, 0.66f), 0.25f),
+        (Pbr("white_plaster_rough_01", "diff"), Pbr("white_plaster_rough_01", "nor_gl"), new Color(1.1f, 1.12f, 1.18f), 0.3f),
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(0.45f, 0.55f, 0.4f), 0.3f),
+        (Pbr("cobblestone_floor_01", "diff"), Pbr("cobblestone_floor_01", "nor_gl"), Colors.White, 0.5f),
+    ];
     private const int PaveValue = 7;
     private static Texture2DArray _albedoLayers;
     private static Texture2DArray _normalLayers;

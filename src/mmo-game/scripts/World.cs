@@ -9,7 +9,7 @@ namespace JuegoMmo;
 public partial class World : Node3D
 {
     /// <summary>True when any tile of the 3x3 block around (x, y) is neither a wall nor a door.</summary>
-    private bool TouchesOpen(ReadOnlySpan<Map.Ground> ground, ReadOnlySpan<Map.Obstacle> obstacles, int x, int y)
+    private bool TouchesOpen(ReadOnlySpan<Ground> ground, ReadOnlySpan<Obstacle> obstacles, int x, int y)
     {
         if (ground.IsEmpty)
             return false;
@@ -35,7 +35,7 @@ public partial class World : Node3D
     /// tiles from a xor-multiply hash of the zone coords and takes the first tile from there on that
     /// can face open street, so every caller gets the same torch tile for a zone.
     /// </summary>
-    private Vector2I? WallTorchAt(ReadOnlySpan<Map.Ground> ground, Vector2I tile, int floor)
+    private Vector2I? WallTorchAt(ReadOnlySpan<Ground> ground, Vector2I tile, int floor)
     {
         // The shared map's torch tiles win; levels without any fall back to the rolled zone picker.
         _placedTorches ??= Map.Torches.GroupBy(t => t.Level)
@@ -59,7 +59,7 @@ public partial class World : Node3D
     }
 
     /// <summary>The side a torch on this wall tile leans over (it must face ground), or null.</summary>
-    private Vector2I? TorchFacing(ReadOnlySpan<Map.Ground> ground, Vector2I t, int floor)
+    private Vector2I? TorchFacing(ReadOnlySpan<Ground> ground, Vector2I t, int floor)
     {
         if (!Map.InBounds(t.X, t.Y) || ground[t.Y * Map.Width + t.X] != Ground.Wall)
             return null;
@@ -97,7 +97,7 @@ public partial class World : Node3D
     }
 
     /// <summary>True when any of the eight neighbours of (x, y) is water.</summary>
-    private bool NearWater(ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private bool NearWater(ReadOnlySpan<Ground> ground, int x, int y)
     {
         for (int yy = -1; yy <= 1; yy++)
             for (int xx = -1; xx <= 1; xx++)
@@ -108,7 +108,7 @@ public partial class World : Node3D
 
     /// <summary>True when any of the eight neighbours of (x, y) holds constructed ground
     /// (a street, a courtyard, a path, a dock or a compound).</summary>
-    private bool TouchesBuilt(ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private bool TouchesBuilt(ReadOnlySpan<Ground> ground, int x, int y)
     {
         for (int yy = -1; yy <= 1; yy++)
             for (int xx = -1; xx <= 1; xx++)
@@ -243,7 +243,7 @@ public partial class World : Node3D
         });
     }
 
-    private void AddFloorEdges(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private void AddFloorEdges(InstanceBatch batch, ReadOnlySpan<Ground> ground, int x, int y)
     {
         var p = GameConfig.TileToWorld(new Vector2I(x, y));
         // Each side facing water or a wall gets an edge strip.
@@ -256,7 +256,7 @@ public partial class World : Node3D
     }
 
     /// <summary>Each side of a dock tile facing water gets a dock edge, raised slightly.</summary>
-    private void AddDockEdges(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private void AddDockEdges(InstanceBatch batch, ReadOnlySpan<Ground> ground, int x, int y)
     {
         var p = GameConfig.TileToWorld(new Vector2I(x, y)) + Vector3.Up * 0.05f;
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
@@ -268,7 +268,7 @@ public partial class World : Node3D
     }
 
     /// <summary>Each side of the tile that faces water gets a low stone curb.</summary>
-    private void AddCurbs(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private void AddCurbs(InstanceBatch batch, ReadOnlySpan<Ground> ground, int x, int y)
     {
         var p = GameConfig.TileToWorld(new Vector2I(x, y));
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
@@ -284,7 +284,7 @@ public partial class World : Node3D
     /// that faces a wall or the map's edge gets a railing; in stylized mode rope-zone tiles get a rope
     /// rail and compound tiles merlons instead. Door tiles in <paramref name="obstacles"/> are skipped.
     /// </summary>
-    private void AddRailings(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, ReadOnlySpan<Map.Obstacle> obstacles, int x, int y, int floor)
+    private void AddRailings(InstanceBatch batch, ReadOnlySpan<Ground> ground, ReadOnlySpan<Obstacle> obstacles, int x, int y, int floor)
     {
         if (floor <= 0 || ground.IsEmpty || ground[y * Map.Width + x] is not (Ground.Street or Ground.Courtyard or Ground.Path or Ground.Compound))
             return;
