@@ -51,7 +51,7 @@ public static class OutfitPainter
             arrays[(int)Mesh.ArrayType.Color] = colors;
             var flags = ((long)mesh.SurfaceGetFormat(s) & (long)Mesh.ArrayFormat.FlagUse8BoneWeights) != 0
                 ? Mesh.ArrayFormat.FlagUse8BoneWeights : 0;
-            skinned.AddSurfaceFromArrays(mesh.SurfaceGetPrimitiveType(s), arrays, format: flags);
+            skinned.AddSurfaceFromArrays(mesh.SurfaceGetPrimitiveType(s), arrays, flags: flags);
             skinned.SurfaceSetMaterial(s, mesh.SurfaceGetMaterial(s));
         }
         Painted[source] = skinned;
