@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Elderfalls.Shared;
@@ -31,6 +32,12 @@ public class CharacterSheet
     public string Home { get; set; } = "alba";
     public int Arrows { get; set; }
     public HuntState Hunt { get; set; } = new();
+    public QuestState Quests { get; private set; } = new();
+    public BankState Bank { get; private set; } = new();
+    /// <summary>Los segundos que aún dura lo comido; se empieza lleno.</summary>
+    public double Satiety { get; set; } = Elderfalls.Shared.Food.MaxSatiety;
+    /// <summary>La despensa: cuántas raciones hay de cada comida.</summary>
+    public Dictionary<string, int> Food { get; private set; } = new();
 
     public VocationDef Def => Vocations.Get(Vocation);
 
@@ -83,6 +90,11 @@ public class CharacterSheet
         _manaSpent = (long)(_manaSpent * (1 - loss));
     }
 
+    /// <summary>La despensa tal como llega por red: "bread:2,cheese:1".</summary>
+    public void SetFood(string food) =>
+        Food = food.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(e => e.Split(':'))
+            .ToDictionary(e => e[0], e => int.Parse(e[1]));
+
     public void Load(SheetData data)
     {
         if (data == null) return;
@@ -98,6 +110,10 @@ public class CharacterSheet
         Home = data.Home;
         Arrows = data.Arrows;
         Hunt = data.Hunt;
+        Quests = data.Quests;
+        Bank = data.Bank;
+        Satiety = data.Satiety;
+        Food = data.Food;
     }
 
     public SheetData ToData() => new()
@@ -114,5 +130,9 @@ public class CharacterSheet
         Home = Home,
         Arrows = Arrows,
         Hunt = Hunt,
+        Quests = Quests,
+        Bank = Bank,
+        Satiety = Satiety,
+        Food = Food,
     };
 }

@@ -1,4 +1,5 @@
 using System;
+using Elderfalls.Shared.Map;
 
 namespace Elderfalls.Shared;
 
@@ -65,6 +66,10 @@ public static class Combat
     public static bool CanShoot(Func<int, int, bool> blocked, int fromX, int fromY, int toX, int toY, int range) =>
         Math.Max(Math.Abs(toX - fromX), Math.Abs(toY - fromY)) <= range
         && SightClear(blocked, fromX, fromY, toX, toY);
+
+    /// <summary>Lo mismo sobre el mapa, en la planta f: paran los disparos las casillas con algo encima.</summary>
+    public static bool CanShoot(WorldMap m, int f, int x0, int y0, int x1, int y1, int r) =>
+        CanShoot((x, y) => m.IsBlocked(x, y, f), x0, y0, x1, y1, r);
 
     /// <summary>Si la recta entre dos casillas no pasa por ninguna que pare (sin contar los extremos).</summary>
     internal static bool SightClear(Func<int, int, bool> blocked, int x0, int y0, int x1, int y1)

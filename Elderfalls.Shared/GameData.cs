@@ -15,9 +15,15 @@ public static class GameData
     /// <summary>Los ficheros y quién lee cada uno: un catálogo nuevo es una línea más.</summary>
     private static readonly (string File, Action<string> Read)[] Catalogues =
     {
+        ("chests.json", Rewards.Load),
+        ("cities.json", Cities.Load),
+        ("food.json", Food.Load),
+        ("furniture.json", Furniture.Load),
+        ("hunts.json", Hunts.Load),
         ("items.json", Items.Load),
         ("monsters.json", Rules.Load),
         ("npcs.json", json => _npcs = ById(ReadList<NpcDef>(json), n => n.Id)),
+        ("quests.json", Quests.Load),
         ("spells.json", Spells.Load),
         ("vocations.json", Vocations.Load),
     };

@@ -27,6 +27,9 @@ public class Inventory
     public int Defense => (ItemAt(Slot.Shield) ?? ItemAt(Slot.Weapon))?.Defense ?? 0;
     public int Armor => Equipped.Sum(id => Items.Get(id)?.Armor ?? 0);
 
+    /// <summary>Si lleva, puesto o en la mochila, algún objeto de esa clase (una herramienta: "pick", "rod").</summary>
+    internal bool Carries(string kind) => Equipped.Concat(Bag).Any(id => Items.Get(id)?.Kind == kind);
+
     /// <summary>El inventario con el que se empieza: vacío, el equipo llega de los cofres.</summary>
     public static Inventory Starter() => new();
 

@@ -6,7 +6,10 @@ public class ItemDef
     public string Id { get; init; } = "";
     public string Name { get; init; } = "";
     public string Description { get; init; } = "";
-    /// <summary>La clase de arma ("sword", "axe", "club"...), que decide la habilidad; "" si no es arma.</summary>
+    /// <summary>
+    /// La clase de arma ("sword", "axe", "club"...), que decide la habilidad; la de herramienta
+    /// ("pick", "rod") o la de mineral ("ore"); "" si no es nada de eso.
+    /// </summary>
     public string Kind { get; init; } = "";
     public string Model { get; init; } = "";
     /// <summary>El color en HTML ("#b0b0b0") de la forma hecha a mano.</summary>

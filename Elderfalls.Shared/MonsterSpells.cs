@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Elderfalls.Shared.Map;
 
 namespace Elderfalls.Shared;
 
@@ -27,7 +28,7 @@ public static class MonsterSpells
     /// <summary>El abanico delante de (x, y): se abre con la distancia y no cruza muros.</summary>
     public static List<(int X, int Y)> Wave(Func<int, int, bool> blocked, int x, int y, int direction)
     {
-        var (fx, fy) = Movement.Vector(direction);
+        var (fx, fy) = Protocol.DirVector(direction);
         var tiles = new List<(int X, int Y)>();
         for (int d = 1; d <= WaveLength; d++)
             for (int k = -d / 2; k <= d / 2; k++)
@@ -38,6 +39,10 @@ public static class MonsterSpells
             }
         return tiles;
     }
+
+    /// <summary>El abanico sobre el mapa, en la planta f.</summary>
+    public static List<(int X, int Y)> Wave(WorldMap m, int f, int x, int y, int d) =>
+        Wave((bx, by) => m.IsBlocked(bx, by, f), x, y, d);
 
     /// <summary>La bola alrededor de (x, y): un círculo de radio dos que no cruza muros.</summary>
     public static List<(int X, int Y)> Ball(Func<int, int, bool> blocked, int x, int y)
@@ -50,4 +55,8 @@ public static class MonsterSpells
                     tiles.Add((x + dx, y + dy));
         return tiles;
     }
+
+    /// <summary>La bola sobre el mapa, en la planta f.</summary>
+    public static List<(int X, int Y)> Ball(WorldMap m, int f, int x, int y) =>
+        Ball((bx, by) => m.IsBlocked(bx, by, f), x, y);
 }

@@ -1,4 +1,5 @@
 using System;
+using Elderfalls.Shared.Map;
 
 namespace Elderfalls.Shared;
 
@@ -18,13 +19,25 @@ public static class Movement
     public static double StepSeconds(int groundCost, int speed, bool diagonal) =>
         (double)groundCost / speed * (diagonal ? 2 : 1);
 
+    /// <summary>Los segundos de un paso desde ese suelo: los caminos van más deprisa y lo blando o espeso, más despacio.</summary>
+    public static double StepSeconds(Ground g, int speed, bool diag) => StepSeconds(g switch
+    {
+        Ground.Path or Ground.Road or Ground.Plaza or Ground.PavedStone or Ground.Cobble or Ground.Flagstone => 80,
+        Ground.Tallgrass or Ground.Sand or Ground.Desert or Ground.Snow or Ground.Swamp or Ground.Slime => 140,
+        _ => 100,
+    }, speed, diag);
+
     /// <summary>Un paso en diagonal no corta esquinas: las dos casillas de los lados han de estar libres.</summary>
     public static bool DiagonalClear(Func<int, int, bool> blocked, int x, int y, int direction)
     {
         if (!IsDiagonal(direction)) return true;
-        var (dx, dy) = Vector(direction);
+        var (dx, dy) = Protocol.DirVector(direction);
         return !blocked(x + dx, y) && !blocked(x, y + dy);
     }
+
+    /// <summary>Lo mismo sobre el mapa, en la planta f: las casillas de los lados han de ser suelo pisable.</summary>
+    public static bool DiagonalClear(WorldMap m, int x, int y, int d, int f) =>
+        DiagonalClear((bx, by) => !m.IsFloor(bx, by, f), x, y, d);
 
     public static bool IsDiagonal(int direction) => direction >= (int)Direction.NorthEast;
 
@@ -42,16 +55,9 @@ public static class Movement
         _ => null,
     };
 
-    /// <summary>El paso de una casilla en esa dirección; y crece hacia el sur.</summary>
-    internal static (int X, int Y) Vector(int direction) => (Direction)direction switch
-    {
-        Direction.North => (0, -1),
-        Direction.East => (1, 0),
-        Direction.South => (0, 1),
-        Direction.West => (-1, 0),
-        Direction.NorthEast => (1, -1),
-        Direction.SouthEast => (1, 1),
-        Direction.SouthWest => (-1, 1),
-        _ => (-1, -1),
-    };
+    /// <summary>Cuántos pasos hay de una casilla a otra (la diagonal cuenta uno).</summary>
+    internal static int Steps(int x0, int y0, int x1, int y1) => Math.Max(Math.Abs(x1 - x0), Math.Abs(y1 - y0));
+
+    /// <summary>Si (x1, y1, l1) está al alcance de la mano desde (x0, y0, l0): la misma planta y al lado.</summary>
+    internal static bool Beside(int x0, int y0, int l0, int x1, int y1, int l1) => l0 == l1 && Steps(x0, y0, x1, y1) <= 1;
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Elderfalls.Shared;
 
 /// <summary>La hoja del personaje tal como se guarda.</summary>
@@ -15,4 +17,8 @@ public class SheetData
     public string Home { get; set; }
     public int Arrows { get; set; }
     public HuntState Hunt { get; set; }
+    public QuestState Quests { get; set; }
+    public BankState Bank { get; set; }
+    public double Satiety { get; set; }
+    public Dictionary<string, int> Food { get; set; }
 }
