@@ -1,3 +1,4 @@
+using System;
 using Elderfalls.Shared.Map;
 
 namespace Elderfalls.Shared;
@@ -7,7 +8,7 @@ public static class Logout
 {
     /// <summary>Por qué no se puede salir aún (hasta combatUntil se está en combate), o null.</summary>
     public static string Blocked(double now, double combatUntil) =>
-        now < combatUntil ? $"Estás en combate: podrás salir en {(int)(combatUntil - now) + 1} s." : null;
+        now < combatUntil ? $"Estás en combate: podrás salir en {Math.Ceiling(combatUntil - now)} s." : null;
 
     /// <summary>Dentro de un edificio se está a salvo y se sale al momento.</summary>
     public static bool ProtectionZone(WorldMap map, int x, int y, int level) => map.IsBuilding(x, y, level);
