@@ -38,6 +38,15 @@ public class SystemsTests
         GameData.Load(dir);
     }
 
+    /// <summary>Una mochila con una cuerda, que está en el catálogo.</summary>
+    private static Inventory BagWithRope()
+    {
+        Load(("items.json", """[ { "id": "rope", "name": "Cuerda" } ]"""));
+        var inv = Inventory.Starter();
+        inv.Add("rope");
+        return inv;
+    }
+
     [Fact]
     public void AQuestIsAcceptedCountsItsKillsAndPaysOnceTurnedIn()
     {
@@ -112,10 +121,8 @@ public class SystemsTests
     [Fact]
     public void TheBankKeepsThirtyItemsAndOnlyTheGoldThereIs()
     {
-        Load(("items.json", """[ { "id": "rope", "name": "Cuerda" } ]"""));
         var bank = new BankState();
-        var inv = Inventory.Starter();
-        inv.Add("rope");
+        Inventory inv = BagWithRope();
 
         Assert.StartsWith("Guardas", Bank.Put(inv, bank, 0));
         Assert.Empty(inv.Bag);
@@ -167,10 +174,8 @@ public class SystemsTests
     [Fact]
     public void GroundItemsAreDroppedInReachPickedUpBesideAndDecay()
     {
-        Load(("items.json", """[ { "id": "rope", "name": "Cuerda" } ]"""));
         var ground = new GroundState();
-        var inv = Inventory.Starter();
-        inv.Add("rope");
+        Inventory inv = BagWithRope();
 
         Assert.Null(ground.DropFromBag(inv, 0, 5, 5, 0, 13, 5, 0, out string reason));
         Assert.Contains("lejos", reason);
