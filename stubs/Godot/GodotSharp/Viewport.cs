@@ -34,6 +34,7 @@ public partial class Viewport : Node
 
     public enum ScreenSpaceAAEnum : long
     {
-        Disabled = 0
+        Disabled = 0,
+        Smaa = 2
     }
 }
