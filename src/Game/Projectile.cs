@@ -82,7 +82,7 @@ public partial class Projectile : Godot.Node3D
             InitialVelocityMin = 0, InitialVelocityMax = 0.05f,
             ColorRamp = Vfx.Ramp(glow with { A = 0.5f }, glow with { A = 0.25f }, glow with { A = 0f }),
             ScaleCurve = Vfx.Fade(),
-        }, emitting: false, localPos: new Vector3(0, 0, 0.3f));
+        }, oneShot: false, at: new Vector3(0, 0, 0.3f));
         AddChild(_trail);
     }
 

@@ -126,7 +126,7 @@ partial class RewardWindow
         {
             Rect2 r = new(Vector2.Zero, Size);
             DrawCircle(r.GetCenter(), Size.X * 0.55f, new Color(1f, 0.8f, 0.35f, 0.18f));
-            if (!UiKit.DrawSlot(this, r, hover: true)) DrawRect(r, new Color(0.05f, 0.05f, 0.06f, 0.9f));
+            if (!UiKit.DrawSlot(this, r, selected: true)) DrawRect(r, new Color(0.05f, 0.05f, 0.06f, 0.9f));
             var tex = Items.ItemIcons.Get(Id);
             if (tex != null) DrawTextureRect(tex, r.Grow(-Size.X * 0.14f), false);
         }

@@ -541,7 +541,7 @@ public partial class Vfx : Node
         return particles;
     }
 
-    internal static void Stop(GpuParticles3D p, double seconds)
+    internal static void Stop(GpuParticles3D p, double seconds = 0)
     {
         p.GetTree().CreateTimer(seconds).Timeout += () =>
         {

@@ -919,7 +919,7 @@ public partial class Player : Creature, IQuestHolder
             _queued = direction;
     }
 
-    public void Buy(string item, int price)
+    public void Buy(string item, int price = 0)
     {
         if (NetClient.Instance is { } net) { net.SendBuy(item); return; }
         if (item.StartsWith("vocation:"))

@@ -361,7 +361,7 @@ public static class ModelLibrary
         => new(Basis.FromEuler(new Vector3(0, Mathf.DegToRad(rotDeg), 0), EulerOrder.Yxz).Scaled(Vector3.One * scale), tileCenter);
 
     /// <summary>Monta el prop normalizado en <paramref name="tileCenter" />, escalado y girado en Y.</summary>
-    public static Node3D CreateNode(string path, Vector3 tileCenter, float scale, float rotDeg)
+    public static Node3D CreateNode(string path, Vector3 tileCenter, float scale = 1f, float rotDeg = 0f)
     {
         var node = new Node3D { Transform = Placement(tileCenter, scale, rotDeg) };
         foreach (var part in Parts(path))

@@ -20,6 +20,7 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 FromAngle(float angle) => new(MathF.Cos(angle), MathF.Sin(angle));
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
     public readonly float LengthSquared() => X * X + Y * Y;
+    public readonly Vector2 Lerp(Vector2 to, float weight) => new(Mathf.Lerp(X, to.X, weight), Mathf.Lerp(Y, to.Y, weight));
     public readonly Vector2 Max(Vector2 with) => new(Mathf.Max(X, with.X), Mathf.Max(Y, with.Y));
 
     public readonly Vector2 Normalized()
