@@ -2,10 +2,55 @@ namespace Godot;
 
 public partial class AnimationPlayer : AnimationMixer
 {
-    public string CurrentAnimation { get; set; }
-    public float SpeedScale { get; set; }
-    public bool IsPlaying() => default;
-    public void Pause() { }
-    public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1f, bool fromEnd = false) { }
-    public void Seek(double seconds, bool update) { }
+    private string _assigned = "";
+    private bool _playing;
+    private double _position, _speed = 1;
+
+    /// <summary>The animation playing, "" when none plays; setting it plays that animation ("" stops).</summary>
+    public string CurrentAnimation
+    {
+        get => _playing ? _assigned : "";
+        set
+        {
+            if (string.IsNullOrEmpty(value)) { _playing = false; _position = 0; }
+            else Play(value);
+        }
+    }
+    public float SpeedScale { get; set; } = 1f;
+    public bool IsPlaying() => _playing;
+    public void Pause() => _playing = false;
+    /// <summary>Plays the animation from its start (or resumes the paused one when no name is given).</summary>
+    public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1f, bool fromEnd = false)
+    {
+        string anim = name == null || ((string)name).Length == 0 ? _assigned : (string)name;
+        if (anim.Length == 0) return;
+        if (!HasAnimation(anim)) { Runtime.PrintError($"Animation not found: {anim}."); return; }
+        bool resume = anim == _assigned && !_playing && _position > 0 && (name == null || ((string)name).Length == 0);
+        if (anim != _assigned || !resume && !_playing)
+            _position = fromEnd ? GetAnimation(anim)?.Length ?? 0 : 0;
+        _assigned = anim;
+        _speed = customSpeed;
+        _playing = true;
+    }
+    public void Seek(double seconds, bool update) => _position = seconds;
+
+    // ---- engine side: the position advances with the frames; a non-looping animation stops at its end ----
+
+    internal double Position => _position;
+
+    internal override void InternalProcess(double delta)
+    {
+        if (!_playing) return;
+        var anim = GetAnimation(_assigned);
+        double length = anim?.Length ?? 0;
+        _position += delta * SpeedScale * _speed;
+        if (_position < length && _position >= 0) return;
+        if (anim != null && anim.LoopMode != Animation.LoopModeEnum.None && length > 0)
+            _position = ((_position % length) + length) % length;
+        else
+        {
+            _position = System.Math.Clamp(_position, 0, length);
+            _playing = false;
+        }
+    }
 }

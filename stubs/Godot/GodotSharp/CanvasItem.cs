@@ -2,10 +2,21 @@ namespace Godot;
 
 public partial class CanvasItem : Node
 {
+    private bool _visible = true;
+
     public Material Material { get; set; }
-    public Color Modulate { get; set; }
+    public Color Modulate { get; set; } = White();
     public CanvasItem.TextureFilterEnum TextureFilter { get; set; }
-    public bool Visible { get; set; }
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            if (_visible == value) return;
+            _visible = value;
+            VisibilityNotified(IsInsideTree() && ParentVisibleInTree());
+        }
+    }
     public event System.Action Draw;
     public event System.Action VisibilityChanged;
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1f, bool antialiased = false) { }
@@ -21,11 +32,11 @@ public partial class CanvasItem : Node
     public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = default, bool transpose = false) { }
     public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = default, bool transpose = false, bool clipUV = true) { }
-    public Vector2 GetGlobalMousePosition() => default;
-    public Transform2D GetGlobalTransformWithCanvas() => default;
-    public Rect2 GetViewportRect() => default;
-    public void MoveToFront() { }
-    public void QueueRedraw() { }
+    public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? default;
+    public Transform2D GetGlobalTransformWithCanvas() => Viewport.MakeTransform(1, CanvasPosition);
+    public Rect2 GetViewportRect() => new(Vec.V2(0, 0), GetViewport()?.VisibleSize ?? default);
+    public void MoveToFront() => GetParent()?.MoveChild(this, -1);
+    public void QueueRedraw() { } // nothing is drawn: _Draw is not called
     public virtual void _Draw() { }
 
     public new partial class MethodName : Node.MethodName
@@ -40,5 +51,45 @@ public partial class CanvasItem : Node
     {
         Linear = 2,
         Nearest = 1
+    }
+
+    // ---- engine side ----
+
+    /// <summary>The position of the item on its canvas (a control's global position).</summary>
+    internal virtual Vector2 CanvasPosition => default;
+
+    /// <summary>Visible, and so are the canvas items above it, up to its canvas layer or window.</summary>
+    internal bool IsVisibleInTree() => _visible && IsInsideTree() && ParentVisibleInTree();
+
+    internal bool ParentVisibleInTree() => GetParent() switch
+    {
+        CanvasItem item => item.IsVisibleInTree(),
+        CanvasLayer layer => layer.Visible,
+        Window window => window.WindowVisible,
+        _ => true,
+    };
+
+    /// <summary>visibility_changed on this item and on the visible canvas items below it whose visibility in tree changed.</summary>
+    internal void VisibilityNotified(bool propagate)
+    {
+        VisibilityChangedInternally();
+        Runtime.Guard(() => VisibilityChanged?.Invoke());
+        if (propagate) PropagateVisibility(this);
+    }
+
+    internal static void PropagateVisibility(Node parent)
+    {
+        foreach (var child in parent.Children.ToArray())
+            if (child is CanvasItem item && item._visible && item.IsInsideTree()) item.VisibilityNotified(true);
+    }
+
+    /// <summary>Hook for controls: losing focus when hidden.</summary>
+    internal virtual void VisibilityChangedInternally() { }
+
+    private static Color White()
+    {
+        var c = new Color();
+        c.R = c.G = c.B = c.A = 1;
+        return c;
     }
 }

@@ -2,6 +2,17 @@ namespace Godot;
 
 public partial class CanvasLayer : Node
 {
-    public int Layer { get; set; }
-    public bool Visible { get; set; }
+    private bool _visible = true;
+
+    public int Layer { get; set; } = 1;
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            if (_visible == value) return;
+            _visible = value;
+            if (IsInsideTree()) CanvasItem.PropagateVisibility(this);
+        }
+    }
 }

@@ -2,5 +2,14 @@ namespace Godot;
 
 public partial class ConfirmationDialog : AcceptDialog
 {
-    public string CancelButtonText { get; set; }
+    private readonly Button _cancel = new() { Text = "Cancel" };
+
+    /// <summary>An accept dialog with a Cancel button after its OK button.</summary>
+    public ConfirmationDialog()
+    {
+        ButtonRow.AddChild(_cancel);
+        _cancel.Pressed += Cancel;
+    }
+
+    public string CancelButtonText { get => _cancel.Text; set => _cancel.Text = value; }
 }

@@ -1,16 +1,35 @@
+using System.Collections.Generic;
+
 namespace Godot;
 
 public partial class Control : CanvasItem
 {
+    private Vector2 _size, _minimumSize, _lastSize;
+    private Dictionary<(string, string), object> _themeOverrides;
+
     public const long NotificationMouseExit = 42;
     public float AnchorBottom { get; set; }
     public float AnchorLeft { get; set; }
     public float AnchorRight { get; set; }
     public float AnchorTop { get; set; }
     public bool ClipContents { get; set; }
-    public Vector2 CustomMinimumSize { get; set; }
+    public Vector2 CustomMinimumSize
+    {
+        get => _minimumSize;
+        set
+        {
+            if (value.X == _minimumSize.X && value.Y == _minimumSize.Y) return;
+            _minimumSize = value;
+            Runtime.Guard(() => MinimumSizeChanged?.Invoke());
+            SizeMaybeChanged();
+        }
+    }
     public Control.FocusModeEnum FocusMode { get; set; }
-    public Vector2 GlobalPosition { get; set; }
+    public Vector2 GlobalPosition
+    {
+        get => Add(Position, ParentCanvasPosition());
+        set => Position = Vec.V2(value.X - ParentCanvasPosition().X, value.Y - ParentCanvasPosition().Y);
+    }
     public Control.GrowDirection GrowHorizontal { get; set; }
     public Control.GrowDirection GrowVertical { get; set; }
     public Control.CursorShape MouseDefaultCursorShape { get; set; }
@@ -20,30 +39,55 @@ public partial class Control : CanvasItem
     public float OffsetRight { get; set; }
     public float OffsetTop { get; set; }
     public Vector2 Position { get; set; }
-    public Vector2 Size { get; set; }
+    /// <summary>The size as set, never below the minimum size (there is no layout engine).</summary>
+    public Vector2 Size
+    {
+        get => Vec.V2(System.Math.Max(_size.X, _minimumSize.X), System.Math.Max(_size.Y, _minimumSize.Y));
+        set
+        {
+            _size = value;
+            SizeMaybeChanged();
+        }
+    }
     public Control.SizeFlags SizeFlagsHorizontal { get; set; }
     public Control.SizeFlags SizeFlagsVertical { get; set; }
     public Theme Theme { get; set; }
-    public string TooltipText { get; set; }
+    public string TooltipText { get; set; } = "";
     public event Control.GuiInputEventHandler GuiInput;
     public event System.Action MinimumSizeChanged;
     public event System.Action Resized;
-    public void AcceptEvent() { }
-    public void AddThemeColorOverride(StringName name, Color color) { }
-    public void AddThemeConstantOverride(StringName name, int constant) { }
-    public void AddThemeFontOverride(StringName name, Font font) { }
-    public void AddThemeFontSizeOverride(StringName name, int fontSize) { }
-    public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) { }
-    public Vector2 GetCombinedMinimumSize() => default;
-    public Rect2 GetGlobalRect() => default;
-    public Rect2 GetRect() => default;
-    public StyleBox GetThemeStylebox(StringName name, StringName themeType = null) => default;
-    public void GrabFocus() { }
-    public bool HasFocus() => default;
-    public void ReleaseFocus() { }
-    public void ResetSize() { }
-    public void SetAnchorsPreset(Control.LayoutPreset preset, bool keepOffsets = false) { }
-    public void SetDragPreview(Control control) { }
+    public void AcceptEvent() => GetViewport()?.AcceptGuiEvent();
+    public void AddThemeColorOverride(StringName name, Color color) => SetOverride("color", name, color);
+    public void AddThemeConstantOverride(StringName name, int constant) => SetOverride("constant", name, constant);
+    public void AddThemeFontOverride(StringName name, Font font) => SetOverride("font", name, font);
+    public void AddThemeFontSizeOverride(StringName name, int fontSize) => SetOverride("font_size", name, fontSize);
+    public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => SetOverride("stylebox", name, stylebox);
+    public Vector2 GetCombinedMinimumSize() => _minimumSize;
+    public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
+    public Rect2 GetRect() => new(Position, Size);
+    public StyleBox GetThemeStylebox(StringName name, StringName themeType = null) => ThemeOverride("stylebox", name) as StyleBox;
+    public void GrabFocus()
+    {
+        if (!IsInsideTree()) { Runtime.PrintError("Control can't grab focus outside the tree."); return; }
+        if (FocusMode == FocusModeEnum.None) { Runtime.PrintError("This control can't grab focus. Use set_focus_mode() to allow a control to get focus."); return; }
+        GetViewport()?.SetFocus(this);
+    }
+    public bool HasFocus() => GetViewport()?.GuiGetFocusOwner() == this;
+    public void ReleaseFocus()
+    {
+        if (HasFocus()) GetViewport().SetFocus(null);
+    }
+    public void ResetSize() => Size = default;
+    public void SetAnchorsPreset(Control.LayoutPreset preset, bool keepOffsets = false)
+    {
+        int i = (int)preset;
+        if (i < 0 || i > 15) return;
+        AnchorLeft = new[] { 0, 1, 0, 1, 0, .5f, 1, .5f, .5f, 0, 0, 1, 0, .5f, 0, 0 }[i];
+        AnchorTop = new[] { 0, 0, 1, 1, .5f, 0, .5f, 1, .5f, 0, 0, 0, 1, 0, .5f, 0 }[i];
+        AnchorRight = new[] { 0, 1, 0, 1, 0, .5f, 1, .5f, .5f, 0, 1, 1, 1, .5f, 1, 1 }[i];
+        AnchorBottom = new[] { 0, 0, 1, 1, .5f, 0, .5f, 1, .5f, 1, 0, 1, 1, 1, .5f, 1 }[i];
+    }
+    public void SetDragPreview(Control control) { } // no drag and drop here
     public virtual bool _CanDropData(Vector2 atPosition, Variant data) => default;
     public virtual void _DropData(Vector2 atPosition, Variant data) { }
     public virtual Variant _GetDragData(Vector2 atPosition) => default;
@@ -97,4 +141,64 @@ public partial class Control : CanvasItem
         ShrinkCenter = 4,
         ShrinkEnd = 8
     }
+
+    // ---- engine side ----
+
+    /// <summary>FocusModeEnum.All, the focus mode of buttons, fields and lists.</summary>
+    internal const FocusModeEnum FocusAll = (FocusModeEnum)2;
+
+    internal override Vector2 CanvasPosition => GlobalPosition;
+
+    /// <summary>The control above it on the same canvas, if any (a plain node or a canvas layer in between ends it).</summary>
+    internal Control ParentControl => GetParent() as Control;
+
+    /// <summary>The value of a theme override ("color", "constant", "font", "font_size", "stylebox"), or null.</summary>
+    internal object ThemeOverride(string kind, string name) =>
+        _themeOverrides != null && _themeOverrides.TryGetValue((kind, name), out var value) ? value : null;
+
+    internal bool HasPoint(Vector2 point)
+    {
+        var at = GlobalPosition;
+        var size = Size;
+        return point.X >= at.X && point.Y >= at.Y && point.X < at.X + size.X && point.Y < at.Y + size.Y;
+    }
+
+    /// <summary>gui_input: the GuiInput event, then _GuiInput, then the engine's own handling of the control.</summary>
+    internal void CallGuiInput(InputEvent @event)
+    {
+        var viewport = GetViewport();
+        Runtime.Guard(() => GuiInput?.Invoke(@event));
+        if (!IsInsideTree() || viewport.IsInputHandled) return;
+        Runtime.Guard(() => _GuiInput(@event));
+        if (!IsInsideTree() || viewport.IsInputHandled) return;
+        Runtime.Guard(() => EngineGuiInput(@event));
+    }
+
+    /// <summary>The control's own handling of GUI input (buttons, line edits…).</summary>
+    internal virtual void EngineGuiInput(InputEvent @event) { }
+
+    /// <summary>Called when the size changes (Resized has been raised).</summary>
+    internal virtual void SizeChanged() { }
+
+    internal override void VisibilityChangedInternally()
+    {
+        if (IsInsideTree() && !IsVisibleInTree()) GetViewport()?.ControlHidden(this);
+    }
+
+    internal override void ExitingTree() => GetViewport()?.ControlHidden(this);
+
+    private Vector2 ParentCanvasPosition() => GetParent() is CanvasItem parent ? parent.CanvasPosition : default;
+
+    private static Vector2 Add(Vector2 a, Vector2 b) => Vec.V2(a.X + b.X, a.Y + b.Y);
+
+    private void SizeMaybeChanged()
+    {
+        var size = Size;
+        if (size.X == _lastSize.X && size.Y == _lastSize.Y) return;
+        _lastSize = size;
+        Runtime.Guard(() => Resized?.Invoke());
+        SizeChanged();
+    }
+
+    private void SetOverride(string kind, string name, object value) => (_themeOverrides ??= new())[(kind, name)] = value;
 }

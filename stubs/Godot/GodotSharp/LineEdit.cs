@@ -2,17 +2,84 @@ namespace Godot;
 
 public partial class LineEdit : Control
 {
+    private string _text = "";
+    private int _caret;
+
+    /// <summary>Line edits take the focus by default.</summary>
+    public LineEdit() => FocusMode = FocusAll;
+
     public bool ClearButtonEnabled { get; set; }
     public int MaxLength { get; set; }
-    public string PlaceholderText { get; set; }
+    public string PlaceholderText { get; set; } = "";
     public bool Secret { get; set; }
-    public string Text { get; set; }
+    /// <summary>The text; setting it puts the caret at its end and raises no TextChanged.</summary>
+    public string Text
+    {
+        get => _text;
+        set
+        {
+            _text = value ?? "";
+            if (MaxLength > 0 && _text.Length > MaxLength) _text = _text[..MaxLength];
+            _caret = _text.Length;
+        }
+    }
     public event LineEdit.TextChangedEventHandler TextChanged;
     public event LineEdit.TextSubmittedEventHandler TextSubmitted;
-    public void Clear() { }
-    public bool HasSelection() => default;
+    public void Clear()
+    {
+        Text = "";
+        RaiseTextChanged();
+    }
+    public bool HasSelection() => false; // no selection is kept
 
     public delegate void TextChangedEventHandler(string newText);
 
     public delegate void TextSubmittedEventHandler(string newText);
+
+    // ---- engine side ----
+
+    /// <summary>
+    /// Keys while focused: typed characters (a key's Unicode, without Ctrl/Alt/Meta) go in at the caret, Backspace and
+    /// Delete remove, Left/Right/Home/End move the caret, Enter raises TextSubmitted. Handled keys are accepted.
+    /// </summary>
+    internal override void EngineGuiInput(InputEvent @event)
+    {
+        if (@event is not InputEventKey { Pressed: true } key) return;
+        _caret = System.Math.Clamp(_caret, 0, _text.Length);
+        switch (key.Keycode)
+        {
+            case Key.Enter or Key.KpEnter:
+                string submitted = _text;
+                Runtime.Guard(() => TextSubmitted?.Invoke(submitted));
+                AcceptEvent();
+                return;
+            case Key.Backspace:
+                if (_caret > 0) { _text = _text.Remove(--_caret, 1); RaiseTextChanged(); }
+                AcceptEvent();
+                return;
+            case Key.Delete:
+                if (_caret < _text.Length) { _text = _text.Remove(_caret, 1); RaiseTextChanged(); }
+                AcceptEvent();
+                return;
+            case Key.Left: _caret = System.Math.Max(0, _caret - 1); AcceptEvent(); return;
+            case Key.Right: _caret = System.Math.Min(_text.Length, _caret + 1); AcceptEvent(); return;
+            case (Key)4194317: _caret = 0; AcceptEvent(); return; // Home
+            case (Key)4194318: _caret = _text.Length; AcceptEvent(); return; // End
+        }
+        if (key.Unicode < 32 || key.CtrlPressed || key.AltPressed || key.MetaPressed) return;
+        string typed = char.ConvertFromUtf32((int)key.Unicode);
+        if (MaxLength <= 0 || _text.Length + typed.Length <= MaxLength)
+        {
+            _text = _text.Insert(_caret, typed);
+            _caret += typed.Length;
+            RaiseTextChanged();
+        }
+        AcceptEvent();
+    }
+
+    private void RaiseTextChanged()
+    {
+        string text = _text;
+        Runtime.Guard(() => TextChanged?.Invoke(text));
+    }
 }

@@ -8,4 +8,13 @@ public partial class SceneTreeTimer : RefCounted
     {
         public static readonly StringName Timeout = "Timeout";
     }
+
+    /// <summary>Seconds of frame time until <see cref="Timeout"/>.</summary>
+    internal double TimeLeft { get; set; }
+
+    internal void Fire()
+    {
+        if (Timeout == null) return;
+        foreach (System.Action handler in Timeout.GetInvocationList()) Runtime.Guard(handler);
+    }
 }

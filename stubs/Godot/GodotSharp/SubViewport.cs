@@ -2,8 +2,8 @@ namespace Godot;
 
 public partial class SubViewport : Viewport
 {
-    public SubViewport.UpdateMode RenderTargetUpdateMode { get; set; }
-    public Vector2I Size { get; set; }
+    public SubViewport.UpdateMode RenderTargetUpdateMode { get; set; } = UpdateMode.WhenVisible;
+    public Vector2I Size { get; set; } = Vec.V2I(512, 512);
 
     public enum UpdateMode : long
     {
@@ -12,4 +12,6 @@ public partial class SubViewport : Viewport
         Once = 1,
         WhenVisible = 2
     }
+
+    internal override Vector2 VisibleSize => Vec.V2(Size.X, Size.Y);
 }

@@ -1,13 +1,52 @@
+using System.Collections.Generic;
+
 namespace Godot;
 
 public partial class TabBar : Control
 {
-    public bool ClipTabs { get; set; }
-    public int CurrentTab { get; set; }
-    public int TabCount { get; set; }
+    private readonly List<string> _titles = new();
+    private int _current = -1;
+
+    /// <summary>Tab bars take the focus by default.</summary>
+    public TabBar() => FocusMode = FocusAll;
+
+    public bool ClipTabs { get; set; } = true;
+    /// <summary>The selected tab (-1 without tabs); changing it raises TabChanged.</summary>
+    public int CurrentTab
+    {
+        get => _current;
+        set
+        {
+            if (value < 0 || value >= _titles.Count) { Runtime.PrintError($"Index {value} is out of bounds (tab count {_titles.Count})."); return; }
+            if (value == _current) return;
+            _current = value;
+            Runtime.Guard(() => TabChanged?.Invoke(value));
+        }
+    }
+    public int TabCount
+    {
+        get => _titles.Count;
+        set
+        {
+            while (_titles.Count > value) _titles.RemoveAt(_titles.Count - 1);
+            while (_titles.Count < value) _titles.Add("");
+            _current = _titles.Count == 0 ? -1 : System.Math.Clamp(_current, 0, _titles.Count - 1);
+        }
+    }
     public event TabBar.TabChangedEventHandler TabChanged;
-    public void AddTab(string title = "", Texture2D icon = null) { }
-    public void SetTabTitle(int tabIdx, string title) { }
+    public void AddTab(string title = "", Texture2D icon = null)
+    {
+        _titles.Add(title ?? "");
+        if (_current < 0) _current = 0;
+    }
+    public void SetTabTitle(int tabIdx, string title)
+    {
+        if (tabIdx >= 0 && tabIdx < _titles.Count) _titles[tabIdx] = title ?? "";
+    }
 
     public delegate void TabChangedEventHandler(long tab);
+
+    // ---- for the host ----
+
+    internal IReadOnlyList<string> Titles => _titles;
 }
