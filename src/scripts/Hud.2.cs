@@ -206,6 +206,42 @@ public partial class Hud : CanvasLayer
         player.WalkTo(tile, use);
     }
 
+    // Lo que hace cada clic derecho sobre el mundo: _Input decide qué hay en la casilla
+    // (y anda hasta allí); el trabajo lo hace el Player.
+
+    /// <summary>Clic sobre un NPC: le saluda (un «hola» cada pocos segundos, como escrito en el chat)
+    /// y abre su libro de misiones si tiene algo para ti.</summary>
+    void TalkTo(Player player, Npc npc)
+    {
+        player.FaceTowards(npc.Tile);
+        if (Now >= _greetReadyAt)
+        {
+            _greetReadyAt = Now + GreetInterval;
+            player.Say("hola");
+        }
+        QuestDialog.OpenFor(npc);
+    }
+
+    /// <summary>La marca dorada de un cofre: abrirlo.</summary>
+    static void OpenChest(Player player, Vector2I tile) => player.OpenChest(tile);
+
+    /// <summary>Un cofre de misión o de recompensa en la casilla: abrirlo.</summary>
+    static void UseChest(Player player, Vector2I tile) => player.OpenChest(tile);
+
+    static void Climb(Player player, Vector2I tile) => player.Climb(tile);
+
+    static void ToggleLamp(Player player, Vector2I tile) => player.UseLamp(tile);
+
+    /// <summary>La caja fuerte del banco: abre la ventana del banco.</summary>
+    static void OpenBank(Player player) => player.BankAction("open");
+
+    static void UseMechanism(Player player, Vector2I tile) => player.UseMechanism(tile);
+
+    /// <summary>Un mueble (armario, barril, caja, estantería): registrarlo.</summary>
+    static void UseFurniture(Player player, Vector2I tile) => player.Search(tile);
+
+    static void Mine(Player player, Vector2I tile) => player.Mine(tile);
+
     void Look(Player player, Vector2 screen)
     {
         string text = null;
@@ -215,7 +251,7 @@ public partial class Hud : CanvasLayer
             text = picked switch
             {
                 Player self when self == player => $"Te ves a ti mismo. Nivel {player.Level}.",
-                Player => "Ves a " + picked.DisplayName + ".",
+                JuegoMmo.Player => "Ves a " + picked.DisplayName + ".",
                 Npc => "Ves a " + picked.DisplayName + ".",
                 Monster or RemoteMonster => "Ves a " + Article(picked.DisplayName) + ".",
                 _ => "Ves a " + picked.DisplayName + "."
@@ -229,7 +265,7 @@ public partial class Hud : CanvasLayer
                     ? "Ves unos restos humanos."
                     : "Ves los restos de " + Article(Rules.Monsters.TryGetValue(ground.What, out MonsterType type) ? type.Name : ground.What) + ".";
             }
-            else if (Items.Get(ground.What) is ItemDef def)
+            else if (Elderfalls.Shared.Items.Get(ground.What) is ItemDef def)
             {
                 var stats = new List<string>();
                 if (def.Attack > 0) stats.Add($"Atq: {def.Attack}");

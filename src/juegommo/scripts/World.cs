@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Elderfalls.Shared;
 using Elderfalls.Shared.Map;
 using JuegoMmo.Net;
@@ -39,21 +40,6 @@ public partial class World : Node3D
     private const int FloorsBelow = 3;
     private const int KeptLayers = 7;
 
-    // One floor's bookkeeping, so climbing back to a floor seen before costs little:
-    // its ground and its loaded chunks. Dropped when the floor is long unseen.
-    private sealed partial class FloorLayer
-    {
-        public int Floor;
-        public Node3D Root;
-        public Node3D HouseRoot;
-        public ShaderMaterial Terrain;
-        public ImageTexture GroundTex;
-        public readonly Dictionary<Vector2I, Node3D> Chunks = new();
-
-        // When it was last shown: the hidden floors shown least recently are dropped first.
-        public int LastUsed;
-    }
-
     private int _layerClock;
     private FloorLayer _main;
     private MeshInstance3D _belowShade;
@@ -80,15 +66,17 @@ public partial class World : Node3D
     private const float WallHeight = 2.2f;
     private const float WallThickness = 0.3f;
 
-    private static readonly string[] Oaks;
-    private static readonly string[] Pines;
-    private static readonly string[] Bushes;
-    private static readonly string[] GrassTufts;
-    private static readonly string[] Flowers;
+    // Fantastic Nature models (kit "fab_nature": ModelLibrary.PathFor adds the folder and the .fbx).
+    private static readonly string[] Oaks = ["SM_ENV_tree_oak_01", "SM_ENV_tree_oak_02", "SM_ENV_tree_oak_03"];
+    private static readonly string[] Pines = ["SM_ENV_tree_pine_01", "SM_ENV_tree_pine_02", "SM_ENV_tree_pine_03"];
+    private static readonly string[] Bushes = ["SM_ENV_bush_01", "SM_ENV_bush_02", "SM_ENV_bush_03"];
+    private static readonly string[] GrassTufts = ["SM_ENV_grass_01", "SM_ENV_grass_02", "SM_ENV_grass_03"];
+    private static readonly string[] Flowers = ["SM_ENV_flowers_01", "SM_ENV_flowers_02", "SM_ENV_flowers_03"];
 
     private const int WallTorchCell = 6;
     private const string WallTorchPath = FabDungeon + "SM_PROP_torch_wall_dungeon.fbx";
-    private static readonly Vector2I[] Sides;
+    // The four neighbours, north, east, south, west (the order of Direction and StairDef.Facing).
+    private static readonly Vector2I[] Sides = [Vector2I.Up, Vector2I.Right, Vector2I.Down, Vector2I.Left];
     private Dictionary<int, HashSet<Vector2I>> _placedTorches;
     private const float WallTorchTurn = 0f;
 
@@ -126,7 +114,18 @@ public partial class World : Node3D
     private const string FabVillage = "res://assets/fab/fantastic_village/";
     private const string FabInterior = "res://assets/fab/fantastic_interior/models/";
     private const string FabDungeon = "res://assets/fab/fantastic_dungeon/models/";
-    private static readonly (string Albedo, string Normal, Color Tint, float Scale)[] TerrainLayers;
+    // The terrain's layers, in TerrainValue order (1 grass … 7 paving): the textures LayerArray
+    // stacks ("diff" and "nor_gl"), and each layer's tint and scale, as GroundMaterial has them.
+    private static readonly (string Albedo, string Normal, Color Tint, float Scale)[] TerrainLayers =
+    [
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(0.62f, 0.85f, 0.45f), 0.3f),
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(0.75f, 0.6f, 0.45f), 0.3f),
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(1.35f, 1.2f, 0.85f), 0.3f),
+        (Pbr("cobblestone_floor_01", "diff"), Pbr("cobblestone_floor_01", "nor_gl"), new Color(0.7f, 0.68f, 0.66f), 0.25f),
+        (Pbr("white_plaster_rough_01", "diff"), Pbr("white_plaster_rough_01", "nor_gl"), new Color(1.1f, 1.12f, 1.18f), 0.3f),
+        (Pbr("forest_ground_04", "diff"), Pbr("forest_ground_04", "nor_gl"), new Color(0.45f, 0.55f, 0.4f), 0.3f),
+        (Pbr("cobblestone_floor_01", "diff"), Pbr("cobblestone_floor_01", "nor_gl"), Colors.White, 0.5f),
+    ];
     private const int PaveValue = 7;
     private static Texture2DArray _albedoLayers;
     private static Texture2DArray _normalLayers;
@@ -330,6 +329,16 @@ public partial class World : Node3D
         _stairKinds = null; // it reads the old map's props until asked again
         StartMechanisms();
         RebuildAll();
+    }
+
+    /// Forget the stair kinds read from the map, so they are read again when next asked.
+    public void ResetStairCache() => _stairKinds = null;
+
+    /// The editor's strokes: hand the event on as the mouse would, and wait the frame that takes it.
+    public async Task ReceivedInput(InputEvent e)
+    {
+        Input.ParseInputEvent(e);
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
     }
 
     /// Throw away every streamed chunk so the next frame rebuilds them. The editor

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Elderfalls.Shared;
+using Elderfalls.Shared.Map;
 using Godot;
 
 namespace JuegoMmo;
@@ -8,7 +9,7 @@ namespace JuegoMmo;
 public partial class World : Node3D
 {
     /// <summary>True when any tile of the 3x3 block around (x, y) is neither a wall nor a door.</summary>
-    private bool TouchesOpen(ReadOnlySpan<Map.Ground> ground, ReadOnlySpan<Map.Obstacle> obstacles, int x, int y)
+    private bool TouchesOpen(ReadOnlySpan<Ground> ground, ReadOnlySpan<Obstacle> obstacles, int x, int y)
     {
         if (ground.IsEmpty)
             return false;
@@ -21,8 +22,8 @@ public partial class World : Node3D
                     continue;
                 int index = ny * Map.Width + nx;
                 var cell = ground[index];
-                if (cell != Map.Ground.Wall
-                    && (obstacles.IsEmpty || obstacles[index] is not (Map.Obstacle.DoorClosed or Map.Obstacle.DoorOpen)))
+                if (cell != Ground.Wall
+                    && (obstacles.IsEmpty || obstacles[index] is not (Obstacle.DoorClosed or Obstacle.DoorOpen)))
                     return true;
             }
         return false;
@@ -34,7 +35,7 @@ public partial class World : Node3D
     /// tiles from a xor-multiply hash of the zone coords and takes the first tile from there on that
     /// can face open street, so every caller gets the same torch tile for a zone.
     /// </summary>
-    private Vector2I? WallTorchAt(ReadOnlySpan<Map.Ground> ground, Vector2I tile, int floor)
+    private Vector2I? WallTorchAt(ReadOnlySpan<Ground> ground, Vector2I tile, int floor)
     {
         // The shared map's torch tiles win; levels without any fall back to the rolled zone picker.
         _placedTorches ??= Map.Torches.GroupBy(t => t.Level)
@@ -58,15 +59,15 @@ public partial class World : Node3D
     }
 
     /// <summary>The side a torch on this wall tile leans over (it must face ground), or null.</summary>
-    private Vector2I? TorchFacing(ReadOnlySpan<Map.Ground> ground, Vector2I t, int floor)
+    private Vector2I? TorchFacing(ReadOnlySpan<Ground> ground, Vector2I t, int floor)
     {
-        if (!Map.InBounds(t.X, t.Y) || ground[t.Y * Map.Width + t.X] != Map.Ground.Wall)
+        if (!Map.InBounds(t.X, t.Y) || ground[t.Y * Map.Width + t.X] != Ground.Wall)
             return null;
         foreach (var dir in Sides)
         {
             var ground2 = t + dir;
             if (Map.InBounds(ground2.X, ground2.Y)
-                && ground[ground2.Y * Map.Width + ground2.X] == Map.Ground.Street
+                && ground[ground2.Y * Map.Width + ground2.X] == Ground.Street
                 && !Map.IsBlocked(ground2.X, ground2.Y, floor))
                 return dir;
         }
@@ -96,18 +97,18 @@ public partial class World : Node3D
     }
 
     /// <summary>True when any of the eight neighbours of (x, y) is water.</summary>
-    private bool NearWater(ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private bool NearWater(ReadOnlySpan<Ground> ground, int x, int y)
     {
         for (int yy = -1; yy <= 1; yy++)
             for (int xx = -1; xx <= 1; xx++)
-                if (Map.InBounds(x + xx, y + yy) && ground[(y + yy) * Map.Width + x + xx] == Map.Ground.Water)
+                if (Map.InBounds(x + xx, y + yy) && ground[(y + yy) * Map.Width + x + xx] == Ground.Water)
                     return true;
         return false;
     }
 
     /// <summary>True when any of the eight neighbours of (x, y) holds constructed ground
     /// (a street, a courtyard, a path, a dock or a compound).</summary>
-    private bool TouchesBuilt(ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private bool TouchesBuilt(ReadOnlySpan<Ground> ground, int x, int y)
     {
         for (int yy = -1; yy <= 1; yy++)
             for (int xx = -1; xx <= 1; xx++)
@@ -115,7 +116,7 @@ public partial class World : Node3D
                 if (!Map.InBounds(x + xx, y + yy))
                     continue;
                 var cell = ground[(y + yy) * Map.Width + x + xx];
-                if (cell is Map.Ground.Street or Map.Ground.Courtyard or Map.Ground.Path or Map.Ground.Dock or Map.Ground.Compound)
+                if (cell is Ground.Street or Ground.Courtyard or Ground.Path or Ground.Dock or Ground.Compound)
                     return true;
             }
         return false;
@@ -242,38 +243,38 @@ public partial class World : Node3D
         });
     }
 
-    private void AddFloorEdges(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private void AddFloorEdges(InstanceBatch batch, ReadOnlySpan<Ground> ground, int x, int y)
     {
         var p = GameConfig.TileToWorld(new Vector2I(x, y));
         // Each side facing water or a wall gets an edge strip.
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] is Map.Ground.Water or Map.Ground.Wall)
+            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] is Ground.Water or Ground.Wall)
                 batch.Add(FloorEdgePath, ModelLibrary.Placement(p, 1, yaw));
         }
     }
 
     /// <summary>Each side of a dock tile facing water gets a dock edge, raised slightly.</summary>
-    private void AddDockEdges(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private void AddDockEdges(InstanceBatch batch, ReadOnlySpan<Ground> ground, int x, int y)
     {
         var p = GameConfig.TileToWorld(new Vector2I(x, y)) + Vector3.Up * 0.05f;
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Map.Ground.Water)
+            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Ground.Water)
                 batch.Add(DockEdgePath, ModelLibrary.Placement(p, 1, yaw));
         }
     }
 
     /// <summary>Each side of the tile that faces water gets a low stone curb.</summary>
-    private void AddCurbs(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, int x, int y)
+    private void AddCurbs(InstanceBatch batch, ReadOnlySpan<Ground> ground, int x, int y)
     {
         var p = GameConfig.TileToWorld(new Vector2I(x, y));
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Map.Ground.Water)
+            if (Map.InBounds(nx, ny) && ground[ny * Map.Width + nx] == Ground.Water)
                 batch.Add(CurbPath, ModelLibrary.Placement(p, 1, yaw));
         }
     }
@@ -283,20 +284,20 @@ public partial class World : Node3D
     /// that faces a wall or the map's edge gets a railing; in stylized mode rope-zone tiles get a rope
     /// rail and compound tiles merlons instead. Door tiles in <paramref name="obstacles"/> are skipped.
     /// </summary>
-    private void AddRailings(InstanceBatch batch, ReadOnlySpan<Map.Ground> ground, ReadOnlySpan<Map.Obstacle> obstacles, int x, int y, int floor)
+    private void AddRailings(InstanceBatch batch, ReadOnlySpan<Ground> ground, ReadOnlySpan<Obstacle> obstacles, int x, int y, int floor)
     {
-        if (floor <= 0 || ground.IsEmpty || ground[y * Map.Width + x] is not (Map.Ground.Street or Map.Ground.Courtyard or Map.Ground.Path or Map.Ground.Compound))
+        if (floor <= 0 || ground.IsEmpty || ground[y * Map.Width + x] is not (Ground.Street or Ground.Courtyard or Ground.Path or Ground.Compound))
             return;
-        if (!obstacles.IsEmpty && obstacles[y * Map.Width + x] is Map.Obstacle.DoorClosed or Map.Obstacle.DoorOpen)
+        if (!obstacles.IsEmpty && obstacles[y * Map.Width + x] is Obstacle.DoorClosed or Obstacle.DoorOpen)
             return;
         var p = GameConfig.TileToWorld(new Vector2I(x, y));
         WallMaterial(x, y, floor);
         bool rope = Stylized && _ropeZone.Contains((x, y, floor));
-        bool merlon = !rope && Stylized && ground[y * Map.Width + x] == Map.Ground.Compound;
+        bool merlon = !rope && Stylized && ground[y * Map.Width + x] == Ground.Compound;
         foreach (var (ox, oy, yaw) in new[] { (0, -1, 0f), (-1, 0, 90f), (0, 1, 180f), (1, 0, 270f) })
         {
             int nx = x + ox, ny = y + oy;
-            if (!Map.InBounds(nx, ny) || ground[ny * Map.Width + nx] == Map.Ground.Wall)
+            if (!Map.InBounds(nx, ny) || ground[ny * Map.Width + nx] == Ground.Wall)
                 batch.Add(rope ? RopeRailPath : merlon ? MerlonPath : RailingPath, ModelLibrary.Placement(p, 1, yaw));
         }
     }
