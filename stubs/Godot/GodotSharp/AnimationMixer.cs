@@ -9,8 +9,8 @@ public partial class AnimationMixer : Node
 
     public Error AddAnimationLibrary(StringName name, AnimationLibrary library)
     {
-        if (library == null) return (Error)31; // InvalidParameter
-        if (_libraries.ContainsKey(name)) { Runtime.PrintError($"Can't add animation library twice with name: {name}"); return (Error)32; } // AlreadyExists
+        if (library == null) return Errors.InvalidParameter;
+        if (_libraries.ContainsKey(name)) { Runtime.PrintError($"Can't add animation library twice with name: {name}"); return (Error)32; } // already exists
         _libraries[name] = library;
         return Error.Ok;
     }

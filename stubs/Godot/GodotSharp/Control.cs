@@ -65,7 +65,17 @@ public partial class Control : CanvasItem
     public Vector2 GetCombinedMinimumSize() => _minimumSize;
     public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
     public Rect2 GetRect() => new(Position, Size);
-    public StyleBox GetThemeStylebox(StringName name, StringName themeType = null) => ThemeOverride("stylebox", name) as StyleBox;
+    /// <summary>The control's override, else the item of the nearest theme above it for the type (its engine classes by default).</summary>
+    public StyleBox GetThemeStylebox(StringName name, StringName themeType = null)
+    {
+        if (string.IsNullOrEmpty(themeType) && ThemeOverride("stylebox", name) is StyleBox own) return own;
+        var types = string.IsNullOrEmpty(themeType) ? Runtime.ClassNames(GetType()) : [(string)themeType];
+        for (var node = (Node)this; node != null; node = node.GetParent())
+            if (node is Control { Theme: { } theme })
+                foreach (var type in types)
+                    if (theme.TryGetItem("stylebox", name, type, out object item)) return item as StyleBox;
+        return null;
+    }
     public void GrabFocus()
     {
         if (!IsInsideTree()) { Runtime.PrintError("Control can't grab focus outside the tree."); return; }

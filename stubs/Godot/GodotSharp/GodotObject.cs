@@ -20,7 +20,7 @@ public partial class GodotObject
     }
     public Variant CallDeferred(StringName method, System.ReadOnlySpan<Variant> args) => CallDeferred(method, args.ToArray());
     public Error EmitSignal(StringName signal, params Variant[] args) =>
-        Runtime.Emit(this, signal, args ?? []) ? Error.Ok : (Error)2; // Unavailable: no such signal
+        Runtime.Emit(this, signal, args ?? []) ? Error.Ok : Errors.Unavailable; // no such signal
     public void Free()
     {
         if (_freed) return;

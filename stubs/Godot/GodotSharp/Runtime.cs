@@ -75,6 +75,15 @@ internal static class Runtime
         return type == null ? "Object" : EngineNames.GetValueOrDefault(type.Name, type.Name);
     }
 
+    /// <summary>The engine class names of the type and its bases, nearest first.</summary>
+    internal static string[] ClassNames(Type type)
+    {
+        var names = new List<string>();
+        for (; type != null && type != typeof(object); type = type.BaseType)
+            if (type.Assembly == EngineAssembly) names.Add(EngineNames.GetValueOrDefault(type.Name, type.Name));
+        return names.ToArray();
+    }
+
     /// <summary>Whether an engine class of that name is the type or one of its bases.</summary>
     internal static bool IsClass(Type type, string name)
     {

@@ -13,12 +13,12 @@ public partial class SceneTree : MainLoop
     private Node _currentScene, _pendingScene, _previousScene;
     private string _currentScenePath, _pendingScenePath;
 
-    /// <summary>A tree with its root window (1280×720), already inside the tree; it becomes <see cref="Current"/>.</summary>
+    /// <summary>A tree with its root window (the 1280×720 window), already inside the tree; it becomes the main loop.</summary>
     public SceneTree()
     {
         Root = new Window { Name = "root" };
-        Root.WindowSize = Vec.V2I(1280, 720);
-        Current = this;
+        Root.WindowSize = Vec.V2I(DisplayServer.WindowWidth, DisplayServer.WindowHeight);
+        Engine.CurrentMainLoop = this;
         Runtime.OnMainThread(() =>
         {
             Root.PropagateEnter(this);
@@ -32,7 +32,7 @@ public partial class SceneTree : MainLoop
         Node scene = null;
         try { scene = SceneFactory?.Invoke(path); }
         catch (Exception e) { Runtime.Report(e); }
-        if (scene == null) { Runtime.PrintError($"Cannot open the scene '{path}'."); return (Error)19; } // CantOpen
+        if (scene == null) { Runtime.PrintError($"Cannot open the scene '{path}'."); return Errors.CantOpen; }
         if (_pendingScene != null) QueueDelete(_pendingScene);
         if (_currentScene != null)
         {
@@ -60,7 +60,7 @@ public partial class SceneTree : MainLoop
         ExitCode = exitCode;
     }
     public Error ReloadCurrentScene() =>
-        _currentScenePath == null ? (Error)3 : ChangeSceneToFile(_currentScenePath); // Unconfigured without a scene
+        _currentScenePath == null ? (Error)3 : ChangeSceneToFile(_currentScenePath); // Unconfigured: no current scene
 
     public new partial class SignalName : MainLoop.SignalName
     {
@@ -69,8 +69,8 @@ public partial class SceneTree : MainLoop
 
     // ---- for the host ----
 
-    /// <summary>The tree being run (what <c>Engine.GetMainLoop()</c> answers).</summary>
-    internal static SceneTree Current { get; private set; }
+    /// <summary>The tree being run: the last one made (what <c>Engine.GetMainLoop()</c> answers).</summary>
+    internal static SceneTree Current => Engine.CurrentMainLoop as SceneTree;
 
     /// <summary>Builds the node tree of a scene path ("res://scenes/Menu.tscn"); set by the host.</summary>
     internal static Func<string, Node> SceneFactory { get; set; }
@@ -124,7 +124,7 @@ public partial class SceneTree : MainLoop
         FlushDeletes();
         _timers.Clear();
         _tweens.Clear();
-        if (Current == this) Current = null;
+        if (Engine.CurrentMainLoop == this) Engine.CurrentMainLoop = null;
     });
 
     internal Tween CreateTweenInternal()

@@ -10,6 +10,7 @@ public partial class Viewport : Node
     private Control _focus, _mouseFocus, _hover;
     private long _mouseFocusButtons;
     private Vector2 _mousePosition;
+    private ViewportTexture _texture;
 
     public float FsrSharpness { get; set; }
     public Viewport.Msaa Msaa3D { get; set; }
@@ -28,7 +29,7 @@ public partial class Viewport : Node
     }
     public Transform2D GetFinalTransform() => MakeTransform(this is Window window && window.ContentScaleFactor > 0 ? window.ContentScaleFactor : 1, default);
     public Vector2 GetMousePosition() => _mousePosition;
-    public ViewportTexture GetTexture() => default;
+    public ViewportTexture GetTexture() => _texture ??= new ViewportTexture { SourceViewport = this };
     public Rid GetViewportRid() => default;
     public Control GuiGetFocusOwner() => _focus;
     public void SetInputAsHandled() => _handled = true;
