@@ -19,15 +19,17 @@ public partial class AnimationPlayer : AnimationMixer
     public float SpeedScale { get; set; } = 1f;
     public bool IsPlaying() => _playing;
     public void Pause() => _playing = false;
-    /// <summary>Plays the animation from its start (or resumes the paused one when no name is given).</summary>
+    /// <summary>Plays the animation: from its start when it is another one or has ended, else on from where it is
+    /// (no name: the current one).</summary>
     public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1f, bool fromEnd = false)
     {
-        string anim = name == null || ((string)name).Length == 0 ? _assigned : (string)name;
+        string anim = string.IsNullOrEmpty(name) ? _assigned : (string)name;
         if (anim.Length == 0) return;
         if (!HasAnimation(anim)) { Runtime.PrintError($"Animation not found: {anim}."); return; }
-        bool resume = anim == _assigned && !_playing && _position > 0 && (name == null || ((string)name).Length == 0);
-        if (anim != _assigned || !resume && !_playing)
-            _position = fromEnd ? GetAnimation(anim)?.Length ?? 0 : 0;
+        double length = GetAnimation(anim)?.Length ?? 0;
+        if (anim != _assigned) _position = fromEnd ? length : 0;
+        else if (!fromEnd && _position >= length) _position = 0;
+        else if (fromEnd && _position <= 0) _position = length;
         _assigned = anim;
         _speed = customSpeed;
         _playing = true;

@@ -112,7 +112,7 @@ public partial class Node : GodotObject
         return (T)(object)node;
     }
     public Node GetParent() => _parent;
-    public T GetParent<T>() where T : class => _parent as T;
+    public T GetParent<T>() where T : class => (T)(object)_parent;
     public double GetProcessDeltaTime() => (_tree ?? SceneTree.Current)?.Delta ?? 0;
     public SceneTree GetTree() => _tree;
     public Viewport GetViewport()

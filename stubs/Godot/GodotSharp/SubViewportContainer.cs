@@ -19,7 +19,12 @@ public partial class SubViewportContainer : Container
     // ---- engine side: stretched sub-viewports take the container's size; input is passed on to them ----
 
     internal override void SizeChanged() => FitViewports();
-    internal override void ChildOrderChanged() => FitViewports();
+    internal override void ChildOrderChanged()
+    {
+        foreach (var child in Children)
+            if (child is SubViewport viewport) viewport.HandleInputLocally = false; // handled marks go to the viewport above
+        FitViewports();
+    }
 
     private void FitViewports()
     {

@@ -32,7 +32,7 @@ public partial class Viewport : Node
     public ViewportTexture GetTexture() => _texture ??= new ViewportTexture { SourceViewport = this };
     public Rid GetViewportRid() => default;
     public Control GuiGetFocusOwner() => _focus;
-    public void SetInputAsHandled() => _handled = true;
+    public void SetInputAsHandled() => HandlingViewport._handled = true;
 
     public enum Msaa : long
     {
@@ -57,12 +57,17 @@ public partial class Viewport : Node
     /// <summary>The size of what the viewport shows, in its own coordinates.</summary>
     internal virtual Vector2 VisibleSize => default;
 
-    internal bool IsInputHandled => _handled;
+    internal bool IsInputHandled => HandlingViewport._handled;
+
+    /// <summary>False for a viewport whose events are marked handled in the viewport above it (a SubViewportContainer's).</summary>
+    internal bool HandleInputLocally { get; set; } = true;
+
+    private Viewport HandlingViewport => HandleInputLocally ? this : GetParent()?.GetViewport()?.HandlingViewport ?? this;
 
     internal void AcceptGuiEvent()
     {
         _accepted = true;
-        _handled = true;
+        SetInputAsHandled();
     }
 
     internal void SetFocus(Control control)
@@ -97,22 +102,27 @@ public partial class Viewport : Node
     /// </summary>
     internal void PushInput(InputEvent @event)
     {
-        _handled = false;
+        if (HandleInputLocally) _handled = false;
         if (@event is InputEventMouse mouse) _mousePosition = mouse.Position;
         var nodes = new List<Node>();
         if (CanProcess()) CollectInViewport(this, nodes, n => n.CanProcess());
-        for (int i = nodes.Count - 1; i >= 0 && !_handled; i--)
+        for (int i = nodes.Count - 1; i >= 0 && !IsInputHandled; i--)
         {
             var node = nodes[i];
             if (!IsInstanceValid(node) || !node.IsInsideTree()) continue;
             Runtime.Guard(() => node._Input(@event));
-            if (!_handled && node.IsInsideTree()) Runtime.Guard(() => node.EngineInput(@event));
+            if (!IsInputHandled && node.IsInsideTree()) Runtime.Guard(() => node.EngineInput(@event));
         }
-        if (!_handled) GuiInput(@event);
-        if (!_handled && @event is InputEventKey)
-            for (int i = nodes.Count - 1; i >= 0 && !_handled; i--)
+        if (!IsInputHandled) GuiInput(@event);
+        else if (@event is InputEventMouseButton { Pressed: false } release) // a release taken by _Input ends the GUI's press
+        {
+            _mouseFocusButtons &= ~(1L << ((int)release.ButtonIndex - 1));
+            if (_mouseFocusButtons == 0) _mouseFocus = null;
+        }
+        if (@event is InputEventKey)
+            for (int i = nodes.Count - 1; i >= 0 && !IsInputHandled; i--)
                 if (IsInstanceValid(nodes[i]) && nodes[i].IsInsideTree()) Runtime.Guard(() => nodes[i]._UnhandledKeyInput(@event));
-        for (int i = nodes.Count - 1; i >= 0 && !_handled; i--)
+        for (int i = nodes.Count - 1; i >= 0 && !IsInputHandled; i--)
             if (IsInstanceValid(nodes[i]) && nodes[i].IsInsideTree()) Runtime.Guard(() => nodes[i]._UnhandledInput(@event));
     }
 
@@ -144,7 +154,7 @@ public partial class Viewport : Node
                     _mouseFocusButtons &= ~bit;
                     if (_mouseFocusButtons == 0) _mouseFocus = null;
                 }
-                if (CallGui(target, button)) _handled = true;
+                if (CallGui(target, button)) SetInputAsHandled();
                 break;
             }
             case InputEventMouseMotion motion:
@@ -158,7 +168,7 @@ public partial class Viewport : Node
                     if (over != null) Runtime.Guard(() => over._Notification(41)); // NOTIFICATION_MOUSE_ENTER
                 }
                 var target = _mouseFocus ?? over;
-                if (target != null && CallGui(target, motion)) _handled = true;
+                if (target != null && CallGui(target, motion)) SetInputAsHandled();
                 break;
             }
             case InputEventKey:
@@ -166,7 +176,7 @@ public partial class Viewport : Node
                 if (_focus == null) return;
                 _accepted = false;
                 if (_focus.CanProcess()) _focus.CallGuiInput(@event);
-                if (_accepted) _handled = true;
+                if (_accepted) SetInputAsHandled();
                 break;
         }
     }
@@ -186,7 +196,7 @@ public partial class Viewport : Node
             if (!control.IsInsideTree()) break;
             if (_accepted) return true;
             if (control.MouseFilter == Control.MouseFilterEnum.Stop) return true;
-            if (_handled) break;
+            if (IsInputHandled) break;
         }
         return false;
     }
