@@ -13,8 +13,9 @@ public partial class Node : GodotObject
     private string _name = "";
     private StringName _nameValue = "";
     private InternalMode _internalMode;
+    private int _frontCount, _backCount; // internal children kept before and after the others
     private SceneTree _tree;
-    private bool _readyFirst = true, _readyNotified;
+    private bool _readyFirst = true, _readyNotified, _exiting;
     private HashSet<string> _groups;
 
     public StringName Name
@@ -43,12 +44,9 @@ public partial class Node : GodotObject
         if (!IsInstanceValid(node) || !IsInstanceValid(this)) { Runtime.PrintError("Can't add a freed node."); return; }
         node._internalMode = @internal;
         node.SetNameInternal(UniqueName(node, node._name.Length > 0 ? node._name : node.GetClass()));
-        int at = @internal switch
-        {
-            (InternalMode)1 => _children.Count(c => c._internalMode == (InternalMode)1), // front
-            InternalMode.Disabled => _children.Count(c => c._internalMode != (InternalMode)2),
-            _ => _children.Count,
-        };
+        int at = _children.Count - _backCount; // internal children stay before (front) and after (back) the others
+        if (@internal == (InternalMode)1) at = _frontCount++;
+        else if (@internal != InternalMode.Disabled) { at = _children.Count; _backCount++; }
         _children.Insert(at, node);
         (_byName ??= new())[node._name] = node;
         node._parent = this;
@@ -101,7 +99,7 @@ public partial class Node : GodotObject
         if (idx < 0 || idx >= list.Count) { Runtime.PrintError($"Index {idx} is out of bounds (child count {list.Count})."); return null; }
         return list[idx];
     }
-    public int GetChildCount(bool includeInternal = false) => includeInternal ? _children.Count : ChildList(false).Count;
+    public int GetChildCount(bool includeInternal = false) => includeInternal ? _children.Count : _children.Count - _frontCount - _backCount;
     public Godot.Collections.Array<Node> GetChildren(bool includeInternal = false) => new(ChildList(includeInternal));
     public int GetIndex(bool includeInternal = false) =>
         _parent == null ? -1 : _parent.ChildList(includeInternal).IndexOf(this);
@@ -147,7 +145,9 @@ public partial class Node : GodotObject
         if (node == null || node._parent != this) { Runtime.PrintError($"Cannot remove child '{node?._name}' as it is not a child of '{_name}'."); return; }
         if (node._tree != null) node.PropagateExit();
         if (node._parent != this) return; // it was moved or freed while leaving
-        _children.Remove(node);
+        _children.RemoveAt(_children.LastIndexOf(node));
+        if (node._internalMode == (InternalMode)1) _frontCount--;
+        else if (node._internalMode != InternalMode.Disabled) _backCount--;
         _byName?.Remove(node._name);
         node._parent = null;
         node.ValidateOwners();
@@ -252,6 +252,8 @@ public partial class Node : GodotObject
 
     internal void PropagateExit()
     {
+        if (_exiting) return; // freed from its own _ExitTree: it is leaving already
+        _exiting = true;
         for (int i = _children.Count - 1; i >= 0; i--)
         {
             if (i >= _children.Count) continue;
@@ -265,6 +267,7 @@ public partial class Node : GodotObject
         _tree?.NodeRemoved(this);
         _readyNotified = false;
         _tree = null;
+        _exiting = false;
     }
 
     /// <summary>Hooks of the engine classes for entering and leaving the tree (focus, cameras…).</summary>
