@@ -4,12 +4,15 @@ using System.Reflection;
 
 namespace Godot;
 
-public partial class GodotObject
+public partial class GodotObject : System.IDisposable
 {
     private static long _lastId;
     private ulong _id = (ulong)System.Threading.Interlocked.Increment(ref _lastId);
     private Dictionary<string, Variant> _meta;
     private bool _freed;
+
+    // The managed wrapper holds no engine handle here: nothing to release.
+    public void Dispose() { }
 
     public Variant CallDeferred(StringName method, params Variant[] args)
     {
