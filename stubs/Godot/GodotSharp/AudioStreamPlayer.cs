@@ -2,12 +2,15 @@ namespace Godot;
 
 public partial class AudioStreamPlayer : Node
 {
+    private AudioStreamPlayback _playback;
+
     public StringName Bus { get; set; }
     public float PitchScale { get; set; }
     public bool Playing { get; set; }
     public AudioStream Stream { get; set; }
     public float VolumeDb { get; set; }
-    public AudioStreamPlayback GetStreamPlayback() => default;
-    public void Play(float fromPosition = 0f) { }
-    public void Stop() { }
+    /// <summary>The playback started by Play: a generator's buffer for an AudioStreamGenerator, else none.</summary>
+    public AudioStreamPlayback GetStreamPlayback() => _playback;
+    public void Play(float fromPosition = 0f) => _playback = (Stream as AudioStreamGenerator)?.InstantiatePlayback();
+    public void Stop() => _playback = null;
 }

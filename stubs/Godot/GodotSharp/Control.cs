@@ -96,6 +96,7 @@ public partial class Control : CanvasItem
         AnchorTop = new[] { 0, 0, 1, 1, .5f, 0, .5f, 1, .5f, 0, 0, 0, 1, 0, .5f, 0 }[i];
         AnchorRight = new[] { 0, 1, 0, 1, 0, .5f, 1, .5f, .5f, 0, 1, 1, 1, .5f, 1, 1 }[i];
         AnchorBottom = new[] { 0, 0, 1, 1, .5f, 0, .5f, 1, .5f, 1, 0, 1, 1, 1, .5f, 1 }[i];
+        FitAnchors();
     }
     public void SetDragPreview(Control control) { } // no drag and drop here
     public virtual bool _CanDropData(Vector2 atPosition, Variant data) => default;
@@ -195,7 +196,23 @@ public partial class Control : CanvasItem
         if (IsInsideTree() && !IsVisibleInTree()) GetViewport()?.ControlHidden(this);
     }
 
+    internal override void EnteredTree() => FitAnchors();
+
     internal override void ExitingTree() => GetViewport()?.ControlHidden(this);
+
+    /// <summary>
+    /// The one layout the stand-in does: a control at the top of its canvas (not under another control) that is anchored
+    /// takes its rect from its anchors and offsets over its viewport's visible rect, on entering the tree, when its
+    /// anchors preset is set, and when the window's content scale changes.
+    /// </summary>
+    internal void FitAnchors()
+    {
+        if (GetParent() is Control || GetViewport() is not { } viewport || AnchorLeft == 0 && AnchorTop == 0 && AnchorRight == 0 && AnchorBottom == 0) return;
+        var area = viewport.VisibleSize;
+        float left = AnchorLeft * area.X + OffsetLeft, top = AnchorTop * area.Y + OffsetTop;
+        Position = Vec.V2(left, top);
+        Size = Vec.V2(AnchorRight * area.X + OffsetRight - left, AnchorBottom * area.Y + OffsetBottom - top);
+    }
 
     private Vector2 ParentCanvasPosition() => GetParent() is CanvasItem parent ? parent.CanvasPosition : default;
 

@@ -135,7 +135,7 @@ public partial class Node3D : Node
         else _rotation = Vec.V3(-MathF.PI * 0.5f, -MathF.Atan2(m01, m00), 0);
     }
 
-    private static Transform3D AffineInverse(Transform3D t)
+    internal static Transform3D AffineInverse(Transform3D t)
     {
         var inverse = t.Basis.Inverse();
         var o = inverse * t.Origin;

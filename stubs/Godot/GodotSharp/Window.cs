@@ -5,9 +5,20 @@ namespace Godot;
 public partial class Window : Viewport
 {
     private bool _visible = true;
+    private float _contentScale = 1f;
     private readonly List<Window> _popups = new();
 
-    public float ContentScaleFactor { get; set; } = 1f;
+    /// <summary>The scale of what the window shows; the controls anchored to the window follow its new visible size.</summary>
+    public float ContentScaleFactor
+    {
+        get => _contentScale;
+        set
+        {
+            if (_contentScale == value) return;
+            _contentScale = value;
+            FitCanvasRoots(this);
+        }
+    }
     public Vector2I Position { get; set; }
     public string Title { get; set; } = "";
     public void Popup(Rect2I? rect = default)
@@ -52,6 +63,16 @@ public partial class Window : Viewport
             : Vec.V2(WindowSize.X, WindowSize.Y);
 
     internal virtual void Hidden() { }
+
+    private static void FitCanvasRoots(Node node)
+    {
+        foreach (var child in node.Children.ToArray())
+        {
+            if (child is Viewport) continue;
+            if (child is Control control) control.FitAnchors();
+            FitCanvasRoots(child);
+        }
+    }
 
     /// <summary>The popup or dialog shown last that is still shown (it takes the keyboard).</summary>
     internal Window TopPopup()

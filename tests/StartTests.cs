@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Elderfalls.Shared.Map;
+using Godot;
+using Godot.Host;
+using JuegoMmo;
+
+namespace Elderfalls.Tests;
+
+/// <summary>El arranque: las escenas como las monta el anfitrión y los fotogramas del bucle, sin esperar en tiempo real.</summary>
+[Collection("GameData")]
+public sealed class StartTests : IDisposable
+{
+    private readonly List<Exception> _errors = new();
+    private readonly Action<Exception> _handler = Runtime.ErrorHandler;
+    private SceneTree _tree;
+
+    public StartTests() => Runtime.ErrorHandler = _errors.Add;
+
+    public void Dispose()
+    {
+        _tree?.Finish();
+        Runtime.ErrorHandler = _handler;
+    }
+
+    /// <summary>Arranca con esos argumentos de usuario y su propia carpeta user://.</summary>
+    private SceneTree Start(params string[] args)
+    {
+        ProjectSettings.UserRoot = Directory.CreateTempSubdirectory("elderfalls-user-").FullName;
+        return _tree = Program.Start(args);
+    }
+
+    private void Frames(int count)
+    {
+        for (int i = 0; i < count && !_tree.QuitRequested; i++) Program.Frame(_tree, 1.0 / 60);
+    }
+
+    private void Run(params string[] commands)
+    {
+        foreach (var command in commands)
+        {
+            Commands.Run(_tree, command, TextWriter.Null);
+            Frames(1);
+        }
+    }
+
+    [Fact]
+    public void TheMenuShowsItsFiveButtonsAndPlaysOffline()
+    {
+        Start();
+        Frames(1);
+        var buttons = _tree.CurrentScene.FindChildren("*", "Button", true, false).Cast<Button>().Where(b => b.IsVisibleInTree());
+        Assert.Equal(new[] { "Entrar al juego", "Crear cuenta", "Opciones", "Información", "Salir" }, buttons.Select(b => b.Text));
+
+        Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
+        Frames(30);
+
+        Assert.Equal(Scenes.MainPath, _tree.CurrentScenePath);
+        var scene = _tree.CurrentScene;
+        var world = scene.GetNode<World>("View/SubViewport/World");
+        var player = scene.GetNode<Player>("View/SubViewport/Player");
+        Assert.Equal(new Vector2I(world.Map.StartX, world.Map.StartY), player.Tile);
+        var built = new HashSet<string>(scene.GetNode<Node>("Hud").FindChildren("*", "", true, false).Select(n => n.GetType().Name));
+        Assert.Subset(built, new HashSet<string> { "InventoryPanel", "BagPanel", "SkillsPanel", "QuestPanel", "SpellsPanel", "FriendsPanel",
+            "PartyPanel", "HuntPanel", "BankWindow", "OutfitWindow", "CompendiumWindow", "HelperPanel", "MapWindow", "SettingsPanel" });
+
+        Run("click 640 100"); // above the player, in the middle of the window: a walk straight north
+        Assert.Equal(player.Tile.X, player.WalkGoal?.X);
+        Assert.True(player.WalkGoal?.Y < player.Tile.Y);
+        Assert.Empty(_errors);
+    }
+
+    [Fact]
+    public void TheEditorOpensOnTheOfficialMap()
+    {
+        Start("--editor");
+        Frames(3);
+
+        Assert.Equal(Scenes.EditorPath, _tree.CurrentScenePath);
+        var world = _tree.CurrentScene.GetNode<World>("View/SubViewport/World");
+        Assert.True(world.EditorMode);
+        string official = World.OfficialMapPath; // data/maps/world.json, found upwards from res://
+        Assert.EndsWith(Path.Combine("data", "maps", "world.json"), official);
+        var files = _tree.CurrentScene.GetNode<Node>("MapEditor").FindChildren("*", "OptionButton", true, false).Cast<OptionButton>().First();
+        Assert.Equal(official, files.GetItemMetadata(files.Selected).AsString());
+        var map = WorldMap.LoadOrCreate(official);
+        Assert.Equal((map.Width, map.Height), (world.Map.Width, world.Map.Height));
+        Assert.Empty(_errors);
+    }
+
+    [Fact]
+    public void AShotsRunWritesItsPicturesAndQuits()
+    {
+        Start("--shots=0.2,0.4");
+        Frames(120);
+
+        Assert.True(_tree.QuitRequested);
+        Assert.Equal(0, _tree.ExitCode);
+        foreach (var name in new[] { "shot_0.2.png", "shot_0.4.png" })
+            Assert.True(File.Exists(Path.Combine(ProjectSettings.UserRoot, "shots", name)), name);
+        Assert.Empty(_errors);
+    }
+}
