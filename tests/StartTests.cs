@@ -23,6 +23,7 @@ public sealed class StartTests : IDisposable
     {
         _tree?.Finish();
         Runtime.ErrorHandler = _handler;
+        Directory.Delete(ProjectSettings.UserRoot, true);
     }
 
     /// <summary>Arranca con esos argumentos de usuario y su propia carpeta user://.</summary>

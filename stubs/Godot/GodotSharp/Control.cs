@@ -201,17 +201,22 @@ public partial class Control : CanvasItem
     internal override void ExitingTree() => GetViewport()?.ControlHidden(this);
 
     /// <summary>
-    /// The one layout the stand-in does: a control at the top of its canvas (not under another control) that is anchored
-    /// takes its rect from its anchors and offsets over its viewport's visible rect, on entering the tree, when its
-    /// anchors preset is set, and when the window's content scale changes.
+    /// The one layout the stand-in does: a control at the top of its canvas (not under another control) takes its rect
+    /// from its anchors and offsets over its viewport's visible rect, on each axis where they give it an extent, on
+    /// entering the tree, when its anchors preset is set, and when the window's content scale changes.
     /// </summary>
     internal void FitAnchors()
     {
-        if (GetParent() is Control || GetViewport() is not { } viewport || AnchorLeft == 0 && AnchorTop == 0 && AnchorRight == 0 && AnchorBottom == 0) return;
+        if (GetParent() is Control || GetViewport() is not { } viewport) return;
         var area = viewport.VisibleSize;
         float left = AnchorLeft * area.X + OffsetLeft, top = AnchorTop * area.Y + OffsetTop;
-        Position = Vec.V2(left, top);
-        Size = Vec.V2(AnchorRight * area.X + OffsetRight - left, AnchorBottom * area.Y + OffsetBottom - top);
+        float width = AnchorRight * area.X + OffsetRight - left, height = AnchorBottom * area.Y + OffsetBottom - top;
+        var position = Position;
+        var size = _size;
+        if (width > 0) { position.X = left; size.X = width; }
+        if (height > 0) { position.Y = top; size.Y = height; }
+        Position = position;
+        Size = size;
     }
 
     private Vector2 ParentCanvasPosition() => GetParent() is CanvasItem parent ? parent.CanvasPosition : default;

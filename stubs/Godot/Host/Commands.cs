@@ -19,7 +19,13 @@ public static class Commands
     /// <summary>Applies one command; returns how many seconds to wait before the next one.</summary>
     public static double Run(SceneTree tree, string line, TextWriter output)
     {
-        line = line.Trim();
+        double wait = 0;
+        Runtime.OnMainThread(() => wait = Apply(tree, line.Trim(), output)); // a handler that awaits resumes in the frames
+        return wait;
+    }
+
+    private static double Apply(SceneTree tree, string line, TextWriter output)
+    {
         int space = line.IndexOf(' ');
         string verb = space < 0 ? line : line[..space], rest = space < 0 ? "" : line[(space + 1)..].Trim();
         switch (verb)
@@ -81,7 +87,6 @@ public static class Commands
             Label label => label.Text,
             LineEdit edit => edit.Secret ? new string('*', edit.Text.Length) : edit.Text,
             RichTextLabel rich => Regex.Replace(rich.Content, @"\[/?[a-z_]+(=[^\]]*)?\]", ""), // without its BBCode tags
-            AcceptDialog dialog => dialog.Title,
             Window window => window.Title,
             _ => "",
         };
@@ -95,9 +100,7 @@ public static class Commands
     {
         var buttons = Visible<BaseButton>(tree.Root);
         var top = tree.Root.TopPopup();
-        var matching = buttons.Where(b => b is Button { Text: var t } && t.Trim() == label).ToList();
-        if (matching.Count == 0) matching = buttons.Where(b => string.Equals((b as Button)?.Text.Trim(), label, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (matching.Count == 0) matching = buttons.Where(b => b.TooltipText == label).ToList();
+        var matching = buttons.Where(b => string.Equals((b as Button)?.Text.Trim(), label, StringComparison.OrdinalIgnoreCase) || b.TooltipText == label);
         var button = matching.LastOrDefault(b => top != null && b.GetViewport() == top) ?? matching.LastOrDefault();
         if (button == null) { output.WriteLine($"No hay ningún botón visible «{label}»."); return; }
         if (button.Disabled) { output.WriteLine($"El botón «{label}» está desactivado."); return; }
