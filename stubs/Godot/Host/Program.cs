@@ -16,10 +16,10 @@ public static class Program
     public static int Main(string[] args)
     {
         var tree = Start(args);
-        var lines = new BlockingCollection<string>();
+        var lines = new ConcurrentQueue<string>();
         new Thread(() =>
         {
-            while (Console.In.ReadLine() is { } line) lines.Add(line);
+            while (Console.In.ReadLine() is { } line) lines.Enqueue(line);
         }) { IsBackground = true, Name = "stdin" }.Start();
 
         var clock = Stopwatch.StartNew();
@@ -27,7 +27,7 @@ public static class Program
         while (!tree.QuitRequested)
         {
             double now = clock.Elapsed.TotalSeconds;
-            if (now >= nextCommand && lines.TryTake(out string command))
+            if (now >= nextCommand && lines.TryDequeue(out string command))
                 nextCommand = now + Commands.Run(tree, command, Console.Out);
             Frame(tree, now - last);
             last = now;
