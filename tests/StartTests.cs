@@ -9,57 +9,23 @@ using JuegoMmo;
 
 namespace Elderfalls.Tests;
 
-/// <summary>El arranque: las escenas como las monta el anfitrión y los fotogramas del bucle, sin esperar en tiempo real.</summary>
+/// <summary>El arranque: las escenas como las monta el anfitrión y los fotogramas del bucle.</summary>
 [Collection("GameData")]
-public sealed class StartTests : IDisposable
+public sealed class StartTests : GameTest
 {
-    private readonly List<Exception> _errors = new();
-    private readonly Action<Exception> _handler = Runtime.ErrorHandler;
-    private SceneTree _tree;
-
-    public StartTests() => Runtime.ErrorHandler = _errors.Add;
-
-    public void Dispose()
-    {
-        _tree?.Finish();
-        Runtime.ErrorHandler = _handler;
-        Directory.Delete(ProjectSettings.UserRoot, true);
-    }
-
-    /// <summary>Arranca con esos argumentos de usuario y su propia carpeta user://.</summary>
-    private SceneTree Start(params string[] args)
-    {
-        ProjectSettings.UserRoot = Directory.CreateTempSubdirectory("elderfalls-user-").FullName;
-        return _tree = Program.Start(args);
-    }
-
-    private void Frames(int count)
-    {
-        for (int i = 0; i < count && !_tree.QuitRequested; i++) Program.Frame(_tree, 1.0 / 60);
-    }
-
-    private void Run(params string[] commands)
-    {
-        foreach (var command in commands)
-        {
-            Commands.Run(_tree, command, TextWriter.Null);
-            Frames(1);
-        }
-    }
-
     [Fact]
     public void TheMenuShowsItsFiveButtonsAndPlaysOffline()
     {
         Start();
         Frames(1);
-        var buttons = _tree.CurrentScene.FindChildren("*", "Button", true, false).Cast<Button>().Where(b => b.IsVisibleInTree());
+        var buttons = Tree.CurrentScene.FindChildren("*", "Button", true, false).Cast<Button>().Where(b => b.IsVisibleInTree());
         Assert.Equal(new[] { "Entrar al juego", "Crear cuenta", "Opciones", "Información", "Salir" }, buttons.Select(b => b.Text));
 
         Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
         Frames(30);
 
-        Assert.Equal(Scenes.MainPath, _tree.CurrentScenePath);
-        var scene = _tree.CurrentScene;
+        Assert.Equal(Scenes.MainPath, Tree.CurrentScenePath);
+        var scene = Tree.CurrentScene;
         var world = scene.GetNode<World>("View/SubViewport/World");
         var player = scene.GetNode<Player>("View/SubViewport/Player");
         Assert.Equal(new Vector2I(world.Map.StartX, world.Map.StartY), player.Tile);
@@ -70,7 +36,7 @@ public sealed class StartTests : IDisposable
         Run("click 640 100"); // above the player, in the middle of the window: a walk straight north
         Assert.Equal(player.Tile.X, player.WalkGoal?.X);
         Assert.True(player.WalkGoal?.Y < player.Tile.Y);
-        Assert.Empty(_errors);
+        Assert.Empty(Errors);
     }
 
     [Fact]
@@ -79,16 +45,16 @@ public sealed class StartTests : IDisposable
         Start("--editor");
         Frames(3);
 
-        Assert.Equal(Scenes.EditorPath, _tree.CurrentScenePath);
-        var world = _tree.CurrentScene.GetNode<World>("View/SubViewport/World");
+        Assert.Equal(Scenes.EditorPath, Tree.CurrentScenePath);
+        var world = Tree.CurrentScene.GetNode<World>("View/SubViewport/World");
         Assert.True(world.EditorMode);
         string official = World.OfficialMapPath; // data/maps/world.json, found upwards from res://
         Assert.EndsWith(Path.Combine("data", "maps", "world.json"), official);
-        var files = _tree.CurrentScene.GetNode<Node>("MapEditor").FindChildren("*", "OptionButton", true, false).Cast<OptionButton>().First();
+        var files = Tree.CurrentScene.GetNode<Node>("MapEditor").FindChildren("*", "OptionButton", true, false).Cast<OptionButton>().First();
         Assert.Equal(official, files.GetItemMetadata(files.Selected).AsString());
         var map = WorldMap.LoadOrCreate(official);
         Assert.Equal((map.Width, map.Height), (world.Map.Width, world.Map.Height));
-        Assert.Empty(_errors);
+        Assert.Empty(Errors);
     }
 
     [Fact]
@@ -97,10 +63,10 @@ public sealed class StartTests : IDisposable
         Start("--shots=0.2,0.4");
         Frames(120);
 
-        Assert.True(_tree.QuitRequested);
-        Assert.Equal(0, _tree.ExitCode);
+        Assert.True(Tree.QuitRequested);
+        Assert.Equal(0, Tree.ExitCode);
         foreach (var name in new[] { "shot_0.2.png", "shot_0.4.png" })
             Assert.True(File.Exists(Path.Combine(ProjectSettings.UserRoot, "shots", name)), name);
-        Assert.Empty(_errors);
+        Assert.Empty(Errors);
     }
 }

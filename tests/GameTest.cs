@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Godot;
+using Godot.Host;
+
+namespace Elderfalls.Tests;
+
+/// <summary>El juego como lo arranca el anfitrión: escenas, fotogramas paso a paso y la entrada estándar, sin esperar en tiempo real.
+/// Cada prueba tiene su propia carpeta user:// y falla si un fotograma lanzó una excepción que no comprueba.</summary>
+public abstract class GameTest : IDisposable
+{
+    protected readonly List<Exception> Errors = new();
+    private readonly Action<Exception> _handler = Runtime.ErrorHandler;
+    protected SceneTree Tree;
+
+    protected GameTest() => Runtime.ErrorHandler = Errors.Add;
+
+    public void Dispose()
+    {
+        Tree?.Finish();
+        Runtime.ErrorHandler = _handler;
+        Directory.Delete(ProjectSettings.UserRoot, true);
+    }
+
+    /// <summary>Arranca con esos argumentos de usuario y su propia carpeta user://.</summary>
+    protected SceneTree Start(params string[] args)
+    {
+        ProjectSettings.UserRoot = Directory.CreateTempSubdirectory("elderfalls-user-").FullName;
+        return Tree = Program.Start(args);
+    }
+
+    protected void Frames(int count)
+    {
+        for (int i = 0; i < count && !Tree.QuitRequested; i++) Program.Frame(Tree, 1.0 / 60);
+    }
+
+    /// <summary>Órdenes de la entrada estándar del anfitrión, un fotograma tras cada una; devuelve lo que imprimieron.</summary>
+    protected string Run(params string[] commands)
+    {
+        var output = new StringWriter();
+        foreach (var command in commands)
+        {
+            Commands.Run(Tree, command, output);
+            Frames(1);
+        }
+        return output.ToString();
+    }
+}
