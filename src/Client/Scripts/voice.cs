@@ -54,7 +54,7 @@ public partial class Voice : Node
     readonly Dictionary<Creature, Sink> _sinks = new();
     readonly float[] _decoded = new float[Frame * 2];
 
-    static readonly bool Loopback = OS.GetCmdlineUserArgs().Contains("--voiceloop");
+    static bool Loopback => OS.GetCmdlineUserArgs().Contains("--voiceloop");
     double _loopReport = 2;
 
     public override void _EnterTree() => Instance = this;

@@ -11,6 +11,6 @@ public partial class AudioStreamPlayer : Node
     public float VolumeDb { get; set; }
     /// <summary>The playback started by Play: a generator's buffer for an AudioStreamGenerator, else none.</summary>
     public AudioStreamPlayback GetStreamPlayback() => _playback;
-    public void Play(float fromPosition = 0f) => _playback = (Stream as AudioStreamGenerator)?.InstantiatePlayback();
-    public void Stop() => _playback = null;
+    public void Play(float fromPosition = 0f) { _playback = (Stream as AudioStreamGenerator)?.InstantiatePlayback(); Playing = true; }
+    public void Stop() { _playback = null; Playing = false; }
 }

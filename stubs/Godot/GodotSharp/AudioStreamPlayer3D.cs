@@ -12,7 +12,7 @@ public partial class AudioStreamPlayer3D : Node3D
     public float UnitSize { get; set; }
     /// <summary>The playback started by Play: a generator's buffer for an AudioStreamGenerator, else none.</summary>
     public AudioStreamPlayback GetStreamPlayback() => _playback;
-    public void Play(float fromPosition = 0f) => _playback = (Stream as AudioStreamGenerator)?.InstantiatePlayback();
+    public void Play(float fromPosition = 0f) { _playback = (Stream as AudioStreamGenerator)?.InstantiatePlayback(); Playing = true; }
 
     public enum AttenuationModelEnum : long
     {
