@@ -665,7 +665,7 @@ public partial class Menu : Control
         Settings.Save();
     }
 
-    private static string DefaultServer() => GameSession.Server ?? OfficialServer;
+    private static string DefaultServer() => GameSession.Server ?? (Settings.Current.LastServer is { Length: > 0 } last ? last : OfficialServer);
 
     private string ServerText()
     {
