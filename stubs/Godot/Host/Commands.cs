@@ -102,6 +102,7 @@ public static class Commands
         var top = tree.Root.TopPopup();
         var matching = buttons.Where(b => string.Equals((b as Button)?.Text.Trim(), label, StringComparison.OrdinalIgnoreCase) || b.TooltipText == label);
         var button = matching.LastOrDefault(b => top != null && b.GetViewport() == top) ?? matching.LastOrDefault();
+        if (button == null && Item(tree.Root, label) is { } pick) { pick(); return; }
         if (button == null) { output.WriteLine($"No hay ningún botón visible «{label}»."); return; }
         if (button.Disabled) { output.WriteLine($"El botón «{label}» está desactivado."); return; }
         var root = tree.Root;
@@ -109,6 +110,24 @@ public static class Commands
         if (button.Size.X > 0 && button.Size.Y > 0 && button.GetViewport() == root && root.ControlAt(centre) == button)
             Click(centre * root.ContentScaleFactor, MouseButton.Left);
         else button.Activate();
+    }
+
+    // An item of a shown menu, drop-down or item list, by its text (or its tooltip's first line): picked as a click picks it.
+    private static Action Item(Node node, string label)
+    {
+        if (!Shown(node)) return null;
+        bool Is(string text) => string.Equals(text.Split('\n')[0].Trim(), label, StringComparison.OrdinalIgnoreCase);
+        int i = node switch
+        {
+            PopupMenu menu => menu.Items.ToList().FindIndex(m => !m.Separator && Is(m.Text)),
+            OptionButton option => Enumerable.Range(0, option.ItemCount).FirstOrDefault(k => Is(option.GetItemText(k)), -1),
+            ItemList list => list.Items.ToList().FindIndex(m => Is(m.Text) || Is(m.Tooltip)),
+            _ => -1,
+        };
+        if (i >= 0 && node is Control { FocusMode: not Control.FocusModeEnum.None } control) control.GrabFocus(); // a click takes the keyboard
+        if (i >= 0) return node switch { PopupMenu m => () => m.ActivateItem(i), OptionButton o => () => o.SelectByUser(i), _ => () => ((ItemList)node).SelectByUser(i) };
+        foreach (var child in node.Children.ToArray()) if (Item(child, label) is { } pick) return pick;
+        return null;
     }
 
     // The visible controls of a class, in tree order.

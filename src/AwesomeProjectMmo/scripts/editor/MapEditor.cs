@@ -323,7 +323,7 @@ public partial class MapEditor : Control
                 var n = t + step;
                 if (!Map.InBounds(n.X, n.Y)) continue;
                 if (Map.GroundAt(n.X, n.Y, _floor) != from) continue;
-                if (Map.HouseAt(n.X, n.Y, _floor) is not null) continue;
+                if (Map.HouseAt(n.X, n.Y, _floor) != Map.HouseAt(start.X, start.Y, _floor)) continue;
                 if (!seen.Add(n)) continue;
                 queue.Enqueue(n);
             }
@@ -504,7 +504,7 @@ public partial class MapEditor : Control
         Save();
         GameSession.Server = null;   // juega en solitario aunque estuvieras online
         // Un borrador se prueba con su propio archivo; el mapa del proyecto, tal cual.
-        GameSession.MapOverride = IsDraft ? _path : null;
+        GameSession.MapOverride = _path == World.OfficialMapPath ? null : _path;
         GetTree().ChangeSceneToFile("res://scenes/Main.tscn");
     }
 

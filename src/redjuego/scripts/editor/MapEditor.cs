@@ -29,7 +29,7 @@ public partial class MapEditor : Control
         _files.ItemSelected += i =>
         {
             var p = (string)_files.GetItemMetadata((int)i);
-            if (p != _path) AskSaveThen(() => OpenFile(p));
+            if (p != _path) { RefreshFiles(); AskSaveThen(() => OpenFile(p)); }   // hasta abrirlo, la lista muestra el abierto
         };
         top.AddChild(_files);
         top.AddChild(Button("Guardar", () => Save(), "Ctrl+S"));
@@ -284,6 +284,7 @@ public partial class MapEditor : Control
     void RefreshFiles()
     {
         _files.Clear();
+        if (_path != World.OfficialMapPath && !IsDraft) AddFile(Path.GetFileNameWithoutExtension(_path), _path);   // abierto con --editormap=
         AddFile("Mapa oficial", World.OfficialMapPath);
         if (Directory.Exists(World.DraftsDir))
             foreach (var f in Directory.GetFiles(World.DraftsDir, "*.json").OrderBy(f => f))
