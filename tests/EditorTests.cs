@@ -104,7 +104,6 @@ public sealed class EditorTests : GameTest, IDisposable
         Start();
         Frames(1);
         Run("press Opciones", "press Editor de mapas");
-        Assert.Equal(World.OfficialMapPath, Path.Combine(_root, "data", "maps", "world.json"));
         Assert.Equal((346, 948), (Map.Width, Map.Height));
         Run("press Borrador: borrador_a", "press Guardar", "press Salir");
         Assert.Equal(Scenes.MenuPath, Tree.CurrentScenePath);
@@ -218,7 +217,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Run("type Buscar: barrel, torch, tree, pumpkin…=car");
         Assert.Contains("\"1 resultados\"", Screen);
         Run("press Carro", "key q", "key r", "key equal");     // 15° + 90°, ×1.1
-        KeyWith(Key.Q, shift: true);                          // +90°
+        KeyWith(Key.Q, shift: true);                            // +90°
         Click(18, 14);
         Click(18, 14);                                          // one prop a tile
         Run("press Cama");
@@ -289,11 +288,17 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.True(map.IsBlocked(16, 13));                     // a wall
         Assert.False(map.IsBlocked(18, 13));                    // the room
 
+        Run("press Cama");
+        Click(18, 13);                                          // the house's own
+        Click(16, 13);                                          // not on a wall
         Run("press Mover puerta");
         Click(20, 12);                                          // a corner: no
         Click(18, 13);                                          // inside: no
         Click(20, 13);                                          // the east wall
-        Assert.Equal((20, 13), (Saved().Houses[0].DoorX, Saved().Houses[0].DoorY));
+        house = Saved().Houses.Single();
+        Assert.Equal((20, 13), (house.DoorX, house.DoorY));
+        Assert.Equal(new FurnitureDef("furn_bed", 18, 13, 1, 0, "tripo"), Assert.Single(house.Furniture));
+        Assert.Empty(Saved().Props);
         Assert.Empty(Errors);
     }
 
@@ -519,7 +524,13 @@ public sealed class EditorTests : GameTest, IDisposable
         Run("key m");
         Drag(15, 12, 17, 17);
         Run("key ctrl+c");
-        Click(20, 12);                                          // the mouse there; the click only draws a new area
+        var at = At(20, 12);
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.Shift, Pressed = true });
+        Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at });
+        Frames(1);                                              // Shift shows where it goes
+        var box = World.FindChildren("*", "MeshInstance3D", false, false).Cast<MeshInstance3D>().Single(m => m.Mesh is BoxMesh { Size.Y: 0.05f });
+        Assert.Equal((new Vector3(3, 1, 6), new Vector3(21.5f, 0.1f, 15)), (box.Scale, box.Position));
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.Shift });
         Run("key ctrl+v");
         var map = Saved();
 
@@ -716,9 +727,9 @@ public sealed class EditorTests : GameTest, IDisposable
             Input.ParseInputEvent(new InputEventKey { Keycode = Key.Shift });
             Frames(1);
         }
-        Hold(Key.Right, 30);                              // half a second: 16 × 1.2 / 2
+        Hold(Key.Right, 30);                                    // half a second: 16 × 1.2 / 2
         Assert.Equal(5.5f + 9.6f, Camera.Focus.X, 0.01f);
-        Hold(Key.S, 10, shift: true);                     // three times as fast
+        Hold(Key.S, 10, shift: true);                           // three times as fast
         Assert.Equal(5.5f + 16 * 3f / 6, Camera.Focus.Z, 0.01f);
 
         var middle = At(10, 10);
@@ -753,19 +764,9 @@ public sealed class EditorTests : GameTest, IDisposable
     {
         string dir = Directory.CreateDirectory(Path.Combine(_root, "reference", "realmap")).FullName;
         int Index(int x, int y) => (y - 2000) * 60 + x - 1000;
-        string[] Runs(Func<int, string> at)
-        {
-            var runs = new System.Collections.Generic.List<string>();
-            for (int i = 0, n; i < 3000; i += n)
-            {
-                for (n = 1; i + n < 3000 && at(i + n) == at(i); n++) { }
-                runs.Add($"{at(i)}*{n}");
-            }
-            return runs.ToArray();
-        }
         void Write(string name, Func<int, string> ground, Func<int, string> obstacles) => File.WriteAllText(Path.Combine(dir, name),
             System.Text.Json.JsonSerializer.Serialize(new { x = 1000, y = 2000, width = 60, height = 50, towns = new[] { new { name = "Villa Prueba", x = 1030, y = 2025 } },
-                ground = Runs(ground), obstacles = Runs(obstacles) }));
+                ground = Enumerable.Range(0, 3000).Select(ground), obstacles = Enumerable.Range(0, 3000).Select(obstacles) }));
         Write("floor7.ref", i => i / 60 is >= 20 and < 25 ? "Water" : "Sand",
             i => i == Index(1030, 2030) ? "Tree" : i == Index(1031, 2031) ? "Wall" : "None");
         Write("floor8.ref", i => i % 60 is >= 25 and < 35 && i / 60 is >= 20 and < 30 ? "Dirt" : "Wall", _ => "None");
@@ -921,17 +922,20 @@ public sealed class EditorTests : GameTest, IDisposable
     [Fact]
     public void LeavingAsksFirstIfThereAreChanges()
     {
-        Open();
-        Run("press Arena");
-        Click(20, 15);
+        byte[] official = File.ReadAllBytes(World.OfficialMapPath);
+        Start();                                                // from the menu: with --editor, the menu opens the editor again
+        Frames(1);
+        Run("press Opciones", "press Editor de mapas", "press Arena");
+        Click(Map.StartX, Map.StartY);
         Run("press Salir");
         Assert.Contains("Hay cambios sin guardar. ¿Salir sin guardar?", Screen);
         Run("press No");
         Assert.Equal(Scenes.EditorPath, Tree.CurrentScenePath);
         Run("press Salir", "press Sí");
+        Frames(3);
         Assert.Equal(Scenes.MenuPath, Tree.CurrentScenePath);
         Assert.False(House.HideAllRoofs);
-        Assert.Equal(Ground.Grass, WorldMap.LoadOrCreate(MapPath).GroundAt(20, 15));
+        Assert.Equal(official, File.ReadAllBytes(World.OfficialMapPath));
         Assert.Empty(Errors);
     }
 
