@@ -76,9 +76,8 @@ public sealed partial class WorldMap
     {
         for (var r = 0; r <= Math.Max(Width, Height); r++)
             for (var dy = -r; dy <= r; dy++)
-                for (var dx = -r; dx <= r; dx++)
+                for (var dx = -r; dx <= r; dx += Math.Abs(dy) == r ? 1 : 2 * r)   // solo el anillo: de las filas de dentro, sus dos extremos
                 {
-                    if (Math.Max(Math.Abs(dx), Math.Abs(dy)) != r) continue;
                     int cx = x + dx, cy = y + dy;
                     if (IsFloor(cx, cy, level) && free(cx, cy)) return (cx, cy);
                 }

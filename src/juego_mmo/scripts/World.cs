@@ -341,7 +341,7 @@ public partial class World : Node3D
         int quality = GraphicsSettings.Quality;
         bool noSsao = Array.IndexOf(OS.GetCmdlineUserArgs(), "--perf-sinssao") >= 0;
         _env.SsaoEnabled = quality >= 2 && !noSsao && Settings.Current.FxSsao;
-        _env.GlowEnabled = quality >= 1;
+        _env.GlowEnabled = quality >= 1 && Array.IndexOf(OS.GetCmdlineUserArgs(), "--perf-singlow") < 0;
         bool ultra = quality == 3;
         _env.SsilEnabled = ultra && Settings.Current.FxSsil;
         _env.SsilRadius = 4f;

@@ -289,9 +289,10 @@ public partial class DemoRunner : Node
                     Then(1.5, TakeOpenItem);
                     break;
                 case "caceria":
+                    // El panel abierto saca las ofertas; luego se elige la primera.
+                    Then(1.0, ShowHunts);
                     Then(1.0, ChooseHunt);
                     Then(1.0, CompleteHunt);
-                    Then(1.0, ShowHunts);
                     break;
                 case "misiones":
                     Then(1.0, TurnInQuest);
@@ -502,7 +503,7 @@ public partial class DemoRunner : Node
             {
                 var st = _stairs.Value;
                 var delta2 = st - Player.Tile;
-                var adyacentes = Mathf.Abs(delta2.X) + Mathf.Abs(delta2.Y) == 1;
+                var adyacentes = Mathf.Max(Mathf.Abs(delta2.X), Mathf.Abs(delta2.Y)) == 1; // en diagonal, primero al lado
                 if (adyacentes) Player.TryStep(delta2.X > 0 ? Direction.East : delta2.X < 0 ? Direction.West : delta2.Y > 0 ? Direction.South : Direction.North);
                 else if (Player.World.NextStep(Player.Tile, st, Player.Floor) is { } step) Player.TryStep(step);
                 else _stairs = null;
@@ -1271,8 +1272,7 @@ public partial class DemoRunner
                 b.EmitSignal(BaseButton.SignalName.Pressed);
     }
     private void OpenSettings() { // ajustes abrir
-        foreach (var node in GetTree().Root.FindChildren("*", "Button", true, false))
-            if (node is Button b && b.Text == "Ajustes") b.EmitSignal(BaseButton.SignalName.Pressed);
+        PressCtrl(Key.Comma); // el atajo del micromenú: ningún botón lleva el texto «Ajustes»
     }
     private void GoToBarracks() { // barracón
         Player.Teleport(Player.World.FreeNear(new Vector2I(150, 925)));

@@ -85,6 +85,7 @@ public partial class SceneTree : MainLoop
     internal double Delta { get; private set; }
     internal double Time { get; private set; }
     internal ulong Frames { get; private set; }
+    internal double ProcessSeconds { get; private set; }
 
     /// <summary>Opens the main scene: changes to it and adds it to the root at once, as the engine does at start.</summary>
     internal Error StartScene(string path)
@@ -104,7 +105,9 @@ public partial class SceneTree : MainLoop
         if (ProcessFrame != null)
             foreach (Action handler in ProcessFrame.GetInvocationList()) Runtime.Guard(handler);
         Runtime.FlushDeferred();
+        long start = System.Diagnostics.Stopwatch.GetTimestamp();
         ProcessNodes(delta);
+        ProcessSeconds = System.Diagnostics.Stopwatch.GetElapsedTime(start).TotalSeconds;
         Runtime.FlushDeferred();
         FlushDeletes();
         FlushSceneChange();
