@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -10,7 +9,6 @@ using Elderfalls.Shared.Map;
 using Godot;
 using Godot.Host;
 using JuegoMmo;
-using JuegoMmo.Dev;
 using JuegoMmo.Editor;
 using JuegoMmo.Items;
 using JuegoMmo.Net;
@@ -469,11 +467,12 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void DiagnosticsLogWindowsShowTheWelcomeAndHelpTheMapDemo() // 117
+    public void DiagnosticsLogWindowsAndSoundsShowTheWelcomeAndHelpTheMapDemo() // 117 (--animlog: los modelos en blanco no traen animaciones)
     {
-        string printed = Launch(90, "--winlog", "--bienvenida", "--demo=mapa", "--demo-destino=330,125", "--mapa-ayuda");
+        string printed = Launch(120, "--winlog", "--sfxlog", "--bienvenida", "--demo=mapa", "--demo-destino=330,125", "--mapa-ayuda");
 
         Assert.Contains("[ventana] ", printed);
+        Assert.Contains("[sfx] step_", printed); // los pasos del viaje
         Assert.True(Find<WelcomeWindow>().IsVisibleInTree());
         Assert.Contains("MAPA viaje a (330, 125): True", printed);
         Assert.True(Find<MapWindow>().IsVisibleInTree());
