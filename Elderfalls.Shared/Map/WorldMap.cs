@@ -212,7 +212,7 @@ public sealed partial class WorldMap
     }
 
     /// <summary>Recalcula lo que bloquea el paso aparte de los obstáculos: árboles, objetos,
-    /// faroles, muros y muebles de las casas. El editor lo llama tras cada cambio.</summary>
+    /// faroles, muros y muebles de las casas, menos los asientos. El editor lo llama tras cada cambio.</summary>
     public void RebuildBlocking()
     {
         _blocked.Clear();
@@ -222,14 +222,15 @@ public sealed partial class WorldMap
             if (InBounds(x, y) && _blocked.TryGetValue(level, out var b)) b[Index(x, y)] = true;
         }
         foreach (var t in Trees) Mark(t.X, t.Y, t.Level);
-        foreach (var p in Props) Mark(p.X, p.Y, p.Level);
+        // Un asiento se pisa: quien se para en él, se sienta.
+        foreach (var p in Props) if (Furniture.Kind(p.Model)?.Seat != true) Mark(p.X, p.Y, p.Level);
         foreach (var l in Lamps) Mark(l.X, l.Y, l.Level);
         foreach (var h in Houses)
         {
             for (var y = h.Y; y < h.Y + h.H; y++)
                 for (var x = h.X; x < h.X + h.W; x++)
                     if (h.IsWall(x, y)) Mark(x, y, h.Level);
-            foreach (var f in h.Furniture) Mark(f.X, f.Y, h.Level);
+            foreach (var f in h.Furniture) if (Furniture.Kind(f.Model)?.Seat != true) Mark(f.X, f.Y, h.Level);
         }
     }
 

@@ -101,7 +101,7 @@ public partial class Viewport : Node
     /// the GUI (the focused control for keys, the control under the mouse for mouse events), then
     /// _UnhandledKeyInput and _UnhandledInput — each stage only while the event is not handled.
     /// </summary>
-    internal void PushInput(InputEvent @event)
+    public void PushInput(InputEvent @event, bool inLocalCoords = false)
     {
         if (HandleInputLocally) _handled = false;
         if (@event is InputEventMouse mouse) _mousePosition = mouse.Position;

@@ -155,10 +155,16 @@ public static class Commands
         PressKey(code, parts.Contains("ctrl"));
     }
 
+    // Ctrl is held as a key too; both are let go a frame later, as a finger holds a key for at least one frame.
     private static void PressKey(Key code, bool ctrl)
     {
+        if (ctrl) Input.ParseInputEvent(new InputEventKey { Keycode = Key.Ctrl, PhysicalKeycode = Key.Ctrl, Pressed = true, CtrlPressed = true });
         Input.ParseInputEvent(new InputEventKey { Keycode = code, PhysicalKeycode = code, Pressed = true, CtrlPressed = ctrl });
-        Input.ParseInputEvent(new InputEventKey { Keycode = code, PhysicalKeycode = code, CtrlPressed = ctrl });
+        Callable.From(() =>
+        {
+            Input.ParseInputEvent(new InputEventKey { Keycode = code, PhysicalKeycode = code, CtrlPressed = ctrl });
+            if (ctrl) Input.ParseInputEvent(new InputEventKey { Keycode = Key.Ctrl, PhysicalKeycode = Key.Ctrl });
+        }).CallDeferred();
     }
 
     // ---- mouse: a move to the point, then the button down and up there (window coordinates) ----

@@ -59,6 +59,13 @@ public partial class Hud : CanvasLayer
             return data.AsString().StartsWith("bag:");
         }
 
+        /// <summary>La rueda no suelta nada: sigue a la vista del mundo, donde la cámara acerca y aleja.</summary>
+        public override void _GuiInput(InputEvent e)
+        {
+            if (e is InputEventMouseButton { ButtonIndex: MouseButton.WheelUp or MouseButton.WheelDown })
+                Hud._camera.GetViewport().PushInput(e, true);
+        }
+
         public override void _DropData(Vector2 atPosition, Variant data)
         {
             if (!int.TryParse(data.AsString().Substring(4), out int slot)) return;
