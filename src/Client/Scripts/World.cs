@@ -328,7 +328,7 @@ public partial class World
                             batch.Add(arm, ModelLibrary.Placement(pos, 1, yaw));
                             if (reach) batch.Add(arm + "_ext", ModelLibrary.Placement(pos, 1, yaw));
                         }
-                        if (stylized && IsWindow(x, y, floor)) AddWindow(batch, pos, x, y, floor, style);
+                        if (IsWindow(x, y, floor)) AddWindow(batch, pos, x, y, floor, style);
                         break;
                     }
                     case Obstacle.Door or Obstacle.DoorClosed or Obstacle.LockedDoor:
