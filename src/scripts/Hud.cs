@@ -327,7 +327,7 @@ public partial class Hud : CanvasLayer
         _overlay.QueueRedraw();
         _fps.Text = $"FPS {Engine.GetFramesPerSecond()}";
         // Con el chat encendido, el foco vuelve a la línea de escribir.
-        if (Settings.Current.ChatOn && !_input.HasFocus()) _input.GrabFocus();
+        if (Settings.Current.ChatOn && GetViewport().GuiGetFocusOwner() is not LineEdit) _input.GrabFocus();
         Typing = _input.HasFocus();
     }
 

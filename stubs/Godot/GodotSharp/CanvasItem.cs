@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Godot;
 
 public partial class CanvasItem : Node
@@ -36,7 +38,11 @@ public partial class CanvasItem : Node
     public Transform2D GetGlobalTransformWithCanvas() => Viewport.MakeTransform(1, CanvasPosition);
     public Rect2 GetViewportRect() => new(Vec.V2(0, 0), GetViewport()?.VisibleSize ?? default);
     public void MoveToFront() => GetParent()?.MoveChild(this, -1);
-    public void QueueRedraw() { } // nothing is drawn: _Draw is not called
+    /// <summary>Asks for a draw at the end of the frame: _Draw and the Draw signal run then, if the item is visible (the draw calls paint nothing).</summary>
+    public void QueueRedraw()
+    {
+        lock (Pending) Pending.Add(this);
+    }
     public virtual void _Draw() { }
 
     public new partial class MethodName : Node.MethodName
@@ -55,6 +61,28 @@ public partial class CanvasItem : Node
 
     // ---- engine side ----
 
+    private static readonly HashSet<CanvasItem> Pending = new();
+
+    /// <summary>The end of a frame: the items that asked for a draw, and are still visible in the tree, draw.</summary>
+    internal static void DrawPending()
+    {
+        CanvasItem[] items;
+        lock (Pending)
+        {
+            items = [.. Pending];
+            Pending.Clear();
+        }
+        foreach (var item in items)
+            if (IsInstanceValid(item) && item.IsVisibleInTree())
+            {
+                Runtime.Guard(item._Draw);
+                Runtime.Guard(() => item.Draw?.Invoke());
+            }
+    }
+
+    /// <summary>An item entering the tree draws, as in the engine.</summary>
+    internal override void EnteredTree() => QueueRedraw();
+
     /// <summary>The position of the item on its canvas (a control's global position).</summary>
     internal virtual Vector2 CanvasPosition => default;
 
@@ -72,6 +100,7 @@ public partial class CanvasItem : Node
     /// <summary>visibility_changed on this item and on the visible canvas items below it whose visibility in tree changed.</summary>
     internal void VisibilityNotified(bool propagate)
     {
+        QueueRedraw();
         VisibilityChangedInternally();
         Runtime.Guard(() => VisibilityChanged?.Invoke());
         if (propagate) PropagateVisibility(this);

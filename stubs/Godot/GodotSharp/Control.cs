@@ -196,7 +196,11 @@ public partial class Control : CanvasItem
         if (IsInsideTree() && !IsVisibleInTree()) GetViewport()?.ControlHidden(this);
     }
 
-    internal override void EnteredTree() => FitAnchors();
+    internal override void EnteredTree()
+    {
+        base.EnteredTree();
+        FitAnchors();
+    }
 
     internal override void ExitingTree() => GetViewport()?.ControlHidden(this);
 
@@ -228,6 +232,7 @@ public partial class Control : CanvasItem
         var size = Size;
         if (size.X == _lastSize.X && size.Y == _lastSize.Y) return;
         _lastSize = size;
+        QueueRedraw();
         Runtime.Guard(() => Resized?.Invoke());
         SizeChanged();
     }

@@ -94,7 +94,7 @@ public partial class SceneTree : MainLoop
         return error;
     }
 
-    /// <summary>One frame: input events, process_frame, deferred calls, _Process, queued frees, scene change, timers, tweens.</summary>
+    /// <summary>One frame: input events, process_frame, deferred calls, _Process, queued frees, scene change, timers, tweens, the draws asked for.</summary>
     internal void Step(double delta) => Runtime.OnMainThread(() =>
     {
         Delta = delta;
@@ -110,6 +110,7 @@ public partial class SceneTree : MainLoop
         FlushSceneChange();
         ProcessTimers(delta);
         ProcessTweens(delta);
+        CanvasItem.DrawPending();
     });
 
     /// <summary>The end of the run: every node leaves the tree (their _ExitTree) and is freed.</summary>

@@ -11,7 +11,7 @@ namespace Godot.Host;
 
 /// <summary>
 /// The stand-in for the mouse, the keyboard and the screen: one command per line, applied between frames.
-/// <c>press TEXT</c>, <c>type [FIELD=]TEXT</c>, <c>enter</c>, <c>key NAME</c>, <c>click X Y</c>, <c>rclick X Y</c>,
+/// <c>press TEXT</c> (a button, or an item of the menu shown on top), <c>type [FIELD=]TEXT</c>, <c>enter</c>, <c>key NAME</c>, <c>click X Y</c>, <c>rclick X Y</c>,
 /// <c>wait SECONDS</c>, <c>screen</c>, <c>quit</c>.
 /// </summary>
 public static class Commands
@@ -87,6 +87,7 @@ public static class Commands
             Label label => label.Text,
             LineEdit edit => edit.Secret ? new string('*', edit.Text.Length) : edit.Text,
             RichTextLabel rich => Regex.Replace(rich.Content, @"\[/?[a-z_]+(=[^\]]*)?\]", ""), // without its BBCode tags
+            PopupMenu menu => string.Join(" | ", menu.Items.Where(i => !i.Separator).Select(i => i.Disabled ? i.Text + " (desactivado)" : i.Text)),
             Window window => window.Title,
             _ => "",
         };
@@ -94,10 +95,16 @@ public static class Commands
         return text.Length > 160 ? text[..160] + "…" : text;
     }
 
-    // ---- press: the visible button with that text (or tooltip), the one on top if several ----
+    // ---- press: the item of the menu on top, or the visible button with that text (or tooltip), the one on top if several ----
 
     private static void Press(SceneTree tree, string label, TextWriter output)
     {
+        if (tree.Root.TopPopup() is PopupMenu menu && menu.Items.ToList().FindIndex(i => string.Equals(i.Text, label, StringComparison.OrdinalIgnoreCase)) is int item and >= 0)
+        {
+            if (menu.Items[item].Disabled) output.WriteLine($"«{label}» está desactivado.");
+            else menu.ActivateItem(item);
+            return;
+        }
         var buttons = Visible<BaseButton>(tree.Root);
         var top = tree.Root.TopPopup();
         var matching = buttons.Where(b => string.Equals((b as Button)?.Text.Trim(), label, StringComparison.OrdinalIgnoreCase) || b.TooltipText == label);
