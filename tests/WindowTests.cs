@@ -62,10 +62,12 @@ public sealed class WindowTests : GameTest, IDisposable
         Frames(1);
     }
 
+    private JsonElement Saved() => JsonDocument.Parse(File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "ajustes.json"))).RootElement;
+
     private List<ItemSlot> BagSlots() => Window<BagPanel>().FindChildren("*", "", true, false).OfType<ItemSlot>().ToList();
 
-    /// <summary>Escribe en la línea del chat y pulsa Enter.</summary>
-    private void Say(string text) => Run("type " + text, "enter");
+    /// <summary>Escribe en la línea del chat (con el chat encendido) y pulsa Enter.</summary>
+    private void Say(string text) => Run("type Escribe y pulsa Enter · Enter sin texto desactiva el chat para andar con WASD=" + text, "enter");
 
     /// <summary>Va a esa casilla con la orden sin conexión «/ir x y».</summary>
     private void Go(int x, int y)
@@ -161,20 +163,23 @@ public sealed class WindowTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void TheQuestDialogAcceptsLirasQuestAndTheJournalFollowsIt()
+    public void TheQuestDialogOffersLirasQuestAndClosesWhenWalkingAway()
     {
         Play();
-        Assert.Contains("Lira, guía (aquí al lado): clic derecho", Screen());
         Run("rclick " + At(new Vector2I(140, 934)));
         Frames(30);
-        Assert.Contains("Despertar", Screen());
+        Assert.Contains("Label Label \"Despertar\"", Screen());
+        Run("press Ahora no");
+        Assert.False(QuestDialog.Instance.Visible);
+        Run("rclick " + At(new Vector2I(140, 934)));
+        Frames(30);
         Run("press Aceptar");
         Frames(60);
         Assert.Contains("Nueva misión: Despertar.", _log);
-        Assert.True(Me.Quests.Active.ContainsKey("despertar"));
-        Assert.Contains("Habla con Orestes, sabio", Screen());
-        Run("key ctrl+l");
-        Assert.False(Window<QuestPanel>().Visible);
+        Assert.Contains("Lira, guía: Has despertado de una cápsula", Chat(2));
+        Assert.Contains("•  Habla con Orestes, sabio", Screen());
+        Go(150, 936);
+        Assert.False(QuestDialog.Instance.Visible);
         Assert.Empty(Errors);
     }
 
@@ -243,6 +248,399 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Contains("Mensaje privado | Quitar de amigos", Screen());
         Run("press Quitar de amigos");
         Assert.Contains("Aún no tienes amigos en la lista.", Screen());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheBattleListTargetsTheRatClickedAndLetsItGo()
+    {
+        Play();
+        Say("/ir 140 920 -1"); // the sewers, below Alba
+        Frames(5);
+        Run("key ctrl+u");
+        Frames(10);
+        var rows = Window<BattleList>().FindChildren("*", "", true, false).OfType<Control>().Where(c => c.GetType().Name == "Row" && c.Visible).ToList();
+        Assert.NotEmpty(rows);
+        Assert.DoesNotContain("No ves a nadie.", Screen());
+        Click(rows[0]);
+        Assert.Equal("Atacas a rata.", _log.Last());
+        Assert.Equal("Rata", Me.Target.DisplayName);
+        Click(rows[0]);
+        Assert.Null(Me.Target);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheOutfitWindowPaintsAPartAndKeepsIt()
+    {
+        Play();
+        var output = Run("key ctrl+t", "press Cabeza", "press Ciudadano");
+        Assert.Contains("El botón «Ciudadano» está desactivado.", output);
+        Find<GridContainer>(Window<OutfitWindow>()).GetChild(5).EmitSignal(BaseButton.SignalName.Pressed);
+        Frames(1);
+        Assert.Equal(5, Look.Unpack(Me.Sheet.Outfit)[0]);
+        Assert.Equal(Me.Sheet.Outfit, Saved().GetProperty("Outfit").GetInt32());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheCompendiumFindsCreaturesByNameOrDropAndShowsTheirLoot()
+    {
+        Play();
+        Run("key ctrl+n", "type Search a creature or an item…=lobo");
+        var list = Window<CompendiumWindow>().FindChildren("*", "", true, false).OfType<Button>().Where(b => b.ToggleMode && b.IsVisibleInTree());
+        Assert.Equal(new[] { "Lobo" }, list.Select(b => b.Text));
+        Run("type Search a creature or an item…=zzz");
+        Assert.Empty(list);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheMapOpensWithMWhenTheChatIsOffAndWalksToWhereItIsClicked()
+    {
+        Play();
+        Run("key m");
+        Assert.False(Window<MapWindow>().Visible); // the chat line has the keyboard: M is typed
+        Run("enter", "key m");
+        Assert.Contains("Mapa (M)", Screen());
+        var map = Window<MapWindow>().FindChildren("*", "", true, false).OfType<Control>().First(c => c.GetType().Name == "Map");
+        var me = Me.Tile;
+        var at = map.Size / 2 + new Vector2(0, -6) * 3; // six tiles north, at the map's first zoom (3 px a tile)
+        foreach (bool pressed in new[] { true, false })
+            map._GuiInput(new InputEventMouseButton { Position = at, GlobalPosition = map.GlobalPosition + at, Pressed = pressed, ButtonIndex = MouseButton.Left });
+        Assert.Equal("Vas andando hacia allí. Mira bien por dónde pasas.", _log.Last());
+        Assert.Equal(new Vector2I(me.X, me.Y - 6), Me.WalkGoal);
+        Run("key escape");
+        Assert.False(Window<MapWindow>().Visible);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void SettingsAreAppliedSavedAndTheGameQuitsSaved()
+    {
+        Play(2, 7);
+        Run("key ctrl+comma", "press Mostrar los FPS", "press Alta");
+        Assert.Contains("FPS", Screen().Split("Ajustes")[0]);
+        Assert.True(Saved().GetProperty("ShowFps").GetBoolean());
+        Assert.Equal(2, Saved().GetProperty("Quality").GetInt32());
+        Run("key escape");
+        Assert.DoesNotContain("Ajustes", Screen());
+        Run("key ctrl+comma", "press Salir del juego");
+        Assert.True(Tree.QuitRequested);
+        Assert.Contains("\"Gold\":7", File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "partida_prueba.json")));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void HelpShowsTheControlsAndOpensTheWelcomeAgain()
+    {
+        Play();
+        Run("key ctrl+slash");
+        Assert.Contains("Moverte y luchar", Screen());
+        Run("press Ver la bienvenida otra vez");
+        Assert.Contains("BIENVENIDA · 1 DE 5", Screen());
+        Assert.DoesNotContain("Moverte y luchar", Screen());
+        Run("key ctrl+slash", "press ¡A jugar!");
+        Assert.DoesNotContain("Moverte y luchar", Screen());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheBankKeepsGoldAndItemsAndSaysWhenThereIsTooLittle()
+    {
+        Play(2, 50, "rope", "pick");
+        Go(137, 941);
+        Run("rclick " + At(new Vector2I(136, 942))); // the Nexus safe in the temple
+
+        Frames(30);
+        Assert.Contains("Banco del Relé · cámara 0/30", Screen());
+        Assert.Contains("En tu cuenta: 0 de oro", Screen());
+        Run("press Ingresar");
+        Assert.Equal("Ingresas 50 de oro.", _log.Last());
+        Assert.Contains("En tu cuenta: 50 de oro", Screen());
+        Find<SpinBox>(Window<BankWindow>()).Value = 80;
+        Run("press Sacar");
+        Assert.Equal("No tienes tanto oro en el banco.", _log.Last());
+        Run("key ctrl+b");
+        Click(BagSlots()[1], right: true);
+        Assert.Equal("Guardas pico en el banco.", _log.Last());
+        Assert.Contains("Banco del Relé · cámara 1/30", Screen());
+        Assert.Equal(new[] { "rope" }, Me.Inventory.Bag);
+        Click(Find<ItemSlot>(Window<BankWindow>()));
+        Assert.Equal(new[] { "rope", "pick" }, Me.Inventory.Bag);
+        Go(142, 930);
+        Frames(40);
+        Assert.False(Window<BankWindow>().Visible);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void BrunosShopSellsBuysAndBuysBack()
+    {
+        Play(2, 40, "rope");
+        Go(132, 917);
+        Say("hola");
+        Frames(60);
+        Say("comerciar");
+        Frames(60);
+        Assert.Contains("Comercio · Bruno, mercader", Screen());
+        var shop = Window<TradeWindow>();
+        Click(Find<ItemSlot>(shop, s => s.TooltipText.StartsWith("Cuerda")));
+        Assert.Equal("Has comprado una cuerda por 15 de oro.", _log.Last());
+        Assert.Equal(25, Me.Gold);
+        Click(Find<ItemSlot>(shop, s => s.Placeholder == "una poción de vida"));
+        Click(Find<ItemSlot>(shop, s => s.Placeholder == "una poción de vida"));
+        Assert.Equal("No tienes suficiente oro.", _log.Last());
+        Run("press Vender", "key ctrl+b");
+        Click(BagSlots()[0], right: true);
+        Assert.Equal("Vendes cuerda por 5 de oro.", _log.Last());
+        Assert.Contains("Cuerda · recomprar por 5 de oro", Screen());
+        Click(Find<ItemSlot>(shop, s => s.TooltipText.StartsWith("Cuerda")));
+        Assert.Equal(new[] { "rope", "rope" }, Me.Inventory.Bag);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void DeathListsTheLossesAndAcceptWakesAtTheTemple()
+    {
+        Play(6, 0, "rope");
+        Say("/ir 140 920 -1");
+        Frames(5);
+        var rat = Creature.All.OfType<Monster>().First(m => m.Floor == -1);
+        Me.TakeDamage(Me.Health + 100, rat);
+        Frames(2);
+        Assert.Contains("Has muerto", Screen());
+        Assert.Contains("· Pierdes", Screen());
+        Run("press Aceptar");
+        Frames(2);
+        Assert.Equal("Despiertas en el centro de la aldea.", _log.Last());
+        Assert.False(Me.IsDead);
+        Assert.Equal(0, Me.Floor);
+        Assert.DoesNotContain("Has muerto", Screen());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheLootWindowGivesWhatARatLeftBehind()
+    {
+        Play(6, 0, "rusty_blade");
+        Click(BagSlots()[0]);
+        Run("key ctrl+comma", "press Recoger el oro de los monstruos automáticamente", "key escape");
+        Say("/ir 140 920 -1");
+        Frames(5);
+        GroundObject corpse = null;
+        for (int kill = 0; kill < 20 && corpse == null; kill++)
+        {
+            Run("key space");
+            for (int i = 0; i < 30 && Me.Target != null; i++) Frames(60);
+            var view = GroundView.Instance;
+            corpse = view.Local.Corpses.Values.Where(c => c.Items.Count > 0 || c.Gold > 0)
+                .Select(c => view.At(new Vector2I(c.X, c.Y), c.Floor)).FirstOrDefault(g => g?.Type == "corpse");
+        }
+        Assert.NotNull(corpse);
+        var contents = GroundView.Instance.Local.Corpses[corpse.Id];
+        var items = contents.Items.ToList();
+        int gold = contents.Gold, before = Me.Gold;
+        Say("/curar");
+        Run("rclick " + At(new Vector2I(corpse.X, corpse.Y)));
+        Frames(60);
+        Assert.Contains("Restos de rata", Screen());
+        if (gold > 0) Assert.Contains($"{gold} de oro", Screen());
+        Run("press Coger todo");
+        Assert.Equal(before + gold, Me.Gold);
+        Assert.Equal(items.Count(i => i == "food:cheese"), Me.Sheet.Food.GetValueOrDefault("cheese"));
+        Assert.Contains("Restos de rata (vacío)", Screen());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheWelcomeOpensOnceForANewCharacterAndPagesToTheEnd()
+    {
+        Play(1);
+        Frames(80);
+        Assert.Contains("BIENVENIDA · 1 DE 5", Screen());
+        Run("press Siguiente", "press Anterior", "press Siguiente", "press Siguiente", "press Siguiente", "press Siguiente");
+        Assert.Contains("Controles básicos", Screen());
+        Run("press ¡A jugar!");
+        Assert.DoesNotContain("BIENVENIDA", Screen());
+        Assert.Contains("bienvenida", File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "pistas_prueba.txt")));
+        Run("key ctrl+comma", "press Desconectar");
+        Frames(3);
+        Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
+        Frames(120);
+        Assert.Equal(Scenes.MainPath, Tree.CurrentScenePath);
+        Assert.DoesNotContain("BIENVENIDA", Screen());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheDestinyGuideTicksTheGreetingAndCanBeSkipped()
+    {
+        Play(1);
+        Frames(80);
+        Run("press Cerrar");
+        Frames(2);
+        Assert.Contains("ISLA DEL DESTINO · PASO 1 DE 5", Screen());
+        Assert.Contains("Habla con Eira", Screen());
+        Say("hola");
+        Frames(100);
+        Assert.Contains("ISLA DEL DESTINO · PASO 2 DE 5", Screen());
+        Assert.Contains("Sigue el camino", Screen());
+        Run("press Saltar tutorial");
+        Assert.DoesNotContain("ISLA DEL DESTINO", Screen());
+        Assert.Equal("5", File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "tutorial_destino_prueba.txt")));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheTempleChestShowsItsRewardAndOpensTheBag()
+    {
+        Play();
+        Go(148, 941);
+        Run("rclick " + At(new Vector2I(149, 942)));
+        Frames(30);
+        Assert.Contains("¡Has obtenido Escudo de tablas!", Screen());
+        Run("press Abrir la mochila");
+        Frames(2);
+        Assert.True(Window<BagPanel>().Visible);
+        Assert.DoesNotContain("¡Has obtenido", Screen());
+        Run("rclick " + At(new Vector2I(149, 942)));
+        Frames(10);
+        Assert.Equal("Está vacío.", _log.Last());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheActionBarDrinksWithF1RefusesALockedSpellAndMovesByItsHandle()
+    {
+        Play();
+        Run("key f1");
+        Assert.Equal(1, Me.Potions);
+        Assert.Contains("ActionSlot Control2 \"F1 · 1\"", Screen());
+        Run("key f6");
+        Assert.Equal("Solo para caballero.", _log.Last());
+        var handle = (Control)Window<ActionBar>().GetChild(0);
+        Click(handle);
+        Assert.False(Saved().GetProperty("ActionBarLocked").GetBoolean());
+        handle._GuiInput(new InputEventMouseButton { Position = new Vector2(8, 40), GlobalPosition = handle.GlobalPosition + new Vector2(8, 40), Pressed = true, ButtonIndex = MouseButton.Left });
+        handle._GuiInput(new InputEventMouseMotion { GlobalPosition = new Vector2(300, 200) });
+        handle._GuiInput(new InputEventMouseButton { GlobalPosition = new Vector2(300, 200), ButtonIndex = MouseButton.Left });
+        var at = Saved().GetProperty("FloatingWindows").GetProperty("barra_acciones");
+        Assert.Equal(Window<ActionBar>().Position, new Vector2(at[0].GetInt32(), at[1].GetInt32()));
+        handle._GuiInput(new InputEventMouseButton { Pressed = true, DoubleClick = true, ButtonIndex = MouseButton.Left });
+        Assert.False(Saved().GetProperty("FloatingWindows").TryGetProperty("barra_acciones", out _));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheChatSpeaksTurnsOffForWalkingAndSaysNpcKeywordsWhenClicked()
+    {
+        Play();
+        Say("hola");
+        Frames(60);
+        Assert.Contains("Prueba: hola", Chat(0));
+        Assert.Contains("Lira, guía:", Chat(2));
+        Run("enter");
+        Assert.Contains("Button Button \"Chat OFF\"", Screen());
+        Assert.Contains("Chat desactivado: WASD y QEZC andan", Screen());
+        Run("enter");
+        Assert.Contains("Chat ON", Screen());
+        Find<RichTextLabel>(Tree.CurrentScene.GetNode<Node>("Hud"), r => r.Content.Contains("Lira, guía:")).EmitSignal("meta_clicked", "misión");
+        Frames(60);
+        Assert.Contains("Prueba: misión", Chat(0));
+        Assert.Contains("Nueva misión: Despertar.", _log);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void APrivateMessageOfflineOnlyWarns()
+    {
+        Play();
+        Run("key ctrl+o", "type Añadir amigo (nombre + Enter)=Marta", "enter");
+        Click(Find<Button>(Window<FriendsPanel>(), b => b.Text == "○ Marta"), right: true);
+        Run("press Mensaje privado");
+        Assert.Contains("| NPCs | [Marta]\"", Screen());
+        Say("¿hola?");
+        Assert.Equal("Los mensajes privados necesitan estar conectado al servidor.", _log.Last());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheOfflineCommandsChangeLevelGoldHealthAndPlace()
+    {
+        Play();
+        Say("/nivel 5");
+        Assert.Contains("Ahora tienes nivel 5.", _log);
+        Say("/oro 250");
+        Assert.Equal("Ahora tienes 250 de oro.", _log.Last());
+        Assert.Contains("250 oro · 2 poc.", Screen());
+        Say("/ir 145 936");
+        Assert.Equal(new Vector2I(145, 936), Me.Tile);
+        Say("/volar");
+        Assert.StartsWith("Comandos sin conexión: /nivel N", _log.Last());
+        Assert.Contains("\"Level\":5", File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "partida_prueba.json")));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheMinimapWalksWhereItIsClickedAndTheBarsShowTheCharacter()
+    {
+        Play(2, 12);
+        Assert.Contains($"{Me.Health} / {Me.MaxHealth} · {Me.Mana} / {Me.MaxMana} · Nivel 2 · 0 % · 12 oro · 2 poc.", Screen());
+        var start = Me.Tile;
+        // The minimap: 52 tiles a side in 160 px, in the middle of the 218 px box at the top right, 24 px down;
+        // the player in its middle, but for the bottom of the map (the temple is near it).
+        var view = Tree.Root.VisibleSize;
+        int top = Math.Min(start.Y - 26, Me.World.Map.Height - 52);
+        var at = new Vector2(view.X - 230 + 29, 24) + new Vector2(26.5f, start.Y - 4 - top + 0.5f) * (160f / 52);
+        Run($"click {at.X * Tree.Root.ContentScaleFactor} {at.Y * Tree.Root.ContentScaleFactor}");
+        Assert.Equal(new Vector2I(start.X, start.Y - 4), Me.WalkGoal);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void WindowsRememberWherePlayersPutThemAndHowTheyFoldThem()
+    {
+        Play();
+        Run("key ctrl+k");
+        Frames(10);
+        var skills = Window<SkillsPanel>();
+        var title = Find<Label>(skills, l => l.Text == "Habilidades");
+        title.EmitSignal("gui_input", new InputEventMouseButton { Pressed = true, ButtonIndex = MouseButton.Left, GlobalPosition = skills.Position + new Vector2(10, 5) });
+        Run("click 510 250");
+        var placed = skills.Position;
+        Find<Button>(skills, b => b.Text == "–").EmitSignal(BaseButton.SignalName.Pressed);
+        var saved = Saved();
+        Assert.Contains("habilidades", saved.GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
+        var at = saved.GetProperty("FloatingWindows").GetProperty("habilidades");
+        Assert.Equal(placed, new Vector2(at[0].GetInt32(), at[1].GetInt32()));
+        Run("key ctrl+comma", "press Desconectar");
+        Frames(3);
+        Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión", "key ctrl+k");
+        Frames(30);
+        Assert.Equal(placed, Window<SkillsPanel>().Position);
+        Assert.DoesNotContain("Novato", Screen());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheJournalFollowsThePracticeHitsOnTheDummy()
+    {
+        Play(3, 0, "rusty_blade");
+        Assert.Contains("Pío, entrenador, al noreste (15 casillas): clic derecho", Screen());
+        Click(BagSlots()[0]);
+        Go(158, 922);
+        Run("rclick " + At(new Vector2I(157, 921)));
+        Frames(30);
+        Run("press Aceptar");
+        Frames(40);
+        Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", Screen());
+        Run("rclick " + At(new Vector2I(159, 921)));
+        for (int i = 0; i < 60 && !_log.Contains("Golpes de práctica: ¡hecho! Vuelve con Pío, entrenador."); i++) Frames(60);
+        Frames(40);
+        Assert.Contains("Golpes de práctica /   ¡Hecho! Vuelve con Pío, entrenador", Screen());
+        Run("key ctrl+l");
+        Assert.False(Window<QuestPanel>().Visible);
         Assert.Empty(Errors);
     }
 }

@@ -93,6 +93,8 @@ public partial class QuestPanel : PanelContainer
                 "kill" => cur >= q.Count
                     ? "¡Hecho! " + where
                     : $"Mata {(Rules.Monsters.TryGetValue(q.Target ?? "", out var m) ? m.Name.ToLowerInvariant() : q.Target)}: {cur}/{q.Count}",
+                "hit" => cur >= q.Count ? "¡Hecho! " + where
+                    : $"Golpea a {(Rules.Monsters.TryGetValue(q.Target ?? "", out var d) ? d.Name.ToLowerInvariant() : q.Target)}: {cur}/{q.Count}",
                 "reach" => cur >= 1 ? "¡Hecho! " + where : "Explora el lugar que te indicaron.",
                 "bring" => $"Lleva {Elderfalls.Shared.Items.Get(q.Target ?? "")?.Name.ToLowerInvariant() ?? q.Target} a {Where(p, q.FinishedBy)}.",
                 _ => "Habla con " + Where(p, q.FinishedBy) + ".",

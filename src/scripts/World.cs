@@ -89,7 +89,7 @@ public partial class World
     bool IsWindow(int x, int y, int floor)
     {
         WallMaterial(x, y, floor);
-        return _wallMaterials.TryGetValue((x, y, floor), out var raw) && raw.EndsWith(":window");
+        return Stylized && _wallMaterials.TryGetValue((x, y, floor), out var raw) && raw.EndsWith(":window");
     }
 
     /// Los paneles miran de frente a la habitación, es decir, a lo largo del muro mismo.

@@ -29,7 +29,7 @@ public partial class CanvasItem : Node
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled, float width) { }
     public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = default) { }
-    public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = default, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
+    public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = default, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { (_drawn ??= new()).Add(text); } // kept for the host's screen
     public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int size = 1, Color? modulate = default, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
     public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = default, bool transpose = false) { }
@@ -62,6 +62,10 @@ public partial class CanvasItem : Node
     // ---- engine side ----
 
     private static readonly HashSet<CanvasItem> Pending = new();
+    private List<string> _drawn;
+
+    /// <summary>The texts of the item's last draw (DrawString), in order: what it shows, for the host.</summary>
+    internal IReadOnlyList<string> DrawnText => _drawn ?? (IReadOnlyList<string>)System.Array.Empty<string>();
 
     /// <summary>The end of a frame: the items that asked for a draw, and are still visible in the tree, draw.</summary>
     internal static void DrawPending()
@@ -75,6 +79,7 @@ public partial class CanvasItem : Node
         foreach (var item in items)
             if (IsInstanceValid(item) && item.IsVisibleInTree())
             {
+                item._drawn?.Clear();
                 Runtime.Guard(item._Draw);
                 Runtime.Guard(() => item.Draw?.Invoke());
             }

@@ -11,7 +11,7 @@ namespace Godot.Host;
 
 /// <summary>
 /// The stand-in for the mouse, the keyboard and the screen: one command per line, applied between frames.
-/// <c>press TEXT</c> (a button, or an item of the menu shown on top), <c>type [FIELD=]TEXT</c>, <c>enter</c>, <c>key NAME</c>, <c>click X Y</c>, <c>rclick X Y</c>,
+/// <c>press TEXT</c> (a button, an item of the menu shown on top, a tab, an item of an option button), <c>type [FIELD=]TEXT</c>, <c>enter</c>, <c>key NAME</c>, <c>click X Y</c>, <c>rclick X Y</c>,
 /// <c>wait SECONDS</c>, <c>screen</c>, <c>quit</c>.
 /// </summary>
 public static class Commands
@@ -44,7 +44,7 @@ public static class Commands
         return 0;
     }
 
-    /// <summary>The visible controls as an indented tree: class, name, and their text or placeholder; then the player's tile.</summary>
+    /// <summary>The visible controls as an indented tree: class, name, and their text (or what they draw) or placeholder; then the player's tile.</summary>
     public static string Screen(SceneTree tree)
     {
         var text = new StringBuilder();
@@ -87,15 +87,17 @@ public static class Commands
             Label label => label.Text,
             LineEdit edit => edit.Secret ? new string('*', edit.Text.Length) : edit.Text,
             RichTextLabel rich => Regex.Replace(rich.Content, @"\[/?[a-z_]+(=[^\]]*)?\]", ""), // without its BBCode tags
+            TabBar bar => string.Join(" | ", bar.Titles.Select((t, i) => i == bar.CurrentTab ? $"[{t}]" : t)),
             PopupMenu menu => string.Join(" | ", menu.Items.Where(i => !i.Separator).Select(i => i.Disabled ? i.Text + " (desactivado)" : i.Text)),
             Window window => window.Title,
             _ => "",
         };
         text = text.Trim().Replace("\n", " / ");
-        return text.Length > 160 ? text[..160] + "…" : text;
+        if (text.Length > 160) return text[..160] + "…";
+        return text.Length == 0 && node is CanvasItem item ? string.Join(" · ", item.DrawnText) : text; // else the texts it draws itself, all
     }
 
-    // ---- press: the item of the menu on top, or the visible button with that text (or tooltip), the one on top if several ----
+    // ---- press: the item of the menu on top, or the visible button with that text (or tooltip), the one on top if several, or a tab, or an item of an option button ----
 
     private static void Press(SceneTree tree, string label, TextWriter output)
     {
@@ -109,6 +111,18 @@ public static class Commands
         var top = tree.Root.TopPopup();
         var matching = buttons.Where(b => string.Equals((b as Button)?.Text.Trim(), label, StringComparison.OrdinalIgnoreCase) || b.TooltipText == label);
         var button = matching.LastOrDefault(b => top != null && b.GetViewport() == top) ?? matching.LastOrDefault();
+        var options = Visible<OptionButton>(tree.Root).LastOrDefault(o => Enumerable.Range(0, o.ItemCount).Any(i => string.Equals(o.GetItemText(i), label, StringComparison.OrdinalIgnoreCase)));
+        var tabs = Visible<TabBar>(tree.Root).LastOrDefault(t => t.Titles.Any(title => Tab(title, label)));
+        if (button == null && tabs != null) // a tab of a tab bar
+        {
+            tabs.CurrentTab = tabs.Titles.ToList().FindIndex(title => Tab(title, label));
+            return;
+        }
+        if (button == null && options != null && !options.Disabled) // an item of an option button's list: opened and picked
+        {
+            options.SelectByUser(Enumerable.Range(0, options.ItemCount).First(i => string.Equals(options.GetItemText(i), label, StringComparison.OrdinalIgnoreCase)));
+            return;
+        }
         if (button == null) { output.WriteLine($"No hay ningún botón visible «{label}»."); return; }
         if (button.Disabled) { output.WriteLine($"El botón «{label}» está desactivado."); return; }
         var root = tree.Root;
@@ -117,6 +131,9 @@ public static class Commands
             Click(centre * root.ContentScaleFactor, MouseButton.Left);
         else button.Activate();
     }
+
+    // A tab's title, or the same with the mark of something new (" •").
+    private static bool Tab(string title, string label) => string.Equals(title.TrimEnd(' ', '•'), label, StringComparison.OrdinalIgnoreCase);
 
     // The visible controls of a class, in tree order.
     private static List<T> Visible<T>(Node node, List<T> found = null) where T : Control
