@@ -34,15 +34,20 @@ public sealed class WindowTests : GameTest, IDisposable
     private string Screen() => Commands.Screen(Tree);
 
     /// <summary>Una partida sin conexión, entrando por el menú, con una partida guardada de ese nivel, oro y mochila.</summary>
-    private void Play(int level = 2, int gold = 0, params string[] bag)
+    private void Play(int level = 2, int gold = 0, params string[] bag) => PlayAs(null, level, gold, bag);
+
+    /// <summary>Lo mismo, con la hoja del personaje retocada (vocación, despensa, banco, misiones).</summary>
+    private void PlayAs(Action<CharacterSheet> sheet, int level, int gold, params string[] bag)
     {
         typeof(Settings).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
         GameSession.PlayerName = "Prueba";
         Start();
+        var hoja = new CharacterSheet();
+        sheet?.Invoke(hoja);
         File.WriteAllText(Path.Combine(ProjectSettings.UserRoot, "partida_prueba.json"), JsonSerializer.Serialize(new
         {
             Level = level, Experience = Rules.ExperienceForLevel(level), Gold = gold, Potions = 2,
-            Inventory = new InventoryData(new string[Inventory.SlotCount], bag),
+            Inventory = new InventoryData(new string[Inventory.SlotCount], bag), Sheet = hoja.ToData(),
         }));
         Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
         Frames(30);
@@ -76,14 +81,19 @@ public sealed class WindowTests : GameTest, IDisposable
         Frames(2);
     }
 
-    /// <summary>Dónde se ve una casilla en la ventana (coordenadas de la ventana, con la escala de la interfaz).</summary>
-    private string At(Vector2I tile)
+    /// <summary>Dónde se ve una casilla en el HUD (como lo calcula el HUD).</summary>
+    private Vector2 ScreenOf(Vector2I tile)
     {
         var view = Tree.CurrentScene.GetNode<SubViewportContainer>("View");
         var camera = view.GetNode<Camera3D>("SubViewport/Camera3D");
         var size = ((SubViewport)camera.GetViewport()).Size;
-        var local = camera.UnprojectPosition(GameConfig.TileToWorld(tile));
-        var at = (view.GlobalPosition + local / (Vector2)size * view.Size) * Tree.Root.ContentScaleFactor;
+        return view.GlobalPosition + camera.UnprojectPosition(GameConfig.TileToWorld(tile)) / (Vector2)size * view.Size;
+    }
+
+    /// <summary>Ese punto en coordenadas de la ventana (con la escala de la interfaz), para «click X Y».</summary>
+    private string At(Vector2I tile)
+    {
+        var at = ScreenOf(tile) * Tree.Root.ContentScaleFactor;
         return $"{at.X:0} {at.Y:0}";
     }
 
@@ -95,43 +105,54 @@ public sealed class WindowTests : GameTest, IDisposable
         under.FindChildren("*", "", true, false).OfType<T>().Where(n => match?.Invoke(n) ?? true).FirstOrDefault();
 
     [Fact]
-    public void TheBagEquipsWhatIsClickedAndTheCharacterPanelTakesItOff()
+    public void TheBagEquipsDrinksEatsDropsAndOnlySellsToAMerchant()
     {
-        Play(2, 0, "rusty_blade", "plank_shield", "scale_armor");
-        Run("key ctrl+b", "key ctrl+c");
+        PlayAs(hoja => { hoja.SetFood("cheese:1"); hoja.Satiety = 600; }, 2, 0, "rusty_blade", "rope", "scale_armor");
+        Run("key ctrl+b");
         Assert.Contains("Mochila (3/20)", Screen());
-
         Click(BagSlots()[0]);
-        Click(BagSlots()[0]); // the shield moved up to the first slot
-        Click(BagSlots()[0]); // scale armour: level 8
+        Assert.Equal("rusty_blade", Me.Inventory[Slot.Weapon]);
+        Click(BagSlots()[1]); // the scale armour took the sword's place in the bag
         Assert.Equal("Necesitas nivel 8 para usarlo.", _log.Last());
+        Click(BagSlots()[0], right: true);
+        Assert.Equal("Aquí no hay nadie que te lo compre. Busca a un mercader.", _log.Last());
+        var stacks = Window<BagPanel>().FindChildren("*", "", true, false).OfType<StackSlot>().Where(x => x.Visible).ToList();
+        Click(stacks.Single(x => x.Kind == StackSlot.Potions));
+        Assert.Equal(1, Me.Potions);
+        Click(stacks.Single(x => x.FoodId == "cheese"));
+        Assert.Equal("Comes queso.", _log.Last());
+        Assert.Contains("Mochila (2/20)", Screen());
+        var beside = Me.Tile + new Vector2I(1, 0);
+        Find<Control>(Tree.CurrentScene.GetNode<Node>("Hud"), c => c.GetType().Name == "DropCatcher")._DropData(ScreenOf(beside), "bag:0");
         Assert.Equal(new[] { "scale_armor" }, Me.Inventory.Bag);
-        Assert.Contains("Atq 10 · Def 8 · Arm 0", Screen());
         Assert.Contains("Mochila (1/20)", Screen());
-
-        var panel = Window<InventoryPanel>();
-        Click(panel.FindChildren("*", "", true, false).OfType<ItemSlot>().First(s => s.TooltipText.StartsWith("Espada oxidada")));
-        Assert.Equal(new[] { "scale_armor", "rusty_blade" }, Me.Inventory.Bag);
-        Assert.Contains("Atq 0 · Def 8 · Arm 0", Screen());
+        Run("rclick " + At(beside));
+        Assert.Equal(new[] { "scale_armor", "rope" }, Me.Inventory.Bag);
         Assert.Empty(Errors);
     }
 
     [Fact]
-    public void TheCharacterPanelSetsTheFightModeChaseAndFold()
+    public void TheCharacterPanelTakesOffWhatIsClickedAndSetsTheFightModeChaseAndFold()
     {
-        Play();
-        Run("key ctrl+c", "press Ataque");
+        Play(2, 0, "rusty_blade", "plank_shield");
+        Run("key ctrl+b", "key ctrl+c");
+        Click(BagSlots()[0]);
+        Click(BagSlots()[0]);
+        Assert.Contains("Atq 10 · Def 8 · Arm 0", Screen());
+        var panel = Window<InventoryPanel>();
+        Click(Find<ItemSlot>(panel, x => x.TooltipText.StartsWith("Espada oxidada")));
+        Assert.Equal(new[] { "rusty_blade" }, Me.Inventory.Bag);
+        Assert.Contains("Atq 0 · Def 8 · Arm 0", Screen());
+        Run("press Ataque", "press Perseguir");
         Assert.Equal(FightMode.Offensive, Me.Sheet.FightMode);
-        Run("press Perseguir");
         Assert.Contains("Button Button4 \"Quieto\"", Screen());
-        var fold = Find<Button>(Window<InventoryPanel>(), b => b.Text == "–");
-        fold.EmitSignal(BaseButton.SignalName.Pressed);
+        Find<Button>(panel, x => x.Text == "–").EmitSignal(BaseButton.SignalName.Pressed);
         Frames(1);
-        Assert.DoesNotContain("Atq 0 · Def 0", Screen().Split("InventoryPanel")[1].Split("Panel")[0]);
-        var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "ajustes.json"))).RootElement;
-        Assert.False(saved.GetProperty("ChaseOnAttack").GetBoolean());
-        Assert.Contains("equipo_fijo", saved.GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
-        Click(Find<BackpackSlot>(Window<InventoryPanel>(), b => b.IsVisibleInTree()));
+        Assert.Contains("Label Label \"Atq 0 · Def 8 · Arm 0 / Cap 410\"", Screen()); // the folded row
+        Assert.False(Saved().GetProperty("ChaseOnAttack").GetBoolean());
+        Assert.Contains("equipo_fijo", Saved().GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
+        Run("key ctrl+b");
+        Click(Find<BackpackSlot>(panel, x => x.IsVisibleInTree()));
         Assert.True(Window<BagPanel>().Visible);
         Assert.Empty(Errors);
     }
@@ -155,6 +176,8 @@ public sealed class WindowTests : GameTest, IDisposable
         Play();
         Run("key f4");
         Assert.Contains("Novato · elige vocación a nivel 8", Screen());
+        Assert.Contains("Rows Control \"Nivel · 2 · Experiencia", Screen());
+        Assert.Contains("Espada · 10", Screen());
         Run("key f4");
         Assert.DoesNotContain("Novato", Screen());
         Run("key ctrl+k");
@@ -213,6 +236,8 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Contains("Para formar uno, clic derecho sobre otro jugador", Screen());
         Run("key ctrl+g");
         Assert.DoesNotContain("No perteneces", Screen());
+        PartyInfo.Send("invite", "Marta"); // what every party button does; offline none is shown
+        Assert.Equal("Los grupos funcionan conectado a un servidor.", _log.Last());
         Assert.Empty(Errors);
     }
 
@@ -288,10 +313,14 @@ public sealed class WindowTests : GameTest, IDisposable
     {
         Play();
         Run("key ctrl+n", "type Search a creature or an item…=lobo");
-        var list = Window<CompendiumWindow>().FindChildren("*", "", true, false).OfType<Button>().Where(b => b.ToggleMode && b.IsVisibleInTree());
-        Assert.Equal(new[] { "Lobo" }, list.Select(b => b.Text));
-        Run("type Search a creature or an item…=zzz");
-        Assert.Empty(list);
+        IEnumerable<string> List() => Window<CompendiumWindow>().FindChildren("*", "", true, false).OfType<Button>().Where(b => b.ToggleMode && b.IsVisibleInTree()).Select(b => b.Text);
+        Assert.Equal(new[] { "Lobo" }, List());
+        Run("key backspace", "key backspace", "key backspace", "key backspace", "type queso", "press Rata"); // a drop finds who drops it
+        Assert.Equal(new[] { "Rata" }, List());
+        Assert.Contains("20 HP · 5 XP · up to 4 gold · armor 0", Screen());
+        Assert.Contains("Label Label \"30%\"", Screen());
+        Run("type zzz");
+        Assert.Empty(List());
         Assert.Empty(Errors);
     }
 
@@ -310,6 +339,11 @@ public sealed class WindowTests : GameTest, IDisposable
             map._GuiInput(new InputEventMouseButton { Position = at, GlobalPosition = map.GlobalPosition + at, Pressed = pressed, ButtonIndex = MouseButton.Left });
         Assert.Equal("Vas andando hacia allí. Mira bien por dónde pasas.", _log.Last());
         Assert.Equal(new Vector2I(me.X, me.Y - 6), Me.WalkGoal);
+        Run("press ?");
+        Assert.Contains("Cómo viajar con el mapa", Screen());
+        Run("press Entendido", "press Maximizar");
+        Assert.DoesNotContain("Cómo viajar con el mapa", Screen());
+        Assert.Contains("Button Button2 \"❐\"", Screen());
         Run("key escape");
         Assert.False(Window<MapWindow>().Visible);
         Assert.Empty(Errors);
@@ -323,6 +357,10 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Contains("FPS", Screen().Split("Ajustes")[0]);
         Assert.True(Saved().GetProperty("ShowFps").GetBoolean());
         Assert.Equal(2, Saved().GetProperty("Quality").GetInt32());
+        var music = Find<HSlider>(Find<Label>(Tree.CurrentScene.GetNode<Node>("Hud"), l => l.Text == "Música").GetParent());
+        music.Value = 25; // dragged to a quarter
+        Assert.Equal(0.25, Saved().GetProperty("MusicVolume").GetDouble(), 3);
+        Assert.Contains("Label Label2 \"25 %\"", Screen());
         Run("key escape");
         Assert.DoesNotContain("Ajustes", Screen());
         Run("key ctrl+comma", "press Salir del juego");
@@ -411,9 +449,10 @@ public sealed class WindowTests : GameTest, IDisposable
         Frames(2);
         Assert.Contains("Has muerto", Screen());
         Assert.Contains("· Pierdes", Screen());
-        Run("press Aceptar");
+        Run("enter"); // Enter accepts, though the chat line has the keyboard
         Frames(2);
         Assert.Equal("Despiertas en el centro de la aldea.", _log.Last());
+        Assert.Contains("Chat ON", Screen());
         Assert.False(Me.IsDead);
         Assert.Equal(0, Me.Floor);
         Assert.DoesNotContain("Has muerto", Screen());
@@ -450,6 +489,8 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Equal(before + gold, Me.Gold);
         Assert.Equal(items.Count(i => i == "food:cheese"), Me.Sheet.Food.GetValueOrDefault("cheese"));
         Assert.Contains("Restos de rata (vacío)", Screen());
+        Go(136, 920);
+        Assert.False(Window<LootWindow>().Visible);
         Assert.Empty(Errors);
     }
 
@@ -609,6 +650,11 @@ public sealed class WindowTests : GameTest, IDisposable
         title.EmitSignal("gui_input", new InputEventMouseButton { Pressed = true, ButtonIndex = MouseButton.Left, GlobalPosition = skills.Position + new Vector2(10, 5) });
         Run("click 510 250");
         var placed = skills.Position;
+        var grip = Find<ResizeGrip>(skills);
+        grip._GuiInput(new InputEventMouseButton { Pressed = true, ButtonIndex = MouseButton.Left });
+        grip._GuiInput(new InputEventMouseMotion { Relative = new Vector2(0, 60) });
+        grip._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left });
+        Assert.True(Saved().GetProperty("WindowHeights").GetProperty("habilidades").GetInt32() >= 60);
         Find<Button>(skills, b => b.Text == "–").EmitSignal(BaseButton.SignalName.Pressed);
         var saved = Saved();
         Assert.Contains("habilidades", saved.GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
@@ -630,8 +676,9 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Contains("Pío, entrenador, al noreste (15 casillas): clic derecho", Screen());
         Click(BagSlots()[0]);
         Go(158, 922);
-        Run("rclick " + At(new Vector2I(157, 921)));
+        Run("key ctrl+l", "rclick " + At(new Vector2I(157, 921)));
         Frames(30);
+        Assert.False(Window<QuestPanel>().Visible);
         Run("press Aceptar");
         Frames(40);
         Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", Screen());
@@ -641,6 +688,114 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Contains("Golpes de práctica /   ¡Hecho! Vuelve con Pío, entrenador", Screen());
         Run("key ctrl+l");
         Assert.False(Window<QuestPanel>().Visible);
+        Assert.Empty(Errors);
+    }
+
+    // ---- the rules and refusals the windows rest on ----
+
+    [Fact]
+    public void TheEquipmentRefusesWhatCannotBeWornTakenOffOrSold()
+    {
+        Play(2, 15, Enumerable.Repeat("rope", 19).Append("apprentice_spear").ToArray());
+        Run("key ctrl+b", "key ctrl+c");
+        Click(BagSlots()[0]);
+        Assert.Equal("Eso no se puede equipar.", _log.Last());
+        Click(Find<ItemSlot>(Window<InventoryPanel>(), x => x.Placeholder == "Casco"));
+        Assert.Equal("No llevas nada ahí.", _log.Last());
+        Go(132, 917); // Bruno
+        Click(BagSlots()[19], right: true);
+        Assert.Equal("Nadie te lo compra: es un regalo del Destino.", _log.Last());
+        Click(BagSlots()[19]);
+        Say("hola");
+        Say("cuerda");
+        Say("sí");
+        Frames(60);
+        Assert.Contains("Has comprado una cuerda por 15 de oro.", _log);
+        Assert.Contains("Mochila (20/20)", Screen());
+        Click(Find<ItemSlot>(Window<InventoryPanel>(), x => x.Placeholder == "Arma"));
+        Assert.Equal("Tu mochila está llena.", _log.Last());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void AHuntIsPaidOnceItsKillsAreCounted()
+    {
+        Play(3, 0);
+        Run("key ctrl+j");
+        var card = Find<Label>(Window<HuntPanel>(), l => l.Text == "Caza 7 × rata").GetParent();
+        Find<Button>(card, b => b.Text == "Aceptar").EmitSignal(BaseButton.SignalName.Pressed);
+        Frames(1);
+        Assert.True(Find<Button>(Window<HuntPanel>(), b => b.Text == "Cobrar").Disabled);
+        for (int i = 0; i < 7; i++) Me.HuntKill("rat"); // what each rat's death does
+        Frames(1);
+        Assert.Equal("¡Cacería completada! Ábrela para cobrar la recompensa.", _log.Last());
+        Assert.Contains("¡Completada!", Screen());
+        Run("press Cobrar");
+        Assert.Contains("Cacería cumplida: 30 de oro, 1 poción, 60 de experiencia y 1 puntos de caza.", _log);
+        Assert.Equal((30, 3), (Me.Gold, Me.Potions));
+        Assert.Contains("Puntos de caza: 1 · Cumplidas: 1", Screen());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheBankRefusesAFullChamberAndAFullBag()
+    {
+        PlayAs(hoja => hoja.Bank.Items.AddRange(Enumerable.Repeat("rope", 30)), 2, 0, Enumerable.Repeat("pick", 20).ToArray());
+        Go(137, 941);
+        Run("rclick " + At(new Vector2I(136, 942)), "key ctrl+b");
+        Frames(30);
+        Assert.Contains("Banco del Relé · cámara 30/30", Screen());
+        Click(BagSlots()[0], right: true);
+        Assert.Equal("Tu cámara del banco está llena.", _log.Last());
+        Click(Find<ItemSlot>(Window<BankWindow>()));
+        Assert.Equal("Tu mochila está llena.", _log.Last());
+        Run("press Ingresar");
+        Assert.Equal("No llevas tanto oro.", _log.Last());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheShopRefusesAFullBagAndClosesWhenTheMerchantIsLeft()
+    {
+        Play(2, 100, Enumerable.Repeat("pick", 20).ToArray());
+        Go(132, 917);
+        Say("hola");
+        Frames(60);
+        Say("comerciar");
+        Frames(60);
+        Click(Find<ItemSlot>(Window<TradeWindow>(), x => x.Placeholder == "una cuerda"));
+        Assert.Equal("Tu mochila está llena.", _log.Last());
+        Assert.Equal(100, Me.Gold);
+        Go(140, 930);
+        Frames(2);
+        Assert.False(Window<TradeWindow>().Visible);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void DeathCancelledGoesBackToTheMenu()
+    {
+        Play(2);
+        Me.TakeDamage(Me.Health + 100, null);
+        Frames(2);
+        Run("press Cancelar");
+        Frames(3);
+        Assert.Equal(Scenes.MenuPath, Tree.CurrentScenePath);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void TheSageTakesTheFinishedTalkQuestAndPays()
+    {
+        PlayAs(hoja => hoja.Quests.Active["despertar"] = 0, 2, 0);
+        Go(127, 921);
+        Run("rclick " + At(new Vector2I(126, 920)));
+        Frames(30);
+        Assert.Contains("¡Lo has conseguido! Entrégale la misión para cobrar tu recompensa.", Screen());
+        Run("press Completar");
+        Frames(60);
+        Assert.Contains("Misión cumplida: Despertar.", _log);
+        Assert.Contains("despertar", Me.Quests.Done);
         Assert.Empty(Errors);
     }
 }

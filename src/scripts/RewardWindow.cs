@@ -102,7 +102,7 @@ public partial class RewardWindow : PanelContainer
         Position = new Vector2((vp.X - 236 - Size.X) / 2, vp.Y * 0.18f).Floor();
     }
 
-    public override void _UnhandledInput(InputEvent e)
+    public override void _Input(InputEvent e)
     {
         if (Visible && e is InputEventKey { Pressed: true, Echo: false } k && k.Keycode is Key.Escape or Key.Enter)
         {

@@ -144,7 +144,7 @@ public partial class DeathWindow : PanelContainer
     }
 
     /// Enter accepts while the window is open.
-    public override void _UnhandledKeyInput(InputEvent e)
+    public override void _Input(InputEvent e)
     {
         if (Visible && e is InputEventKey { Pressed: true, Echo: false, Keycode: Key.Enter or Key.KpEnter })
         {
