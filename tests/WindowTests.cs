@@ -110,6 +110,7 @@ public sealed class WindowTests : GameTest, IDisposable
         PlayAs(hoja => { hoja.SetFood("cheese:1"); hoja.Satiety = 600; }, 2, 0, "rusty_blade", "rope", "scale_armor");
         Run("key ctrl+b");
         Assert.Contains("Mochila (3/20)", Screen());
+        Assert.Contains("BagOrb Control4 \"(17)", Screen());
         Click(BagSlots()[0]);
         Assert.Equal("rusty_blade", Me.Inventory[Slot.Weapon]);
         Click(BagSlots()[1]); // the scale armour took the sword's place in the bag
@@ -194,8 +195,10 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Contains("Label Label \"Despertar\"", Screen());
         Run("press Ahora no");
         Assert.False(QuestDialog.Instance.Visible);
+        Go(146, 938); // farther: the click walks up to her first
         Run("rclick " + At(new Vector2I(140, 934)));
-        Frames(30);
+        for (int i = 0; i < 10 && !QuestDialog.Instance.Visible; i++) Frames(30);
+        Assert.True(Me.Tile.DistanceTo(new Vector2I(140, 934)) < 2);
         Run("press Aceptar");
         Frames(60);
         Assert.Contains("Nueva misión: Despertar.", _log);
@@ -253,8 +256,9 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Equal(0, Me.Gold);
         Assert.Contains("Eco está contigo · le quedan 7:59", Screen());
         Assert.NotNull(Helper.Current);
-        Run("press Sígueme");
+        Run("press Curar", "press Sígueme");
         Frames(2);
+        Assert.Contains("Eco, tu ayudante: Estás entero, no te hace falta.", Chat(0));
         Assert.Contains("Eco, tu ayudante: Te sigo.", Chat(0));
         Assert.Empty(Errors);
     }
@@ -353,7 +357,8 @@ public sealed class WindowTests : GameTest, IDisposable
     public void SettingsAreAppliedSavedAndTheGameQuitsSaved()
     {
         Play(2, 7);
-        Run("key ctrl+comma", "press Mostrar los FPS", "press Alta");
+        Run("key ctrl+comma", "press Mostrar los FPS", "press Alta", "press 100 %");
+        Assert.Equal(1f, Tree.Root.ContentScaleFactor);
         Assert.Contains("FPS", Screen().Split("Ajustes")[0]);
         Assert.True(Saved().GetProperty("ShowFps").GetBoolean());
         Assert.Equal(2, Saved().GetProperty("Quality").GetInt32());
@@ -375,6 +380,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Play();
         Run("key ctrl+slash");
         Assert.Contains("Moverte y luchar", Screen());
+        Assert.Contains("Label Label2 \"Mochila · Habilidades\"", Screen());
         Run("press Ver la bienvenida otra vez");
         Assert.Contains("BIENVENIDA · 1 DE 5", Screen());
         Assert.DoesNotContain("Moverte y luchar", Screen());
@@ -541,6 +547,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Run("rclick " + At(new Vector2I(149, 942)));
         Frames(30);
         Assert.Contains("¡Has obtenido Escudo de tablas!", Screen());
+        Assert.Contains("Para ponértelo: abre la mochila (Ctrl+B) y haz clic sobre él.", Screen());
         Run("press Abrir la mochila");
         Frames(2);
         Assert.True(Window<BagPanel>().Visible);

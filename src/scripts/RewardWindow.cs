@@ -58,8 +58,8 @@ public partial class RewardWindow : PanelContainer
             var como = new Label
             {
                 Text = item.Slot == Slot.Weapon
-                    ? "Para empuñarla: abre la mochila (B) y haz clic sobre ella."
-                    : "Para ponértelo: abre la mochila (B) y haz clic sobre él.",
+                    ? "Para empuñarla: abre la mochila (Ctrl+B) y haz clic sobre ella."
+                    : "Para ponértelo: abre la mochila (Ctrl+B) y haz clic sobre él.",
                 AutowrapMode = TextServer.AutowrapMode.WordSmart,
                 HorizontalAlignment = HorizontalAlignment.Center,
             };

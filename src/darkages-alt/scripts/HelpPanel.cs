@@ -40,7 +40,7 @@ public partial class HelpPanel : PanelContainer
         {
             ("F1", "Poción de vida"),
             ("F2 · F5 · F6", "Hechizos (también escribiendo sus palabras)"),
-            ("F3 · F4", "Equipo · Habilidades"),
+            ("F3 · F4", "Mochila · Habilidades"),
         }),
     };
 

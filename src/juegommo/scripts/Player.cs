@@ -798,7 +798,7 @@ public partial class Player : Creature, IQuestHolder
     {
         if (IsDead) return;
         _farTravel = false;
-        _beside = then != null && !World.IsFloor(goal, Floor);
+        _beside = then != null && !World.IsWalkable(goal, Floor);
         if (!PlanPath(goal))
         {
             StopWalking();
