@@ -108,7 +108,7 @@ public sealed class WindowTests : GameTest, IDisposable
     public void TheBagEquipsDrinksEatsDropsAndOnlySellsToAMerchant()
     {
         PlayAs(hoja => { hoja.SetFood("cheese:1"); hoja.Satiety = 600; }, 2, 0, "rusty_blade", "rope", "scale_armor");
-        Run("key ctrl+b");
+        Click(Find<BagOrb>(Tree.CurrentScene.GetNode<Node>("Hud")));
         Assert.Contains("Mochila (3/20)", Screen());
         Assert.Contains("BagOrb Control4 \"(17)", Screen());
         Click(BagSlots()[0]);
@@ -323,6 +323,8 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Equal(new[] { "Rata" }, List());
         Assert.Contains("20 HP · 5 XP · up to 4 gold · armor 0", Screen());
         Assert.Contains("Label Label \"30%\"", Screen());
+        Run("key backspace", "key backspace", "key backspace", "key backspace", "key backspace", "type de chatarra");
+        Assert.Equal(new[] { "Cangrejo de chatarra" }, List());
         Run("type zzz");
         Assert.Empty(List());
         Assert.Empty(Errors);
@@ -334,7 +336,9 @@ public sealed class WindowTests : GameTest, IDisposable
         Play();
         Run("key m");
         Assert.False(Window<MapWindow>().Visible); // the chat line has the keyboard: M is typed
-        Run("enter", "key m");
+        Click(Find<Control>(Tree.CurrentScene.GetNode<Node>("Hud"), c => c.Name == "mapa")); // the micro menu's map button
+        Assert.Contains("Mapa (M)", Screen());
+        Run("enter", "key m", "key m"); // with the chat off, M closes and opens it
         Assert.Contains("Mapa (M)", Screen());
         var map = Window<MapWindow>().FindChildren("*", "", true, false).OfType<Control>().First(c => c.GetType().Name == "Map");
         var me = Me.Tile;

@@ -175,7 +175,7 @@ public partial class Hud : CanvasLayer
                 player.StopWalking();
                 return;
             }
-            if (key.Keycode == Key.Space && _input.Text.Length == 0)
+            if (key.Keycode == Key.Space && _input.Text.Length == 0 && (GetViewport().GuiGetFocusOwner() is not LineEdit field || field == _input))
             {
                 player.SetTarget(NearestMonster(player));
                 GetViewport().SetInputAsHandled();
