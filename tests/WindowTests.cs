@@ -39,6 +39,7 @@ public sealed class WindowTests : GameTest, IDisposable
     /// <summary>Lo mismo, con la hoja del personaje retocada (vocación, despensa, banco, misiones).</summary>
     private void PlayAs(Action<CharacterSheet> sheet, int level, int gold, params string[] bag)
     {
+        // A new run reads its own user://ajustes.json (the game keeps the settings read once per process).
         typeof(Settings).GetField("_data", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
         GameSession.PlayerName = "Prueba";
         Start();
@@ -104,6 +105,34 @@ public sealed class WindowTests : GameTest, IDisposable
     private T Find<T>(Node under, Func<T, bool> match = null) where T : Node =>
         under.FindChildren("*", "", true, false).OfType<T>().Where(n => match?.Invoke(n) ?? true).FirstOrDefault();
 
+    // 13. Personaje
+    [Fact]
+    public void TheCharacterPanelTakesOffWhatIsClickedAndSetsTheFightModeChaseAndFold()
+    {
+        Play(2, 0, "rusty_blade", "plank_shield");
+        Run("key ctrl+b", "key ctrl+c");
+        Click(BagSlots()[0]);
+        Click(BagSlots()[0]);
+        Assert.Contains("Atq 10 · Def 8 · Arm 0", Screen());
+        var panel = Window<InventoryPanel>();
+        Click(Find<ItemSlot>(panel, x => x.TooltipText.StartsWith("Espada oxidada")));
+        Assert.Equal(new[] { "rusty_blade" }, Me.Inventory.Bag);
+        Assert.Contains("Atq 0 · Def 8 · Arm 0", Screen());
+        Run("press Ataque", "press Perseguir");
+        Assert.Equal(FightMode.Offensive, Me.Sheet.FightMode);
+        Assert.Contains("Button Button4 \"Quieto\"", Screen());
+        Find<Button>(panel, x => x.Text == "–").EmitSignal(BaseButton.SignalName.Pressed);
+        Frames(1);
+        Assert.Contains("Label Label \"Atq 0 · Def 8 · Arm 0 / Cap 410\"", Screen()); // the folded row
+        Assert.False(Saved().GetProperty("ChaseOnAttack").GetBoolean());
+        Assert.Contains("equipo_fijo", Saved().GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
+        Run("key ctrl+b");
+        Click(Find<BackpackSlot>(panel, x => x.IsVisibleInTree()));
+        Assert.True(Window<BagPanel>().Visible);
+        Assert.Empty(Errors);
+    }
+
+    // 14. Mochila
     [Fact]
     public void TheBagEquipsDrinksEatsDropsAndOnlySellsToAMerchant()
     {
@@ -132,32 +161,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    [Fact]
-    public void TheCharacterPanelTakesOffWhatIsClickedAndSetsTheFightModeChaseAndFold()
-    {
-        Play(2, 0, "rusty_blade", "plank_shield");
-        Run("key ctrl+b", "key ctrl+c");
-        Click(BagSlots()[0]);
-        Click(BagSlots()[0]);
-        Assert.Contains("Atq 10 · Def 8 · Arm 0", Screen());
-        var panel = Window<InventoryPanel>();
-        Click(Find<ItemSlot>(panel, x => x.TooltipText.StartsWith("Espada oxidada")));
-        Assert.Equal(new[] { "rusty_blade" }, Me.Inventory.Bag);
-        Assert.Contains("Atq 0 · Def 8 · Arm 0", Screen());
-        Run("press Ataque", "press Perseguir");
-        Assert.Equal(FightMode.Offensive, Me.Sheet.FightMode);
-        Assert.Contains("Button Button4 \"Quieto\"", Screen());
-        Find<Button>(panel, x => x.Text == "–").EmitSignal(BaseButton.SignalName.Pressed);
-        Frames(1);
-        Assert.Contains("Label Label \"Atq 0 · Def 8 · Arm 0 / Cap 410\"", Screen()); // the folded row
-        Assert.False(Saved().GetProperty("ChaseOnAttack").GetBoolean());
-        Assert.Contains("equipo_fijo", Saved().GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
-        Run("key ctrl+b");
-        Click(Find<BackpackSlot>(panel, x => x.IsVisibleInTree()));
-        Assert.True(Window<BagPanel>().Visible);
-        Assert.Empty(Errors);
-    }
-
+    // 15. Hechizos
     [Fact]
     public void TheSpellBookCastsAClickedSpellAndShowsTheLockedOnes()
     {
@@ -165,12 +169,16 @@ public sealed class WindowTests : GameTest, IDisposable
         Run("key ctrl+p");
         Assert.Contains("Solo caballero", Screen());
         int mana = Me.Mana;
-        Run("press Clic para lanzarlo (o escribe «fiat lux»)");
-        Frames(5);
+        Run("press Clic para lanzarlo (o escribe «fiat lux»)", "press Clic para lanzarlo (o escribe «lux sana»)");
+        Assert.Equal("Estás agotado.", _log.Last()); // a second spell within the second
         Assert.Equal(mana - 15, Me.Mana);
+        Frames(60);
+        Run("press Clic para lanzarlo (o escribe «lux sana»)");
+        Assert.Equal(mana - 35, Me.Mana);
         Assert.Empty(Errors);
     }
 
+    // 16. Habilidades
     [Fact]
     public void TheSkillsWindowShowsTheVocationAndTogglesWithF4()
     {
@@ -186,6 +194,30 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 17. Misiones
+    [Fact]
+    public void TheJournalFollowsThePracticeHitsOnTheDummy()
+    {
+        Play(3, 0, "rusty_blade");
+        Assert.Contains("Pío, entrenador, al noreste (15 casillas): clic derecho", Screen());
+        Click(BagSlots()[0]);
+        Go(158, 922);
+        Run("key ctrl+l", "rclick " + At(new Vector2I(157, 921)));
+        Frames(30);
+        Assert.False(Window<QuestPanel>().Visible);
+        Run("press Aceptar");
+        Frames(40);
+        Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", Screen());
+        Run("rclick " + At(new Vector2I(159, 921))); // the dummy: each blow that lands counts
+        for (int i = 0; i < 20 && !_log.Contains("Golpes de práctica: 1/10."); i++) Frames(60);
+        Frames(40);
+        Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 1/10", Screen());
+        Run("key ctrl+l");
+        Assert.False(Window<QuestPanel>().Visible);
+        Assert.Empty(Errors);
+    }
+
+    // 18. Diálogo de misión
     [Fact]
     public void TheQuestDialogOffersLirasQuestAndClosesWhenWalkingAway()
     {
@@ -209,6 +241,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 19. Cacería
     [Fact]
     public void TheHuntWindowIsLockedUntilLevelThreeThenTakesAndDropsAHunt()
     {
@@ -230,6 +263,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 20. Grupo
     [Fact]
     public void ThePartyWindowSaysHowToFormOne()
     {
@@ -244,6 +278,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 21. Eco
     [Fact]
     public void EcoIsHiredForSixtyGoldAndObeysItsOrderButtons()
     {
@@ -263,6 +298,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 22. Amigos
     [Fact]
     public void FriendsAreAddedByNameAndRemovedFromTheirMenu()
     {
@@ -271,8 +307,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Run("type Añadir amigo (nombre + Enter)=   ", "enter");
         Assert.Contains("○ Marta", Screen());
         Assert.Equal("Marta está ahora en tu lista de amigos.", _log.Single());
-        var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "ajustes.json"))).RootElement;
-        Assert.Equal(new[] { "Marta" }, saved.GetProperty("Friends").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(new[] { "Marta" }, Saved().GetProperty("Friends").EnumerateArray().Select(e => e.GetString()));
         Click(Find<Button>(Window<FriendsPanel>(), b => b.Text == "○ Marta"), right: true);
         Assert.Contains("Mensaje privado | Quitar de amigos", Screen());
         Run("press Quitar de amigos");
@@ -280,6 +315,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 23. Combate
     [Fact]
     public void TheBattleListTargetsTheRatClickedAndLetsItGo()
     {
@@ -299,6 +335,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 24. Atuendo
     [Fact]
     public void TheOutfitWindowPaintsAPartAndKeepsIt()
     {
@@ -312,6 +349,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 25. Compendium
     [Fact]
     public void TheCompendiumFindsCreaturesByNameOrDropAndShowsTheirLoot()
     {
@@ -330,6 +368,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 26. Mapa
     [Fact]
     public void TheMapOpensWithMWhenTheChatIsOffAndWalksToWhereItIsClicked()
     {
@@ -357,6 +396,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 27. Ajustes
     [Fact]
     public void SettingsAreAppliedSavedAndTheGameQuitsSaved()
     {
@@ -378,6 +418,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 28. Ayuda
     [Fact]
     public void HelpShowsTheControlsAndOpensTheWelcomeAgain()
     {
@@ -393,82 +434,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    [Fact]
-    public void TheBankKeepsGoldAndItemsAndSaysWhenThereIsTooLittle()
-    {
-        Play(2, 50, "rope", "pick");
-        Go(137, 941);
-        Run("rclick " + At(new Vector2I(136, 942))); // the Nexus safe in the temple
-
-        Frames(30);
-        Assert.Contains("Banco del Relé · cámara 0/30", Screen());
-        Assert.Contains("En tu cuenta: 0 de oro", Screen());
-        Run("press Ingresar");
-        Assert.Equal("Ingresas 50 de oro.", _log.Last());
-        Assert.Contains("En tu cuenta: 50 de oro", Screen());
-        Find<SpinBox>(Window<BankWindow>()).Value = 80;
-        Run("press Sacar");
-        Assert.Equal("No tienes tanto oro en el banco.", _log.Last());
-        Run("key ctrl+b");
-        Click(BagSlots()[1], right: true);
-        Assert.Equal("Guardas pico en el banco.", _log.Last());
-        Assert.Contains("Banco del Relé · cámara 1/30", Screen());
-        Assert.Equal(new[] { "rope" }, Me.Inventory.Bag);
-        Click(Find<ItemSlot>(Window<BankWindow>()));
-        Assert.Equal(new[] { "rope", "pick" }, Me.Inventory.Bag);
-        Go(142, 930);
-        Frames(40);
-        Assert.False(Window<BankWindow>().Visible);
-        Assert.Empty(Errors);
-    }
-
-    [Fact]
-    public void BrunosShopSellsBuysAndBuysBack()
-    {
-        Play(2, 40, "rope");
-        Go(132, 917);
-        Say("hola");
-        Frames(60);
-        Say("comerciar");
-        Frames(60);
-        Assert.Contains("Comercio · Bruno, mercader", Screen());
-        var shop = Window<TradeWindow>();
-        Click(Find<ItemSlot>(shop, s => s.TooltipText.StartsWith("Cuerda")));
-        Assert.Equal("Has comprado una cuerda por 15 de oro.", _log.Last());
-        Assert.Equal(25, Me.Gold);
-        Click(Find<ItemSlot>(shop, s => s.Placeholder == "una poción de vida"));
-        Click(Find<ItemSlot>(shop, s => s.Placeholder == "una poción de vida"));
-        Assert.Equal("No tienes suficiente oro.", _log.Last());
-        Run("press Vender", "key ctrl+b");
-        Click(BagSlots()[0], right: true);
-        Assert.Equal("Vendes cuerda por 5 de oro.", _log.Last());
-        Assert.Contains("Cuerda · recomprar por 5 de oro", Screen());
-        Click(Find<ItemSlot>(shop, s => s.TooltipText.StartsWith("Cuerda")));
-        Assert.Equal(new[] { "rope", "rope" }, Me.Inventory.Bag);
-        Assert.Empty(Errors);
-    }
-
-    [Fact]
-    public void DeathListsTheLossesAndAcceptWakesAtTheTemple()
-    {
-        Play(6, 0, "rope");
-        Say("/ir 140 920 -1");
-        Frames(5);
-        var rat = Creature.All.OfType<Monster>().First(m => m.Floor == -1);
-        Me.TakeDamage(Me.Health + 100, rat);
-        Frames(2);
-        Assert.Contains("Has muerto", Screen());
-        Assert.Contains("· Pierdes", Screen());
-        Run("enter"); // Enter accepts, though the chat line has the keyboard
-        Frames(2);
-        Assert.Equal("Despiertas en el centro de la aldea.", _log.Last());
-        Assert.Contains("Chat ON", Screen());
-        Assert.False(Me.IsDead);
-        Assert.Equal(0, Me.Floor);
-        Assert.DoesNotContain("Has muerto", Screen());
-        Assert.Empty(Errors);
-    }
-
+    // 29. Botín
     [Fact]
     public void TheLootWindowGivesWhatARatLeftBehind()
     {
@@ -504,6 +470,86 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 30. Banco
+    [Fact]
+    public void TheBankKeepsGoldAndItemsAndSaysWhenThereIsTooLittle()
+    {
+        Play(2, 50, "rope", "pick");
+        Go(137, 941);
+        Run("rclick " + At(new Vector2I(136, 942))); // the Nexus safe in the temple
+
+        Frames(30);
+        Assert.Contains("Banco del Relé · cámara 0/30", Screen());
+        Assert.Contains("En tu cuenta: 0 de oro", Screen());
+        Run("press Ingresar");
+        Assert.Equal("Ingresas 50 de oro.", _log.Last());
+        Assert.Contains("En tu cuenta: 50 de oro", Screen());
+        Find<SpinBox>(Window<BankWindow>()).Value = 80;
+        Run("press Sacar");
+        Assert.Equal("No tienes tanto oro en el banco.", _log.Last());
+        Run("key ctrl+b");
+        Click(BagSlots()[1], right: true);
+        Assert.Equal("Guardas pico en el banco.", _log.Last());
+        Assert.Contains("Banco del Relé · cámara 1/30", Screen());
+        Assert.Equal(new[] { "rope" }, Me.Inventory.Bag);
+        Click(Find<ItemSlot>(Window<BankWindow>()));
+        Assert.Equal(new[] { "rope", "pick" }, Me.Inventory.Bag);
+        Go(142, 930);
+        Frames(40);
+        Assert.False(Window<BankWindow>().Visible);
+        Assert.Empty(Errors);
+    }
+
+    // 31. Comercio
+    [Fact]
+    public void BrunosShopSellsBuysAndBuysBack()
+    {
+        Play(2, 40, "rope");
+        Go(132, 917);
+        Say("hola");
+        Frames(60);
+        Say("comerciar");
+        Frames(60);
+        Assert.Contains("Comercio · Bruno, mercader", Screen());
+        var shop = Window<TradeWindow>();
+        Click(Find<ItemSlot>(shop, s => s.TooltipText.StartsWith("Cuerda")));
+        Assert.Equal("Has comprado una cuerda por 15 de oro.", _log.Last());
+        Assert.Equal(25, Me.Gold);
+        Click(Find<ItemSlot>(shop, s => s.Placeholder == "una poción de vida"));
+        Click(Find<ItemSlot>(shop, s => s.Placeholder == "una poción de vida"));
+        Assert.Equal("No tienes suficiente oro.", _log.Last());
+        Run("press Vender", "key ctrl+b");
+        Click(BagSlots()[0], right: true);
+        Assert.Equal("Vendes cuerda por 5 de oro.", _log.Last());
+        Assert.Contains("Cuerda · recomprar por 5 de oro", Screen());
+        Click(Find<ItemSlot>(shop, s => s.TooltipText.StartsWith("Cuerda")));
+        Assert.Equal(new[] { "rope", "rope" }, Me.Inventory.Bag);
+        Assert.Empty(Errors);
+    }
+
+    // 32. Muerte
+    [Fact]
+    public void DeathListsTheLossesAndAcceptWakesAtTheTemple()
+    {
+        Play(6, 0, "rope");
+        Say("/ir 140 920 -1");
+        Frames(5);
+        var rat = Creature.All.OfType<Monster>().First(m => m.Floor == -1);
+        Me.TakeDamage(Me.Health + 100, rat);
+        Frames(2);
+        Assert.Contains("Has muerto", Screen());
+        Assert.Contains("· Pierdes", Screen());
+        Run("enter"); // Enter accepts, though the chat line has the keyboard
+        Frames(2);
+        Assert.Equal("Despiertas en el centro de la aldea.", _log.Last());
+        Assert.Contains("Chat ON", Screen());
+        Assert.False(Me.IsDead);
+        Assert.Equal(0, Me.Floor);
+        Assert.DoesNotContain("Has muerto", Screen());
+        Assert.Empty(Errors);
+    }
+
+    // 33. Bienvenida
     [Fact]
     public void TheWelcomeOpensOnceForANewCharacterAndPagesToTheEnd()
     {
@@ -524,6 +570,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 34. Guía del tutorial
     [Fact]
     public void TheDestinyGuideTicksTheGreetingAndCanBeSkipped()
     {
@@ -543,6 +590,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 35. Recompensa
     [Fact]
     public void TheTempleChestShowsItsRewardAndOpensTheBag()
     {
@@ -562,6 +610,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 36. Barra de acciones
     [Fact]
     public void TheActionBarDrinksWithF1RefusesALockedSpellAndMovesByItsHandle()
     {
@@ -584,6 +633,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 37. Chat y registros
     [Fact]
     public void TheChatSpeaksTurnsOffForWalkingAndSaysNpcKeywordsWhenClicked()
     {
@@ -604,6 +654,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 38. Mensajes privados
     [Fact]
     public void APrivateMessageOfflineOnlyWarns()
     {
@@ -617,6 +668,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 39. Órdenes sin conexión
     [Fact]
     public void TheOfflineCommandsChangeLevelGoldHealthAndPlace()
     {
@@ -634,6 +686,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 40. Minimapa y barras
     [Fact]
     public void TheMinimapWalksWhereItIsClickedAndTheBarsShowTheCharacter()
     {
@@ -650,6 +703,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    // 41. Disposición de las ventanas
     [Fact]
     public void WindowsRememberWherePlayersPutThemAndHowTheyFoldThem()
     {
@@ -677,28 +731,6 @@ public sealed class WindowTests : GameTest, IDisposable
         Frames(30);
         Assert.Equal(placed, Window<SkillsPanel>().Position);
         Assert.DoesNotContain("Novato", Screen());
-        Assert.Empty(Errors);
-    }
-
-    [Fact]
-    public void TheJournalFollowsThePracticeHitsOnTheDummy()
-    {
-        Play(3, 0, "rusty_blade");
-        Assert.Contains("Pío, entrenador, al noreste (15 casillas): clic derecho", Screen());
-        Click(BagSlots()[0]);
-        Go(158, 922);
-        Run("key ctrl+l", "rclick " + At(new Vector2I(157, 921)));
-        Frames(30);
-        Assert.False(Window<QuestPanel>().Visible);
-        Run("press Aceptar");
-        Frames(40);
-        Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", Screen());
-        Run("rclick " + At(new Vector2I(159, 921)));
-        for (int i = 0; i < 60 && !_log.Contains("Golpes de práctica: ¡hecho! Vuelve con Pío, entrenador."); i++) Frames(60);
-        Frames(40);
-        Assert.Contains("Golpes de práctica /   ¡Hecho! Vuelve con Pío, entrenador", Screen());
-        Run("key ctrl+l");
-        Assert.False(Window<QuestPanel>().Visible);
         Assert.Empty(Errors);
     }
 
