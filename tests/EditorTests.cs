@@ -481,7 +481,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Open(made);
 
         Click(17, 14, "rclick");
-        Assert.Contains("PopupMenu PopupMenu \"sack\"", Screen);
+        Assert.Contains("PopupMenu PopupMenu \"sack | ", Screen);
         Run("press Girar 90°");
         Click(17, 14, "rclick");
         Run("press Más grande (+10 %)");

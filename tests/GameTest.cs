@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using Elderfalls.Shared;
 using Godot;
 using Godot.Host;
+using JuegoMmo;
 
 namespace Elderfalls.Tests;
 
@@ -23,10 +26,17 @@ public abstract class GameTest : IDisposable
         Directory.Delete(ProjectSettings.UserRoot, true);
     }
 
-    /// <summary>Arranca con esos argumentos de usuario y su propia carpeta user://.</summary>
+    /// <summary>Arranca con esos argumentos de usuario y su propia carpeta user://, como un juego recién abierto: lo que el
+    /// juego guarda en estáticos vive lo que el proceso (sesión, servidor, ajustes leídos, grupo), y aquí el proceso es la prueba.</summary>
     protected SceneTree Start(params string[] args)
     {
         ProjectSettings.UserRoot = Directory.CreateTempSubdirectory("elderfalls-user-").FullName;
+        GameSession.Server = GameSession.LastError = GameSession.ServerMap = null;
+        GameSession.Account = GameSession.ReconnectAttempts = 0;
+        GameSession.Password = "";
+        GameSession.PlayerName = "Norvaza";
+        typeof(Settings).GetField("_data", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        PartyInfo.Set(new PartyState([], 0, false, "", [], true));
         return Tree = Program.Start(args);
     }
 

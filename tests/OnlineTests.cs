@@ -36,20 +36,7 @@ public sealed class OnlineTests : GameTest, IDisposable
     {
         _server = new StandInServer(0, _data);
         _server.Start();
-        Fresh();
         GameLog.Posted += Collect;
-    }
-
-    // Lo que el juego guarda en estáticos vive lo que el proceso: cada prueba empieza (y deja el proceso) como un
-    // juego recién abierto, sin servidor, sesión ni ajustes leídos de otra carpeta user://.
-    private static void Fresh()
-    {
-        GameSession.Server = GameSession.LastError = GameSession.ServerMap = null;
-        GameSession.Account = GameSession.ReconnectAttempts = 0;
-        GameSession.Password = "";
-        GameSession.PlayerName = "Norvaza";
-        typeof(Settings).GetField("_data", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
-        PartyInfo.Set(new PartyState([], 0, false, "", [], true));
     }
 
     void IDisposable.Dispose()
@@ -59,7 +46,6 @@ public sealed class OnlineTests : GameTest, IDisposable
         foreach (var peer in _peers) peer.Dispose();
         _server.Dispose();
         Directory.Delete(_data, true);
-        Fresh();
     }
 
     private void Collect(string text, Color _) => _posted.Add(text);

@@ -58,8 +58,8 @@ public partial class RewardWindow : PanelContainer
             var como = new Label
             {
                 Text = item.Slot == Slot.Weapon
-                    ? "Para empuñarla: abre la mochila (B) y haz clic sobre ella."
-                    : "Para ponértelo: abre la mochila (B) y haz clic sobre él.",
+                    ? "Para empuñarla: abre la mochila (Ctrl+B) y haz clic sobre ella."
+                    : "Para ponértelo: abre la mochila (Ctrl+B) y haz clic sobre él.",
                 AutowrapMode = TextServer.AutowrapMode.WordSmart,
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
@@ -102,7 +102,7 @@ public partial class RewardWindow : PanelContainer
         Position = new Vector2((vp.X - 236 - Size.X) / 2, vp.Y * 0.18f).Floor();
     }
 
-    public override void _UnhandledInput(InputEvent e)
+    public override void _Input(InputEvent e)
     {
         if (Visible && e is InputEventKey { Pressed: true, Echo: false } k && k.Keycode is Key.Escape or Key.Enter)
         {

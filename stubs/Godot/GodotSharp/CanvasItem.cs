@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Godot;
 
 public partial class CanvasItem : Node
@@ -27,7 +29,7 @@ public partial class CanvasItem : Node
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled, float width) { }
     public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = default) { }
-    public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = default, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
+    public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = default, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { (_drawn ??= new()).Add(text); } // kept for the host's screen
     public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int size = 1, Color? modulate = default, TextServer.JustificationFlag justificationFlags = (TextServer.JustificationFlag)3, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
     public void DrawStyleBox(StyleBox styleBox, Rect2 rect) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = default, bool transpose = false) { }
@@ -36,7 +38,11 @@ public partial class CanvasItem : Node
     public Transform2D GetGlobalTransformWithCanvas() => Viewport.MakeTransform(1, CanvasPosition);
     public Rect2 GetViewportRect() => new(Vec.V2(0, 0), GetViewport()?.VisibleSize ?? default);
     public void MoveToFront() => GetParent()?.MoveChild(this, -1);
-    public void QueueRedraw() { } // nothing is drawn: _Draw is not called
+    /// <summary>Asks for a draw at the end of the frame: _Draw and the Draw signal run then, if the item is visible (the draw calls paint nothing).</summary>
+    public void QueueRedraw()
+    {
+        lock (Pending) Pending.Add(this);
+    }
     public virtual void _Draw() { }
 
     public new partial class MethodName : Node.MethodName
@@ -55,6 +61,33 @@ public partial class CanvasItem : Node
 
     // ---- engine side ----
 
+    private static readonly HashSet<CanvasItem> Pending = new();
+    private List<string> _drawn;
+
+    /// <summary>The texts of the item's last draw (DrawString), in order: what it shows, for the host.</summary>
+    internal IReadOnlyList<string> DrawnText => _drawn ?? (IReadOnlyList<string>)System.Array.Empty<string>();
+
+    /// <summary>The end of a frame: the items that asked for a draw, and are still visible in the tree, draw.</summary>
+    internal static void DrawPending()
+    {
+        CanvasItem[] items;
+        lock (Pending)
+        {
+            items = [.. Pending];
+            Pending.Clear();
+        }
+        foreach (var item in items)
+            if (IsInstanceValid(item) && item.IsVisibleInTree())
+            {
+                item._drawn?.Clear();
+                Runtime.Guard(item._Draw);
+                Runtime.Guard(() => item.Draw?.Invoke());
+            }
+    }
+
+    /// <summary>An item entering the tree draws, as in the engine.</summary>
+    internal override void EnteredTree() => QueueRedraw();
+
     /// <summary>The position of the item on its canvas (a control's global position).</summary>
     internal virtual Vector2 CanvasPosition => default;
 
@@ -72,6 +105,7 @@ public partial class CanvasItem : Node
     /// <summary>visibility_changed on this item and on the visible canvas items below it whose visibility in tree changed.</summary>
     internal void VisibilityNotified(bool propagate)
     {
+        QueueRedraw();
         VisibilityChangedInternally();
         Runtime.Guard(() => VisibilityChanged?.Invoke());
         if (propagate) PropagateVisibility(this);
