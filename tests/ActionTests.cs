@@ -725,37 +725,6 @@ public sealed class ActionTests : GameTest, IDisposable
 
     private static void Ask(int port, Message request) =>
         AccountClient.RequestAsync($"127.0.0.1:{port}", request).GetAwaiter().GetResult();
-
-    /// <summary>La otra jugadora: habla el protocolo por su propia conexión.</summary>
-    private sealed class Peer : IDisposable
-    {
-        private readonly TcpClient _tcp = new();
-        private readonly StreamWriter _writer;
-        private readonly List<Message> _received = new();
-
-        public Peer(int port)
-        {
-            _tcp.Connect("127.0.0.1", port);
-            var stream = _tcp.GetStream();
-            _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-            var reader = new StreamReader(stream, Encoding.UTF8);
-            new Thread(() =>
-            {
-                try
-                {
-                    while (reader.ReadLine() is { } line)
-                        if (Protocol.Decode(line) is { } m) lock (_received) _received.Add(m);
-                }
-                catch (Exception e) when (e is IOException or ObjectDisposedException) { }
-            }) { IsBackground = true }.Start();
-        }
-
-        public Message[] Received { get { lock (_received) return _received.ToArray(); } }
-
-        public void Send(Message m) => _writer.WriteLine(Protocol.Encode(m));
-
-        public void Dispose() => _tcp.Dispose();
-    }
 }
 
 /// <summary>Las reglas en que se apoyan las acciones: asientos, caminos, esquinas y alcance de un disparo.</summary>

@@ -188,11 +188,11 @@ public sealed class OnlineTests : GameTest, IDisposable
         // He walks north (a click above him); she sees him walk.
         int y = player.Tile.Y;
         Run("click 640 100");
-        bruma.Expect<PlayerState>(s => s.Id == lorcaId && s.Y < y);
+        Expect<PlayerState>(bruma, s => s.Id == lorcaId && s.Y < y);
 
         // They talk.
         Run($"type {Chat}=hola, Bruma", "enter");
-        bruma.Expect<ChatMessage>(m => m.Id == lorcaId && m.Text == "hola, Bruma");
+        Expect<ChatMessage>(bruma, m => m.Id == lorcaId && m.Text == "hola, Bruma");
         bruma.Send(new ChatMessage(0, "hola, Lorca"));
         Until(() => HudLog().Contains("Bruma: hola, Lorca"));
 
@@ -218,7 +218,7 @@ public sealed class OnlineTests : GameTest, IDisposable
         Until(() => Texts().Contains("Bruma te invita a su grupo"));
 
         Run("press Unirse");
-        bruma.Expect<PartyState>(s => s.Members.Length == 2);
+        Expect<PartyState>(bruma, s => s.Members.Length == 2);
         Until(() => PartyInfo.InParty);
         Assert.Contains("Salir del grupo", Texts());
 
@@ -228,10 +228,10 @@ public sealed class OnlineTests : GameTest, IDisposable
         var tabs = Tree.CurrentScene.GetNode<Node>("Hud").FindChildren("*", "TabBar", true, false).Cast<TabBar>().Single();
         tabs.CurrentTab = tabs.Titles.ToList().FindIndex(t => t.StartsWith(Hud.PartyTab)); // a click on the tab (the stand-in's tab bar takes none)
         Run($"type {Chat}=vamos", "enter");
-        bruma.Expect<PartyChat>(c => c.From == "Lorca" && c.Text == "vamos");
+        Expect<PartyChat>(bruma, c => c.From == "Lorca" && c.Text == "vamos");
 
         Run("press Salir del grupo");
-        bruma.Expect<PartyState>(s => s.Members.Length == 0);
+        Expect<PartyState>(bruma, s => s.Members.Length == 0);
         Until(() => !PartyInfo.InParty);
         Assert.Empty(Errors);
     }
@@ -251,7 +251,7 @@ public sealed class OnlineTests : GameTest, IDisposable
         Runtime.OnMainThread(() => row.CallGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true }));
         Pick("Mensaje privado");
         Run($"type {Chat}=¿estás?", "enter");
-        bruma.Expect<PrivateMessage>(m => m.From == "Lorca" && m.Text == "¿estás?");
+        Expect<PrivateMessage>(bruma, m => m.From == "Lorca" && m.Text == "¿estás?");
         bruma.Send(new PrivateMessage("Lorca", "", "aquí estoy"));
         Until(() => HudLog().Contains("Bruma: aquí estoy"));
         Assert.Empty(Errors);
@@ -327,48 +327,13 @@ public sealed class OnlineTests : GameTest, IDisposable
     /// <summary>The second player: in the world through the protocol.</summary>
     private Peer Join(string name)
     {
-        var peer = new Peer(this, _server.Port);
+        var peer = new Peer(_server.Port);
         _peers.Add(peer);
         peer.Send(new Hello(name, 33, Password, Number));
-        peer.Expect<Welcome>(_ => true);
+        Expect<Welcome>(peer, _ => true);
         return peer;
     }
 
-    private sealed class Peer : IDisposable
-    {
-        private readonly OnlineTests _test;
-        private readonly TcpClient _tcp = new() { NoDelay = true };
-        private readonly StreamWriter _writer;
-        private readonly ConcurrentQueue<Message> _inbox = new();
-        private readonly List<Message> _seen = new();
-
-        public Peer(OnlineTests test, int port)
-        {
-            _test = test;
-            _tcp.Connect("127.0.0.1", port);
-            var stream = _tcp.GetStream();
-            _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-            var reader = new StreamReader(stream, Encoding.UTF8);
-            new Thread(() =>
-            {
-                try
-                {
-                    while (reader.ReadLine() is { } line)
-                        if (Protocol.Decode(line) is { } m) _inbox.Enqueue(m);
-                }
-                catch (Exception e) when (e is IOException or ObjectDisposedException) { }
-            }) { IsBackground = true }.Start();
-        }
-
-        public void Send(Message m) => _writer.WriteLine(Protocol.Encode(m));
-
-        /// <summary>Steps the client's frames until this player has received such a message.</summary>
-        public T Expect<T>(Func<T, bool> match) where T : Message => _test.Until(() =>
-        {
-            while (_inbox.TryDequeue(out var m)) _seen.Add(m);
-            return _seen.OfType<T>().FirstOrDefault(match);
-        });
-
-        public void Dispose() => _tcp.Dispose();
-    }
+    /// <summary>Steps the client's frames until that player has received such a message.</summary>
+    private T Expect<T>(Peer peer, Func<T, bool> match) where T : Message => Until(() => peer.Received.OfType<T>().FirstOrDefault(match));
 }

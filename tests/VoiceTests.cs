@@ -39,9 +39,9 @@ public sealed class VoiceTests : GameTest, IDisposable
 
         // El juego habla: V pulsada y un tono de 440 Hz en el micro.
         Hold(true);
-        Until(() => peer.Voice.Length >= 4, mic: 440);
+        Until(() => peer.Received.OfType<VoiceData>().ToArray().Length >= 4, mic: 440);
         Hold(false);
-        var voice = peer.Voice;
+        var voice = peer.Received.OfType<VoiceData>().ToArray();
         Assert.All(voice, v => Assert.Equal(NetClient.Instance.MyId, v.Id));
         var decoder = OpusCodecFactory.CreateDecoder(Rate, 1);
         var heard = voice.SelectMany(v => v.Frames).SelectMany(f =>
@@ -80,8 +80,8 @@ public sealed class VoiceTests : GameTest, IDisposable
         finally { Settings.Current.VoiceOn = true; }
         // Lo que el juego mandó antes llega antes que esta frase: si no hay voz delante, no se mandó.
         NetClient.Instance.SendChat("fin");
-        Until(() => peer.Got.Any(m => m is ChatMessage { Text: "fin" }));
-        Assert.Empty(peer.Voice);
+        Until(() => peer.Received.Any(m => m is ChatMessage { Text: "fin" }));
+        Assert.Empty(peer.Received.OfType<VoiceData>().ToArray());
         Assert.Empty(Errors);
     }
 
@@ -115,7 +115,8 @@ public sealed class VoiceTests : GameTest, IDisposable
         }
         Start($"--server={server}", "--account=1234567", "--name=Lira", "--password=contraseña");
         Until(() => NetClient.Instance is { MyId: > 0 });
-        var peer = new Peer(_server.Port, new Hello("Bruno", 33, "contraseña", 7654321));
+        var peer = new Peer(_server.Port);
+        peer.Send(new Hello("Bruno", 33, "contraseña", 7654321));
         Until(() => Remote() != null);
         Run("enter");                                       // Enter con la línea vacía apaga el chat: el teclado es del juego
         Assert.False(Hud.Typing);
@@ -165,31 +166,5 @@ public sealed class VoiceTests : GameTest, IDisposable
             if (power > best) (best, pitch) = (power, f);
         }
         return pitch;
-    }
-
-    /// <summary>El otro jugador: el protocolo a pelo, una línea por mensaje.</summary>
-    sealed class Peer : IDisposable
-    {
-        readonly TcpClient _tcp = new();
-        readonly StreamWriter _out;
-        public readonly ConcurrentQueue<Message> Got = new();
-        public VoiceData[] Voice => Got.OfType<VoiceData>().ToArray();
-
-        public Peer(int port, Hello hello)
-        {
-            _tcp.Connect("127.0.0.1", port);
-            _out = new StreamWriter(_tcp.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
-            var reader = new StreamReader(_tcp.GetStream(), Encoding.UTF8);
-            new Thread(() =>
-            {
-                try { while (reader.ReadLine() is { } line) if (Protocol.Decode(line) is { } m) Got.Enqueue(m); }
-                catch (IOException) { }
-                catch (ObjectDisposedException) { }
-            }) { IsBackground = true }.Start();
-            Send(hello);
-        }
-
-        public void Send(Message m) => _out.WriteLine(Protocol.Encode(m));
-        public void Dispose() => _tcp.Close();
     }
 }
