@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Elderfalls.Server;
@@ -401,7 +402,11 @@ public sealed class CommandLineTests : GameTest, IDisposable
         Assert.True(Tree.QuitRequested);
         Assert.Contains("LISTA-EXPORT: 0 archivos de Fab en uso", printed);
         Assert.True(File.Exists(Path.Combine(ProjectSettings.UserRoot, "lista.txt")));
-        Assert.True(File.Exists(Path.Combine(copy, "src", "assets", "precompilar", "materiales_lista.tscn")));
+        string scene = File.ReadAllText(Path.Combine(copy, "src", "assets", "precompilar", "materiales_lista.tscn"));
+        Assert.Contains("[node name=\"MaterialesPrecompilados\" type=\"Node\"]", scene);
+        int cards = int.Parse(Regex.Match(printed, @"(\d+) materiales distintos").Groups[1].Value);
+        Assert.Equal(cards, Regex.Matches(scene, @"\[node name=""M\d+"" type=""\w+"" parent=""\.""\]\n(mesh = SubResource\(""\d+""\)\n)?(material|material_override|draw_pass1 = SubResource\(""\d+""\)\nprocess_material) = SubResource").Count);
+        Assert.Contains("shader = ExtResource(", scene); // una tarjeta por material, con él
         Assert.Empty(Errors);
     }
 

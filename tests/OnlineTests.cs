@@ -160,8 +160,12 @@ public sealed class OnlineTests : GameTest, IDisposable
     {
         Start();
         Frames(1);
-        Run("press Información", "press Abrir la web");
+        var (stdout, printed) = (Console.Out, new StringWriter());
+        Console.SetOut(printed);
+        try { Run("press Información", "press Abrir la web"); }
+        finally { Console.SetOut(stdout); }
         Assert.Contains("Elderfalls es un MMO de casillas en 3D", Texts());
+        Assert.Contains("Abriendo en el navegador: https://elderfalls.example", printed.ToString()); // 11
         Run("key escape");
         Assert.DoesNotContain("Abrir la web", Texts());
 

@@ -41,6 +41,10 @@ public static partial class OS
     /// <summary>The game runs from its sources, as in the editor.</summary>
     public static bool HasFeature(string tagName) => tagName == "editor";
 
-    /// <summary>Nothing is opened: the stand-in has no desktop.</summary>
-    public static Error ShellOpen(string uri) => Error.Ok;
+    /// <summary>The stand-in for the system's browser: prints the address it was asked to open (no network).</summary>
+    public static Error ShellOpen(string uri)
+    {
+        Console.Out.WriteLine("Abriendo en el navegador: " + uri);
+        return Error.Ok;
+    }
 }
