@@ -199,6 +199,18 @@ public sealed class CommandLineTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
+    [Fact]
+    public void MenuPageCharactersNamesTheVocationsFromTheCatalogue() // 99; 2 y 5 muestran la misma lista
+    {
+        GameData.Load(Path.Combine(Path.GetTempPath(), "elderfalls-sin-datos")); // como al abrir el juego: nada leído aún
+        Launch(3, "--menupage=personajes");
+
+        var rows = Tree.CurrentScene.FindChildren("*", "Button", true, false).Cast<Button>().Select(b => b.Text).ToList();
+        Assert.Contains("Juan Del Bosque   ·   nivel 12   ·   Caballero", rows);
+        Assert.Contains("Lira Sombra   ·   nivel 3   ·   Novato", rows);
+        Assert.Empty(Errors);
+    }
+
     // ------------------------------------------------------------------ partida ---
 
     [Fact]

@@ -923,9 +923,9 @@ public sealed class EditorTests : GameTest, IDisposable
     public void LeavingAsksFirstIfThereAreChanges()
     {
         byte[] official = File.ReadAllBytes(World.OfficialMapPath);
-        Start();                                                // from the menu: with --editor, the menu opens the editor again
-        Frames(1);
-        Run("press Opciones", "press Editor de mapas", "press Arena");
+        Start("--editor");                                      // the argument opens it once: leaving, the menu stays
+        Frames(3);
+        Run("press Arena");
         Click(Map.StartX, Map.StartY);
         Run("press Salir");
         Assert.Contains("Hay cambios sin guardar. ¿Salir sin guardar?", Screen);

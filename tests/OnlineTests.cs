@@ -141,6 +141,28 @@ public sealed class OnlineTests : GameTest, IDisposable
     }
 
     [Fact]
+    public void ANewAccountGoesToTheHomeServerPickedInTheList()
+    {
+        // The last server only listens; the home server on 7171 answers the probe. Its button, with no account typed yet,
+        // sends nothing: the account made next is made there.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var home = new StandInServer(7171, Path.Combine(_data, "casa"));
+        home.Start();
+        Login(((IPEndPoint)listener.LocalEndpoint).Port);
+        Until(() => Visible<Button>().Any(b => b.Text == "En casa: Servidor de prueba · 0 jugadores"));
+        Run("press En casa: Servidor de prueba · 0 jugadores");
+        Assert.Contains("Escribe tu número de cuenta: de 6 a 10 cifras.", Texts());
+
+        Run("press Crear cuenta", "type 1234567", "enter", $"type {Password}", "enter", $"type {Password}", "enter");
+        Until(() => Texts().Contains("Cuenta 1 234 567 creada. Ahora, tu personaje."));
+        Assert.False(listener.Pending());
+        listener.Stop();
+        Assert.Equal("127.0.0.1:7171", GameSession.Server);
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
     public void TheMenuOptionsAreSavedAndOpenTheEditor()
     {
         Start();
@@ -205,6 +227,25 @@ public sealed class OnlineTests : GameTest, IDisposable
         Assert.Contains("Conexión perdida. Reconectando… (intento 15)", _posted);
         Frames(2);
         Assert.Contains("No se pudo conectar con el servidor", Texts());
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
+    public void LoggingOutInTheProtectionZoneGoesBackToTheMenuAndStaysThere()
+    {
+        // The server answers the logout with LogoutState(0) and closes: the client leaves, and doesn't reconnect.
+        MakeAccount("Lorca");
+        Login(_server.Port);
+        Run($"type {Number}", "enter", $"type {Password}", "enter");
+        Until(() => Texts().Contains("Cuenta 1 234 567"));
+        Run("press Jugar");
+        InGame();
+        Run("key ctrl+comma", "press Desconectar");
+        Until(() => Tree.CurrentScenePath == Scenes.MenuPath);
+        Frames(150); // past the first reconnection's wait
+
+        Assert.Equal(Scenes.MenuPath, Tree.CurrentScenePath);
+        Assert.DoesNotContain(_posted, t => t.StartsWith("Conexión perdida"));
         Assert.Empty(Errors);
     }
 

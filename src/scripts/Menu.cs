@@ -76,10 +76,11 @@ public partial class Menu : Control
 
     public override void _Ready()
     {
-        // Editor de mapas embebido: se abre con --editor o --editorshot=.
+        // Editor de mapas embebido: se abre con --editor o --editorshot=, una vez, al arrancar.
         var boot = OS.GetCmdlineUserArgs();
-        if (Array.IndexOf(boot, "--editor") >= 0 || HasArgPrefix("--editorshot="))
+        if ((Array.IndexOf(boot, "--editor") >= 0 || HasArgPrefix("--editorshot=")) && !GetTree().HasMeta("editor_abierto"))
         {
+            GetTree().SetMeta("editor_abierto", true);
             CallDeferred(MethodName.OpenEditor);
             return;
         }
@@ -99,6 +100,8 @@ public partial class Menu : Control
         SetAnchorsPreset(LayoutPreset.FullRect);
         var paperTheme = UiKit.Theme();
         if (paperTheme != null) Theme = paperTheme;
+        // Los catálogos, como los lee el mundo (los nombres de las vocaciones de tus personajes).
+        GameData.Load(GameData.FindDataDir(GamePaths.Root));
         BuildUi();
 
         // Capturas para revisar el menú.
@@ -931,12 +934,12 @@ public partial class Menu : Control
                     b.TooltipText = address;
                     b.Pressed += () =>
                     {
-                        _server.Text = address;
+                        _server.Text = GameSession.Server = address;
                         Login();
                     };
                     // Si el campo seguía con el valor de fábrica, se pone el de casa.
                     if (_server.Text.Trim() is LocalServer or OfficialServer)
-                        _server.Text = address;
+                        _server.Text = GameSession.Server = address;
                     _lanLabel.Text = "Servidor de casa encontrado: pulsa para entrar.";
                 }
             }

@@ -145,6 +145,7 @@ public partial class NetClient : Node
     {
         if (_leaving) return;                                      // salida voluntaria (botón Salir), no se reconecta
         while (_inbox.TryDequeue(out var m)) Handle(m);            // lo último que dijo el servidor
+        if (_leaving) return;                                      // y si era la salida (LogoutState 0), ya se salió
         // Una caída sorpresa (un corte de red): si ya estábamos dentro del mundo, volvemos a entrar
         // con la misma cuenta.
         if (_lastServerWarning == null
