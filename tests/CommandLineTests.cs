@@ -246,9 +246,9 @@ public sealed class CommandLineTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    /// <summary>Cada guion de DemoRunner.Build hasta su último paso (con --goto= delante los que ocurren en un sitio):
-    /// acaba con sus líneas DEMO (o lo que su último paso hace decir o anotar) y sin excepciones. Queda fuera
-    /// escaleras, que no acaba (su --pingpong se prueba aparte).</summary>
+    /// <summary>Cada guion de DemoRunner.Build hasta su último paso, con lo que el README pone delante (--goto= los que
+    /// ocurren en un sitio, --give= y --spawn= lo que no traen): hace lo que muestra (sus líneas DEMO, o lo que sus pasos
+    /// hacen decir o anotar) y sin excepciones. Queda fuera escaleras, que no acaba (su --pingpong se prueba aparte).</summary>
     [Theory]
     [InlineData("chat", null, 260, "SAY Eira, guardiana: Aquí no hay bosques")]
     [InlineData("bosque", null, 820, "LOG Atacas a lobo.")]
@@ -258,15 +258,15 @@ public sealed class CommandLineTests : GameTest, IDisposable
     [InlineData("tutorial", null, 260, "SAY Eira, guardiana: Elige tu senda")]
     [InlineData("pocion", "--goto=15,24", 210, "SAY Norvaza: Aaaah...")]
     [InlineData("templo", null, 1060, "Fin en (142, 936)")]
-    [InlineData("combate dual", "--goto=157,922", 1380, "PIO entregar:")]
-    [InlineData("restos", null, 480, "LOG Coges 7 monedas de oro.")]
+    [InlineData("combate dual", "--goto=157,922", 2400, "PIO entregar: ¡Eso es pegar!")]
+    [InlineData("restos", "--give=scrap_axe --spawn=rat", 830, "LOG Coges 7 monedas de oro.")]
     [InlineData("caceria", null, 260, "LOG ¡Cacería completada!")]
     [InlineData("misiones", null, 1140, "LOG Misión cumplida: Las ratas del granero.")]
     [InlineData("grupo", null, 140, null)]
     [InlineData("cofre", null, 930, "DEMO tras el portal: (142, 936) planta 0 destino hecho=True")]
     [InlineData("cerrar sesión", null, 140, "LOG Saldrás del juego en 25 s.")]
     [InlineData("edificio", null, 260, "QUAD ruin_spider yaw=0")]
-    [InlineData("barco", null, 1400, "BARCO llegada a (80, 150) planta 0 hogar=cendra")]
+    [InlineData("barco", "--goto=146,933", 1400, "SAY Marco, barquero: ¡Leven anclas! Agárrate fuerte.")]
     [InlineData("orbe", null, 140, null)]
     [InlineData("mapa", null, 140, "MAPA viaje a (298, 118): True")]
     [InlineData("ayudante", "--goto=15,24", 540, "AYUDANTE objetivo=")]
@@ -274,17 +274,17 @@ public sealed class CommandLineTests : GameTest, IDisposable
     [InlineData("banco", "--goto=137,942", 260, "LOG Ingresas 200 de oro.")]
     [InlineData("farola", null, 140, "FAROLA (337,144) encendida=False")]
     [InlineData("fichas", null, 140, null)]
-    [InlineData("equipo", null, 800, "DEMO tras disparar: experiencia")]
+    [InlineData("equipo", "--give=apprentice_wand", 800, "DEMO arma apprentice_wand contra rata")]
     [InlineData("choza", null, 200, "SAY Norvaza: ¡Hola desde la otra ventana!")]
     [InlineData("casa privada", null, 260, "DEMO tejados en el mapa 0, dibujados 0")]
     [InlineData("palanca", "--goto=148,917,-1", 140, "DEMO palanca palanca_alcantarillas después: Pave/None activada=True")]
-    [InlineData("comer", null, 290, "DEMO pozo furn_well en 130,912: vida 75 → 85")]
+    [InlineData("misiones,comer", null, 1360, "LOG Comes pan.")]
     [InlineData("menu", null, 380, null)]
     [InlineData("empujar", null, 360, "DEMO Oveja: de")]
     [InlineData("andar", null, 860, "DEMO final: cliente")]
     public void DemoRunsToItsEnd(string name, string place, int frames, string last)
     {
-        string printed = Launch(frames, place == null ? ["--demo=" + name] : [place, "--demo=" + name]);
+        string printed = Launch(frames, [.. place?.Split(' ') ?? [], "--demo=" + name]);
 
         Assert.Equal(Scenes.MainPath, Tree.CurrentScenePath);
         if (last != null) Assert.Contains(last, printed);
@@ -296,6 +296,8 @@ public sealed class CommandLineTests : GameTest, IDisposable
             case "fichas": Assert.Contains("Filo de plasma", Tree.Root.FindChildren("*", "Label", true, false).Cast<Label>().Select(l => l.Text)); break;
             case "menu": Assert.True(Find<SettingsPanel>().IsVisibleInTree()); break;
             case "templo": Assert.True(Tree.QuitRequested); break;
+            case "restos": Assert.Contains("DEMO restos rat:", printed); Assert.Contains("DEMO objeto en el suelo: scrap_axe", printed); break;
+            case "barco": Assert.Contains("LOG Ahora eres caballero.", printed); Assert.Contains("BARCO llegada a (80, 150) planta 0 hogar=cendra", printed); break;
         }
         Assert.DoesNotContain("ERROR", printed);
         Assert.Empty(Errors);

@@ -271,15 +271,17 @@ public partial class DemoRunner : Node
                     Then(3.0, QuitAtEnd);
                     break;
                 case "combate dual":
+                    // La misión de Pío, aceptada antes de entrenar: cuentan todos los golpes (uno cada 2 s, alguno en
+                    // blanco), y se entrega con los diez dados.
                     Then(1.0, GreetFighter);
                     Then(1.5, AskFight);
+                    Then(0.5, AcceptPioQuest);
                     Then(1.5, AddSecondAxe);
                     Then(0, RefreshInventory);
                     Then(1.0, TargetNearestOnFloor);
                     Then(3.0, TargetNearest);
                     Then(5.0, LogTraining);
-                    Then(0.5, AcceptPioQuest);
-                    Then(8.0, TurnInPioQuest);
+                    Then(26.0, TurnInPioQuest);
                     break;
                 case "restos":
                     Then(1.0, OpenCorpse);
@@ -331,20 +333,24 @@ public partial class DemoRunner : Node
                     Then(0.5, SpawnAnimals);
                     break;
                 case "barco":
-                    Then(1.0, TakeShip);
-                    Then(2.0, GainLevels);
+                    // Junto al Oráculo (--goto=): nivel 8 y la vocación; el oro del pasaje, del mercader; el barquero
+                    // lleva a Cendra, la capitana de vuelta a Alba, y el barco de prueba otra vez a Cendra.
+                    Then(1.0, GainLevels);
                     Then(1.0, GreetGuide);
                     Then(1.5, AskVocation);
                     Then(1.5, ChooseKnight);
                     Then(1.5, ConfirmVocation);
                     Then(1.5, ChatFerroAgain);
+                    Then(1.0, GoToMerchant);
                     Then(2.0, GoToLakeIsland);
                     Then(1.0, GreetFerryman);
                     Then(1.5, AskTravel);
                     Then(1.5, ConfirmTravel);
                     Then(2.0, BoostKnight);
+                    Then(1.0, GreetFerryman);
                     Then(1.0, AskTravelAgain);
                     Then(1.5, ConfirmTravelAgain);
+                    Then(2.0, TakeShip);
                     break;
                 case "orbe":
                     Then(1.0, ToggleOrb);
