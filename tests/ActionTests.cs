@@ -55,7 +55,8 @@ public sealed class ActionTests : GameTest, IDisposable
         Frames(1);
         Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
         Until(() => P != null && P.Floor == floor && P.Tile == new Vector2I(x, y) && P.Inventory.Bag.Count == give.Length);
-        Run("press Cerrar"); // la bienvenida
+        Until(() => Godot.Host.Commands.Screen(Tree).Contains("BIENVENIDA"));
+        Run("press Cerrar"); // la bienvenida, que se abre al poco y tapa el centro
         _log.Clear();
     }
 
@@ -105,20 +106,6 @@ public sealed class ActionTests : GameTest, IDisposable
         Frames(1);
         Input.ParseInputEvent(new InputEventMouseMotion { Position = b, GlobalPosition = b, ButtonMask = MouseButtonMask.Left });
         Input.ParseInputEvent(new InputEventMouseButton { Position = b, GlobalPosition = b, ButtonIndex = MouseButton.Left });
-        Frames(1);
-    }
-
-    /// <summary>Un clic en una casilla de ventana: los contenedores del sustituto no colocan a sus hijos, así que el
-    /// clic se entrega a la casilla misma.</summary>
-    private void Tap(Control slot, bool right = false)
-    {
-        var button = right ? MouseButton.Right : MouseButton.Left;
-        var at = slot.GlobalPosition + slot.Size / 2;
-        Runtime.OnMainThread(() =>
-        {
-            slot._GuiInput(new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = slot.Size / 2, GlobalPosition = at });
-            slot._GuiInput(new InputEventMouseButton { ButtonIndex = button, Position = slot.Size / 2, GlobalPosition = at });
-        });
         Frames(1);
     }
 
@@ -201,7 +188,7 @@ public sealed class ActionTests : GameTest, IDisposable
     public void AMeleeFightKillsARatForExperienceAndLeavesItsCorpse()
     {
         Play(141, 920, -1, "rusty_blade");
-        Tap(BagSlot(0)); // equipar
+        Click(BagSlot(0)); // equipar
         Monster rat = Nearest<Monster>(m => m.Kind == "rat");
         Vector2I fell = rat.Tile;
 
@@ -218,7 +205,7 @@ public sealed class ActionTests : GameTest, IDisposable
     public void AWandHitsFromAfarOnlyWithinItsRange()
     {
         Play(164, 921, 0, "apprentice_wand"); // el muñeco, a cinco casillas: la varita llega a cuatro
-        Tap(BagSlot(0));
+        Click(BagSlot(0));
         Monster dummy = Nearest<Monster>(m => m.Dummy);
         Settings.Current.ChaseOnAttack = false;
         try
@@ -318,11 +305,11 @@ public sealed class ActionTests : GameTest, IDisposable
     public void SellingNeedsAMerchantAndWhatIsSoldIsBoughtBack()
     {
         Play(138, 920, 0, "pick");
-        Tap(BagSlot(0), right: true);
+        Click(BagSlot(0), right: true);
         Assert.Contains("Aquí no hay nadie que te lo compre. Busca a un mercader.", _log);
 
         Run("type /ir 133 917", "enter");
-        Tap(BagSlot(0), right: true);
+        Click(BagSlot(0), right: true);
         Assert.Empty(P.Inventory.Bag);
         Assert.Equal(15, P.Gold);
 
@@ -330,7 +317,7 @@ public sealed class ActionTests : GameTest, IDisposable
         Seconds(0.7);
         Say("comerciar");
         Run("press Vender");
-        Tap(All<ItemSlot>(TradeWindow.Instance).Single());
+        Click(All<ItemSlot>(TradeWindow.Instance).Single());
 
         Assert.Equal(new[] { "pick" }, P.Inventory.Bag);
         Assert.Equal(0, P.Gold);
@@ -343,14 +330,15 @@ public sealed class ActionTests : GameTest, IDisposable
     {
         Play(142, 936, 0, "scrap_axe", "rusty_blade");
 
-        Tap(BagSlot(0));
+        Click(BagSlot(0));
         Assert.Contains("Necesitas nivel 2 para usarlo.", _log);
-        Tap(BagSlot(1));
+        Click(BagSlot(1));
         Assert.Equal("rusty_blade", P.Inventory[Slot.Weapon]);
         Assert.Equal(new[] { "scrap_axe" }, P.Inventory.Bag);
 
         Run("key ctrl+c"); // la ventana del personaje
-        Tap(All<ItemSlot>(All<InventoryPanel>(Tree.Root).Single()).First(s => s.Placeholder == Items.SlotName(Slot.Weapon)));
+        Frames(10);
+        Click(All<ItemSlot>(All<InventoryPanel>(Tree.Root).Single()).First(s => s.Placeholder == Items.SlotName(Slot.Weapon)));
         Assert.Null(P.Inventory[Slot.Weapon]);
         Assert.Equal(new[] { "scrap_axe", "rusty_blade" }, P.Inventory.Bag);
         Assert.Empty(Errors);
@@ -492,10 +480,10 @@ public sealed class ActionTests : GameTest, IDisposable
         Run("key ctrl+b");
         StackSlot cheese = All<StackSlot>(All<BagPanel>(Tree.Root).Single()).Single(s => s.FoodId == "cheese");
 
-        Tap(cheese);
+        Click(cheese);
         Assert.Contains("Estás lleno.", _log);
         P.Sheet.Satiety = 0;
-        Tap(cheese);
+        Click(cheese);
         Assert.Contains("Comes queso.", _log);
         Assert.Equal(1, P.Sheet.Food["cheese"]);
         Assert.InRange(P.Sheet.Satiety, 119, 120);
@@ -690,6 +678,8 @@ public sealed class ActionTests : GameTest, IDisposable
             Run("press Unirse");
             Online(() => PartyInfo.InParty && Creature.All.Any(c => c.DisplayName == "Bruma" && c.Tile != P.Tile));
 
+            Online(() => Screen().Contains("BIENVENIDA"));
+            Run("press Cerrar"); // la bienvenida tapa el centro
             Creature her = Creature.All.First(c => c.DisplayName == "Bruma");
             Press(Window(her), MouseButton.Right, alt: true);
             int id = NetClient.Instance.IdOf(her);

@@ -33,7 +33,7 @@ public sealed class StartTests : GameTest
         Assert.Subset(built, new HashSet<string> { "InventoryPanel", "BagPanel", "SkillsPanel", "QuestPanel", "SpellsPanel", "FriendsPanel",
             "PartyPanel", "HuntPanel", "BankWindow", "OutfitWindow", "CompendiumWindow", "HelperPanel", "MapWindow", "SettingsPanel" });
 
-        Run("click 640 100"); // above the player, in the middle of the window: a walk straight north
+        Run("click 640 220"); // above the player, in the middle of the window (below the tutorial guide): a walk straight north
         Assert.Equal(player.Tile.X, player.WalkGoal?.X);
         Assert.True(player.WalkGoal?.Y < player.Tile.Y);
         Assert.Empty(Errors);

@@ -53,19 +53,6 @@ public sealed class WindowTests : GameTest, IDisposable
         _log.Clear();
     }
 
-    /// <summary>Un clic (izquierdo o derecho) sobre un control dibujado a mano, como un test de Godot: su gui_input al pulsar y al soltar.</summary>
-    private void Click(Control control, bool right = false)
-    {
-        var at = control.GlobalPosition + Vector2.One;
-        foreach (bool pressed in new[] { true, false })
-        {
-            var e = new InputEventMouseButton { Position = Vector2.One, GlobalPosition = at, Pressed = pressed, ButtonIndex = right ? MouseButton.Right : MouseButton.Left };
-            control.EmitSignal("gui_input", e);
-            control._GuiInput(e);
-        }
-        Frames(1);
-    }
-
     private JsonElement Saved() => JsonDocument.Parse(File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "ajustes.json"))).RootElement;
 
     private List<ItemSlot> BagSlots() => Window<BagPanel>().FindChildren("*", "", true, false).OfType<ItemSlot>().ToList();
@@ -109,6 +96,7 @@ public sealed class WindowTests : GameTest, IDisposable
     {
         Play(2, 0, "rusty_blade", "plank_shield");
         Run("key ctrl+b", "key ctrl+c");
+        Frames(10); // the windows take their place
         Click(BagSlots()[0]);
         Click(BagSlots()[0]);
         Assert.Contains("Atq 10 · Def 8 · Arm 0", Screen());
@@ -119,8 +107,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Run("press Ataque", "press Perseguir");
         Assert.Equal(FightMode.Offensive, Me.Sheet.FightMode);
         Assert.Contains("Button Button4 \"Quieto\"", Screen());
-        Find<Button>(panel, x => x.Text == "–").EmitSignal(BaseButton.SignalName.Pressed);
-        Frames(1);
+        Click(Find<Button>(panel, x => x.Text == "–"));
         Assert.Contains("Label Label \"Atq 0 · Def 8 · Arm 0 / Cap 410\"", Screen()); // the folded row
         Assert.False(Saved().GetProperty("ChaseOnAttack").GetBoolean());
         Assert.Contains("equipo_fijo", Saved().GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
@@ -136,6 +123,7 @@ public sealed class WindowTests : GameTest, IDisposable
     {
         PlayAs(hoja => { hoja.SetFood("cheese:1"); hoja.Satiety = 600; }, 2, 0, "rusty_blade", "rope", "scale_armor");
         Click(Find<BagOrb>(Tree.CurrentScene.GetNode<Node>("Hud")));
+        Frames(10);
         Assert.Contains("Mochila (3/20)", Screen());
         Assert.Contains("BagOrb Control4 \"(17)", Screen());
         Click(BagSlots()[0]);
@@ -151,7 +139,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Equal("Comes queso.", _log.Last());
         Assert.Contains("Mochila (2/20)", Screen());
         var beside = Me.Tile + new Vector2I(1, 0);
-        Find<Control>(Tree.CurrentScene.GetNode<Node>("Hud"), c => c.GetType().Name == "DropCatcher")._DropData(ScreenOf(beside), "bag:0");
+        Drag(BagSlots()[0], ScreenOf(beside));
         Assert.Equal(new[] { "scale_armor" }, Me.Inventory.Bag);
         Assert.Contains("Mochila (1/20)", Screen());
         Run("rclick " + At(beside));
@@ -198,6 +186,8 @@ public sealed class WindowTests : GameTest, IDisposable
     {
         Play(3, 0, "rusty_blade");
         Assert.Contains("Pío, entrenador, al noreste (15 casillas): clic derecho", Screen());
+        Run("key ctrl+b");
+        Frames(10);
         Click(BagSlots()[0]);
         Go(158, 922);
         Run("key ctrl+l", "rclick " + At(new Vector2I(157, 921)));
@@ -205,8 +195,8 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.False(Window<QuestPanel>().Visible);
         Run("press Aceptar");
         Frames(40);
-        Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", Screen());
-        Run("rclick " + At(new Vector2I(159, 921))); // the dummy: each blow that lands counts
+Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", Screen());
+        Run("press Cerrar", "rclick " + At(new Vector2I(159, 921))); // the dialog covers the dummy; each blow that lands counts
         for (int i = 0; i < 20 && !_log.Contains("Golpes de práctica: 1/10."); i++) Frames(60);
         Frames(40);
         Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 1/10", Screen());
@@ -340,8 +330,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Play();
         var output = Run("key ctrl+t", "press Cabeza", "press Ciudadano");
         Assert.Contains("El botón «Ciudadano» está desactivado.", output);
-        Find<GridContainer>(Window<OutfitWindow>()).GetChild(5).EmitSignal(BaseButton.SignalName.Pressed);
-        Frames(1);
+        Click((Control)Find<GridContainer>(Window<OutfitWindow>()).GetChild(5));
         Assert.Equal(5, Look.Unpack(Me.Sheet.Outfit)[0]);
         Assert.Equal(Me.Sheet.Outfit, Saved().GetProperty("Outfit").GetInt32());
         Assert.Empty(Errors);
@@ -379,9 +368,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Contains("Mapa (M)", Screen());
         var map = Window<MapWindow>().FindChildren("*", "", true, false).OfType<Control>().First(c => c.GetType().Name == "Map");
         var me = Me.Tile;
-        var at = map.Size / 2 + new Vector2(0, -6) * 3; // six tiles north, at the map's first zoom (3 px a tile)
-        foreach (bool pressed in new[] { true, false })
-            map._GuiInput(new InputEventMouseButton { Position = at, GlobalPosition = map.GlobalPosition + at, Pressed = pressed, ButtonIndex = MouseButton.Left });
+        ClickAt(Centre(map) + new Vector2(0, -21)); // six tiles north, at the map's first zoom (the island fills it: 3.5 px a tile)
         Assert.Equal("Vas andando hacia allí. Mira bien por dónde pasas.", _log.Last());
         Assert.Equal(new Vector2I(me.X, me.Y - 6), Me.WalkGoal);
         Run("press ?");
@@ -405,7 +392,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.True(Saved().GetProperty("ShowFps").GetBoolean());
         Assert.Equal(2, Saved().GetProperty("Quality").GetInt32());
         var music = Find<HSlider>(Find<Label>(Tree.CurrentScene.GetNode<Node>("Hud"), l => l.Text == "Música").GetParent());
-        music.Value = 25; // dragged to a quarter
+        ClickAt(music.GetGlobalRect().Position + music.Size * new Vector2(0.25f, 0.5f)); // a click at a quarter of its length
         Assert.Equal(0.25, Saved().GetProperty("MusicVolume").GetDouble(), 3);
         Assert.Contains("Label Label2 \"25 %\"", Screen());
         Run("key escape");
@@ -437,6 +424,8 @@ public sealed class WindowTests : GameTest, IDisposable
     public void TheLootWindowGivesWhatARatLeftBehind()
     {
         Play(6, 0, "rusty_blade");
+        Run("key ctrl+b");
+        Frames(10);
         Click(BagSlots()[0]);
         Run("key ctrl+comma", "press Recoger el oro de los monstruos automáticamente", "key escape");
         Say("/ir 140 920 -1");
@@ -482,10 +471,11 @@ public sealed class WindowTests : GameTest, IDisposable
         Run("press Ingresar");
         Assert.Equal("Ingresas 50 de oro.", _log.Last());
         Assert.Contains("En tu cuenta: 50 de oro", Screen());
-        Find<SpinBox>(Window<BankWindow>()).Value = 80;
-        Run("press Sacar");
+        Click(Find<SpinBox>(Window<BankWindow>()));
+        Run("key backspace", "type 80", "enter", "press Sacar");
         Assert.Equal("No tienes tanto oro en el banco.", _log.Last());
         Run("key ctrl+b");
+        Frames(10);
         Click(BagSlots()[1], right: true);
         Assert.Equal("Guardas pico en el banco.", _log.Last());
         Assert.Contains("Banco del Relé · cámara 1/30", Screen());
@@ -517,6 +507,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Click(Find<ItemSlot>(shop, s => s.Placeholder == "una poción de vida"));
         Assert.Equal("No tienes suficiente oro.", _log.Last());
         Run("press Vender", "key ctrl+b");
+        Frames(10);
         Click(BagSlots()[0], right: true);
         Assert.Equal("Vendes cuerda por 5 de oro.", _log.Last());
         Assert.Contains("Cuerda · recomprar por 5 de oro", Screen());
@@ -621,12 +612,10 @@ public sealed class WindowTests : GameTest, IDisposable
         var handle = (Control)Window<ActionBar>().GetChild(0);
         Click(handle);
         Assert.False(Saved().GetProperty("ActionBarLocked").GetBoolean());
-        handle._GuiInput(new InputEventMouseButton { Position = new Vector2(8, 40), GlobalPosition = handle.GlobalPosition + new Vector2(8, 40), Pressed = true, ButtonIndex = MouseButton.Left });
-        handle._GuiInput(new InputEventMouseMotion { GlobalPosition = new Vector2(300, 200) });
-        handle._GuiInput(new InputEventMouseButton { GlobalPosition = new Vector2(300, 200), ButtonIndex = MouseButton.Left });
+        Drag(handle, new Vector2(300, 200));
         var at = Saved().GetProperty("FloatingWindows").GetProperty("barra_acciones");
-        Assert.Equal(Window<ActionBar>().Position, new Vector2(at[0].GetInt32(), at[1].GetInt32()));
-        handle._GuiInput(new InputEventMouseButton { Pressed = true, DoubleClick = true, ButtonIndex = MouseButton.Left });
+        Assert.Equal((Vector2I)Window<ActionBar>().Position, new Vector2I(at[0].GetInt32(), at[1].GetInt32())); // kept in whole pixels
+        Click(handle, twice: true);
         Assert.False(Saved().GetProperty("FloatingWindows").TryGetProperty("barra_acciones", out _));
         Assert.Empty(Errors);
     }
@@ -710,24 +699,21 @@ public sealed class WindowTests : GameTest, IDisposable
         Frames(10);
         var skills = Window<SkillsPanel>();
         var title = Find<Label>(skills, l => l.Text == "Habilidades");
-        title.EmitSignal("gui_input", new InputEventMouseButton { Pressed = true, ButtonIndex = MouseButton.Left, GlobalPosition = skills.Position + new Vector2(10, 5) });
-        Run("click 510 250");
+        Drag(title, new Vector2(510, 250));
         var placed = skills.Position;
         var grip = Find<ResizeGrip>(skills);
-        grip._GuiInput(new InputEventMouseButton { Pressed = true, ButtonIndex = MouseButton.Left });
-        grip._GuiInput(new InputEventMouseMotion { Relative = new Vector2(0, 60) });
-        grip._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left });
+        Drag(grip, Centre(grip) + new Vector2(0, 60));
         Assert.True(Saved().GetProperty("WindowHeights").GetProperty("habilidades").GetInt32() >= 60);
-        Find<Button>(skills, b => b.Text == "–").EmitSignal(BaseButton.SignalName.Pressed);
+        Click(Find<Button>(skills, b => b.Text == "–"));
         var saved = Saved();
         Assert.Contains("habilidades", saved.GetProperty("Minimized").EnumerateArray().Select(e => e.GetString()));
         var at = saved.GetProperty("FloatingWindows").GetProperty("habilidades");
-        Assert.Equal(placed, new Vector2(at[0].GetInt32(), at[1].GetInt32()));
+        Assert.Equal((Vector2I)placed, new Vector2I(at[0].GetInt32(), at[1].GetInt32())); // kept in whole pixels
         Run("key ctrl+comma", "press Desconectar");
         Frames(3);
         Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión", "key ctrl+k");
         Frames(30);
-        Assert.Equal(placed, Window<SkillsPanel>().Position);
+        Assert.Equal((Vector2)(Vector2I)placed, Window<SkillsPanel>().Position);
         Assert.DoesNotContain("Novato", Screen());
         Assert.Empty(Errors);
     }
@@ -739,6 +725,7 @@ public sealed class WindowTests : GameTest, IDisposable
     {
         Play(2, 15, Enumerable.Repeat("rope", 19).Append("apprentice_spear").ToArray());
         Run("key ctrl+b", "key ctrl+c");
+        Frames(10);
         Click(BagSlots()[0]);
         Assert.Equal("Eso no se puede equipar.", _log.Last());
         Click(Find<ItemSlot>(Window<InventoryPanel>(), x => x.Placeholder == "Casco"));
@@ -764,8 +751,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Play(3, 0);
         Run("key ctrl+j");
         var card = Find<Label>(Window<HuntPanel>(), l => l.Text == "Caza 7 × rata").GetParent();
-        Find<Button>(card, b => b.Text == "Aceptar").EmitSignal(BaseButton.SignalName.Pressed);
-        Frames(1);
+        Click(Find<Button>(card, b => b.Text == "Aceptar"));
         Assert.True(Find<Button>(Window<HuntPanel>(), b => b.Text == "Cobrar").Disabled);
         for (int i = 0; i < 7; i++) Me.HuntKill("rat"); // what each rat's death does
         Frames(1);

@@ -16,6 +16,7 @@ public partial class CanvasItem : Node
         {
             if (_visible == value) return;
             _visible = value;
+            VisibleSet();
             VisibilityNotified(IsInsideTree() && ParentVisibleInTree());
         }
     }
@@ -116,6 +117,9 @@ public partial class CanvasItem : Node
         foreach (var child in parent.Children.ToArray())
             if (child is CanvasItem item && item._visible && item.IsInsideTree()) item.VisibilityNotified(true);
     }
+
+    /// <summary>Hook for controls: the item itself was shown or hidden (its container sorts again).</summary>
+    internal virtual void VisibleSet() { }
 
     /// <summary>Hook for controls: losing focus when hidden.</summary>
     internal virtual void VisibilityChangedInternally() { }

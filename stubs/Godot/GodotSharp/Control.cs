@@ -1,17 +1,20 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Godot;
 
 public partial class Control : CanvasItem
 {
     private Vector2 _size, _minimumSize, _lastSize;
+    private float _anchorBottom, _anchorLeft, _anchorRight, _anchorTop, _offsetBottom, _offsetLeft, _offsetRight, _offsetTop;
+    private SizeFlags _flagsHorizontal = SizeFlags.Fill, _flagsVertical = SizeFlags.Fill;
     private Dictionary<(string, string), object> _themeOverrides;
 
     public const long NotificationMouseExit = 42;
-    public float AnchorBottom { get; set; }
-    public float AnchorLeft { get; set; }
-    public float AnchorRight { get; set; }
-    public float AnchorTop { get; set; }
+    public float AnchorBottom { get => _anchorBottom; set => SetPlacement(ref _anchorBottom, value); }
+    public float AnchorLeft { get => _anchorLeft; set => SetPlacement(ref _anchorLeft, value); }
+    public float AnchorRight { get => _anchorRight; set => SetPlacement(ref _anchorRight, value); }
+    public float AnchorTop { get => _anchorTop; set => SetPlacement(ref _anchorTop, value); }
     public bool ClipContents { get; set; }
     public Vector2 CustomMinimumSize
     {
@@ -20,7 +23,7 @@ public partial class Control : CanvasItem
         {
             if (value.X == _minimumSize.X && value.Y == _minimumSize.Y) return;
             _minimumSize = value;
-            Runtime.Guard(() => MinimumSizeChanged?.Invoke());
+            UpdateMinimum();
             SizeMaybeChanged();
         }
     }
@@ -34,23 +37,28 @@ public partial class Control : CanvasItem
     public Control.GrowDirection GrowVertical { get; set; }
     public Control.CursorShape MouseDefaultCursorShape { get; set; }
     public Control.MouseFilterEnum MouseFilter { get; set; }
-    public float OffsetBottom { get; set; }
-    public float OffsetLeft { get; set; }
-    public float OffsetRight { get; set; }
-    public float OffsetTop { get; set; }
+    public float OffsetBottom { get => _offsetBottom; set => SetPlacement(ref _offsetBottom, value); }
+    public float OffsetLeft { get => _offsetLeft; set => SetPlacement(ref _offsetLeft, value); }
+    public float OffsetRight { get => _offsetRight; set => SetPlacement(ref _offsetRight, value); }
+    public float OffsetTop { get => _offsetTop; set => SetPlacement(ref _offsetTop, value); }
+    /// <summary>The position in the parent (a container sets it when it sorts its children).</summary>
     public Vector2 Position { get; set; }
-    /// <summary>The size as set, never below the minimum size (there is no layout engine).</summary>
+    /// <summary>The size as set (by the game, the anchors or a container), never below the combined minimum size.</summary>
     public Vector2 Size
     {
-        get => Vec.V2(System.Math.Max(_size.X, _minimumSize.X), System.Math.Max(_size.Y, _minimumSize.Y));
+        get
+        {
+            var minimum = GetCombinedMinimumSize();
+            return Vec.V2(System.Math.Max(_size.X, minimum.X), System.Math.Max(_size.Y, minimum.Y));
+        }
         set
         {
             _size = value;
             SizeMaybeChanged();
         }
     }
-    public Control.SizeFlags SizeFlagsHorizontal { get; set; }
-    public Control.SizeFlags SizeFlagsVertical { get; set; }
+    public Control.SizeFlags SizeFlagsHorizontal { get => _flagsHorizontal; set { _flagsHorizontal = value; ParentSorts(); } }
+    public Control.SizeFlags SizeFlagsVertical { get => _flagsVertical; set { _flagsVertical = value; ParentSorts(); } }
     public Theme Theme { get; set; }
     public string TooltipText { get; set; } = "";
     public event Control.GuiInputEventHandler GuiInput;
@@ -62,7 +70,16 @@ public partial class Control : CanvasItem
     public void AddThemeFontOverride(StringName name, Font font) => SetOverride("font", name, font);
     public void AddThemeFontSizeOverride(StringName name, int fontSize) => SetOverride("font_size", name, fontSize);
     public void AddThemeStyleboxOverride(StringName name, StyleBox stylebox) => SetOverride("stylebox", name, stylebox);
-    public Vector2 GetCombinedMinimumSize() => _minimumSize;
+    /// <summary>The larger of the custom minimum size and the control's own (its text; a container's, from its children).</summary>
+    public Vector2 GetCombinedMinimumSize()
+    {
+        if (!_ownMinimumValid)
+        {
+            _ownMinimumValid = true; // set first: a minimum that reads the size (wrapped text) does not come back here
+            _ownMinimum = OwnMinimumSize();
+        }
+        return Vec.V2(System.Math.Max(_ownMinimum.X, _minimumSize.X), System.Math.Max(_ownMinimum.Y, _minimumSize.Y));
+    }
     public Rect2 GetGlobalRect() => new(GlobalPosition, Size);
     public Rect2 GetRect() => new(Position, Size);
     /// <summary>The control's override, else the item of the nearest theme above it for the type (its engine classes by default).</summary>
@@ -98,7 +115,7 @@ public partial class Control : CanvasItem
         AnchorBottom = new[] { 0, 0, 1, 1, .5f, 0, .5f, 1, .5f, 1, 0, 1, 1, 1, .5f, 1 }[i];
         FitAnchors();
     }
-    public void SetDragPreview(Control control) { } // no drag and drop here
+    public void SetDragPreview(Control control) { } // nothing is drawn: the preview is not kept
     public virtual bool _CanDropData(Vector2 atPosition, Variant data) => default;
     public virtual void _DropData(Vector2 atPosition, Variant data) { }
     public virtual Variant _GetDragData(Vector2 atPosition) => default;
@@ -148,6 +165,8 @@ public partial class Control : CanvasItem
     [System.Flags]
     public enum SizeFlags : long
     {
+        Fill = 1,
+        Expand = 2,
         ExpandFill = 3,
         ShrinkCenter = 4,
         ShrinkEnd = 8
@@ -166,6 +185,9 @@ public partial class Control : CanvasItem
     /// <summary>The value of a theme override ("color", "constant", "font", "font_size", "stylebox"), or null.</summary>
     internal object ThemeOverride(string kind, string name) =>
         _themeOverrides != null && _themeOverrides.TryGetValue((kind, name), out var value) ? value : null;
+
+    /// <summary>A theme constant: the override, else the given default (the engine's default theme's value).</summary>
+    internal int ThemeConstant(string name, int fallback) => ThemeOverride("constant", name) as int? ?? fallback;
 
     internal bool HasPoint(Vector2 point)
     {
@@ -188,6 +210,9 @@ public partial class Control : CanvasItem
     /// <summary>The control's own handling of GUI input (buttons, line edits…).</summary>
     internal virtual void EngineGuiInput(InputEvent @event) { }
 
+    /// <summary>Called when the control gains or loses the keyboard focus.</summary>
+    internal virtual void FocusChanged(bool focused) { }
+
     /// <summary>Called when the size changes (Resized has been raised).</summary>
     internal virtual void SizeChanged() { }
 
@@ -196,23 +221,154 @@ public partial class Control : CanvasItem
         if (IsInsideTree() && !IsVisibleInTree()) GetViewport()?.ControlHidden(this);
     }
 
+    /// <summary>A control shown or hidden changes its container's minimum size and sort.</summary>
+    internal override void VisibleSet()
+    {
+        if (GetParent() is Container parent) parent.UpdateMinimum();
+        if (Visible) QueueLayout();
+    }
+
     internal override void EnteredTree()
     {
         base.EnteredTree();
         FitAnchors();
+        if (GetParent() is Container parent) parent.UpdateMinimum();
+        QueueLayout();
     }
 
-    internal override void ExitingTree() => GetViewport()?.ControlHidden(this);
+    internal override void ExitingTree()
+    {
+        GetViewport()?.ControlHidden(this);
+        if (GetParent() is Container parent) parent.UpdateMinimum();
+    }
+
+    // ---- layout: minimum sizes, containers sorting their children, anchors; done for the queued controls at the end of each frame ----
+
+    private static readonly HashSet<Control> Pending = new();
+    private Vector2 _ownMinimum, _lastMinimum;
+    private bool _ownMinimumValid, _fitPending;
+
+    /// <summary>Font size (the override, else 16) and the plain metrics the stand-in measures text with.</summary>
+    internal int FontSize => ThemeOverride("font_size", "font_size") as int? ?? 16;
+    internal float CharWidth => FontSize / 2f;
+    internal float LineHeight => FontSize + 4;
+
+    /// <summary>The size of a text in the control's font: its longest line, its lines.</summary>
+    internal Vector2 TextSize(string text)
+    {
+        var lines = (text ?? "").Split('\n');
+        int longest = 0;
+        foreach (var line in lines) longest = System.Math.Max(longest, line.Length);
+        return Vec.V2(longest * CharWidth, lines.Length * LineHeight);
+    }
+
+    /// <summary>The height of a text wrapped at a width (by characters), for wrapping labels.</summary>
+    internal float WrappedHeight(string text, float width)
+    {
+        int perLine = width >= CharWidth ? (int)(width / CharWidth) : int.MaxValue, lines = 0;
+        foreach (var line in (text ?? "").Split('\n')) lines += System.Math.Max(1, (line.Length + perLine - 1) / perLine);
+        return lines * LineHeight;
+    }
+
+    /// <summary>The control's own minimum size, without the custom one: none for a plain control.</summary>
+    internal virtual Vector2 OwnMinimumSize() => default;
+
+    /// <summary>The own minimum size may have changed (text, children, theme): it and the containers above it measure again.</summary>
+    internal void UpdateMinimum()
+    {
+        for (var control = this; control != null; control = control.GetParent() as Container)
+        {
+            control._ownMinimumValid = false;
+            control.QueueLayout();
+        }
+    }
+
+    /// <summary>Asks for a layout of the control at the end of the frame (its minimum size, its size, its children's places).</summary>
+    internal void QueueLayout()
+    {
+        lock (Pending) Pending.Add(this);
+    }
 
     /// <summary>
-    /// The one layout the stand-in does: a control at the top of its canvas (not under another control) takes its rect
-    /// from its anchors and offsets over its viewport's visible rect, on each axis where they give it an extent, on
-    /// entering the tree, when its anchors preset is set, and when the window's content scale changes.
+    /// The layout of the queued controls, parents before children, until nothing is queued: at the end of each frame
+    /// and before each mouse event, as the engine sorts its containers before it draws.
+    /// </summary>
+    internal static void FlushLayout()
+    {
+        for (int round = 0; round < 100; round++)
+        {
+            List<Control> batch;
+            lock (Pending)
+            {
+                if (Pending.Count == 0) return;
+                batch = [.. Pending];
+                Pending.Clear();
+            }
+            batch.RemoveAll(c => !IsInstanceValid(c) || !c.IsInsideTree());
+            foreach (var control in batch.OrderBy(c => c.Depth()))
+                if (IsInstanceValid(control) && control.IsInsideTree()) Runtime.Guard(control.Layout);
+        }
+    }
+
+    private int Depth()
+    {
+        int depth = 0;
+        for (var node = GetParent(); node != null; node = node.GetParent()) depth++;
+        return depth;
+    }
+
+    private void Layout()
+    {
+        var minimum = GetCombinedMinimumSize();
+        if (minimum.X != _lastMinimum.X || minimum.Y != _lastMinimum.Y)
+        {
+            _lastMinimum = minimum;
+            Runtime.Guard(() => MinimumSizeChanged?.Invoke());
+        }
+        if (_fitPending)
+        {
+            _fitPending = false;
+            FitAnchors();
+        }
+        SizeMaybeChanged();
+        lock (Pending) Pending.Remove(this);
+        PlaceChildren();
+    }
+
+    /// <summary>Places the child controls: a plain control fits each to its anchors and offsets; containers sort them.</summary>
+    internal virtual void PlaceChildren()
+    {
+        foreach (var child in Children.ToArray())
+            if (child is Control control) control.FitAnchors();
+    }
+
+    /// <summary>A container above sorts its children again (a size flag changed).</summary>
+    private void ParentSorts()
+    {
+        if (GetParent() is Container parent) parent.QueueLayout();
+    }
+
+    private void SetPlacement(ref float field, float value)
+    {
+        if (field == value) return;
+        field = value;
+        _fitPending = true;
+        QueueLayout();
+    }
+
+    /// <summary>
+    /// A control not in a container takes its rect from its anchors and offsets over its parent control's rect (a
+    /// control at the top of its canvas: over its viewport's visible rect), on each axis where they give it an extent:
+    /// on entering the tree, when its anchors or offsets change, when its parent's size changes, and when the window's
+    /// content scale changes.
     /// </summary>
     internal void FitAnchors()
     {
-        if (GetParent() is Control || GetViewport() is not { } viewport) return;
-        var area = viewport.VisibleSize;
+        Vector2 area;
+        if (GetParent() is Container) return;
+        if (GetParent() is Control parent) area = parent.Size;
+        else if (GetViewport() is { } viewport) area = viewport.VisibleSize;
+        else return;
         float left = AnchorLeft * area.X + OffsetLeft, top = AnchorTop * area.Y + OffsetTop;
         float width = AnchorRight * area.X + OffsetRight - left, height = AnchorBottom * area.Y + OffsetBottom - top;
         var position = Position;
@@ -233,9 +389,14 @@ public partial class Control : CanvasItem
         if (size.X == _lastSize.X && size.Y == _lastSize.Y) return;
         _lastSize = size;
         QueueRedraw();
+        QueueLayout();
         Runtime.Guard(() => Resized?.Invoke());
         SizeChanged();
     }
 
-    private void SetOverride(string kind, string name, object value) => (_themeOverrides ??= new())[(kind, name)] = value;
+    private void SetOverride(string kind, string name, object value)
+    {
+        (_themeOverrides ??= new())[(kind, name)] = value;
+        UpdateMinimum();
+    }
 }

@@ -38,6 +38,21 @@ public partial class LineEdit : Control
 
     // ---- engine side ----
 
+    /// <summary>The spin box whose field this is, if any.</summary>
+    internal SpinBox Spin { get; set; }
+
+    /// <summary>All the text is selected (a spin box's on focus): what is typed next replaces it.</summary>
+    internal bool AllSelected { get; set; }
+
+    internal override void FocusChanged(bool focused)
+    {
+        AllSelected = false;
+        Spin?.FieldFocused(focused);
+    }
+
+    /// <summary>Four characters wide and a line high, with 4 px of padding on each side.</summary>
+    internal override Vector2 OwnMinimumSize() => Vec.V2(4 * CharWidth + 8, LineHeight + 8);
+
     /// <summary>
     /// Keys while focused: typed characters (a key's Unicode, without Ctrl/Alt/Meta) go in at the caret, Backspace and
     /// Delete remove, Left/Right/Home/End move the caret, Enter raises TextSubmitted. Handled keys are accepted.
@@ -46,11 +61,18 @@ public partial class LineEdit : Control
     {
         if (@event is not InputEventKey { Pressed: true } key) return;
         _caret = System.Math.Clamp(_caret, 0, _text.Length);
+        if (AllSelected && key.Keycode is Key.Backspace or Key.Delete || AllSelected && key.Unicode >= 32 && !key.CtrlPressed && !key.AltPressed && !key.MetaPressed)
+        {
+            _text = "";
+            _caret = 0;
+        }
+        if (key.Keycode is not (Key.Enter or Key.KpEnter)) AllSelected = false;
         switch (key.Keycode)
         {
             case Key.Enter or Key.KpEnter:
                 string submitted = _text;
                 Runtime.Guard(() => TextSubmitted?.Invoke(submitted));
+                Spin?.Apply();
                 AcceptEvent();
                 return;
             case Key.Backspace:

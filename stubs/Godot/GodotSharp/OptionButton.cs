@@ -24,6 +24,7 @@ public partial class OptionButton : Button
     public void AddItem(string label, int id = -1)
     {
         _items.Add((label ?? "", id == -1 ? _items.Count : id, default));
+        UpdateMinimum();
         if (_selected < 0) Select(_items.Count - 1);
     }
     public void Clear()
@@ -56,6 +57,17 @@ public partial class OptionButton : Button
         if (!Valid(idx)) return;
         Select(idx);
         Runtime.Guard(() => ItemSelected?.Invoke(idx));
+    }
+
+    /// <summary>The longest item when the button fits it (and room for the arrow).</summary>
+    internal override string ShownText
+    {
+        get
+        {
+            string longest = Text;
+            if (FitToLongestItem) foreach (var item in _items) if (item.Text.Length > longest.Length) longest = item.Text;
+            return longest + "  ";
+        }
     }
 
     private bool Valid(int idx) => idx >= 0 && idx < _items.Count;

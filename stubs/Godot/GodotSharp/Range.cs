@@ -58,6 +58,10 @@ public partial class Range : Control
         value = System.Math.Max(_min, System.Math.Min(value, _max));
         if (value == _value) return false;
         _value = value;
+        ValueSet();
         return true;
     }
+
+    /// <summary>Called when the value changes (a spin box shows it).</summary>
+    internal virtual void ValueSet() { }
 }

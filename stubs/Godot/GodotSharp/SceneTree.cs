@@ -95,7 +95,7 @@ public partial class SceneTree : MainLoop
         return error;
     }
 
-    /// <summary>One frame: input events, process_frame, deferred calls, _Process, queued frees, scene change, timers, tweens, the draws asked for.</summary>
+    /// <summary>One frame: input events, process_frame, deferred calls, _Process, queued frees, scene change, timers, tweens, the layout, the draws asked for.</summary>
     internal void Step(double delta) => Runtime.OnMainThread(() =>
     {
         Delta = delta;
@@ -113,6 +113,7 @@ public partial class SceneTree : MainLoop
         FlushSceneChange();
         ProcessTimers(delta);
         ProcessTweens(delta);
+        Control.FlushLayout();
         CanvasItem.DrawPending();
     });
 

@@ -38,13 +38,24 @@ public partial class TabBar : Control
     {
         _titles.Add(title ?? "");
         if (_current < 0) _current = 0;
+        UpdateMinimum();
     }
     public void SetTabTitle(int tabIdx, string title)
     {
         if (tabIdx >= 0 && tabIdx < _titles.Count) _titles[tabIdx] = title ?? "";
+        UpdateMinimum();
     }
 
     public delegate void TabChangedEventHandler(long tab);
+
+    // ---- engine side: its tabs' titles in a row, 8 px of padding on each side of each ----
+
+    internal override Vector2 OwnMinimumSize()
+    {
+        float width = 0;
+        foreach (var title in _titles) width += TextSize(title).X + 16;
+        return Vec.V2(ClipTabs ? 0 : width, LineHeight + 8);
+    }
 
     // ---- for the host ----
 

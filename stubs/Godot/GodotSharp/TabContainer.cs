@@ -44,6 +44,16 @@ public partial class TabContainer : Container
         int count = Tabs.Count;
         _current = count == 0 ? -1 : System.Math.Clamp(_current < 0 ? 0 : _current, 0, count - 1);
         ShowCurrent();
+        UpdateMinimum();
+    }
+
+    /// <summary>The shown tab fills the container below the tab row (one line high).</summary>
+    internal override Vector2 OwnMinimumSize() => Vec.V2(LargestChild().X, LargestChild().Y + LineHeight + 8);
+
+    internal override void PlaceChildren()
+    {
+        var size = Size;
+        foreach (var child in Sorted) FitChild(child, Vec.V2(0, LineHeight + 8), Vec.V2(size.X, size.Y - LineHeight - 8));
     }
 
     private void ShowCurrent()

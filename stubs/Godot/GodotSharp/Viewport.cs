@@ -7,7 +7,10 @@ namespace Godot;
 public partial class Viewport : Node
 {
     private bool _handled, _accepted;
-    private Control _focus, _mouseFocus, _hover;
+    private Control _focus, _mouseFocus, _hover, _dragFrom;
+    private Variant _dragData;
+    private bool _dragging;
+    private Vector2 _dragPress;
     private long _mouseFocusButtons;
     private Vector2 _mousePosition;
     private ViewportTexture _texture;
@@ -77,7 +80,9 @@ public partial class Viewport : Node
         var old = _focus;
         _focus = control;
         if (old != null) Runtime.Guard(() => old._Notification(44)); // NOTIFICATION_FOCUS_EXIT
+        if (old != null) Runtime.Guard(() => old.FocusChanged(false));
         if (control != null) Runtime.Guard(() => control._Notification(43)); // NOTIFICATION_FOCUS_ENTER
+        if (control != null) Runtime.Guard(() => control.FocusChanged(true));
     }
 
     /// <summary>A control that is hidden or leaves the tree loses the focus, the mouse and the hover.</summary>
@@ -86,6 +91,7 @@ public partial class Viewport : Node
         if (_focus == control) SetFocus(null);
         if (_mouseFocus == control) { _mouseFocus = null; _mouseFocusButtons = 0; }
         if (_hover == control) _hover = null;
+        if (_dragFrom == control) _dragFrom = null;
     }
 
     /// <summary>Godot's Transform2D of a uniform scale and a translation (built through the math type's own constructor).</summary>
@@ -135,6 +141,17 @@ public partial class Viewport : Node
             {
                 long bit = 1L << ((int)button.ButtonIndex - 1);
                 Control target;
+                if (_dragging && button.ButtonIndex == MouseButton.Left && !button.Pressed)
+                {
+                    Drop(button.Position);
+                    SetInputAsHandled();
+                    return;
+                }
+                if (button.Pressed && button.ButtonIndex == MouseButton.Left && _mouseFocusButtons == 0)
+                {
+                    _dragFrom = ControlAt(button.Position);
+                    _dragPress = button.Position;
+                }
                 if (button.Pressed)
                 {
                     target = _mouseFocusButtons == 0 ? ControlAt(button.Position) : _mouseFocus;
@@ -160,6 +177,7 @@ public partial class Viewport : Node
             }
             case InputEventMouseMotion motion:
             {
+                if (_dragFrom != null && (_mouseFocusButtons & 1) != 0 && motion.Position.DistanceTo(_dragPress) > DragThreshold) StartDrag();
                 var over = ControlAt(motion.Position);
                 if (over != _hover)
                 {
@@ -179,6 +197,54 @@ public partial class Viewport : Node
                 if (_focus.CanProcess()) _focus.CallGuiInput(@event);
                 if (_accepted) SetInputAsHandled();
                 break;
+        }
+    }
+
+    /// <summary>How far (in pixels) the mouse moves with the left button held before a drag starts.</summary>
+    private const float DragThreshold = 10;
+
+    /// <summary>
+    /// A drag attempt: _GetDragData of the control pressed (at the press), else of its parents up to one that stops the
+    /// mouse; data (not nil) starts a drag, and the press no longer goes to the control.
+    /// </summary>
+    private void StartDrag()
+    {
+        var from = _dragFrom;
+        _dragFrom = null;
+        for (var control = from; control != null; control = control.ParentControl)
+        {
+            var at = Vec.V2(_dragPress.X - control.GlobalPosition.X, _dragPress.Y - control.GlobalPosition.Y);
+            Variant data = default;
+            Runtime.Guard(() => data = control._GetDragData(at));
+            if (data.Obj != null)
+            {
+                _dragData = data;
+                _dragging = true;
+                _mouseFocus = null;
+                _mouseFocusButtons = 0;
+                return;
+            }
+            if (control.MouseFilter == Control.MouseFilterEnum.Stop) break;
+        }
+    }
+
+    /// <summary>The left button let go while dragging: the control under the mouse (or a parent, up to one that stops the mouse) that can take the data drops it.</summary>
+    private void Drop(Vector2 point)
+    {
+        var data = _dragData;
+        _dragging = false;
+        _dragData = default;
+        for (var control = ControlAt(point); control != null; control = control.ParentControl)
+        {
+            var at = Vec.V2(point.X - control.GlobalPosition.X, point.Y - control.GlobalPosition.Y);
+            bool can = false;
+            Runtime.Guard(() => can = control._CanDropData(at, data));
+            if (can)
+            {
+                Runtime.Guard(() => control._DropData(at, data));
+                return;
+            }
+            if (control.MouseFilter == Control.MouseFilterEnum.Stop) return;
         }
     }
 

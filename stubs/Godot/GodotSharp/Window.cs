@@ -81,13 +81,16 @@ public partial class Window : Viewport
         return _popups.Count > 0 ? _popups[^1] : null;
     }
 
-    /// <summary>An event from the window system: mouse positions scaled into the root's coordinates; keys to the top popup.</summary>
+    /// <summary>An event from the window system: mouse positions (and motions) scaled into the root's coordinates; keys to the top popup.</summary>
     internal void PushWindowInput(InputEvent @event)
     {
+        if (@event is InputEventMouse) Control.FlushLayout(); // the mouse finds the controls where they are now
         if (@event is InputEventMouse mouse && ContentScaleFactor > 0 && ContentScaleFactor != 1)
         {
             var scaled = (InputEventMouse)mouse.CloneObject();
             scaled.Position = Vec.V2(mouse.Position.X / ContentScaleFactor, mouse.Position.Y / ContentScaleFactor);
+            scaled.GlobalPosition = Vec.V2(mouse.GlobalPosition.X / ContentScaleFactor, mouse.GlobalPosition.Y / ContentScaleFactor);
+            if (scaled is InputEventMouseMotion motion) motion.Relative = Vec.V2(motion.Relative.X / ContentScaleFactor, motion.Relative.Y / ContentScaleFactor);
             @event = scaled;
         }
         if (@event is InputEventKey && TopPopup() is { } popup) popup.WindowInput(@event);
