@@ -667,9 +667,10 @@ public sealed class EditorTests : GameTest, IDisposable
         made.SetGround(10, 28, Ground.Sand, 0);
         Open(made);
         var sizes = Scene.GetNode<Node>("MapEditor").FindChildren("*", "SpinBox", true, false).Cast<SpinBox>().ToList();
-        sizes[0].Value = 30;                                    // typed in W × H
-        sizes[1].Value = 50;
-        Run("press Aplicar");
+        Click(sizes[0]);                                        // typed in W × H
+        Run("type 30", "enter");
+        Click(sizes[1]);
+        Run("type 50", "enter", "key escape", "press Aplicar");   // Escape leaves the field
         Assert.Contains("¿Cambiar el mapa a 30×50 casillas?", Screen);
         Run("press Sí");
         Assert.Contains("\"30×50  ● sin guardar\"", Screen);
@@ -744,10 +745,8 @@ public sealed class EditorTests : GameTest, IDisposable
         Frames(1);
         Assert.Equal(before.X + 2, Camera.Focus.X, 0.01f);     // the ground under the hand follows it
 
-        // The minimap's click, as gui_input hands it over (the stand-in lays out top-level controls only: the host cannot point at it).
-        var minimap = Scene.GetNode<Node>("MapEditor").FindChildren("*", "TextureRect", true, false).Cast<TextureRect>().Single();
-        minimap.Size = new Vector2(208, 208);
-        minimap.CallGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = new Vector2(104, 104) });
+        // A click in the middle of the minimap.
+        Click(Scene.GetNode<Node>("MapEditor").FindChildren("*", "TextureRect", true, false).Cast<TextureRect>().Single());
         Assert.Equal((20.5f, 15.5f), (Camera.Focus.X, MathF.Round(Camera.Focus.Z, 3)));  // 40 × 30 in 208 × 156, 26 below the top
 
         Run("key ctrl+g", "type 30, 25, -1", "enter");
@@ -787,16 +786,17 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.True(overlay.Visible);
         var plane = (MeshInstance3D)overlay.GetChild(0);
         var slider = Scene.GetNode<Node>("MapEditor").FindChildren("*", "HSlider", true, false).Cast<HSlider>().Single();
-        slider.Value = 0.8;                                     // dragged
+        ClickAt(slider.GetGlobalRect().Position + slider.Size * new Vector2(0.7f / 0.9f, 0.5f)); // 0.1…1: at 0.8
         Assert.Equal(0.8f, ((StandardMaterial3D)plane.MaterialOverride).AlbedoColor.A, 0.001f);
         Click(20, 15);
         Assert.Contains("Casilla 20,15 · Suelo: Grass · Calco 1030,2025", Screen);
         Assert.Equal(new ReferenceAnchor("realmap/floor7.ref", 1010, 2010), Saved().Reference);
 
         var origin = Scene.GetNode<Node>("MapEditor").FindChildren("*", "SpinBox", true, false).Cast<SpinBox>().ToList();
-        origin[2].Value = 1000;                                 // Origen X, Y
-        origin[3].Value = 2000;
-        Run("press Mover calco");
+        Click(origin[2]);                                       // Origen X, Y: their text is selected on focus
+        Run("type 1000", "enter");
+        Click(origin[3]);
+        Run("type 2000", "enter", "key escape", "press Mover calco");
         Assert.Equal(new ReferenceAnchor("realmap/floor7.ref", 1000, 2000), Saved().Reference);
         Assert.Equal(new Vector3(-96 + (40 + 192) / 2f, 0.06f, -96 + (30 + 192) / 2f), ((MeshInstance3D)overlay.GetChild(overlay.GetChildCount() - 1)).Position);
         Run("press Calco");

@@ -148,6 +148,9 @@ public sealed class OnlineTests : GameTest, IDisposable
         Run("press Opciones", "press Pantalla completa (F11)");
         Assert.True(Settings.Current.Fullscreen);
         Assert.Contains("\"Fullscreen\": true", File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "ajustes.json")));
+        var music = Tree.CurrentScene.FindChildren("*", "Label", true, false).Cast<Label>().First(l => l.Text == "Música").GetParent().GetChild(1) as HSlider;
+        ClickAt(music.GetGlobalRect().Position + music.Size * new Vector2(0.25f, 0.5f)); // a click at a quarter of its length
+        Assert.Equal(0.25, Settings.Current.MusicVolume, 3);
 
         Run("press Editor de mapas");
         Frames(2);

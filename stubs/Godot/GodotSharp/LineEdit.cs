@@ -55,7 +55,7 @@ public partial class LineEdit : Control
 
     /// <summary>
     /// Keys while focused: typed characters (a key's Unicode, without Ctrl/Alt/Meta) go in at the caret, Backspace and
-    /// Delete remove, Left/Right/Home/End move the caret, Enter raises TextSubmitted. Handled keys are accepted.
+    /// Delete remove, Left/Right/Home/End move the caret, Enter raises TextSubmitted, Escape releases the focus (deferred, not accepted). Handled keys are accepted.
     /// </summary>
     internal override void EngineGuiInput(InputEvent @event)
     {
@@ -74,6 +74,9 @@ public partial class LineEdit : Control
                 Runtime.Guard(() => TextSubmitted?.Invoke(submitted));
                 Spin?.Apply();
                 AcceptEvent();
+                return;
+            case Key.Escape: // ui_cancel lets the field go (after the event, which goes on)
+                Callable.From(ReleaseFocus).CallDeferred();
                 return;
             case Key.Backspace:
                 if (_caret > 0) { _text = _text.Remove(--_caret, 1); RaiseTextChanged(); }
