@@ -278,7 +278,7 @@ public partial class MapEditor : Control
         string test = Path.Combine(World.DraftsDir, "borrador_prueba_editor.json");
         new WorldMap(40, 30) { Name = "Prueba", StartX = 5, StartY = 5 }.Save(test);
         OpenFile(test);
-        _camera.Height = 34f;
+        _camera.Height = 45f; // alto: que ninguna casilla de la prueba quede bajo los paneles
         _camera.LookAtTile(new Vector2(16, 15));
         await ToSignal(GetTree().CreateTimer(0.3), SceneTreeTimer.SignalName.Timeout);
         // Paint exactly like a user: clicking and dragging.
