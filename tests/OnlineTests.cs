@@ -249,9 +249,8 @@ public sealed class OnlineTests : GameTest, IDisposable
         Until(() => Visible<Button>().Any(b => b.Text == "● Bruma"));
         Assert.Equal(["Bruma"], Settings.Current.Friends);
 
-        // A right click on the row (the stand-in lays out no text, so the row has no size to click at).
-        var row = Visible<Button>().Single(b => b.Text == "● Bruma");
-        Runtime.OnMainThread(() => row.CallGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true }));
+        Frames(10); // the window takes its place
+        Click(Visible<Button>().Single(b => b.Text == "● Bruma"), right: true);
         Pick("Mensaje privado");
         Run($"type {Chat}=¿estás?", "enter");
         Expect<PrivateMessage>(bruma, m => m.From == "Lorca" && m.Text == "¿estás?");

@@ -482,6 +482,8 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Equal(new[] { "rope" }, Me.Inventory.Bag);
         Click(Find<ItemSlot>(Window<BankWindow>()));
         Assert.Equal(new[] { "rope", "pick" }, Me.Inventory.Bag);
+        Drag(BagSlots()[1], Window<BankWindow>().GetGlobalRect().Position + new Vector2(3, 3)); // dragged onto the bank's frame
+        Assert.Equal(new[] { "rope" }, Me.Inventory.Bag);
         Go(142, 930);
         Frames(40);
         Assert.False(Window<BankWindow>().Visible);
