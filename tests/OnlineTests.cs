@@ -190,7 +190,7 @@ public sealed class OnlineTests : GameTest, IDisposable
         Until(() => remote.Tile == from + new Vector2I(-1, 0));
         // He walks north (a click above him); she sees him walk.
         int y = player.Tile.Y;
-        Run("click 640 100");
+        Run("click 640 220"); // above him, below the tutorial guide
         Expect<PlayerState>(bruma, s => s.Id == lorcaId && s.Y < y);
 
         // They talk.
