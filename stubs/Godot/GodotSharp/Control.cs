@@ -265,8 +265,8 @@ public partial class Control : CanvasItem
     /// <summary>The height of a text wrapped at a width (by characters), for wrapping labels.</summary>
     internal float WrappedHeight(string text, float width)
     {
-        int perLine = width >= CharWidth ? (int)(width / CharWidth) : int.MaxValue, lines = 0;
-        foreach (var line in (text ?? "").Split('\n')) lines += System.Math.Max(1, (line.Length + perLine - 1) / perLine);
+        int perLine = width >= CharWidth ? (int)(width / CharWidth) : 0, lines = 0; // no width yet: no wrapping
+        foreach (var line in (text ?? "").Split('\n')) lines += perLine == 0 ? 1 : System.Math.Max(1, (line.Length + perLine - 1) / perLine);
         return lines * LineHeight;
     }
 
