@@ -170,6 +170,9 @@ public sealed class OnlineTests : GameTest, IDisposable
         Run("press Opciones", "press Pantalla completa (F11)");
         Assert.True(Settings.Current.Fullscreen);
         Assert.Contains("\"Fullscreen\": true", File.ReadAllText(Path.Combine(ProjectSettings.UserRoot, "ajustes.json")));
+        var music = Tree.CurrentScene.FindChildren("*", "Label", true, false).Cast<Label>().First(l => l.Text == "Música").GetParent().GetChild(1) as HSlider;
+        ClickAt(music.GetGlobalRect().Position + music.Size * new Vector2(0.25f, 0.5f)); // a click at a quarter of its length
+        Assert.Equal(0.25, Settings.Current.MusicVolume, 3);
 
         Run("press Editor de mapas");
         Frames(2);
@@ -213,7 +216,7 @@ public sealed class OnlineTests : GameTest, IDisposable
         Until(() => remote.Tile == from + new Vector2I(-1, 0));
         // He walks north (a click above him); she sees him walk.
         int y = player.Tile.Y;
-        Run("click 640 100");
+        Run("click 640 220"); // above him, below the tutorial guide
         Expect<PlayerState>(bruma, s => s.Id == lorcaId && s.Y < y);
 
         // They talk.
@@ -291,9 +294,8 @@ public sealed class OnlineTests : GameTest, IDisposable
         Until(() => Visible<Button>().Any(b => b.Text == "● Bruma"));
         Assert.Equal(["Bruma"], Settings.Current.Friends);
 
-        // A right click on the row (the stand-in lays out no text, so the row has no size to click at).
-        var row = Visible<Button>().Single(b => b.Text == "● Bruma");
-        Runtime.OnMainThread(() => row.CallGuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true }));
+        Frames(10); // the window takes its place
+        Click(Visible<Button>().Single(b => b.Text == "● Bruma"), right: true);
         Pick("Mensaje privado");
         Run($"type {Chat}=¿estás?", "enter");
         Expect<PrivateMessage>(bruma, m => m.From == "Lorca" && m.Text == "¿estás?");
