@@ -88,24 +88,11 @@ public sealed class ActionTests : GameTest, IDisposable
     private void RightClick(int x, int y) => Run($"rclick {At(Window(new Vector2I(x, y)))}");
     private void RightClick(Creature c) => Run($"rclick {At(Window(c))}");
 
-    /// <summary>Un botón del ratón con una tecla de modificación (el anfitrión no las hace).</summary>
-    private void Press(Vector2 at, MouseButton button, bool shift = false, bool alt = false)
-    {
-        Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button, Pressed = true, ShiftPressed = shift, AltPressed = alt });
-        Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button, ShiftPressed = shift, AltPressed = alt });
-        Frames(1);
-    }
-
-    /// <summary>Arrastra con el ratón de una casilla a otra (el anfitrión solo hace clics).</summary>
+    /// <summary>Arrastra con el ratón de una casilla a otra, fotograma a fotograma hasta soltar el botón.</summary>
     private void Drag(Vector2I from, Vector2I to)
     {
-        Vector2 a = Window(from), b = Window(to);
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = a, GlobalPosition = a });
-        Input.ParseInputEvent(new InputEventMouseButton { Position = a, GlobalPosition = a, ButtonIndex = MouseButton.Left, Pressed = true });
-        Frames(1);
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = b, GlobalPosition = b, ButtonMask = MouseButtonMask.Left });
-        Input.ParseInputEvent(new InputEventMouseButton { Position = b, GlobalPosition = b, ButtonIndex = MouseButton.Left });
-        Frames(1);
+        Run($"drag {At(Window(from))} {At(Window(to))}");
+        while (Input.MouseButtons != 0) Frames(1);
     }
 
     /// <summary>Un clic en una casilla de ventana: los contenedores del sustituto no colocan a sus hijos, así que el
@@ -318,19 +305,17 @@ public sealed class ActionTests : GameTest, IDisposable
     public void SellingNeedsAMerchantAndWhatIsSoldIsBoughtBack()
     {
         Play(138, 920, 0, "pick");
-        Tap(BagSlot(0), right: true);
+        Run("rpress Pico");
         Assert.Contains("Aquí no hay nadie que te lo compre. Busca a un mercader.", _log);
 
-        Run("type /ir 133 917", "enter");
-        Tap(BagSlot(0), right: true);
+        Run("type /ir 133 917", "enter", "rpress Pico");
         Assert.Empty(P.Inventory.Bag);
         Assert.Equal(15, P.Gold);
 
         Say("hola");
         Seconds(0.7);
-        Say("comerciar");
-        Run("press Vender");
-        Tap(All<ItemSlot>(TradeWindow.Instance).Single());
+        Run("press comerciar"); // el enlace de la palabra clave en la pestaña de NPCs
+        Run("press Vender", "press Pico");
 
         Assert.Equal(new[] { "pick" }, P.Inventory.Bag);
         Assert.Equal(0, P.Gold);
@@ -343,14 +328,13 @@ public sealed class ActionTests : GameTest, IDisposable
     {
         Play(142, 936, 0, "scrap_axe", "rusty_blade");
 
-        Tap(BagSlot(0));
+        Run("press Hacha de chatarra");
         Assert.Contains("Necesitas nivel 2 para usarlo.", _log);
-        Tap(BagSlot(1));
+        Run("press Espada oxidada");
         Assert.Equal("rusty_blade", P.Inventory[Slot.Weapon]);
         Assert.Equal(new[] { "scrap_axe" }, P.Inventory.Bag);
 
-        Run("key ctrl+c"); // la ventana del personaje
-        Tap(All<ItemSlot>(All<InventoryPanel>(Tree.Root).Single()).First(s => s.Placeholder == Items.SlotName(Slot.Weapon)));
+        Run("key ctrl+c", "press Espada oxidada"); // en la ventana del personaje
         Assert.Null(P.Inventory[Slot.Weapon]);
         Assert.Equal(new[] { "scrap_axe", "rusty_blade" }, P.Inventory.Bag);
         Assert.Empty(Errors);
@@ -559,9 +543,9 @@ public sealed class ActionTests : GameTest, IDisposable
         Play(142, 936, 0, "rusty_blade");
         GroundView.Instance.Drop(0, new Vector2I(143, 936));
 
-        Press(Window(Nearest<Npc>(n => n.NpcId == "guide")), MouseButton.Left, shift: true);
-        Press(Window(P), MouseButton.Left, shift: true);
-        Press(Window(new Vector2I(143, 936)), MouseButton.Left, shift: true);
+        Run($"shift+click {At(Window(Nearest<Npc>(n => n.NpcId == "guide")))}");
+        Run($"shift+click {At(Window(P))}");
+        Run($"shift+click {At(Window(new Vector2I(143, 936)))}");
 
         Assert.Equal(new[] { "Ves a Lira, guía.", "Te ves a ti mismo. Nivel 1.", "Ves espada oxidada (Atq: 10, Def: 6)." }, _log);
         Assert.Null(P.WalkGoal);
@@ -654,13 +638,7 @@ public sealed class ActionTests : GameTest, IDisposable
         Assert.Equal(DisplayServer.WindowMode.Windowed, DisplayServer.WindowGetMode());
         Assert.False(Settings.Current.Fullscreen);
 
-        foreach (var button in new[] { MouseButton.WheelUp, MouseButton.WheelUp, MouseButton.WheelDown })
-        {
-            var at = new Vector2(640, 360);
-            Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button, Pressed = true });
-            Input.ParseInputEvent(new InputEventMouseButton { Position = at, GlobalPosition = at, ButtonIndex = button });
-            Frames(1);
-        }
+        Run("wheel up 640 360", "wheel up 640 360", "wheel down 640 360");
         Assert.Equal(zoom - 0.05f, camera.Zoom, 3);
         Assert.Empty(Errors);
     }
@@ -691,7 +669,7 @@ public sealed class ActionTests : GameTest, IDisposable
             Online(() => PartyInfo.InParty && Creature.All.Any(c => c.DisplayName == "Bruma" && c.Tile != P.Tile));
 
             Creature her = Creature.All.First(c => c.DisplayName == "Bruma");
-            Press(Window(her), MouseButton.Right, alt: true);
+            Run($"alt+rclick {At(Window(her))}");
             int id = NetClient.Instance.IdOf(her);
             Online(() => PartyInfo.Pings.ContainsKey(id) && bruma.Received.Any(m => m is PartyPing p && p.CreatureId == id));
 

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 
 namespace Godot;
 
-/// <summary>The frames that reached the bus, in a buffer of BufferLength seconds at the mix rate. There is no
-/// microphone: the buffer holds only what the host or a test pushes (nothing, i.e. silence, by default).</summary>
+/// <summary>The frames that reached the bus, in a buffer of BufferLength seconds at the mix rate: what the stand-in
+/// microphone hears while a player plays an AudioStreamMicrophone on the bus (see Microphone), nothing otherwise.</summary>
 public partial class AudioEffectCapture : AudioEffect
 {
     private Queue<Vector2> _frames = new();

@@ -13,4 +13,12 @@ public partial class AudioStreamPlayer : Node
     public AudioStreamPlayback GetStreamPlayback() => _playback;
     public void Play(float fromPosition = 0f) { _playback = (Stream as AudioStreamGenerator)?.InstantiatePlayback(); Playing = true; }
     public void Stop() { _playback = null; Playing = false; }
+
+    // ---- engine side ----
+
+    /// <summary>A microphone stream playing brings the microphone's sound to the player's bus.</summary>
+    internal override void InternalProcess(double delta)
+    {
+        if (Playing && Stream is AudioStreamMicrophone) Microphone.Hear(Bus, delta);
+    }
 }
