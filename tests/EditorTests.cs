@@ -60,35 +60,15 @@ public sealed class EditorTests : GameTest, IDisposable
     /// <summary>El centro de la casilla en la ventana.</summary>
     private Vector2 At(int x, int y) => Tree.Root.GetFinalTransform() * Camera.ToWindow(Camera.UnprojectPosition(new Vector3(x + 0.5f, 0, y + 0.5f)));
 
-    private void Click(int x, int y, string verb = "click")
-    {
-        var p = At(x, y);
-        Run($"{verb} {p.X} {p.Y}");
-    }
+    private static string Point(Vector2 p) => FormattableString.Invariant($"{p.X} {p.Y}");
 
-    /// <summary>Botón izquierdo pulsado en una casilla, el ratón casilla a casilla hasta otra, y soltado allí.</summary>
-    private void Drag(int x0, int y0, int x1, int y1)
-    {
-        var from = At(x0, y0);
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = from, GlobalPosition = from });
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = from, GlobalPosition = from });
-        int steps = Math.Max(Math.Abs(x1 - x0), Math.Abs(y1 - y0));
-        for (int i = 1; i <= steps; i++)
-        {
-            var p = from.Lerp(At(x1, y1), (float)i / steps);
-            Input.ParseInputEvent(new InputEventMouseMotion { Position = p, GlobalPosition = p, ButtonMask = MouseButtonMask.Left });
-        }
-        var to = At(x1, y1);
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Position = to, GlobalPosition = to });
-        Frames(1);
-    }
+    private void Click(int x, int y, string verb = "click") => Run($"{verb} {Point(At(x, y))}");
 
-    /// <summary>A key with Shift or Alt held, which the host's <c>key</c> does not give.</summary>
-    private void KeyWith(Key key, bool shift = false, bool alt = false)
+    /// <summary>A drag with that button (drag: left, mdrag: middle) from one tile to another, frame by frame until it is let go.</summary>
+    private void Drag(int x0, int y0, int x1, int y1, string verb = "drag")
     {
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true, ShiftPressed = shift, AltPressed = alt });
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, ShiftPressed = shift, AltPressed = alt });
-        Frames(1);
+        Run($"{verb} {Point(At(x0, y0))} {Point(At(x1, y1))}");
+        while (Input.MouseButtons != 0) Frames(1);
     }
 
     private string Screen => Run("screen");
@@ -217,7 +197,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Run("type Buscar: barrel, torch, tree, pumpkin…=car");
         Assert.Contains("\"1 resultados\"", Screen);
         Run("press Carro", "key q", "key r", "key equal");     // 15° + 90°, ×1.1
-        KeyWith(Key.Q, shift: true);                            // +90°
+        Run("key shift+q");                                     // +90°
         Click(18, 14);
         Click(18, 14);                                          // one prop a tile
         Run("press Cama");
@@ -453,9 +433,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Run("press Seleccionar (V)");
         Drag(17, 14, 18, 16);
         Run("key ctrl+right");
-        KeyWith(Key.Down, alt: true);
-        KeyWith(Key.Pageup, alt: true);
-        KeyWith(Key.Q, shift: true);
+        Run("key alt+down", "key alt+pageup", "key shift+q");
         Run("key q", "key minus", "key ctrl+c");
         Click(22, 17);                                          // Ctrl+C took the sack's tool: one more like it
         var map = Saved();
@@ -718,30 +696,21 @@ public sealed class EditorTests : GameTest, IDisposable
         Open(made);
         Assert.Equal(new Vector3(5.5f, 0, 5.5f), Camera.Focus);
 
-        void Hold(Key key, int frames, bool shift = false)
+        void Hold(string key, int frames)
         {
-            if (shift) Input.ParseInputEvent(new InputEventKey { Keycode = Key.Shift, Pressed = true });
-            Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true, ShiftPressed = shift });
-            Frames(frames);
-            Input.ParseInputEvent(new InputEventKey { Keycode = key, ShiftPressed = shift });
-            Input.ParseInputEvent(new InputEventKey { Keycode = Key.Shift });
-            Frames(1);
+            Run("hold " + key);
+            Frames(frames - 1);
+            Run("release " + key);
         }
-        Hold(Key.Right, 30);                                    // half a second: 16 × 1.2 / 2
+        Hold("right", 30);                                      // half a second: 16 × 1.2 / 2
         Assert.Equal(5.5f + 9.6f, Camera.Focus.X, 0.01f);
-        Hold(Key.S, 10, shift: true);                           // three times as fast
+        Hold("shift+s", 10);                                    // three times as fast
         Assert.Equal(5.5f + 16 * 3f / 6, Camera.Focus.Z, 0.01f);
 
-        var middle = At(10, 10);
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.WheelUp, Pressed = true, Position = middle });
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.WheelUp, Position = middle });
-        Frames(1);
+        Run($"wheel up {Point(At(10, 10))}");
         Assert.Equal(16 * 0.88f, Camera.Height, 0.001f);
         var before = Camera.Focus;
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Middle, Pressed = true, Position = At(12, 10) });
-        Input.ParseInputEvent(new InputEventMouseMotion { Position = At(10, 10) });
-        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Middle, Position = At(10, 10) });
-        Frames(1);
+        Drag(12, 10, 10, 10, "mdrag");
         Assert.Equal(before.X + 2, Camera.Focus.X, 0.01f);     // the ground under the hand follows it
 
         // The minimap's click, as gui_input hands it over (the stand-in lays out top-level controls only: the host cannot point at it).

@@ -65,9 +65,8 @@ public sealed class OnlineTests : GameTest, IDisposable
         Assert.False(listener.Pending());
         listener.Stop();
 
-        // Then the stand-in.
-        Settings.Current.LastServer = $"127.0.0.1:{_server.Port}";
-        Run("key escape", "press Entrar al juego");
+        // Then the stand-in, typed in the server field in place of the other.
+        Run("key escape", "press Entrar al juego", $"type Servidor=127.0.0.1:{_server.Port}");
         Assert.Contains(Visible<LineEdit>(), e => e.Text == $"127.0.0.1:{_server.Port}");
         Run("press Crear cuenta", "type 1234567", "enter", $"type {Password}", "enter", $"type {Password}", "enter");
         Until(() => Texts().Contains("Cuenta 1 234 567 creada. Ahora, tu personaje."));

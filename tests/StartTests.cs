@@ -21,13 +21,14 @@ public sealed class StartTests : GameTest
         var buttons = Tree.CurrentScene.FindChildren("*", "Button", true, false).Cast<Button>().Where(b => b.IsVisibleInTree());
         Assert.Equal(new[] { "Entrar al juego", "Crear cuenta", "Opciones", "Información", "Salir" }, buttons.Select(b => b.Text));
 
-        Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
+        Run("press Entrar al juego", "press Jugar sin conexión", "type Nombre del personaje=Tomillo", "press Jugar sin conexión");
         Frames(30);
 
         Assert.Equal(Scenes.MainPath, Tree.CurrentScenePath);
         var scene = Tree.CurrentScene;
         var world = scene.GetNode<World>("View/SubViewport/World");
         var player = scene.GetNode<Player>("View/SubViewport/Player");
+        Assert.Equal("Tomillo", player.DisplayName);
         Assert.Equal(new Vector2I(world.Map.StartX, world.Map.StartY), player.Tile);
         var built = new HashSet<string>(scene.GetNode<Node>("Hud").FindChildren("*", "", true, false).Select(n => n.GetType().Name));
         Assert.Subset(built, new HashSet<string> { "InventoryPanel", "BagPanel", "SkillsPanel", "QuestPanel", "SpellsPanel", "FriendsPanel",

@@ -37,10 +37,10 @@ public sealed class VoiceTests : GameTest, IDisposable
     {
         using var peer = Online();
 
-        // El juego habla: V pulsada y un tono de 440 Hz en el micro.
-        Hold(true);
-        Until(() => peer.Received.OfType<VoiceData>().ToArray().Length >= 4, mic: 440);
-        Hold(false);
+        // El juego habla: V pulsada, y el micro de prueba oye un tono de 440 Hz.
+        Run("hold v");
+        Until(() => peer.Received.OfType<VoiceData>().ToArray().Length >= 4);
+        Run("release v");
         var voice = peer.Received.OfType<VoiceData>().ToArray();
         Assert.All(voice, v => Assert.Equal(NetClient.Instance.MyId, v.Id));
         var decoder = OpusCodecFactory.CreateDecoder(Rate, 1);
@@ -66,6 +66,7 @@ public sealed class VoiceTests : GameTest, IDisposable
         Until(() => (playback = Playback(Remote())) is { FramesPushed: >= 3 * 3840 });
         var played = playback.TakePushed().Select(f => f.X).ToArray();
         Assert.InRange(Pitch(played[^(2 * 3840)..], Rate) / 523, 0.97, 1.03);
+        Assert.Contains("Voz: Bruno", Run("screen"));
         Assert.Empty(Errors);
     }
 
@@ -73,10 +74,10 @@ public sealed class VoiceTests : GameTest, IDisposable
     public void NoVoiceIsSentWithoutVOrWithVoiceOff()
     {
         using var peer = Online();
-        Speak(40, 440);                                     // sin V
-        Hold(true);
+        Steps(40);                                          // sin V
+        Run("hold v");
         Settings.Current.VoiceOn = false;
-        try { Speak(40, 440); }                             // V pulsada, voz apagada
+        try { Steps(40); }                                  // V pulsada, voz apagada
         finally { Settings.Current.VoiceOn = true; }
         // Lo que el juego mandó antes llega antes que esta frase: si no hay voz delante, no se mandó.
         NetClient.Instance.SendChat("fin");
@@ -123,32 +124,24 @@ public sealed class VoiceTests : GameTest, IDisposable
         return peer;
     }
 
-    float _phase;
-
-    /// <summary>Fotogramas con el micro dando un tono de <paramref name="hz"/> Hz (0: nada).</summary>
-    void Speak(int frames, float hz)
+    /// <summary>Fotogramas, con tiempo real de por medio: la red contesta en milisegundos.</summary>
+    void Steps(int frames)
     {
-        float rate = AudioServer.GetMixRate();
         for (int i = 0; i < frames; i++)
         {
-            if (hz > 0 && AudioServer.GetBusIndex("Microfono") is >= 0 and var bus)
-                ((AudioEffectCapture)AudioServer.GetBusEffect(bus, 0)).PushFrames(Enumerable.Range(0, (int)(rate / 60))
-                    .Select(_ => Vector2.One * 0.3f * MathF.Sin(_phase++ * MathF.Tau * hz / rate)).ToArray());
             Frames(1);
             Thread.Sleep(5);
         }
     }
 
     /// <summary>Fotogramas hasta que se cumpla, diez segundos de juego como mucho.</summary>
-    void Until(Func<bool> done, float mic = 0)
+    void Until(Func<bool> done)
     {
-        for (int i = 0; i < 600 && !done(); i++) Speak(1, mic);
+        for (int i = 0; i < 600 && !done(); i++) Steps(1);
         Assert.True(done(), "no llegó a tiempo");
     }
 
     RemotePlayer Remote() => Tree.Root.FindChildren("*", "", true, false).OfType<RemotePlayer>().SingleOrDefault();
-
-    static void Hold(bool down) => Input.ParseInputEvent(new InputEventKey { Keycode = Key.V, Pressed = down });
 
     static AudioStreamGeneratorPlayback Playback(Node speaker) =>
         speaker.FindChildren("*", "AudioStreamPlayer3D", true, false).Cast<AudioStreamPlayer3D>().SingleOrDefault()
