@@ -45,8 +45,7 @@ public static class Commands
                 Click(tree, new Vector2(x, y), verb == "rclick" ? MouseButton.Right : MouseButton.Left, held, verb == "dclick");
                 break;
             case "drag" or "mdrag" when held != null && points is [var x1, var y1, var x2, var y2]:
-                Drag(tree, new Vector2(x1, y1), new Vector2(x2, y2), verb == "drag" ? MouseButton.Left : MouseButton.Middle, held);
-                break;
+                return Drag(tree, new Vector2(x1, y1), new Vector2(x2, y2), verb == "drag" ? MouseButton.Left : MouseButton.Middle, held);
             case "wheel" when held != null && rest.Split(' ', 2) is [var way and ("up" or "down"), var at] && Numbers(at) is [var x, var y]:
                 Wheel(tree, new Vector2(x, y), way == "up" ? MouseButton.WheelUp : MouseButton.WheelDown, held);
                 break;
@@ -332,8 +331,9 @@ public static class Commands
         },
         () => Hold(held, false));
 
-    // The button pressed at the first point, the mouse moved with it held to the second a few pixels a frame, and let go there.
-    private static void Drag(SceneTree tree, Vector2 from, Vector2 to, MouseButton button, Key[] held)
+    // The button pressed at the first point, the mouse moved with it held to the second a few pixels a frame, and let go there;
+    // the next command waits until it is let go.
+    private static double Drag(SceneTree tree, Vector2 from, Vector2 to, MouseButton button, Key[] held)
     {
         var mask = (MouseButtonMask)(1L << ((int)button - 1));
         int moves = Math.Max(4, (int)Math.Ceiling(from.DistanceTo(to) / 10));
@@ -345,6 +345,7 @@ public static class Commands
         }
         steps.Add(() => { ButtonAt(to, button, false, held); Hold(held, false); });
         OneAFrame(tree, [.. steps]);
+        return steps.Count / 60.0;
     }
 
     // A notch of the wheel: its button pressed and released at once, as the engine gives it.
