@@ -75,9 +75,8 @@ public sealed class VoiceTests : GameTest, IDisposable
     {
         using var peer = Online();
         Steps(40);                                          // sin V
-        Run("hold v");
         Settings.Current.VoiceOn = false;
-        try { Steps(40); }                                  // V pulsada, voz apagada
+        try { Run("hold v"); Steps(40); Run("release v"); } // V pulsada, voz apagada
         finally { Settings.Current.VoiceOn = true; }
         // Lo que el juego mandó antes llega antes que esta frase: si no hay voz delante, no se mandó.
         NetClient.Instance.SendChat("fin");

@@ -82,7 +82,6 @@ public static class Commands
             text.Append(' ', depth * 2).Append(node.GetType().Name).Append(' ').Append(node.Name);
             if (Text(node) is { Length: > 0 } label) text.Append(" \"").Append(label).Append('"');
             if (node is LineEdit { PlaceholderText.Length: > 0 } edit) text.Append(" [").Append(edit.PlaceholderText).Append(']');
-            if (node is Control { TooltipText.Length: > 0 } tipped and not Button) text.Append(" <").Append(Tip(tipped)).Append('>');
             if (node is BaseButton { Disabled: true }) text.Append(" (desactivado)");
             text.AppendLine();
             depth++;
@@ -261,7 +260,7 @@ public static class Commands
     private static void KeyCommand(SceneTree tree, string verb, string name, TextWriter output)
     {
         var parts = name.ToLowerInvariant().Split('+');
-        var code = OS.FindKeycodeFromString(parts[^1]);
+        var code = Modifiers(parts[^1..]) is [var modifier] ? modifier : OS.FindKeycodeFromString(parts[^1]); // "hold shift" too
         var held = Modifiers(parts[..^1]);
         if (code == Key.None || held == null) { output.WriteLine($"No conozco la tecla «{name}»."); return; }
         if (verb == "key") PressKey(tree, code, held);
