@@ -61,7 +61,8 @@ public static class Commands
         return 0;
     }
 
-    /// <summary>The visible controls as an indented tree: class, name, and their text (or what they draw) or placeholder; then the player's tile.</summary>
+    /// <summary>The visible controls as an indented tree: class, name, and their text (or what they draw) or placeholder; then the
+    /// player's tile, and whose voice is playing.</summary>
     public static string Screen(SceneTree tree)
     {
         var text = new StringBuilder();
