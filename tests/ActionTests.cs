@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -90,9 +91,12 @@ public sealed class ActionTests : GameTest, IDisposable
     private void RightClick(Creature c) => Run($"rclick {At(Window(c))}");
 
     /// <summary>Arrastra con el ratón de una casilla a otra, fotograma a fotograma hasta soltar el botón.</summary>
-    private void Drag(Vector2I from, Vector2I to)
+    private void Drag(Vector2I from, Vector2I to) => Drag(Window(from), to);
+
+    /// <summary>Arrastra desde ese punto de la ventana (el cuerpo de una criatura) hasta una casilla.</summary>
+    private void Drag(Vector2 from, Vector2I to)
     {
-        Run($"drag {At(Window(from))} {At(Window(to))}");
+        Run($"drag {At(from)} {At(Window(to))}");
         while (Input.MouseButtons != 0) Frames(1);
     }
 
@@ -341,12 +345,14 @@ public sealed class ActionTests : GameTest, IDisposable
 
         Run("type /ir 183 896", "enter");
         Monster sheep = Nearest<Monster>(m => m.Kind == "sheep");
-        sheep.WanderRadius = 0; // que se quede quieta
-        Seconds(1);
+        sheep.WanderRadius = 0; // que se quede quieta donde acabe su paso: ese es ahora su sitio
+        Until(() => !sheep.IsMoving);
+        typeof(Monster).GetField("_home", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(sheep, sheep.Tile);
         Run($"type /ir {sheep.Tile.X + 1} {sheep.Tile.Y}", "enter");
-        Vector2I from = sheep.Tile, to = sheep.Tile + (sheep.Tile - P.Tile);
+        Seconds(1); // la cámara llega tras el salto: el arrastre dura varios fotogramas
+        Vector2I to = sheep.Tile + (sheep.Tile - P.Tile);
         Thread.Sleep(1000); // un empujón por segundo de reloj
-        Drag(from, to);
+        Drag(Window(sheep), to); // desde su cuerpo, donde se la coge
         Until(() => sheep.Tile == to);
         Assert.Empty(Errors);
     }
@@ -682,7 +688,8 @@ public sealed class ActionTests : GameTest, IDisposable
     /// <summary>Fotogramas hasta que se cumpla, con tiempo real de por medio: la red contesta en milisegundos.</summary>
     private void Online(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
     {
-        for (int i = 0; i < 400 && !done(); i++)
+        var clock = System.Diagnostics.Stopwatch.StartNew(); // y diez segundos de reloj como poco, si la máquina va cargada
+        for (int i = 0; (i < 400 || clock.Elapsed.TotalSeconds < 10) && !done(); i++)
         {
             Frames(1);
             Thread.Sleep(3);

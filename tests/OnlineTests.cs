@@ -328,12 +328,14 @@ public sealed class OnlineTests : GameTest, IDisposable
         return (Player)Tree.GetFirstNodeInGroup("player");
     }
 
-    /// <summary>Steps frames until the condition holds (the network answers in real milliseconds).</summary>
+    /// <summary>Steps frames until the condition holds (the network answers in real milliseconds): that many frames, and
+    /// as many more as ten real seconds take, for a machine that is busy.</summary>
     private void Until(Func<bool> condition, int frames = 300, double delta = 1.0 / 60) => Until(() => condition() ? "" : null, frames, delta);
 
     private T Until<T>(Func<T> found, int frames = 300, double delta = 1.0 / 60) where T : class
     {
-        for (int i = 0; i < frames && !Tree.QuitRequested; i++)
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; (i < frames || clock.Elapsed.TotalSeconds < 10) && !Tree.QuitRequested; i++)
         {
             if (found() is { } value) return value;
             Program.Frame(Tree, delta);

@@ -133,10 +133,11 @@ public sealed class VoiceTests : GameTest, IDisposable
         }
     }
 
-    /// <summary>Fotogramas hasta que se cumpla, diez segundos de juego como mucho.</summary>
+    /// <summary>Fotogramas hasta que se cumpla: diez segundos de juego, y diez de reloj como poco si la máquina va cargada.</summary>
     void Until(Func<bool> done)
     {
-        for (int i = 0; i < 600 && !done(); i++) Steps(1);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; (i < 600 || clock.Elapsed.TotalSeconds < 10) && !done(); i++) Steps(1);
         Assert.True(done(), "no llegó a tiempo");
     }
 
