@@ -129,7 +129,7 @@ public sealed class OnlineTests : GameTest, IDisposable
         Start();
         Frames(1);
         Run("press Entrar al juego", "press Otro servidor…");
-        Until(() => Visible<Button>().Any(b => b.Text == "En casa: Servidor de prueba · 0 jugadores"));
+        Until(() => Visible<Button>().Any(b => b.Text == "En casa: Servidor de prueba · 0 jugadores"), delta: 1.0 / 600); // the search lasts 4 s of game: short frames give the answer real time
         // The field held the official server: the one found at home takes its place.
         Assert.Contains(Visible<LineEdit>(), e => e.Text == "127.0.0.1:7171");
 
@@ -149,7 +149,7 @@ public sealed class OnlineTests : GameTest, IDisposable
         using var home = new StandInServer(7171, Path.Combine(_data, "casa"));
         home.Start();
         Login(((IPEndPoint)listener.LocalEndpoint).Port);
-        Until(() => Visible<Button>().Any(b => b.Text == "En casa: Servidor de prueba · 0 jugadores"));
+        Until(() => Visible<Button>().Any(b => b.Text == "En casa: Servidor de prueba · 0 jugadores"), delta: 1.0 / 600); // the search lasts 4 s of game: short frames give the answer real time
         Run("press En casa: Servidor de prueba · 0 jugadores");
         Assert.Contains("Escribe tu número de cuenta: de 6 a 10 cifras.", Texts());
 
