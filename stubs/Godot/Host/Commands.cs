@@ -47,7 +47,7 @@ public static class Commands
             case "drag" or "mdrag" when held != null && points is [var x1, var y1, var x2, var y2]:
                 return Drag(tree, new Vector2(x1, y1), new Vector2(x2, y2), verb == "drag" ? MouseButton.Left : MouseButton.Middle, held);
             case "wheel" when held != null && rest.Split(' ', 2) is [var way and ("up" or "down"), var at] && Numbers(at) is [var x, var y]:
-                Wheel(tree, new Vector2(x, y), way == "up" ? MouseButton.WheelUp : MouseButton.WheelDown, held);
+                Click(tree, new Vector2(x, y), way == "up" ? MouseButton.WheelUp : MouseButton.WheelDown, held); // a notch: pressed and released at once
                 break;
             case "wait" when held is [] && double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds): return seconds;
             case "screen" when held is []: output.Write(Screen(tree)); break;
@@ -347,16 +347,6 @@ public static class Commands
         OneAFrame(tree, [.. steps]);
         return steps.Count / 60.0;
     }
-
-    // A notch of the wheel: its button pressed and released at once, as the engine gives it.
-    private static void Wheel(SceneTree tree, Vector2 at, MouseButton way, Key[] held) => OneAFrame(tree, () =>
-        {
-            Hold(held, true);
-            Move(at, held);
-            ButtonAt(at, way, true, held);
-            ButtonAt(at, way, false, held);
-        },
-        () => Hold(held, false));
 
     private static void Move(Vector2 at, Key[] held, MouseButtonMask mask = 0, Vector2 relative = default) =>
         Input.ParseInputEvent(With(new InputEventMouseMotion { Position = at, GlobalPosition = at, ButtonMask = mask, Relative = relative }, held));
