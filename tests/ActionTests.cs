@@ -94,11 +94,7 @@ public sealed class ActionTests : GameTest, IDisposable
     private void Drag(Vector2I from, Vector2I to) => Drag(Window(from), to);
 
     /// <summary>Arrastra desde ese punto de la ventana (el cuerpo de una criatura) hasta una casilla.</summary>
-    private void Drag(Vector2 from, Vector2I to)
-    {
-        Run($"drag {At(from)} {At(Window(to))}");
-        while (Input.MouseButtons != 0) Frames(1);
-    }
+    private void Drag(Vector2 from, Vector2I to) => RunDrag($"drag {At(from)} {At(Window(to))}");
 
     private static List<T> All<T>(Node node, List<T> found = null)
     {

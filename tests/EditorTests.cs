@@ -65,11 +65,7 @@ public sealed class EditorTests : GameTest, IDisposable
     private void Click(int x, int y, string verb = "click") => Run($"{verb} {Point(At(x, y))}");
 
     /// <summary>A drag with that button (drag: left, mdrag: middle) from one tile to another, frame by frame until it is let go.</summary>
-    private void Drag(int x0, int y0, int x1, int y1, string verb = "drag")
-    {
-        Run($"{verb} {Point(At(x0, y0))} {Point(At(x1, y1))}");
-        while (Input.MouseButtons != 0) Frames(1);
-    }
+    private void Drag(int x0, int y0, int x1, int y1, string verb = "drag") => RunDrag($"{verb} {Point(At(x0, y0))} {Point(At(x1, y1))}");
 
     private string Screen => Run("screen");
 

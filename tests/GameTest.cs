@@ -45,34 +45,20 @@ public abstract class GameTest : IDisposable
         for (int i = 0; i < count && !Tree.QuitRequested; i++) Program.Frame(Tree, 1.0 / 60);
     }
 
-    /// <summary>Un clic (izquierdo o derecho; doble si se pide) en el centro de un control, por la ventana como el ratón: mover, pulsar, soltar.</summary>
+    /// <summary>Un clic (izquierdo o derecho; doble, del izquierdo, si se pide) en el centro de un control, por la ventana como el ratón del anfitrión.</summary>
     protected void Click(Control control, bool right = false, bool twice = false) => ClickAt(Centre(control), right, twice);
 
     /// <summary>Un clic en ese punto de la interfaz (sus coordenadas, sin la escala de la ventana).</summary>
-    protected void ClickAt(Vector2 at, bool right = false, bool twice = false)
-    {
-        var button = right ? MouseButton.Right : MouseButton.Left;
-        Mouse(new InputEventMouseMotion(), at);
-        for (int i = 0; i < (twice ? 2 : 1); i++)
-        {
-            Mouse(new InputEventMouseButton { ButtonIndex = button, Pressed = true, DoubleClick = i == 1 }, at);
-            Mouse(new InputEventMouseButton { ButtonIndex = button }, at);
-        }
-        Frames(1);
-    }
+    protected void ClickAt(Vector2 at, bool right = false, bool twice = false) => Run($"{(twice ? "dclick" : right ? "rclick" : "click")} {OnWindow(at)}");
 
-    /// <summary>Arrastra con el botón izquierdo desde el centro de un control hasta ese punto de la interfaz, en unos pasos.</summary>
-    protected void Drag(Control from, Vector2 to)
+    /// <summary>Arrastra con el botón izquierdo desde el centro de un control hasta ese punto de la interfaz.</summary>
+    protected void Drag(Control from, Vector2 to) => RunDrag($"drag {OnWindow(Centre(from))} {OnWindow(to)}");
+
+    /// <summary>Un arrastre del anfitrión ("drag X1 Y1 X2 Y2", "mdrag …"), fotograma a fotograma hasta soltar el botón.</summary>
+    protected void RunDrag(string command)
     {
-        var at = Centre(from);
-        Mouse(new InputEventMouseMotion(), at);
-        Mouse(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }, at);
-        Frames(1);
-        for (int step = 1; step <= 4; step++)
-            Mouse(new InputEventMouseMotion { ButtonMask = MouseButtonMask.Left, Relative = (to - at) / 4 * Tree.Root.ContentScaleFactor }, at + (to - at) * step / 4);
-        Frames(1);
-        Mouse(new InputEventMouseButton { ButtonIndex = MouseButton.Left }, to);
-        Frames(1);
+        Run(command);
+        while (Input.MouseButtons != 0) Frames(1);
     }
 
     /// <summary>El centro de un control en la interfaz, tal como está colocado ahora.</summary>
@@ -83,11 +69,11 @@ public abstract class GameTest : IDisposable
         return rect.Position + rect.Size / 2;
     }
 
-    // Un evento del ratón en ese punto, en coordenadas de la ventana (la interfaz escalada por ContentScaleFactor).
-    private void Mouse(InputEventMouse e, Vector2 at)
+    // Un punto de la interfaz en coordenadas de la ventana (la interfaz escalada por ContentScaleFactor), como las toma el anfitrión.
+    private string OnWindow(Vector2 at)
     {
-        e.Position = e.GlobalPosition = at * Tree.Root.ContentScaleFactor;
-        Input.ParseInputEvent(e);
+        var point = at * Tree.Root.ContentScaleFactor;
+        return FormattableString.Invariant($"{point.X} {point.Y}");
     }
 
     /// <summary>Órdenes de la entrada estándar del anfitrión, un fotograma tras cada una; devuelve lo que imprimieron.</summary>
