@@ -244,8 +244,7 @@ public sealed class OnlineTests : GameTest, IDisposable
         Login(_server.Port);
         Run($"type {Number}", "enter", $"type {Password}", "enter");
         Until(() => Texts().Contains("Cuenta 1 234 567"));
-        var at = Centre(Visible<Button>().Single(b => b.Text.StartsWith("Lorca"))) * Tree.Root.ContentScaleFactor;
-        Run(FormattableString.Invariant($"dclick {at.X:0} {at.Y:0}")); // 5: el doble clic en su fila entra
+        Click(Visible<Button>().Single(b => b.Text.StartsWith("Lorca")), twice: true); // 5: el doble clic (dclick) en su fila entra
         InGame();
         Run("key ctrl+comma", "press Desconectar");
         Until(() => Tree.CurrentScenePath == Scenes.MenuPath);
