@@ -12,7 +12,8 @@ public partial class Ambience : Node
     private readonly RandomNumberGenerator _rng = new();
 
     private float _outdoor, _day, _cave; // niveles suavizados por zona/hora
-    private float _brown, _windPhase;
+    private float _brown;
+    private double _windPhase; // en double: a los pocos minutos un float ya no avanza con pasos tan pequeños
 
     // Pájaros diurnos: trinos breves que se repiten y desaparecen en la noche.
     private double _nextBird = 2;
@@ -79,9 +80,9 @@ public partial class Ambience : Node
 
         if (_outdoor > 0.001f) // viento y ráfagas en la superficie
         {
-            _windPhase += (float)(Dt * 0.07);
-            float gust = 0.55f + 0.45f * Mathf.Sin(_windPhase * 6.2831855f)
-                               * Mathf.Sin(_windPhase * 2.7f);
+            _windPhase += Dt * 0.07;
+            float gust = 0.55f + 0.45f * (float)(Mathf.Sin(_windPhase * 6.2831855)
+                               * Mathf.Sin(_windPhase * 2.7));
             o += _brown * 0.22f * gust * _outdoor;
 
             // Pájaros del día: ráfagas de trinos intercalados con silencio.
@@ -115,8 +116,8 @@ public partial class Ambience : Node
             // Grillos de noche al exterior; se desvanecen al amanecer.
             if (_day < 0.99f)
             {
-                _cricketPhase += 4300f / Rate;
-                _cricketPulse += (float)Dt;
+                _cricketPhase = (_cricketPhase + 4300f / Rate) % 1f; // acotadas a un periodo: sin perder precisión
+                _cricketPulse = (_cricketPulse + Dt) % 2.2f;          // 2,2 s: dos pulsos de 1,1 y 121 ciclos de 55 Hz
                 bool gate = _cricketPulse % 1.1f < 0.45f
                             && Mathf.Sin(_cricketPulse * 55f * 6.2831855f) > 0.2f;
                 o += Mathf.Sin(_cricketPhase * 6.2831855f) * 0.018f

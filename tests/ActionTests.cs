@@ -221,12 +221,14 @@ public sealed class ActionTests : GameTest, IDisposable
         Assert.Contains("Elige antes un objetivo.", _log);
 
         Monster dummy = Nearest<Monster>(m => m.Dummy);
+        dummy.Face(Direction.East); // hacia él, como lo gira un servidor
         RightClick(dummy);
         Seconds(2.1); // el agotamiento del primer intento
         Say("impetus ferro");
         Seconds(0.1);
 
         Assert.True(dummy.MaxHealth - dummy.Health >= 20, $"{dummy.Health}"); // 30 ± 10 y el nivel: mágico, sin defensa
+        Assert.Equal(Mathf.Pi / 2, dummy.GetNode<Node3D>("training_dummy").Rotation.Y, 0.05f); // se bambolea sin dejar de mirarle
         Assert.Empty(Errors);
     }
 
@@ -279,6 +281,12 @@ public sealed class ActionTests : GameTest, IDisposable
         Assert.Contains("Bruno, mercader: Lo siento, no tienes suficiente oro.", _said);
 
         Say("/oro 40");
+        Say("poción");
+        Say("adiós");
+        Say("hola");
+        Say("sí");                                             // a yes in a new talk buys nothing from the last one
+        Seconds(0.7);
+        Assert.Equal((40, 2), (P.Gold, P.Potions));
         Say("poción");
         Seconds(0.7);
         Say("sí");
@@ -590,6 +598,10 @@ public sealed class ActionTests : GameTest, IDisposable
         Run("key ctrl+comma", "press Desconectar");
         Frames(2);
         Assert.Equal(Godot.Host.Scenes.MenuPath, Tree.CurrentScenePath);
+        var posted = (Delegate)typeof(GameLog).GetField("Posted", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        static bool Freed(object o) => o is GodotObject g && !GodotObject.IsInstanceValid(g);
+        Assert.DoesNotContain(posted.GetInvocationList(), h => Freed(h.Target) // the HUD gone listens no more, nor a closure of its
+            || h.Target.GetType().GetFields().Any(f => Freed(f.GetValue(h.Target))));
         Assert.Empty(Errors);
     }
 

@@ -780,6 +780,8 @@ public sealed class EditorTests : GameTest, IDisposable
         Run("press Villa Prueba", "press Nuevo borrador");
         Assert.Contains("Crear un borrador de 40×30", Screen);
         Run("press Sí");
+        Assert.Contains("¿Cambiar de mapa sin guardar?", Screen); // the tracing moved on the open map
+        Run("press Sí");
 
         string draft = Path.Combine(_root, "reference", "maps", "borrador_villaprueba.json");
         Assert.Contains("\"BORRADOR · 40×30\"", Screen);
@@ -802,6 +804,11 @@ public sealed class EditorTests : GameTest, IDisposable
         map = Saved(draft);
         Assert.Equal(Ground.Sand, map.GroundAt(20, 15));
         Assert.Single(map.Lamps);
+
+        Run("press Nuevo borrador", "press Sí");                // the same town's draft again: not replaced unasked
+        Assert.Contains("Ya hay un borrador borrador_villaprueba", Screen);
+        Run("press No");
+        Assert.Single(WorldMap.LoadOrCreate(draft).Lamps);
         Assert.Empty(Errors);
     }
 

@@ -268,6 +268,12 @@ public sealed class OnlineTests : GameTest, IDisposable
         Expect<PartyState>(bruma, s => s.Members.Length == 2);
         Until(() => PartyInfo.InParty);
         Assert.Contains("Salir del grupo", Texts());
+        Run("key ctrl+g");                                     // he closes the panel; her step brings a routine update
+        var shown = PartyInfo.State;
+        bruma.Send(new MoveRequest((int)Elderfalls.Shared.Direction.East, 1));
+        Until(() => PartyInfo.State != shown);
+        Assert.DoesNotContain("Salir del grupo", Texts());
+        Run("key ctrl+g");
 
         // Her words open the [Grupo] tab; he answers there.
         bruma.Send(new PartyChat("", "¿vamos a por ratas?"));

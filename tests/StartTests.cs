@@ -17,6 +17,8 @@ public sealed class StartTests : GameTest
     public void TheMenuShowsItsFiveButtonsAndPlaysOffline()
     {
         Start();
+        string save = Path.Combine(ProjectSettings.UserRoot, "partida_tomillo.json");
+        File.WriteAllText(save, "{\"Level\":7,\"Gold\":"); // a save cut short
         Frames(1);
         var buttons = Tree.CurrentScene.FindChildren("*", "Button", true, false).Cast<Button>().Where(b => b.IsVisibleInTree());
         Assert.Equal(new[] { "Entrar al juego", "Crear cuenta", "Opciones", "Información", "Salir" }, buttons.Select(b => b.Text));
@@ -37,6 +39,8 @@ public sealed class StartTests : GameTest
         Run("click 640 220"); // above the player, in the middle of the window (below the tutorial guide): a walk straight north
         Assert.Equal(player.Tile.X, player.WalkGoal?.X);
         Assert.True(player.WalkGoal?.Y < player.Tile.Y);
+        Run("key ctrl+comma", "press Salir del juego");
+        Assert.Equal("{\"Level\":7,\"Gold\":", File.ReadAllText(save)); // what could not be read is not written over
         Assert.Empty(Errors);
     }
 

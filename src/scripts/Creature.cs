@@ -397,11 +397,14 @@ public partial class Creature : Node3D
 		Vector3 pullDir = from != null ? (Position - from.Position) : Vector3.Forward;
 		pullDir.Y = 0;
 		Vector3 side = pullDir.LengthSquared() > 0.01f ? pullDir.Normalized().Cross(Vector3.Up) : Vector3.Right;
-		_model.Rotation = Vector3.Zero;
+		// Se inclina sin cambiar de rumbo: el eje, visto desde el modelo girado.
+		var yaw = Vector3.Up * _model.Rotation.Y;
+		side = new Basis(Vector3.Up, -yaw.Y) * side;
+		_model.Rotation = yaw;
 		_wobble = CreateTween();
-		_wobble.TweenProperty(_model, "rotation", -side * 0.32f, 0.08).SetEase(Tween.EaseType.Out);
-		_wobble.TweenProperty(_model, "rotation", side * 0.14f, 0.18).SetTrans(Tween.TransitionType.Sine);
-		_wobble.TweenProperty(_model, "rotation", Vector3.Zero, 0.30)
+		_wobble.TweenProperty(_model, "rotation", yaw - side * 0.32f, 0.08).SetEase(Tween.EaseType.Out);
+		_wobble.TweenProperty(_model, "rotation", yaw + side * 0.14f, 0.18).SetTrans(Tween.TransitionType.Sine);
+		_wobble.TweenProperty(_model, "rotation", yaw, 0.30)
 			.SetTrans(Tween.TransitionType.Elastic).SetEase(Tween.EaseType.Out);
 	}
 

@@ -241,11 +241,7 @@ public partial class Hud : CanvasLayer
         _micro.Add("ayuda", "Ayuda: controles y primeros pasos", Key.Slash,
             () => ((HelpPanel)_help).Toggle(), () => _help.Visible);
         // Una misión recién aceptada se abre sola para que se vea a dónde ir.
-        GameLog.Posted += (text, _) =>
-        {
-            if (text.StartsWith("Nueva misión"))
-                _quests.Visible = true;
-        };
+        GameLog.Posted += OpenNewQuest;
 
         // Action bar, bottom left.
         var actionBar = new ActionBar
@@ -303,7 +299,14 @@ public partial class Hud : CanvasLayer
         Creature.Healed -= OnHealed;
         Creature.Died -= OnDied;
         GameLog.Posted -= OnPosted;
+        GameLog.Posted -= OpenNewQuest;
         Settings.Changed -= OnSettingsChanged;
+    }
+
+    private void OpenNewQuest(string text, Color _)
+    {
+        if (text.StartsWith("Nueva misión"))
+            _quests.Visible = true;
     }
 
     private void OnSettingsChanged()

@@ -103,6 +103,7 @@ public partial class Npc : Creature
         if (msg == "hola" || msg == "hi" || msg == "hello" || msg == "buenas" || msg.StartsWith("hola "))
         {
             _partner = speaker;
+            _pendingOffer = null; // una charla nueva no arrastra la oferta de otra
             reply = Greeting.Replace("{0}", speaker.DisplayName);
             if (HasTrade && !reply.Contains("{comerciar}")) reply += " Si quieres, {comerciar}.";
             PlayOneShot(AnimGreet);

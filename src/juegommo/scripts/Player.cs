@@ -71,6 +71,8 @@ public partial class Player : Creature, IQuestHolder
     private double _mineReadyAt;
     private double _fishReadyAt;
     private bool _devFast;
+    // La partida guardada no se pudo leer: no se escribe encima.
+    private bool _unreadSave;
     public bool GodMode;
     public int ServerSpeed;
 
@@ -268,12 +270,13 @@ public partial class Player : Creature, IQuestHolder
         catch (Exception e)
         {
             GD.PushWarning("No se pudo cargar la partida: " + e.Message);
+            _unreadSave = true;
         }
     }
 
     public void SaveGame()
     {
-        if (!SavingEnabled()) return;
+        if (!SavingEnabled() || _unreadSave) return;
         using FileAccess? file = FileAccess.Open(SavePath, FileAccess.ModeFlags.Write);
         if (file is null) return;
         file.StoreString(JsonSerializer.Serialize(new SaveData(Level, Experience, Gold, Potions, Inventory.ToData(), Sheet.ToData())));

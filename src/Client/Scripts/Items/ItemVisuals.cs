@@ -27,7 +27,7 @@ public static class ItemVisuals
             var node = new Node3D { Name = def.Id };
             var model = GD.Load<PackedScene>(path).Instantiate<Node3D>();
             node.AddChild(model);
-            Normalize(model, def.Slot == Slot.Weapon ? 1.0f : 0.6f);
+            Normalize(model, def.Slot == Slot.Weapon ? 1.0f : 0.6f, def.Slot == Slot.Weapon);
             if (def.Slot == Slot.Weapon) PlaceGrip(model, def.Kind == "sword");
             if (def.Model.StartsWith("armory:") &&
                 def.Slot is Slot.Head or Slot.Shield) Tint(model, new Color(def.Color));
@@ -71,13 +71,13 @@ public static class ItemVisuals
 
     /// <summary>Normalizes a model by its geometry, never its node transform: nested scenes
     /// stack transform upon transform, so only the combined bounds tell the real size.</summary>
-    private static void Normalize(Node3D model, float length)
+    private static void Normalize(Node3D model, float length, bool weapon)
     {
         var box = Bounds(model, Transform3D.Identity);
         // a weapon shipped lying down — its long axis stands in for the hand
-        if (box.Size.X >= box.Size.Y && box.Size.X >= box.Size.Z)
+        if (weapon && box.Size.X >= box.Size.Y && box.Size.X >= box.Size.Z)
             model.Rotation = new Vector3(0f, 0f, Mathf.Pi / 2f);
-        else if (box.Size.Z >= box.Size.Y)
+        else if (weapon && box.Size.Z >= box.Size.Y)
             model.Rotation = new Vector3(-Mathf.Pi / 2f, 0f, 0f);
         box = Bounds(model, model.Transform);
         float scale = length / Mathf.Max(box.Size.Y, 0.001f);

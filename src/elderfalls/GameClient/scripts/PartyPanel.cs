@@ -74,9 +74,13 @@ public partial class PartyPanel : PanelContainer
     public override void _EnterTree() => PartyInfo.Changed += OnChanged;
     public override void _ExitTree() => PartyInfo.Changed -= OnChanged;
 
+    private PartyState _shown = PartyInfo.State;
+
     private void OnChanged()
     {
-        if (PartyInfo.State.Invites.Length > 0 || PartyInfo.InParty) Visible = true;
+        // Se abre con una invitación nueva o al entrar en un grupo, no con cada cambio de vida o de sitio.
+        if (PartyInfo.State.Invites.Except(_shown.Invites).Any() || (PartyInfo.InParty && _shown.Members.Length == 0)) Visible = true;
+        _shown = PartyInfo.State;
         Rebuild();
     }
 

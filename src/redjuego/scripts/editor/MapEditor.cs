@@ -87,7 +87,7 @@ public partial class MapEditor : Control
         second.AddChild(_anchorY);
         second.AddChild(Button("Mover calco", () => ApplyAnchor(), "La casilla 0,0 del mapa = este punto del calco"));
         second.AddChild(Button("Nuevo borrador", () => Ask($"Crear un borrador de {_width.Value}×{_height.Value} con el terreno del calco en el origen actual. " +
-            "Se guarda en reference/maps (solo en este Mac, nunca en git). ¿Seguir?", NewDraft), "Mapa de pruebas copiado del calco, para verlo y recorrerlo en 3D"));
+            "Se guarda en reference/maps (solo en este Mac, nunca en git). ¿Seguir?", () => AskSaveThen(NewDraft)), "Mapa de pruebas copiado del calco, para verlo y recorrerlo en 3D"));
         _copyRef = Button("Copiar terreno del calco", () => Ask("Se sustituirán el suelo y los obstáculos de TODO el borrador por los del calco. " +
             "Casas, objetos y criaturas se quedan. ¿Seguir?", CopyFromReference), "Solo en borradores: el mapa oficial debe dibujarse a mano encima del calco");
         second.AddChild(_copyRef);
@@ -336,6 +336,11 @@ public partial class MapEditor : Control
         string town = new(_towns.Selected > 0 ? _towns.GetItemText(_towns.Selected).ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray() : "calco".ToCharArray());
         Directory.CreateDirectory(World.DraftsDir);
         string draftPath = Path.Combine(World.DraftsDir, "borrador_" + town + ".json");
+        if (File.Exists(draftPath))   // no se pisa sin avisar lo dibujado en un borrador de ese nombre
+        {
+            Ask($"Ya hay un borrador {Path.GetFileNameWithoutExtension(draftPath)}: lo dibujado en él se perderá. ¿Sustituirlo?", () => { File.Delete(draftPath); NewDraft(); });
+            return;
+        }
         var map = new WorldMap((int)_width.Value, (int)_height.Value)
         {
             Name = "Borrador " + name,

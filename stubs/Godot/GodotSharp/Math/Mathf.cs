@@ -65,6 +65,7 @@ public static class Mathf
     public static int RoundToInt(double s) => (int)Math.Round(s);
     public static int RoundToInt(float s) => (int)MathF.Round(s);
     public static float Sin(float s) => MathF.Sin(s);
+    public static double Sin(double s) => Math.Sin(s);
 
     public static float SmoothStep(float from, float to, float weight)
     {
