@@ -608,10 +608,10 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Play();
         Run("key f1");
         Assert.Equal(1, Me.Potions);
-        Assert.Contains("ActionSlot Control2 \"F1 · 1\"", Screen());
+        Assert.Contains("ActionSlot Control \"F1 · 1\"", Screen());
         Run("key f6");
         Assert.Equal("Solo para caballero.", _log.Last());
-        var handle = (Control)Window<ActionBar>().GetChild(0);
+        var handle = (Control)Window<ActionBar>().GetChildren().Last(); // hanging from its right side
         Click(handle);
         Assert.False(Saved().GetProperty("ActionBarLocked").GetBoolean());
         Drag(handle, new Vector2(300, 200));

@@ -107,8 +107,6 @@ public partial class ActionBar : HBoxContainer
         MouseFilter = MouseFilterEnum.Stop;
         (_homeLeft, _homeTop, _homeBottom) = (OffsetLeft, OffsetTop, OffsetBottom);
 
-        AddChild(new BarHandle { Bar = this });
-
         // Dónde la dejó el jugador. Se aplica después, cuando ya tiene su tamaño puesto (ver MoveTo).
         if (
             Settings.Current.FloatingWindows.TryGetValue(LayoutId, out var at)
@@ -124,6 +122,7 @@ public partial class ActionBar : HBoxContainer
             slot.Used += () => Use(slot);
             AddChild(slot);
         }
+        AddChild(new BarHandle { Bar = this });
     }
 
     ////////////////////////////////////////////////////

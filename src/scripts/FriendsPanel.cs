@@ -113,6 +113,7 @@ public partial class FriendsPanel : PanelContainer
                         Rebuild();
                     }
                 };
+                menu.PopupHide += menu.QueueFree;
                 AddChild(menu);
                 menu.Popup(new Rect2I((Vector2I)GetGlobalMousePosition(), Vector2I.Zero));
             };

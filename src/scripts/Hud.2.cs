@@ -299,7 +299,7 @@ public partial class Hud : CanvasLayer
         {
             if (child is CanvasItem item && !item.Visible)
                 continue;
-            if (child is PanelContainer panel && panel.GetGlobalRect().HasPoint(p))
+            if (child is PanelContainer panel && panel.MouseFilter != Control.MouseFilterEnum.Ignore && panel.GetGlobalRect().HasPoint(p))
                 return true;
             if (child is not SubViewportContainer && WindowAt(child, p))
                 return true;

@@ -157,9 +157,11 @@ public partial class MicroMenu : HBoxContainer
                 DrawColoredPolygon(new[] { tip + new Vector2(0, -5), tip + new Vector2(5, 0),
                     tip + new Vector2(0, 5), tip + new Vector2(-5, 0) }, new Color(1, 0.78f, 0.20f));
             }
-            var ink = open ? new Color(1.00f, 0.88f, 0.55f)
+            var ink = locked ? new Color(0.40f, 0.40f, 0.42f) : open ? new Color(1.00f, 0.88f, 0.55f)
                     : hover ? Colors.White : new Color(0.85f, 0.80f, 0.70f);
             DrawIcon(Size / 2, ink);
+            if (Attention()) // marco dorado que late
+                DrawRect(rect.Grow(-2), new Color(1.00f, 0.82f, 0.30f, 0.45f + 0.45f * Mathf.Sin(Time.GetTicksMsec() / 1000f * 5f)), false, 2f);
         }
 
         // Ícono vectorial de respaldo para cuando no hay textura pintada.

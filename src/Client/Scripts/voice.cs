@@ -235,6 +235,7 @@ public partial class Voice : Node
                 Out     = (AudioStreamGeneratorPlayback)player.GetStreamPlayback(),
                 Decoder = OpusCodecFactory.CreateDecoder(Rate, 1),
             };
+            foreach (var gone in _sinks.Keys.Where(c => !GodotObject.IsInstanceValid(c)).ToList()) _sinks.Remove(gone);
             _sinks[who] = sink;
         }
 

@@ -154,7 +154,7 @@ public partial class Vfx : Node
         // quita el que pudiera quedar de otra prisa.
         var old = who.GetChildren();
         for (int g = 0; g < old.Count; g++)
-            if (old[g].Name == "VientoPies") old[g].QueueFree();
+            if (old[g].Name == "VientoPies") { who.RemoveChild(old[g]); old[g].QueueFree(); }
         int ownAmount = N(16);
         float ownLifetime = 0.45f;
         ArrayMesh ownStreak = Streak(0.02f, 0.3f);

@@ -69,6 +69,7 @@ public partial class CompendiumWindow : PanelContainer
             .Where(m => q.Length == 0 || m.Name.ToLowerInvariant().Contains(q)
                         || (m.Loot ?? Array.Empty<LootDef>()).Any(l => ItemName(l.Item).ToLowerInvariant().Contains(q)))
             .ToList();
+        if (_selected == null || shown.All(m => m.Kind != _selected)) _selected = shown.FirstOrDefault()?.Kind;
 
         foreach (var m in shown)
         {
@@ -87,7 +88,6 @@ public partial class CompendiumWindow : PanelContainer
             button.Pressed += () => Select(kind);
             _creatures.AddChild(button);
         }
-        if (_selected == null || shown.All(m => m.Kind != _selected)) _selected = shown.FirstOrDefault()?.Kind;
         ShowLoot();
     }
 

@@ -37,7 +37,7 @@ public partial class MapEditor : Control
             for (int i = 1; i <= 8; i++)
             {
                 var p = from.Lerp(TileToScreen(to.X, to.Y), i / 8f);
-                Input.ParseInputEvent(new InputEventMouseMotion { Position = p, GlobalPosition = p, ButtonMask = MouseButtonMask.Left });
+                Input.ParseInputEvent(new InputEventMouseMotion { Position = p, GlobalPosition = p, ButtonMask = (MouseButtonMask)(1 << ((int)button - 1)) });
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             }
         }

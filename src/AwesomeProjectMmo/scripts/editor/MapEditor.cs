@@ -465,7 +465,7 @@ public partial class MapEditor : Control
         dlg.Confirmed += () =>
         {
             var parts = input.Text.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length < 2 || !int.TryParse(parts[0], out int x) || !int.TryParse(parts[1], out int y)) return;
+            if (parts.Length < 2 || !int.TryParse(parts[0], out int x) || !int.TryParse(parts[1], out int y)) { dlg.QueueFree(); return; }
             if (parts.Length > 2 && int.TryParse(parts[2], out int level) && level != _floor && Map.HasLevel(level))
                 ChangeFloor(level - _floor);
             _camera.Focus = new Vector3(x + 0.5f, _camera.Focus.Y, y + 0.5f);

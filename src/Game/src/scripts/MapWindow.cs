@@ -294,7 +294,7 @@ public partial class MapWindow : PanelContainer
                 var lines = new System.Collections.Generic.List<string> { hoverDef.Name };
                 if (hoverDef.Offers.Length > 0)
                     lines.Add("Vende: " + string.Join(", ", hoverDef.Offers.Select(o => o.Name).Distinct().Take(5))
-                        + (hoverDef.Offers.Length > 5 ? "…" : ""));
+                        + (hoverDef.Offers.Select(o => o.Name).Distinct().Count() > 5 ? "…" : ""));
 
                 // Qué significa su marca de misión y, si no tiene, que un clic lleva hasta allí.
                 var marker = Quests.Marker(p, hover.Kind);
