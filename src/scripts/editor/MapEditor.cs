@@ -3,467 +3,324 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Elderfalls.Shared;
 using Elderfalls.Shared.Map;
 using Godot;
 
 namespace JuegoMmo.Editor;
 
+/// <summary>The level's editor. It edits the same maps the server runs,
+/// over the game's 3D world seen from above, in layers per floor.</summary>
 public partial class MapEditor : Control
 {
-    private void SelectTown(long index)
+    WorldMap Map => _world.Map;
+    /// <summary>Drafts are temporary: their path sits inside the drafts folder.</summary>
+    bool IsDraft => _path.StartsWith(World.DraftsDir);
+
+    /// <summary>Pastes the clipboard with its top-left corner at the given
+    /// cell, on the current floor. NPCs are not copied.</summary>
+    void Paste(Vector2I at)
     {
-        if (_overlay.Reference == null || index <= 0) return;
-        var name = _towns.GetItemText((int)index);
-        var t = _overlay.Reference.Towns.First(t => t.Name == name);
-        _anchorX.Value = t.X - (int)_width.Value / 2;
-        _anchorY.Value = t.Y - (int)_height.Value / 2;
-        ApplyAnchor();
+        Clip clip = _clip;
+        if (clip == null)
+        {
+            return;
+        }
+
+        PushUndo();
+        var rect = new Rect2I(at, new Vector2I(clip.W, clip.H));
+        ClearArea(rect);
+        for (int y = 0; y < clip.H; y++)
+        {
+            for (int x = 0; x < clip.W; x++)
+            {
+                int cx = at.X + x, cy = at.Y + y;
+                if (!Map.InBounds(cx, cy))
+                {
+                    continue;
+                }
+
+                int i = y * clip.W + x;
+                Map.SetGround(cx, cy, clip.Ground[i], _floor);
+                Map.SetObstacle(cx, cy, clip.Obstacles[i], _floor);
+            }
+        }
+
+        Map.Props.AddRange(clip.Props.Select(p => p with { X = p.X + at.X, Y = p.Y + at.Y, Level = _floor }));
+        Map.Lamps.AddRange(clip.Lamps.Select(p => p with { X = p.X + at.X, Y = p.Y + at.Y, Level = _floor }));
+        Map.Trees.AddRange(clip.Trees.Select(p => p with { X = p.X + at.X, Y = p.Y + at.Y, Level = _floor }));
+        Map.Stairs.AddRange(clip.Stairs.Select(p => p with { X = p.X + at.X, Y = p.Y + at.Y, Level = _floor }));
+        Map.Houses.AddRange(clip.Houses.Select(h => h with
+        {
+            X = h.X + at.X,
+            Y = h.Y + at.Y,
+            Level = _floor,
+            DoorX = h.DoorX < 0 ? -1 : h.DoorX + at.X,
+            DoorY = h.DoorY < 0 ? -1 : h.DoorY + at.Y,
+            Furniture = h.Furniture.Select(f => f with { X = f.X + at.X, Y = f.Y + at.Y }).ToArray(),
+        }));
+        if (clip.Roof.Count > 0)
+        {
+            int[] cells = clip.Roof.SelectMany(t => new[] { t.X + at.X, t.Y + at.Y }).ToArray();
+            Map.Roofs.Add(new RoofDef(_floor, cells, false));
+        }
+
+        foreach (var style in clip.Walls.GroupBy(w => w.Style))
+        {
+            int[] cells = style.SelectMany(w => new[] { w.X + at.X, w.Y + at.Y }).ToArray();
+            Map.WallStyles.Add(new WallStyleDef(_floor, style.Key, cells));
+        }
+
+        Map.ReindexStairs();
+        _area = rect;
+        CommitChanges(rect, true);
+        _status.Text = $"Pegado {clip.W}×{clip.H} en ({at.X},{at.Y}). Los NPC no se pegan (cada uno es único).";
+    }
+
+    static IEnumerable<(string Section, ToolDef[] Tools)> Palette()
+    {
+        yield return ("Suelo", new[]
+        {
+            new ToolDef("Hierba", ToolKind.Ground, "Grass", 1, "tripo"),
+            new ToolDef("Calle", ToolKind.Ground, "Street", 1, "tripo"),
+            new ToolDef("Tierra", ToolKind.Ground, "Dirt", 1, "tripo"),
+            new ToolDef("Arena", ToolKind.Ground, "Sand", 1, "tripo"),
+            new ToolDef("Roca", ToolKind.Ground, "Stone", 1, "tripo"),
+            new ToolDef("Losas", ToolKind.Ground, "Tiles", 1, "tripo"),
+            new ToolDef("Nieve", ToolKind.Ground, "Snow", 1, "tripo"),
+            new ToolDef("Pantano", ToolKind.Ground, "Swamp", 1, "tripo"),
+            new ToolDef("Agua", ToolKind.Ground, "Water", 1, "tripo"),
+            new ToolDef("Madera", ToolKind.Ground, "Dock", 1, "tripo"),
+            new ToolDef("Suelo casa", ToolKind.Ground, "House", 1, "tripo"),
+            new ToolDef("Lava", ToolKind.Ground, "Lava", 1, "tripo"),
+            new ToolDef("Vacío", ToolKind.Ground, "Void", 1, "tripo"),
+        });
+        yield return ("Obstáculos", new[]
+        {
+            new ToolDef("Muro", ToolKind.Obstacle, "Wall", 1, "tripo"),
+            new ToolDef("Peñasco", ToolKind.Obstacle, "Rock", 1, "tripo"),
+            new ToolDef("Arbusto", ToolKind.Obstacle, "Bush", 1, "tripo"),
+            new ToolDef("Bosque", ToolKind.Obstacle, "Tree", 1, "tripo"),
+            new ToolDef("Escalera ↓", ToolKind.Obstacle, "StairsDown", 1, "tripo"),
+            new ToolDef("Escalera ↑", ToolKind.Obstacle, "StairsUp", 1, "tripo"),
+        });
+        yield return ("Naturaleza", new[]
+        {
+            new ToolDef("Roble", ToolKind.Tree, "oak", 1, "tripo"),
+            new ToolDef("Pino", ToolKind.Tree, "pine", 1, "tripo"),
+            new ToolDef("Roca A", ToolKind.Prop, "rock_single_A", 2.0f, "kaykit"),
+            new ToolDef("Roca C", ToolKind.Prop, "rock_single_C", 1.6f, "kaykit"),
+        });
+        yield return ("Objetos", new[]
+        {
+            new ToolDef("Farol", ToolKind.Lamp, "", 1, "tripo"),
+            new ToolDef("Puesto", ToolKind.Prop, "furn_market_stall", 1.6f, "tripo"),
+            new ToolDef("Pozo", ToolKind.Prop, "furn_well", 1.5f, "tripo"),
+            new ToolDef("Barril", ToolKind.Prop, "furn_barrel", 0.8f, "tripo"),
+            new ToolDef("Caja", ToolKind.Prop, "crate_B_big", 2.3f, "kaykit"),
+            new ToolDef("Saco", ToolKind.Prop, "sack", 2.9f, "kaykit"),
+            new ToolDef("Cubo", ToolKind.Prop, "bucket_water", 2.9f, "kaykit"),
+            new ToolDef("Cajita", ToolKind.Prop, "crate_A_small", 2.9f, "kaykit"),
+        });
+        yield return ("Muebles", new[]
+        {
+            new ToolDef("Cama", ToolKind.Prop, "furn_bed", 1, "tripo"),
+            new ToolDef("Mesa", ToolKind.Prop, "furn_table", 0.9f, "tripo"),
+            new ToolDef("Silla", ToolKind.Prop, "furn_chair", 0.7f, "tripo"),
+            new ToolDef("Cofre", ToolKind.Prop, "furn_chest", 0.7f, "tripo"),
+            new ToolDef("Estantería", ToolKind.Prop, "furn_bookshelf", 1.2f, "tripo"),
+            new ToolDef("Armadura", ToolKind.Prop, "furn_armor_stand", 1.5f, "tripo"),
+            new ToolDef("Barra", ToolKind.Prop, "furn_bar_counter", 2.4f, "tripo"),
+            new ToolDef("Altar", ToolKind.Prop, "furn_altar", 1.2f, "tripo"),
+            new ToolDef("Forja", ToolKind.Prop, "furn_forge", 1.3f, "tripo"),
+            new ToolDef("Yunque", ToolKind.Prop, "furn_anvil", 0.8f, "tripo"),
+        });
+        yield return ("Cueva", new[]
+        {
+            new ToolDef("Estalagmitas", ToolKind.Prop, "cave_stalagmites", 1.4f, "tripo"),
+            new ToolDef("Cristales", ToolKind.Prop, "cave_crystals", 1.0f, "tripo"),
+            new ToolDef("Brasero", ToolKind.Prop, "cave_brazier", 1.0f, "tripo"),
+            new ToolDef("Vagoneta", ToolKind.Prop, "cave_minecart", 1.0f, "tripo"),
+            new ToolDef("Huesos", ToolKind.Prop, "cave_bones", 0.8f, "tripo"),
+            new ToolDef("Setas", ToolKind.Prop, "cave_mushrooms", 0.9f, "tripo"),
+        });
+        yield return ("Casas", new[]
+        {
+            new ToolDef("Casa (arrastrar)", ToolKind.House, "", 1, "tripo"),
+            new ToolDef("Mover puerta", ToolKind.Door, "", 1, "tripo"),
+        });
+        yield return ("Criaturas", Rules.Monsters.Values.Select(m => new ToolDef(m.Name, ToolKind.Monster, m.Kind, 1, "tripo"))
+            .Concat(GameData.Npcs.Values.Select(n => new ToolDef(n.Name, ToolKind.Npc, n.Id, 1, "tripo")))
+            .Append(new ToolDef("Inicio jugador", ToolKind.Start, "", 1, "tripo")).ToArray());
+        yield return ("Útiles", new[]
+        {
+            new ToolDef("Borrar (E)", ToolKind.Erase, "", 1, "tripo"),
+            new ToolDef("Rellenar (F)", ToolKind.Fill, "", 1, "tripo"),
+            new ToolDef("Cuentagotas (I)", ToolKind.Picker, "", 1, "tripo"),
+            new ToolDef("Seleccionar (V)", ToolKind.Select, "", 1, "tripo"),
+            new ToolDef("Área (M)", ToolKind.Area, "", 1, "tripo"),
+        });
+    }
+
+    // ------------------------------------------------------------------------
+
+    public override void _Ready()
+    {
+        SetAnchorsPreset(LayoutPreset.FullRect);
+        MouseFilter = MouseFilterEnum.Ignore;
+        _world = GetNode<World>(WorldPath);
+        _camera = GetNode<EditorCamera>(CameraPath);
+        _overlay = GetNode<ReferenceOverlay>(OverlayPath);
+        House.HideAllRoofs = true;                 // to see the rooms from above
+        // The sun would draw long shadows over what's being edited: we put the
+        // time of day at about 11am and leave it there.
+        _world.FreezeTime = true;
+        _world.FixedTime = 0.45f;
+        _world.TimeOfDay = 0.45f;
+        _path = World.OfficialMapPath;
+        BuildUi();
+        BuildCursor();
+        BuildLibrary();
+        _overlay.TryLoad(ReferenceOverlay.DefaultPath());
+        LoadReferenceUi();
+        // When you return from inside a building, you come back to its draft (they're temporary).
+        if (_lastPath != null && _lastPath != _path && File.Exists(_lastPath))
+        {
+            OpenFile(_lastPath);
+        }
+
+        RefreshFiles();
+        _floorLabel.Text = FloorName(_floor);
+        _camera.LookAtTile(new Vector2(Map.StartX, Map.StartY));
+        RefreshTitle();
+        // Review mode: `--editorshot=path` saves a PNG a few seconds after entering and quits.
+        foreach (var arg in OS.GetCmdlineUserArgs())
+        {
+            if (arg.StartsWith("--editorshot="))
+            {
+                string shot = arg["--editorshot=".Length..];
+                GetTree().CreateTimer(8.0, true).Timeout += () =>
+                {
+                    ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(shot);
+                    GetTree().Quit();
+                };
+            }
+
+            if (arg.StartsWith("--editormap="))
+            {
+                OpenFile(arg["--editormap=".Length..]);
+                RefreshFiles();
+            }
+
+            if (arg.StartsWith("--editortest="))        // automatic demonstration
+            {
+                CallDeferred(MethodName.RunTest, arg["--editortest=".Length..]);
+            }
+
+            // Starts zoomed in: `--editorzoom=30` puts the camera at that height over the centre.
+            if (arg.StartsWith("--editorzoom=") && float.TryParse(arg["--editorzoom=".Length..], out float zoom))
+            {
+                _camera.Height = zoom;
+                _camera.LookAtTile(new Vector2(Map.Width / 2f, Map.Height / 2f));
+            }
+        }
+    }
+
+    public override void _ExitTree()
+    {
+        House.HideAllRoofs = false;
+    }
+
+    public override void _Process(double delta)
+    {
+        if (_world.MinimapVersion != _minimapVersion && _world.MinimapImage != null)
+        {
+            _minimap.Texture = ImageTexture.CreateFromImage(_world.MinimapImage);
+            _minimapVersion = _world.MinimapVersion;
+        }
+
+        _minimap.QueueRedraw();
+        LibraryProcess(delta);
+        AreaProcess();
+    }
+
+    /// <summary>Automatic run: `paint` runs the paint test; otherwise
+    /// `town[:size[:height]]` opens a new draft of that town.</summary>
+    async void RunTest(string spec)
+    {
+        if (spec == "paint")
+        {
+            await PaintTest();
+            return;
+        }
+        var parts = spec.Split(':');
+        int size = parts.Length > 1 ? int.Parse(parts[1]) : 128;
+        _width.Value = size;
+        _height.Value = size;
+        for (int l = 0; l < _towns.ItemCount; l++)
+        {
+            if (_towns.GetItemText(l) == parts[0])
+            {
+                _towns.Select(l);
+                SelectTown(l);
+            }
+        }
+
+        NewDraft();
+        _camera.Height = parts.Length > 2 ? float.Parse(parts[2]) : 70f;
         _camera.LookAtTile(new Vector2(Map.Width / 2f, Map.Height / 2f));
     }
 
-    private void ApplyAnchor()
+    async Task PaintTest()
     {
-        Map.Reference = new ReferenceAnchor(
-            "realmap/floor7.ref", (int)_anchorX.Value, (int)_anchorY.Value);
-        _dirty = true;
-        RefreshTitle();
-        RebuildOverlay();
-    }
-
-    private void RebuildOverlay()
-    {
-        if (_overlay.Reference == null)
-        {
-            _overlay.Rebuild(Vector2I.Zero, Vector2I.Zero);
-            return;
-        }
-        var anchor = Map.Reference ?? new ReferenceAnchor(
-            "realmap/floor7.ref", (int)_anchorX.Value, (int)_anchorY.Value);
-        _overlay.Rebuild(new Vector2I(Map.Width, Map.Height), new Vector2I(anchor.X, anchor.Y));
-    }
-
-    private void CopyFromReference()
-    {
-        var reference = _overlay.Reference;
-        if (reference == null || !IsDraft) return;
-        if (Map.Reference == null) ApplyAnchor();
-        if (!Map.HasLevel(_floor)) Map.AddLevel(_floor);
-        PushUndo();
-        FillFromReference(Map, reference, _floor);
-        _world.ReplaceMap(Map);
+        Directory.CreateDirectory(World.DraftsDir);
+        string test = Path.Combine(World.DraftsDir, "borrador_prueba_editor.json");
+        new WorldMap(40, 30) { Name = "Prueba", StartX = 5, StartY = 5 }.Save(test);
+        OpenFile(test);
+        _camera.Height = 45f; // alto: que ninguna casilla de la prueba quede bajo los paneles
+        _camera.LookAtTile(new Vector2(16, 15));
+        await ToSignal(GetTree().CreateTimer(0.3), SceneTreeTimer.SignalName.Timeout);
+        // Paint exactly like a user: clicking and dragging.
+        SelectTool(Tool("Calle"));
+        SetBrush(3);
+        await ClickCell(8, 15, MouseButton.Left, (32, 15));                    // a three-tile street
+        SelectTool(Tool("Agua"));
+        SetBrush(5);
+        await ClickCell(30, 25, MouseButton.Left);
+        SelectTool(Tool("Casa (arrastrar)"));                 // a house, by dragging
+        await ClickCell(10, 5, MouseButton.Left, (16, 11));
+        SelectTool(Tool("Cama"));
+        await ClickCell(12, 7, MouseButton.Left);
+        SelectTool(Tool("Roble"));
+        SetBrush(1);
+        await ClickCell(20, 8, MouseButton.Left);
+        SelectTool(Tool("Farol"));
+        await ClickCell(22, 13, MouseButton.Left);
+        SelectTool(Tool("Goblin"));
+        await ClickCell(25, 20, MouseButton.Left);
+        SelectTool(Tool("Muro"));
+        SetBrush(1);
+        await ClickCell(3, 20, MouseButton.Left, (3, 27));                     // a fence
+        SelectTool(Tool("Pino"));
+        await ClickCell(6, 22, MouseButton.Left);
+        Undo();                                               // and undo one: the last pine
+        // test: fill, picker. And secondary-button erase.
+        SelectTool(Tool("Arena"));
+        SelectTool(Tool("Rellenar (F)"));
+        await ClickCell(20, 25, MouseButton.Left);          // fills the area with sand
+        SelectTool(Tool("Cuentagotas (I)"));
+        await ClickCell(30, 25, MouseButton.Left);          // picks up what's there
+        await ClickCell(8, 20, MouseButton.Right);          // secondary button erases
+        Save();
+        WorldMap m = Map;
+        GD.Print($"PRUEBA EDITOR | calle={m.GroundAt(20, 15)} agua={m.GroundAt(30, 25)} casas={m.Houses.Count}" +
+                 $" muebles={m.Houses.FirstOrDefault()?.Furniture.Length} arboles={m.Trees.Count} faroles={m.Lamps.Count}" +
+                 $" goblins={m.MonsterSpawns.Count} muro={m.ObstacleAt(3, 24)} bloqueado(3,24)={m.IsBlocked(3, 24)}" +
+                 $" puerta=({m.Houses.FirstOrDefault()?.DoorX},{m.Houses.FirstOrDefault()?.DoorY})" +
+                 $" arena(20,25)={m.GroundAt(20, 25)} arena(1,29)={m.GroundAt(1, 29)} calleIntacta={m.GroundAt(20, 15)}" +
+                 $" herramienta={_tool.Label}");
         _showRef.ButtonPressed = false;
         _overlay.Visible = false;
-        _dirty = true;
-        RefreshTitle();
-    }
-
-    // ---------------------------------------------------------------
-    // Biblioteca de modelos
-    // ---------------------------------------------------------------
-
-    private void LoadCatalog()
-    {
-        var path = Path.Combine(GameData.FindDataDir(GamePaths.Root), "catalogo_modelos.json");
-        if (!File.Exists(path)) return;
-        using var doc = JsonDocument.Parse(File.ReadAllText(path));
-        foreach (var e in doc.RootElement.EnumerateArray())
-            _catalog.Add(new CatalogItem(
-                e.GetProperty("kit").GetString()!, e.GetProperty("pack").GetString()!,
-                e.GetProperty("model").GetString()!, e.GetProperty("name").GetString()!,
-                e.GetProperty("cat").GetString()!, (float)e.GetProperty("scale").GetDouble()));
-    }
-
-    private void BuildLibrary()
-    {
-        LoadCatalog();
-        var panel = Panel(new Rect2(-372, 308, 364, 0), 1, 0, 1, 1);
-        panel.OffsetBottom = -36;
-        var box = new VBoxContainer();
-        box.SetAnchorsPreset(LayoutPreset.FullRect);
-        box.OffsetLeft = 8; box.OffsetTop = 6; box.OffsetRight = -8; box.OffsetBottom = -6;
-        panel.AddChild(box);
-
-        var title = new Label { Text = $"Biblioteca ({_catalog.Count} modelos)" };
-        title.AddThemeColorOverride("font_color", Gold);
-        box.AddChild(title);
-        _search = new LineEdit
-        {
-            PlaceholderText = "Buscar: barrel, torch, tree, pumpkin…", ClearButtonEnabled = true
-        };
-        _search.TextChanged += _ => FilterLibrary();
-        box.AddChild(_search);
-
-        var row = new HBoxContainer();
-        _packFilter = new OptionButton
-            { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, FitToLongestItem = false };
-        _packFilter.AddItem("Todos los packs");
-        foreach (var p in _catalog.Select(c => c.Pack).Distinct()) _packFilter.AddItem(p);
-        _packFilter.ItemSelected += _ => FilterLibrary();
-        _catFilter = new OptionButton
-            { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, FitToLongestItem = false };
-        _catFilter.AddItem("Todas las categorías");
-        foreach (var c in _catalog.Select(c => c.Cat).Distinct().OrderBy(c => c))
-            _catFilter.AddItem(c);
-        _catFilter.ItemSelected += _ => FilterLibrary();
-        row.AddChild(_packFilter);
-        row.AddChild(_catFilter);
-        box.AddChild(row);
-
-        // Preview 3D del modelo seleccionado en un SubViewport propio
-        var previewBox = new SubViewportContainer
-        {
-            CustomMinimumSize = new Vector2(0, 110), Stretch = true
-        };
-        _previewVp = new SubViewport { OwnWorld3D = true, TransparentBg = false, Size = new Vector2I(348, 110),
-            RenderTargetUpdateMode = SubViewport.UpdateMode.WhenVisible };
-        previewBox.AddChild(_previewVp);
-        _previewVp.AddChild(new WorldEnvironment { Environment = new Godot.Environment
-        {
-            BackgroundMode = Godot.Environment.BGMode.Color,
-            BackgroundColor = new Color(0.12f, 0.11f, 0.10f),
-            AmbientLightSource = Godot.Environment.AmbientSource.Color,
-            AmbientLightColor = new Color(0.75f, 0.72f, 0.68f), AmbientLightEnergy = 0.9f
-        } });
-        _previewVp.AddChild(new DirectionalLight3D
-        {
-            RotationDegrees = new Vector3(-50, 35, 0), LightEnergy = 1.2f
-        });
-        _previewRoot = new Node3D();
-        _previewVp.AddChild(_previewRoot);
-        _previewVp.AddChild(new Camera3D
-        {
-            Position = new Vector3(0, 1.1f, 2.6f), RotationDegrees = new Vector3(-18, 0, 0),
-            Current = true, Fov = 40
-        });
-        box.AddChild(previewBox);
-
-        _libInfo = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        _libInfo.AddThemeFontSizeOverride("font_size", 12);
-        box.AddChild(_libInfo);
-
-        _libList = new ItemList
-        {
-            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
-            SelectMode = ItemList.SelectModeEnum.Single,
-            MaxColumns = 0,
-            IconMode = ItemList.IconModeEnum.Top,
-            FixedIconSize = new Vector2I(56, 56),
-            FixedColumnWidth = 60,
-            SameColumnWidth = true
-        };
-        _libList.AddThemeFontSizeOverride("font_size", 1);
-        _libList.ItemSelected += i => PickCatalog(_shown[(int)i]);
-        box.AddChild(_libList);
-
-        var tip = new Label {
-            Text = "Q girar · Mayús+Q 90° · +/− escala\nSeleccionar (V): Supr borra · Ctrl+flechas mueve",
-            AutowrapMode = TextServer.AutowrapMode.WordSmart
-        };
-        tip.AddThemeFontSizeOverride("font_size", 11);
-        tip.AddThemeColorOverride("font_color", new Color(0.8f, 0.78f, 0.7f));
-        box.AddChild(tip);
-
-        // Marcador de selección (caja translúcida)
-        _selBox = new MeshInstance3D
-        {
-            Mesh = new BoxMesh { Size = new Vector3(1.05f, 0.06f, 1.05f) },
-            MaterialOverride = new StandardMaterial3D
-            {
-                AlbedoColor = new Color(0.35f, 0.85f, 1f, 0.45f),
-                Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
-                ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded
-            },
-            CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
-            Visible = false
-        };
-        _world.AddChild(_selBox);
-
-        FilterLibrary();
-    }
-
-    private void FilterLibrary()
-    {
-        var query = _search.Text.Trim().ToLowerInvariant();
-        var pack = _packFilter.Selected > 0 ? _packFilter.GetItemText(_packFilter.Selected) : "";
-        var cat = _catFilter.Selected > 0 ? _catFilter.GetItemText(_catFilter.Selected) : "";
-        var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        _shown = _catalog.Where(c =>
-            (pack == "" || c.Pack == pack) && (cat == "" || c.Cat == cat)
-            && words.All(w => c.Name.ToLowerInvariant().Contains(w)
-                           || c.Model.ToLowerInvariant().Contains(w)
-                           || c.Pack.ToLowerInvariant().Contains(w))).ToList();
-        _libList.Clear();
-        _thumbQueue.Clear();
-        var shown = Math.Min(_shown.Count, 1500);   // tope de icono: se puede afinar la búsqueda
-        for (var i = 0; i < shown; i++)
-        {
-            var c = _shown[i];
-            var key = c.Kit + "/" + c.Model;
-            var idx = _libList.AddItem("",
-                _thumbs.GetValueOrDefault(key) ?? Placeholder());
-            _libList.SetItemTooltip(idx, $"{c.Name}\n{c.Pack} · {c.Cat} · escala {c.Scale:0.##}");
-            if (!_thumbs.ContainsKey(key)) _thumbQueue.Enqueue((i, c));
-        }
-        _libInfo.Text = _shown.Count > 1500
-            ? $"{_shown.Count} resultados (se muestran 1500: afina la búsqueda)"
-            : $"{_shown.Count} resultados";
-    }
-
-    private static Texture2D Placeholder()
-    {
-        if (_placeholder != null) return _placeholder;
-        var img = Image.CreateEmpty(56, 56, false, Image.Format.Rgba8);
-        img.Fill(new Color(0.18f, 0.16f, 0.14f));
-        return _placeholder = ImageTexture.CreateFromImage(img);
-    }
-
-    // --- Renderizado de miniaturas: un modelo por captura, de uno en uno y de fondo. ---
-
-    private void EnsureThumbStudio()
-    {
-        if (_thumbVp != null) return;
-        _thumbVp = new SubViewport { Size = new Vector2I(96, 96),
-            OwnWorld3D = true, TransparentBg = true,
-            RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled };
-        AddChild(_thumbVp);
-        _thumbVp.AddChild(new WorldEnvironment { Environment = new Godot.Environment
-        {
-            BackgroundMode = Godot.Environment.BGMode.ClearColor,
-            AmbientLightSource = Godot.Environment.AmbientSource.Color,
-            AmbientLightColor = new Color(0.8f, 0.78f, 0.75f), AmbientLightEnergy = 1f
-        } });
-        _thumbVp.AddChild(new DirectionalLight3D
-        {
-            RotationDegrees = new Vector3(-45, 35, 0), LightEnergy = 1.3f
-        });
-        _thumbVp.AddChild(new Camera3D
-        {
-            Position = new Vector3(1.5f, 1.4f, 1.5f), RotationDegrees = new Vector3(-30, 45, 0),
-            Projection = Camera3D.ProjectionType.Orthogonal, Size = 1.9f, Current = true
-        });
-    }
-
-    private void ThumbProcess()
-    {
-        EnsureThumbStudio();
-        // 1. Si hay un modelo desplegado en el plató y ya se ha dibujado, se captura
-        if (_thumbPending is { } pending)
-        {
-            if (_thumbWait-- > 0) return;
-            var tex = ImageTexture.CreateFromImage(_thumbVp.GetTexture().GetImage());
-            var key = pending.Item.Kit + "/" + pending.Item.Model;
-            _thumbs[key] = tex;
-            if (pending.Row < _libList.ItemCount && pending.Row < _shown.Count
-                && _shown[pending.Row] == pending.Item)
-                _libList.SetItemIcon(pending.Row, tex);
-            _thumbModel?.QueueFree();
-            _thumbModel = null;
-            _thumbPending = null;
-            _thumbVp.RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled;
-        }
-        if (_thumbQueue.Count == 0) return;   // todas listas
-        var (row, c) = _thumbQueue.Dequeue();
-        var key2 = c.Kit + "/" + c.Model;
-        if (_thumbs.TryGetValue(key2, out var ready))
-        {
-            if (row < _libList.ItemCount) _libList.SetItemIcon(row, ready);
-            return;
-        }
-        try
-        {
-            var path = ModelLibrary.PathFor(c.Kit, c.Model);
-            var box = ModelAabb(path);
-            var maxSize = Mathf.Max(box.Size.Y, Mathf.Max(box.Size.X, box.Size.Z));
-            var scale = 1.4f / Mathf.Max(0.05f, maxSize);   // cabe en la miniatura
-            _thumbModel = ModelLibrary.CreateNode(path,
-                new Vector3(0, -box.Size.Y * scale * 0.5f, 0), scale, 0);
-            _thumbVp.AddChild(_thumbModel);
-            _thumbVp.RenderTargetUpdateMode = SubViewport.UpdateMode.Always;
-            _thumbPending = (row, c);
-            _thumbWait = 2;   // dos frames para que la captura esté lista
-        }
-        catch { _thumbs[key2] = Placeholder(); }
-    }
-
-    private void PickCatalog(CatalogItem c)
-    {
-        _propScale = c.Scale;
-        SelectTool(new ToolDef(c.Name, ToolKind.Prop, c.Model, c.Scale, c.Kit));
-        ShowPreview(c.Kit, c.Model);
-        _libInfo.Text = $"{c.Name}\n{c.Pack} · {c.Cat} · escala {_propScale:0.##}";
-        UpdateCursor();
-    }
-
-    private void ShowPreview(string kit, string model)
-    {
-        _previewModel?.QueueFree();
-        _previewModel = null;
-        var path = ModelLibrary.PathFor(kit, model);
-        try
-        {
-            // Escala para que quepa en la vista previa
-            var height = Mathf.Max(0.2f, ModelLibrary.Height(path));
-            var box = ModelAabb(path);
-            var maxSize = Mathf.Max(height, Mathf.Max(box.Size.X, box.Size.Z));
-            var scale = 1.6f / Mathf.Max(0.05f, maxSize);
-            _previewModel = ModelLibrary.CreateNode(path,
-                new Vector3(0, -0.55f, 0), scale, 0);
-            _previewRoot.AddChild(_previewModel);
-        }
-        catch (Exception ex) { _libInfo.Text = "No se pudo cargar: " + ex.Message; }
-    }
-
-    private static Aabb ModelAabb(string path)
-    {
-        Aabb? box = null;
-        foreach (var part in ModelLibrary.Parts(path))
-        {
-            var b = part.Local * part.Mesh.GetAabb();
-            box = box == null ? b : box.Value.Merge(b);
-        }
-        return box ?? new Aabb(Vector3.Zero, Vector3.One);
-    }
-
-    // ---------------------------------------------------------------
-    // Vista previa, giro y selección de props
-    // ---------------------------------------------------------------
-
-    private void LibraryProcess(double delta)
-    {
-        _previewModel?.RotateY((float)delta * 0.7f);
-        ThumbProcess();
-        UpdateGhost();
-        // Marcador del prop seleccionado
-        if (_selected >= 0 && _selected < Map.Props.Count)
-        {
-            var p = Map.Props[_selected];
-            _selBox.Visible = p.Level == _floor;
-            _selBox.Position = new Vector3(p.X + 0.5f, 0.05f, p.Y + 0.5f);
-        }
-        else _selBox.Visible = false;
-    }
-
-    private void UpdateGhost()
-    {
-        var active = _tool.Kind == ToolKind.Prop && Map.InBounds(_hover.X, _hover.Y);
-        var key = active ? _tool.Kit + "/" + _tool.Arg : "";
-        if (key != _ghostKey)
-        {
-            _ghost?.QueueFree();
-            _ghost = null;
-            _ghostKey = key;
-            if (active)
-                try
-                {
-                    _ghost = ModelLibrary.CreateNode(ModelLibrary.PathFor(_tool.Kit, _tool.Arg),
-                        Vector3.Zero, 1f, 0f);
-                    foreach (var mesh in _ghost.GetChildren(false).OfType<GeometryInstance3D>())
-                    {
-                        mesh.Transparency = 0.35f;
-                        mesh.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
-                    }
-                    _world.AddChild(_ghost);
-                }
-                catch { _ghost = null; }
-        }
-        if (_ghost == null) return;
-        _ghost.Visible = active;
-        _ghost.Transform = ModelLibrary.Placement(
-            new Vector3(_hover.X + 0.5f, 0, _hover.Y + 0.5f), _propScale, _rotation);
-    }
-
-    private bool LibraryKey(InputEventKey key)
-    {
-        var ctrl = key.CtrlPressed || key.MetaPressed;
-        // Q: gira 15° alrededor del suelo (Mayús+Q, 90°). Si hay selección, el
-        // giro se aplica a lo seleccionado.
-        if (key.Keycode == Key.Q)
-        {
-            var step = key.ShiftPressed ? 90f : 15f;
-            if (EditSelected(p => p with { Rot = (p.Rot + step) % 360 })) return true;
-            _rotation = (_rotation + step) % 360;
-            return true;
-        }
-        if (key.Keycode is Key.Plus or Key.Equal or Key.KpAdd
-            || key.Keycode is Key.Minus or Key.KpSubtract)
-        {
-            var f = key.Keycode is Key.Minus or Key.KpSubtract ? 1 / 1.1f : 1.1f;
-            if (EditSelected(p => p with { Scale = Mathf.Max(0.05f, p.Scale * f) })) return true;
-            _propScale = Mathf.Max(0.05f, _propScale * f);
-            if (_tool.Kind == ToolKind.Prop) _tool = _tool with { Scale = _propScale };
-            _libInfo.Text = $"{_tool.Label} · escala {_propScale:0.##}";
-            return true;
-        }
-        // V: modo seleccionar
-        if (key.Keycode == Key.V)
-        {
-            SelectTool(new ToolDef("Seleccionar", ToolKind.Select, "", 1, "tripo"));
-            return true;
-        }
-        // Resto: solo con una selección activa
-        if (_selected < 0 || _selected >= Map.Props.Count) return false;
-        if (key.Keycode is Key.Delete or Key.Backspace)
-        {
-            PushUndo();
-            var removed = Map.Props[_selected];
-            Map.Props.RemoveAt(_selected);
-            _selected = -1;
-            CommitChanges(new Rect2I(removed.X, removed.Y, 1, 1));
-            return true;
-        }
-        // Ctrl+flechas: mueve la pieza 1 casilla (Alt+flechas: desplaza 0,1 dentro de la casilla;
-        // Alt+RePág/AvPág: sube o baja la pieza)
-        var dir = key.Keycode switch
-        {
-            Key.Left => new Vector2I(-1, 0), Key.Right => new Vector2I(1, 0),
-            Key.Up => new Vector2I(0, -1), Key.Down => new Vector2I(0, 1),
-            _ => Vector2I.Zero
-        };
-        if (dir != Vector2I.Zero && ctrl) return EditSelected(p =>
-            p with { X = p.X + dir.X, Y = p.Y + dir.Y });
-        if (dir != Vector2I.Zero && key.AltPressed) return EditSelected(p =>
-            p with { Ox = p.Ox + dir.X * 0.1f, Oy = p.Oy + dir.Y * 0.1f });
-        if (key.AltPressed && key.Keycode is Key.Pageup or Key.Pagedown) return EditSelected(p =>
-            p with { Lift = Mathf.Max(0, p.Lift + (key.Keycode == Key.Pageup ? 0.1f : -0.1f)) });
-        return false;
-    }
-
-    /// <summary>Aplica un cambio al prop seleccionado, con deshacer y repintado.</summary>
-    private bool EditSelected(Func<PropDef, PropDef> change)
-    {
-        if (_selected < 0 || _selected >= Map.Props.Count) return false;
-        PushUndo();
-        var before = Map.Props[_selected];
-        var after = change(before);
-        Map.Props[_selected] = after;
-        var rect = new Rect2I(Mathf.Min(before.X, after.X), Mathf.Min(before.Y, after.Y),
-            Mathf.Abs(before.X - after.X) + 1, Mathf.Abs(before.Y - after.Y) + 1);
-        CommitChanges(rect);
-        _status.Text = $"{after.Model} · ({after.X},{after.Y}) · giro {after.Rot:0}° · escala {after.Scale:0.##}";
-        return true;
-    }
-
-    private void SelectAt(Vector2I tile)
-    {
-        _selected = Map.Props.FindLastIndex(p => p.X == tile.X && p.Y == tile.Y && p.Level == _floor);
-        if (_selected >= 0)
-        {
-            var p = Map.Props[_selected];
-            _status.Text = $"Seleccionado: {p.Model} ({p.Kit}) · giro {p.Rot:0}° · escala {p.Scale:0.##} — Q gira, +/− escala, Ctrl+flechas mueve, Supr borra";
-        }
-    }
-
-    /// <summary>Pasa a modo pintura con la pieza que hay en la casilla.</summary>
-    private bool PickProp(Vector2I tile)
-    {
-        var p = Map.Props.LastOrDefault(p => p.X == tile.X && p.Y == tile.Y && p.Level == _floor);
-        if (p == null) return false;
-        _propScale = p.Scale;
-        _rotation = p.Rot;
-        SelectTool(new ToolDef(p.Model, ToolKind.Prop, p.Model, p.Scale, p.Kit));
-        ShowPreview(p.Kit, p.Model);
-        _libInfo.Text = $"{p.Model} · escala {p.Scale:0.##}";
-        return true;
     }
 }
