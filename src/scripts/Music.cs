@@ -49,7 +49,7 @@ public partial class Music : Node
         var p = new AudioStreamPlayer
         {
             Stream = new AudioStreamGenerator { MixRate = Rate, BufferLength = 0.3f },
-            VolumeDb = -3, Bus = "Musica",
+            VolumeDb = -3, Bus = AudioMix.Music,
         };
         AddChild(p); p.Play();
         _out = (AudioStreamGeneratorPlayback)p.GetStreamPlayback();

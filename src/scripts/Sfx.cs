@@ -63,7 +63,7 @@ public partial class Sfx : Node
         AudioMix.Ensure();
         for (int i = 0; i < 12; i++)
         {
-            var p = new AudioStreamPlayer { Bus = "Efectos" };
+            var p = new AudioStreamPlayer { Bus = AudioMix.Effects };
             AddChild(p);
             _pool.Add(p);
         }

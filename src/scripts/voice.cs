@@ -172,12 +172,12 @@ public partial class Voice : Node
     void StartMic()
     {
         AudioMix.Ensure();
-        int bus = AudioServer.GetBusIndex("Microfono");
+        int bus = AudioServer.GetBusIndex(AudioMix.Microphone);
         _capture = (AudioEffectCapture)AudioServer.GetBusEffect(bus, 0);
         _mic = new AudioStreamPlayer
         {
             Stream = new AudioStreamMicrophone(),
-            Bus    = "Microfono",
+            Bus    = AudioMix.Microphone,
         };
         AddChild(_mic);
         _encoder = OpusCodecFactory.CreateEncoder(Rate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
@@ -220,7 +220,7 @@ public partial class Voice : Node
             var player = new AudioStreamPlayer3D
             {
                 Stream = new AudioStreamGenerator { MixRate = Rate, BufferLength = 1.0f },
-                Bus    = "Voz",
+                Bus    = AudioMix.Voice,
                 Position = new Vector3(0, 1.6f, 0),
                 // Atenuación inversa a la distancia, con alcance máximo acotado.
                 AttenuationModel = AudioStreamPlayer3D.AttenuationModelEnum.InverseDistance,
