@@ -102,7 +102,7 @@ public partial class Ambience : Node
                     {
                         float f = _chirpF0 * (1 + _chirpT / len * 0.35f);
                         float env = Mathf.Sin(_chirpT / len * Mathf.Pi);
-                        o += Mathf.Sin(_chirpT * f * 6.2831855f) * env * 0.05f * _day * _outdoor;
+                        o += Mathf.Sin(_chirpT * f * Mathf.Tau) * env * 0.05f * _day * _outdoor;
                     }
                     _chirpT += (float)Dt;
                     if (_chirpT > len + _chirpGap)
@@ -119,8 +119,8 @@ public partial class Ambience : Node
                 _cricketPhase = (_cricketPhase + 4300f / Rate) % 1f; // acotadas a un periodo: sin perder precisión
                 _cricketPulse = (_cricketPulse + Dt) % 2.2f;          // 2,2 s: dos pulsos de 1,1 y 121 ciclos de 55 Hz
                 bool gate = _cricketPulse % 1.1f < 0.45f
-                            && Mathf.Sin(_cricketPulse * 55f * 6.2831855f) > 0.2f;
-                o += Mathf.Sin(_cricketPhase * 6.2831855f) * 0.018f
+                            && Mathf.Sin(_cricketPulse * 55f * Mathf.Tau) > 0.2f;
+                o += Mathf.Sin(_cricketPhase * Mathf.Tau) * 0.018f
                      * (gate ? 1 : 0) * (1 - _day) * _outdoor;
             }
         }
@@ -137,7 +137,7 @@ public partial class Ambience : Node
             if (_dripT >= 0)
             {
                 float f = _dripF * (1 + _dripT * 6f);
-                float s = Mathf.Sin(_dripT * f * 6.2831855f) * Mathf.Exp(-_dripT * 30f) * 0.16f * _cave;
+                float s = Mathf.Sin(_dripT * f * Mathf.Tau) * Mathf.Exp(-_dripT * 30f) * 0.16f * _cave;
                 o += s;
                 _echo[_echoPos] += s; // la estela larga se cuela en el eco
                 _dripT += (float)Dt;
