@@ -104,7 +104,7 @@ public partial class Ambience : Node
                         float env = Mathf.Sin(_chirpT / len * Mathf.Pi);
                         o += Mathf.Sin(_chirpT * f * Mathf.Tau) * env * 0.05f * _day * _outdoor;
                     }
-                    _chirpT += (float)Dt;
+                    _chirpT += Dt;
                     if (_chirpT > len + _chirpGap)
                     {
                         _chirpT = --_chirpsLeft > 0 ? 0 : -1f;
@@ -140,7 +140,7 @@ public partial class Ambience : Node
                 float s = Mathf.Sin(_dripT * f * Mathf.Tau) * Mathf.Exp(-_dripT * 30f) * 0.16f * _cave;
                 o += s;
                 _echo[_echoPos] += s; // la estela larga se cuela en el eco
-                _dripT += (float)Dt;
+                _dripT += Dt;
                 if (_dripT > 0.25f) _dripT = -1;
             }
         }
