@@ -522,7 +522,7 @@ public partial class Vfx : Node
         ParticleProcessMaterial process, float explosiveness = 1.0f, bool oneShot = true,
         Vector3? at = null)
     {
-        var particles = new GpuParticles3D
+        return new GpuParticles3D
         {
             Amount = amount,
             Lifetime = lifetime,
@@ -538,7 +538,6 @@ public partial class Vfx : Node
             // y a veces las cortaban por creerlas fuera de cámara.
             VisibilityAabb = new Aabb(new Vector3(-4, -2, -4), new Vector3(8, 8, 8)),
         };
-        return particles;
     }
 
     internal static void Stop(GpuParticles3D p, double seconds = 0)
