@@ -44,8 +44,8 @@ public partial class GraphicsSettings : Node
         {
             foreach (string arg in OS.GetCmdlineUserArgs())
                 if (arg.StartsWith("--calidad=")
-                    && int.TryParse(arg["--calidad=".Length..], out int arg1))
-                    return Mathf.Clamp(arg1, 0, Ultra);
+                    && int.TryParse(arg["--calidad=".Length..], out int quality))
+                    return Mathf.Clamp(quality, 0, Ultra);
             if ((uint)Settings.Current.Quality is >= 0 and <= Ultra)
                 return Settings.Current.Quality;
             return _auto ??= AutoQuality();
