@@ -449,8 +449,8 @@ public partial class NetClient : Node
                 Player.World.SetDoorOpen(new Vector2I(dr.X, dr.Y), dr.Floor, dr.Open);
                 break;
 
-            case CorpseContents ccsg:             // lo que hay en un cadáver
-                GroundView.Instance?.SetContents(ccsg.Id, ccsg.Items, ccsg.Gold);
+            case CorpseContents cc:               // lo que hay en un cadáver
+                GroundView.Instance?.SetContents(cc.Id, cc.Items, cc.Gold);
                 break;
 
             case InventoryUpdate iv:               // la mochila del personaje
@@ -471,8 +471,8 @@ public partial class NetClient : Node
             case StatsUpdate su: Player.ApplyNetStats(su); break;
 
             case VoiceData vo:                            // la voz de otro jugador
-                if (_remotes.TryGetValue(vo.Id, out var rva))
-                    Voice.Instance?.Receive(rva, vo.Frames);
+                if (_remotes.TryGetValue(vo.Id, out var speaker))
+                    Voice.Instance?.Receive(speaker, vo.Frames);
                 break;
 
             case PrivateMessage pm:                 // un mensaje privado
