@@ -109,13 +109,13 @@ public partial class LootWindow : PanelContainer
 		{
 			int count = 1;
 			var stack = new StackSlot { CustomMinimumSize = size };
-			if (entry == "potion") stack.Kind = 1;
+			if (entry == "potion") stack.Kind = StackSlot.Potions;
 			else if (entry.StartsWith("arrows:"))
 			{
-				stack.Kind = 3;
+				stack.Kind = StackSlot.ArrowsKind;
 				int.TryParse(entry.Substring("arrows:".Length), out count);
 			}
-			else { stack.Kind = 2; stack.FoodId = Food.FromItem(entry); }
+			else { stack.Kind = StackSlot.FoodKind; stack.FoodId = Food.FromItem(entry); }
 			stack.Show(count);
 			stack.TooltipText = $"{Rewards.Describe(entry)} · clic para cogerlo";
 			stack.Clicked += () => { if (GroundView.Instance?.OpenId is { } id) GroundView.Instance.Take(id, index); };
