@@ -476,7 +476,7 @@ public partial class MapWindow : PanelContainer
     void Place()
     {
         var screen = GetViewportRect().Size;
-        const float guide = 236;   // espacio reservado al lado del mapa
+        const float guide = Hud.SidebarWidth;   // espacio reservado al lado del mapa
         _stack.CustomMinimumSize = _big
             ? new Vector2(Mathf.Max(NormalSize.X, screen.X - guide - 80), Mathf.Max(NormalSize.Y, screen.Y - 170))
             : NormalSize;

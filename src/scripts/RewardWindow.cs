@@ -99,7 +99,7 @@ public partial class RewardWindow : PanelContainer
     {
         ResetSize();
         Vector2 vp = GetViewportRect().Size;
-        Position = new Vector2((vp.X - 236 - Size.X) / 2, vp.Y * 0.18f).Floor();
+        Position = new Vector2((vp.X - Hud.SidebarWidth - Size.X) / 2, vp.Y * 0.18f).Floor();
     }
 
     public override void _Input(InputEvent e)

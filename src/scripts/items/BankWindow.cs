@@ -15,7 +15,7 @@ public partial class BankWindow : PanelContainer
   private HBoxContainer _header;
   private Label _balance;
   private SpinBox _amount;
-  private readonly ItemSlot[] _slots = new ItemSlot[30];
+  private readonly ItemSlot[] _slots = new ItemSlot[Bank.Capacity];
 
   public static BankWindow Instance { get; private set; }
 

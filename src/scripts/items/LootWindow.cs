@@ -22,7 +22,7 @@ public partial class LootWindow : PanelContainer
 		AddThemeStyleboxOverride("panel", Hud.Panel(0.55f));
 		MouseFilter = MouseFilterEnum.Stop; // que el clic aquí no llegue al mundo.
 		Visible = false;
-		CustomMinimumSize = new Vector2(224, 0);
+		CustomMinimumSize = new Vector2(WindowChrome.Width, 0);
 
 		var box = new VBoxContainer();
 		box.AddThemeConstantOverride("separation", 4);
