@@ -51,16 +51,16 @@ public partial class BagPanel : PanelContainer
         content.AddChild(_grid);
 
         // Monedas y pociones fijan sus ranuras propias (no pueden quedar en medio).
-        _coins = new StackSlot { Kind = StackSlot.Coins, CustomMinimumSize = Vector2.One * 40 };
+        _coins = new StackSlot { Kind = StackSlot.Coins, CustomMinimumSize = Vector2.One * InventoryPanel.SlotSize };
         _grid.AddChild(_coins);
 
-        _potions = new StackSlot { Kind = StackSlot.Potions, CustomMinimumSize = Vector2.One * 40 };
+        _potions = new StackSlot { Kind = StackSlot.Potions, CustomMinimumSize = Vector2.One * InventoryPanel.SlotSize };
         _potions.Clicked += () => _player?.DrinkPotion();
         _grid.AddChild(_potions);
 
         // Munición: las flechas son un stack en su ranura — como las monedas y
         // pociones — y NO son un ÍTEM: no ocupan ninguna de las ranuras de objetos.
-        _arrows = new StackSlot { Kind = StackSlot.ArrowsKind, CustomMinimumSize = Vector2.One * 40, Visible = false };
+        _arrows = new StackSlot { Kind = StackSlot.ArrowsKind, CustomMinimumSize = Vector2.One * InventoryPanel.SlotSize, Visible = false };
         _grid.AddChild(_arrows);
 
         // Las ranuras de objetos. Cada una lleva su origen ("bag:N") para arrastrarla.
@@ -70,7 +70,7 @@ public partial class BagPanel : PanelContainer
         for (int i = 0; i < _bag.Length; i++)
         {
             int index = i;
-            var slot = new ItemSlot { CustomMinimumSize = Vector2.One * 40, DragData = "bag:" + i };
+            var slot = new ItemSlot { CustomMinimumSize = Vector2.One * InventoryPanel.SlotSize, DragData = "bag:" + i };
             slot.Clicked += right =>
             {
                 BankWindow? bank = BankWindow.Instance;
@@ -137,7 +137,7 @@ public partial class BagPanel : PanelContainer
         var list = _player.Sheet.Food.Where(f => f.Value > 0).OrderBy(f => f.Key).ToList();
         while (_food.Count < list.Count)
         {
-            var s = new StackSlot { Kind = StackSlot.FoodKind, CustomMinimumSize = Vector2.One * 40 };
+            var s = new StackSlot { Kind = StackSlot.FoodKind, CustomMinimumSize = Vector2.One * InventoryPanel.SlotSize };
             s.Clicked += () => { if (s.FoodId.Length > 0) _player?.Eat(s.FoodId); };
             _grid.AddChild(s);
             // La comida va en las PRIMERAS ranuras (junto al oro, las pociones y las

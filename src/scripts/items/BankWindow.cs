@@ -62,7 +62,7 @@ public partial class BankWindow : PanelContainer
     for(int i = 0; i < _slots.Length; i++)
     {
       int index = i;
-      ItemSlot slot = new() { CustomMinimumSize = Vector2.One * 40 };
+      ItemSlot slot = new() { CustomMinimumSize = Vector2.One * InventoryPanel.SlotSize };
       slot.Clicked += _ =>
       {
         CurrentPlayer(this)?.BankAction("take", index);
