@@ -128,7 +128,7 @@ public partial class MapWindow : PanelContainer
                 }
                 AcceptEvent();
             }
-            else if (e is InputEventMouseButton { Pressed: true } dbl && dbl.ButtonIndex == MouseButton.Right)
+            else if (e is InputEventMouseButton { Pressed: true } right && right.ButtonIndex == MouseButton.Right)
             {
                 CenterOnPlayer();
                 AcceptEvent();
@@ -330,7 +330,7 @@ public partial class MapWindow : PanelContainer
     private Button _maxButton;
     private Control _help;
     private bool _big;
-    private Control _stack;
+    private Control _body;
 
     public override void _Ready()
     {
@@ -376,7 +376,7 @@ public partial class MapWindow : PanelContainer
         _help = HelpPanel();
         body.AddChild(_help);
         stack.AddChild(body);
-        _stack = body;          // ResetSize encoge el contenedor: hay que estirarlo al redimensionar
+        _body = body;          // ResetSize encoge el contenedor: hay que estirarlo al redimensionar
 
         var hint = new Label
         {
@@ -477,7 +477,7 @@ public partial class MapWindow : PanelContainer
     {
         var screen = GetViewportRect().Size;
         const float guide = Hud.SidebarWidth;   // espacio reservado al lado del mapa
-        _stack.CustomMinimumSize = _big
+        _body.CustomMinimumSize = _big
             ? new Vector2(Mathf.Max(NormalSize.X, screen.X - guide - 80), Mathf.Max(NormalSize.Y, screen.Y - 170))
             : NormalSize;
         ResetSize();                                   // ahora sí cabe su contenido
