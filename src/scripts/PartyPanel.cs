@@ -111,9 +111,8 @@ public partial class PartyPanel : PanelContainer
         {
             _body.AddChild(Text($"{from} te invita a su grupo.", 12, new Color(1, 0.85f, 0.35f)));
             var row = new HBoxContainer(); row.AddThemeConstantOverride("separation", 4);
-            var from2 = from;
-            row.AddChild(Small("Unirse", () => PartyInfo.Send("accept", from2)));
-            row.AddChild(Small("No", () => PartyInfo.Send("decline", from2)));
+            row.AddChild(Small("Unirse", () => PartyInfo.Send("accept", from)));
+            row.AddChild(Small("No", () => PartyInfo.Send("decline", from)));
             _body.AddChild(row);
         }
 
