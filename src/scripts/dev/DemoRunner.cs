@@ -508,9 +508,9 @@ public partial class DemoRunner : Node
             if (_stairs != null)
             {
                 var st = _stairs.Value;
-                var delta2 = st - Player.Tile;
-                var adyacentes = Mathf.Max(Mathf.Abs(delta2.X), Mathf.Abs(delta2.Y)) == 1; // en diagonal, primero al lado
-                if (adyacentes) Player.TryStep(delta2.X > 0 ? Direction.East : delta2.X < 0 ? Direction.West : delta2.Y > 0 ? Direction.South : Direction.North);
+                var offset = st - Player.Tile;
+                var adyacentes = Mathf.Max(Mathf.Abs(offset.X), Mathf.Abs(offset.Y)) == 1; // en diagonal, primero al lado
+                if (adyacentes) Player.TryStep(offset.X > 0 ? Direction.East : offset.X < 0 ? Direction.West : offset.Y > 0 ? Direction.South : Direction.North);
                 else if (Player.World.NextStep(Player.Tile, st, Player.Floor) is { } step) Player.TryStep(step);
                 else _stairs = null;
             }
@@ -649,16 +649,16 @@ public partial class DemoRunner : Node
     {
         var world = Player.World;
         var at = Player.Tile;
-        Monster gem = null;
+        Monster first = null;
         foreach (var kind in Rules.Monsters.Keys)
         {
             var m = World.CreateMonsterNode<Monster>(kind);
             m.Kind = kind;
             m.Spawn(world, world.FreeNear(at + new Vector2I(3, 3), Player.Floor), Player.Floor);
             world.AddChild(m);
-            gem ??= m;
+            first ??= m;
         }
-        gem?.TakeDamage(1, null, true);
+        first?.TakeDamage(1, null, true);
         SpellEffect.Spawn(world, Player.Position, new Color(0.5f, 0.6f, 1f), 0.8f);
         foreach (var kind in new[] { "arrow", "ice", "fire" })
             Projectile.Spawn(world, Player.Position, Player.Position + Vector3.Forward * 3f, kind);
@@ -842,10 +842,10 @@ public partial class DemoRunner
         Player.OnInventoryChanged();
     }
     private void TargetNearestOnFloor() { // único blanco: el más cercano de la misma planta
-        Monster far = null;
+        Monster nearest = null;
         foreach (var node in GetTree().GetNodesInGroup("creatures"))
-            if (node is Monster m && !m.IsDead && m.Floor == Player.Floor && (far == null || m.Tile.DistanceTo(Player.Tile) < far.Tile.DistanceTo(Player.Tile))) far = m;
-        Player.SetTarget(far);
+            if (node is Monster m && !m.IsDead && m.Floor == Player.Floor && (nearest == null || m.Tile.DistanceTo(Player.Tile) < nearest.Tile.DistanceTo(Player.Tile))) nearest = m;
+        Player.SetTarget(nearest);
     }
     private void OpenCorpse() { // restos
         var view = GroundView.Instance;
@@ -1161,16 +1161,16 @@ public partial class DemoRunner
     private void GoToPrivateHouse() { // casa privada
         var keyOf = new Func<HouseDef, bool>(h => h.Level == 0 && h.DoorY == h.Y + h.H - 1 && h.Y > 800);
         var house = Player.World.Map.Houses.First(keyOf);
-        _door = house;
+        _privateHouse = house;
         Player.World.MakePrivateForTest(house.Name);
         Player.Teleport(Player.World.FreeNear(new Vector2I(house.DoorX, house.DoorY + 2)));
     }
     private void OpenOwnDoor() {
-        Player.World.LocalHouses[_door.Name] = new HouseAccess { Owner = Player.DisplayName };
-        Player.World.UseDoor(Player, new Vector2I(_door.DoorX, _door.DoorY));
+        Player.World.LocalHouses[_privateHouse.Name] = new HouseAccess { Owner = Player.DisplayName };
+        Player.World.UseDoor(Player, new Vector2I(_privateHouse.DoorX, _privateHouse.DoorY));
     }
 
-    private HouseDef _door;
+    private HouseDef _privateHouse;
     private void LogRoofs() {
         var roofs = GetTree().GetNodesInGroup("roofs").Count;
         GD.Print($"DEMO tejados en el mapa {Player.World.Map.Roofs.Count}, dibujados {roofs}");
