@@ -1159,8 +1159,7 @@ public partial class DemoRunner
         Player.Say("¡Hola desde la otra ventana!");
     }
     private void GoToPrivateHouse() { // casa privada
-        var keyOf = new Func<HouseDef, bool>(h => h.Level == 0 && h.DoorY == h.Y + h.H - 1 && h.Y > 800);
-        var house = Player.World.Map.Houses.First(keyOf);
+        var house = Player.World.Map.Houses.First(h => h.Level == 0 && h.DoorY == h.Y + h.H - 1 && h.Y > 800);
         _privateHouse = house;
         Player.World.MakePrivateForTest(house.Name);
         Player.Teleport(Player.World.FreeNear(new Vector2I(house.DoorX, house.DoorY + 2)));
