@@ -195,8 +195,8 @@ public partial class MapEditor : Control
                            || c.Pack.ToLowerInvariant().Contains(w))).ToList();
         _libList.Clear();
         _thumbQueue.Clear();
-        var shown = Math.Min(_shown.Count, 1500);   // tope de icono: se puede afinar la búsqueda
-        for (var i = 0; i < shown; i++)
+        var shownCount = Math.Min(_shown.Count, 1500);   // tope de icono: se puede afinar la búsqueda
+        for (var i = 0; i < shownCount; i++)
         {
             var c = _shown[i];
             var key = c.Kit + "/" + c.Model;
@@ -264,8 +264,8 @@ public partial class MapEditor : Control
         }
         if (_thumbQueue.Count == 0) return;   // todas listas
         var (row, c) = _thumbQueue.Dequeue();
-        var key2 = c.Kit + "/" + c.Model;
-        if (_thumbs.TryGetValue(key2, out var ready))
+        var queuedKey = c.Kit + "/" + c.Model;
+        if (_thumbs.TryGetValue(queuedKey, out var ready))
         {
             if (row < _libList.ItemCount) _libList.SetItemIcon(row, ready);
             return;
@@ -283,7 +283,7 @@ public partial class MapEditor : Control
             _thumbPending = (row, c);
             _thumbWait = 2;   // dos frames para que la captura esté lista
         }
-        catch { _thumbs[key2] = Placeholder(); }
+        catch { _thumbs[queuedKey] = Placeholder(); }
     }
 
     private void PickCatalog(CatalogItem c)

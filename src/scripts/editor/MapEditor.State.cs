@@ -39,9 +39,9 @@ public partial class MapEditor : Control
             new Vector3(x + 0.5f, 0f, y + 0.5f)));
 
     private async Task Stroke(int x, int y, MouseButton button = MouseButton.Left,
-        (int x, int y)? dragTo = null)
+        (int x, int y)? dragFrom = null)
     {
-        var from = dragTo is { } d ? TileToScreen(d.x, d.y) : TileToScreen(x, y);
+        var from = dragFrom is { } d ? TileToScreen(d.x, d.y) : TileToScreen(x, y);
         var to = TileToScreen(x, y);
 
         if (from != to)
