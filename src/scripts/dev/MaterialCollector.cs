@@ -54,11 +54,11 @@ public sealed class MaterialCollector
 			// (TileRoof y House), que pueden pasar a Alpha Blend durante el juego.
 			if (node is TileRoof or House)
 			{
-				foreach (var pair in Materials(node).OfType<BaseMaterial3D>()
+				foreach (var opaque in Materials(node).OfType<BaseMaterial3D>()
 							 .Where(m => m.Transparency == BaseMaterial3D.TransparencyEnum.Disabled).ToList())
 				{
 					// Clon fresco: no tocar nunca el MaterialOverride que usa la escena.
-					var alpha = (BaseMaterial3D)pair.Duplicate();
+					var alpha = (BaseMaterial3D)opaque.Duplicate();
 					alpha.Transparency = BaseMaterial3D.TransparencyEnum.Alpha;
 					Add(alpha);
 				}
