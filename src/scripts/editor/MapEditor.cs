@@ -202,7 +202,7 @@ public partial class MapEditor : Control
                 string shot = arg["--editorshot=".Length..];
                 GetTree().CreateTimer(8.0, true).Timeout += () =>
                 {
-                    ((Texture2D)GetViewport().GetTexture()).GetImage().SavePng(shot);
+                    GetViewport().GetTexture().GetImage().SavePng(shot);
                     GetTree().Quit();
                 };
             }
