@@ -141,8 +141,7 @@ public partial class MapEditor : Control
                     b.AddThemeStyleboxOverride("normal", off);
                     b.AddThemeStyleboxOverride("pressed", on);
                 }
-                var captured = t;
-                b.Pressed += () => SelectTool(captured);
+                b.Pressed += () => SelectTool(t);
                 grid.AddChild(b);
                 if (_tool == null) { b.ButtonPressed = true; _tool = t; }
             }
