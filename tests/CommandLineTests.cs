@@ -16,7 +16,7 @@ using JuegoMmo.Net;
 
 namespace Elderfalls.Tests;
 
-/// <summary>Las ejecuciones por línea de órdenes (jobs 92–117): el programa como lo arranca el anfitrión con esos
+/// <summary>Las ejecuciones por línea de órdenes: el programa como lo arranca el anfitrión con esos
 /// argumentos, fotograma a fotograma, y lo que imprime o escribe. Lo impreso se recoge con lo que dicen el registro
 /// del juego y las criaturas.</summary>
 [Collection("GameData")]
