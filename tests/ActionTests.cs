@@ -75,7 +75,7 @@ public sealed class ActionTests : GameTest, IDisposable
         var camera = Tree.CurrentScene.GetNode<Camera3D>("View/SubViewport/Camera3D");
         var view = Tree.CurrentScene.GetNode<SubViewportContainer>("View");
         var local = camera.UnprojectPosition(world);
-        return view.GetGlobalTransformWithCanvas() * (local / (Vector2)camera.GetViewport().VisibleSize * view.Size)
+        return view.GetGlobalTransformWithCanvas() * (local / camera.GetViewport().VisibleSize * view.Size)
                * Tree.Root.ContentScaleFactor;
     }
 

@@ -91,7 +91,7 @@ public sealed class VoiceTests : GameTest, IDisposable
         Start("--voiceloop");
         Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
         Frames(45);
-        var me = (Node)Tree.GetFirstNodeInGroup("player");
+        var me = Tree.GetFirstNodeInGroup("player");
         var playback = Playback(me);
         Assert.True(me.FindChildren("*", "AudioStreamPlayer3D", true, false).Cast<AudioStreamPlayer3D>().Single().Playing);
         Assert.True(playback.FramesPushed >= 4 * 3840);
