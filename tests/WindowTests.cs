@@ -90,7 +90,7 @@ public sealed class WindowTests : GameTest, IDisposable
     private T Find<T>(Node under, Func<T, bool> match = null) where T : Node =>
         under.FindChildren("*", "", true, false).OfType<T>().Where(n => match?.Invoke(n) ?? true).FirstOrDefault();
 
-    // 13. Personaje
+    // Personaje
     [Fact]
     public void TheCharacterPanelTakesOffWhatIsClickedAndSetsTheFightModeChaseAndFold()
     {
@@ -117,7 +117,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // 14. Mochila
+    // Mochila
     [Fact]
     public void TheBagEquipsDrinksEatsDropsAndOnlySellsToAMerchant()
     {
@@ -147,7 +147,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // 15. Hechizos
+    // Hechizos
     [Fact]
     public void TheSpellBookCastsAClickedSpellAndShowsTheLockedOnes()
     {
@@ -164,7 +164,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // 16. Habilidades
+    // Habilidades
     [Fact]
     public void TheSkillsWindowShowsTheVocationAndTogglesWithF4()
     {
@@ -180,7 +180,7 @@ public sealed class WindowTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // 17. Misiones
+    // Misiones
     [Fact]
     public void TheJournalFollowsThePracticeHitsOnTheDummy()
     {
@@ -205,7 +205,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 18. Diálogo de misión
+    // Diálogo de misión
     [Fact]
     public void TheQuestDialogOffersLirasQuestAndClosesWhenWalkingAway()
     {
@@ -229,7 +229,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 19. Cacería
+    // Cacería
     [Fact]
     public void TheHuntWindowIsLockedUntilLevelThreeThenTakesAndDropsAHunt()
     {
@@ -251,7 +251,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 20. Grupo
+    // Grupo
     [Fact]
     public void ThePartyWindowSaysHowToFormOne()
     {
@@ -266,7 +266,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 21. Eco
+    // Eco
     [Fact]
     public void EcoIsHiredForSixtyGoldAndObeysItsOrderButtons()
     {
@@ -286,7 +286,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 22. Amigos
+    // Amigos
     [Fact]
     public void FriendsAreAddedByNameAndRemovedFromTheirMenu()
     {
@@ -303,7 +303,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 23. Combate
+    // Combate
     [Fact]
     public void TheBattleListTargetsTheRatClickedAndLetsItGo()
     {
@@ -323,7 +323,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 24. Atuendo
+    // Atuendo
     [Fact]
     public void TheOutfitWindowPaintsAPartAndKeepsIt()
     {
@@ -336,7 +336,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 25. Compendium
+    // Compendium
     [Fact]
     public void TheCompendiumFindsCreaturesByNameOrDropAndShowsTheirLoot()
     {
@@ -355,7 +355,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 26. Mapa
+    // Mapa
     [Fact]
     public void TheMapOpensWithMWhenTheChatIsOffAndWalksToWhereItIsClicked()
     {
@@ -381,7 +381,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 27. Ajustes
+    // Ajustes
     [Fact]
     public void SettingsAreAppliedSavedAndTheGameQuitsSaved()
     {
@@ -403,7 +403,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 28. Ayuda
+    // Ayuda
     [Fact]
     public void HelpShowsTheControlsAndOpensTheWelcomeAgain()
     {
@@ -419,7 +419,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 29. Botín
+    // Botín
     [Fact]
     public void TheLootWindowGivesWhatARatLeftBehind()
     {
@@ -457,7 +457,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 30. Banco
+    // Banco
     [Fact]
     public void TheBankKeepsGoldAndItemsAndSaysWhenThereIsTooLittle()
     {
@@ -490,7 +490,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 31. Comercio
+    // Comercio
     [Fact]
     public void BrunosShopSellsBuysAndBuysBack()
     {
@@ -518,7 +518,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 32. Muerte
+    // Muerte
     [Fact]
     public void DeathListsTheLossesAndAcceptWakesAtTheTemple()
     {
@@ -540,7 +540,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 33. Bienvenida
+    // Bienvenida
     [Fact]
     public void TheWelcomeOpensOnceForANewCharacterAndPagesToTheEnd()
     {
@@ -561,7 +561,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 34. Guía del tutorial
+    // Guía del tutorial
     [Fact]
     public void TheDestinyGuideTicksTheGreetingAndCanBeSkipped()
     {
@@ -581,7 +581,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 35. Recompensa
+    // Recompensa
     [Fact]
     public void TheTempleChestShowsItsRewardAndOpensTheBag()
     {
@@ -601,7 +601,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 36. Barra de acciones
+    // Barra de acciones
     [Fact]
     public void TheActionBarDrinksWithF1RefusesALockedSpellAndMovesByItsHandle()
     {
@@ -622,7 +622,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 37. Chat y registros
+    // Chat y registros
     [Fact]
     public void TheChatSpeaksTurnsOffForWalkingAndSaysNpcKeywordsWhenClicked()
     {
@@ -643,7 +643,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 38. Mensajes privados
+    // Mensajes privados
     [Fact]
     public void APrivateMessageOfflineOnlyWarns()
     {
@@ -657,7 +657,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 39. Órdenes sin conexión
+    // Órdenes sin conexión
     [Fact]
     public void TheOfflineCommandsChangeLevelGoldHealthAndPlace()
     {
@@ -675,7 +675,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 40. Minimapa y barras
+    // Minimapa y barras
     [Fact]
     public void TheMinimapWalksWhereItIsClickedAndTheBarsShowTheCharacter()
     {
@@ -692,7 +692,7 @@ Assert.Contains("Golpes de práctica /   Golpea a muñeco de práctica: 0/10", S
         Assert.Empty(Errors);
     }
 
-    // 41. Disposición de las ventanas
+    // Disposición de las ventanas
     [Fact]
     public void WindowsRememberWherePlayersPutThemAndHowTheyFoldThem()
     {
