@@ -18,7 +18,7 @@ using Direction = JuegoMmo.Direction;
 namespace Elderfalls.Tests;
 
 /// <summary>
-/// Lo que hace el personaje (trabajos 42–69 sin la voz), cada cosa como la hace un jugador en el juego sin conexión:
+/// Lo que hace el personaje, cada cosa como la hace un jugador en el juego sin conexión:
 /// teclas y clics por la entrada del anfitrión, una vez bien y una con un error que el código comprueba. Después, las
 /// reglas en que se apoyan: caminos y esquinas, alcance del combate, asientos.
 /// </summary>

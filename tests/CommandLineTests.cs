@@ -96,7 +96,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     // ------------------------------------------------------------------ editor ---
 
     [Fact]
-    public void EditorStartsOnTheOfficialMap() // 92
+    public void EditorStartsOnTheOfficialMap()
     {
         Launch(3, "--editor");
 
@@ -107,7 +107,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void EditorShotSavesThePictureAfterEightSecondsAndQuits() // 93
+    public void EditorShotSavesThePictureAfterEightSecondsAndQuits()
     {
         Launch(8 * 60 + 5, "--editorshot=user://editor.png");
 
@@ -118,7 +118,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void EditorMapOpensThatFile() // 94
+    public void EditorMapOpensThatFile()
     {
         string path = SmallMap();
         Launch(3, "--editor", "--editormap=" + path);
@@ -130,7 +130,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void EditorPaintTestPaintsADraftAndPrintsWhatItHas() // 95
+    public void EditorPaintTestPaintsADraftAndPrintsWhatItHas()
     {
         string copy = UseCopy();
         string printed = Launch(120, "--editor", "--editortest=paint");
@@ -144,7 +144,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void EditorTownTestMakesADraftOfThatTownFromTheTracing() // 96
+    public void EditorTownTestMakesADraftOfThatTownFromTheTracing()
     {
         string copy = UseCopy();
         Directory.CreateDirectory(Path.Combine(copy, "reference", "realmap"));
@@ -163,7 +163,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void EditorZoomPutsTheCameraAtThatHeight() // 97
+    public void EditorZoomPutsTheCameraAtThatHeight()
     {
         Launch(3, "--editor", "--editorzoom=30");
 
@@ -174,7 +174,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     // -------------------------------------------------------------------- menu ---
 
     [Fact]
-    public void MenuShotSavesTheMenuAndQuits() // 98
+    public void MenuShotSavesTheMenuAndQuits()
     {
         Launch(100, "--menushot=user://menu.png");
 
@@ -191,7 +191,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     [InlineData("personajes", "Cuenta 1 234 567")]
     [InlineData("opciones", "Opciones")]
     [InlineData("info", "Información")]
-    public void MenuPageOpensThatDialog(string page, string shown) // 99
+    public void MenuPageOpensThatDialog(string page, string shown)
     {
         Launch(3, "--menupage=" + page);
 
@@ -201,7 +201,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void MenuPageCharactersNamesTheVocationsFromTheCatalogue() // 99; 2 y 5 muestran la misma lista
+    public void MenuPageCharactersNamesTheVocationsFromTheCatalogue()
     {
         GameData.Load(Path.Combine(Path.GetTempPath(), "elderfalls-sin-datos")); // como al abrir el juego: nada leído aún
         Launch(3, "--menupage=personajes");
@@ -215,7 +215,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     // ------------------------------------------------------------------ partida ---
 
     [Fact]
-    public async Task ServerArgumentsEnterTheGameOnlineWithThatCharacter() // 100
+    public async Task ServerArgumentsEnterTheGameOnlineWithThatCharacter()
     {
         string accounts = Directory.CreateTempSubdirectory("elderfalls-servidor-").FullName;
         using var server = new StandInServer(0, accounts, World.OfficialMapPath);
@@ -237,7 +237,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void NoHudEntersTheGameWithTheHudHidden() // 101
+    public void NoHudEntersTheGameWithTheHudHidden()
     {
         Launch(5, "--nohud");
 
@@ -305,7 +305,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void AnUnknownDemoIsWarnedAndSkipped() // 102, el error que el código mira
+    public void AnUnknownDemoIsWarnedAndSkipped() // el error que el código mira
     {
         string printed = Launch(240, "--demo=dragones,chat");
 
@@ -315,7 +315,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void ShotsSaveEachPictureInTheOutFolderAndQuit() // 103, 104
+    public void ShotsSaveEachPictureInTheOutFolderAndQuit()
     {
         string printed = Launch(60, "--shots=0.2,0.5", "--out=user://fotos");
 
@@ -328,7 +328,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void GotoPutsThePlayerThereOnThatFloor() // 105
+    public void GotoPutsThePlayerThereOnThatFloor()
     {
         Launch(30, "--goto=140,920,-1", "--shots=0.4");
 
@@ -337,7 +337,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void SpawnPutsTheCreaturesAheadCastsTheirSpellAndKillsThemLater() // 106
+    public void SpawnPutsTheCreaturesAheadCastsTheirSpellAndKillsThemLater()
     {
         string printed = Launch(60 * 8, "--spawn=scrap_crab,wolf", "--spawndist=3", "--hechizo=wave", "--shots=7.9");
 
@@ -351,7 +351,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void SpawnOfAnUnknownKindIsWarnedAndSkipped() // 106, el error que el código mira
+    public void SpawnOfAnUnknownKindIsWarnedAndSkipped() // el error que el código mira
     {
         string printed = Launch(60, "--spawn=dragon,wolf", "--shots=0.9");
 
@@ -362,7 +362,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void KeysArePressedAfterAMoment() // 107
+    public void KeysArePressedAfterAMoment()
     {
         Launch(60, "--keys=ctrl+b,ctrl+k", "--shots=0.9"); // con el chat encendido, una letra sola se escribe en él
 
@@ -372,7 +372,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void GiveAddsTheItemsAndOpensTheBag() // 108
+    public void GiveAddsTheItemsAndOpensTheBag()
     {
         Launch(50, "--give=scrap_axe,rope", "--shots=0.7");
 
@@ -382,7 +382,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void FabShowPlacesTheModelsAndPrintsTheirHeight() // 109
+    public void FabShowPlacesTheModelsAndPrintsTheirHeight()
     {
         string printed = Launch(50, "--fabshow=quat/Prop_Crate,fab/SM_PROP_well", "--fabgap=3", "--shots=0.7");
 
@@ -392,7 +392,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void PerfTourReportsEachZoneDumpsTheSceneAndQuits() // 110
+    public void PerfTourReportsEachZoneDumpsTheSceneAndQuits()
     {
         string printed = Launch(60 * 25, "--perf=142,936;150,923,0,andar", "--perfdump", "--out=user://perf");
 
@@ -408,7 +408,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void ExportListWritesTheListAndTheMaterialSceneInTheCopy() // 111
+    public void ExportListWritesTheListAndTheMaterialSceneInTheCopy()
     {
         string copy = UseCopy();
         string printed = Launch(60, "--lista-export=user://lista.txt");
@@ -425,7 +425,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void MapPlaysThatFile() // 112
+    public void MapPlaysThatFile()
     {
         string path = SmallMap();
         Launch(30, "--map=" + path, "--shots=0.4");
@@ -437,7 +437,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void TimeAndPerfSwitchesFixTheHourAndTurnOffShadowsGlowAndSsao() // 113
+    public void TimeAndPerfSwitchesFixTheHourAndTurnOffShadowsGlowAndSsao()
     {
         Launch(30, "--calidad=3", "--time=0.9", "--perf-sinsombras", "--perf-singlow", "--perf-sinssao", "--shots=0.4");
 
@@ -450,7 +450,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void QualityAndPixelSetTheGraphicsLevel() // 114
+    public void QualityAndPixelSetTheGraphicsLevel()
     {
         Launch(30, "--calidad=3", "--pixel=3", "--shots=0.4");
 
@@ -463,7 +463,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void CamAndZoomFrameTheCamera() // 115
+    public void CamAndZoomFrameTheCamera()
     {
         Launch(30, "--cam=4,8,8", "--zoom=0.5", "--shots=0.4");
 
@@ -473,7 +473,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void LookArgumentsDressThePlayerAndStartOnThatFloor() // 116
+    public void LookArgumentsDressThePlayerAndStartOnThatFloor()
     {
         string path = SmallMap();
         Launch(30, "--map=" + path, "--mujer", "--body=1", "--look=1,2,3,4", "--luz", "--planta=-1", "--shots=0.4");
@@ -486,7 +486,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void DiagnosticsLogWindowsAndSoundsShowTheWelcomeAndHelpTheMapDemo() // 117 (--animlog: los modelos en blanco no traen animaciones)
+    public void DiagnosticsLogWindowsAndSoundsShowTheWelcomeAndHelpTheMapDemo() // --animlog: los modelos en blanco no traen animaciones
     {
         string printed = Launch(120, "--winlog", "--sfxlog", "--bienvenida", "--demo=mapa", "--demo-destino=330,125", "--mapa-ayuda");
 
@@ -499,7 +499,7 @@ public sealed class CommandLineTests : GameTest, IDisposable
     }
 
     [Fact]
-    public void StairsDemoWithPingPongGoesDownAndUpAgain() // 117: --pingpong
+    public void StairsDemoWithPingPongGoesDownAndUpAgain() // --pingpong
     {
         string printed = Launch(300, "--goto=150,923", "--demo=escaleras", "--pingpong");
 

@@ -69,7 +69,7 @@ public sealed class EditorTests : GameTest, IDisposable
 
     private string Screen => Run("screen");
 
-    // ------------------------------------------------------------------ 70
+    // ------------------------------------------------------------------
 
     [Fact]
     public void TheMenuOpensTheEditorOnTheLastDraftWithTheLibraryAndTheTimeStill()
@@ -98,7 +98,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 71
+    // ------------------------------------------------------------------
 
     [Fact]
     public void GroundIsPaintedAlongTheStrokeWithTheBrush()
@@ -140,7 +140,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 72
+    // ------------------------------------------------------------------
 
     [Fact]
     public void ObstaclesBlockAndAreNotPutOverObjects()
@@ -161,7 +161,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 73
+    // ------------------------------------------------------------------
 
     [Fact]
     public void TreesGrowOnePerTileAndABigBrushLeavesGaps()
@@ -182,7 +182,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 74
+    // ------------------------------------------------------------------
 
     [Fact]
     public void PropsComeFromThePaletteAndTheLibraryTurnedAndScaled()
@@ -223,7 +223,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 75
+    // ------------------------------------------------------------------
 
     [Fact]
     public void LampsStandOnFreeTiles()
@@ -242,7 +242,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 76
+    // ------------------------------------------------------------------
 
     [Fact]
     public void AHouseIsDraggedWithItsDoorSouthAndTheDoorMovesAlongItsWalls()
@@ -296,7 +296,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 77
+    // ------------------------------------------------------------------
 
     [Fact]
     public void CreaturesOneATileNpcsOneOfAKindAndTheStartOnTheSurface()
@@ -325,7 +325,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 78
+    // ------------------------------------------------------------------
 
     [Fact]
     public void EraseClearsObjectsNotGroundAndAWallTileTakesTheHouse()
@@ -416,7 +416,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 79
+    // ------------------------------------------------------------------
 
     [Fact]
     public void ASelectedPropIsDraggedNudgedLiftedTurnedScaledAndDeleted()
@@ -474,7 +474,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 80
+    // ------------------------------------------------------------------
 
     /// <summary>A 3×3 block at (15…17, 12…14): road, a sack, an oak, a lamp, a wall, Eira, and a 3×3 house with a bed.</summary>
     private static WorldMap Block()
@@ -546,7 +546,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 81
+    // ------------------------------------------------------------------
 
     [Fact]
     public void UndoAndRedoGoBackAndForthThroughTheEdits()
@@ -586,7 +586,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 82
+    // ------------------------------------------------------------------
 
     [Fact]
     public void ANewFloorIsMadeOnConfirmAndEditedApart()
@@ -631,7 +631,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 83
+    // ------------------------------------------------------------------
 
     [Fact]
     public void TheMapIsResizedOnConfirmLosingWhatFallsOutUntilUndone()
@@ -662,7 +662,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 84
+    // ------------------------------------------------------------------
 
     [Fact]
     public void RoofsAreSeeThroughUntilTurnedOn()
@@ -683,7 +683,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 85
+    // ------------------------------------------------------------------
 
     [Fact]
     public void TheViewMovesWithKeysWheelMiddleDragMinimapAndGoto()
@@ -720,7 +720,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 86
+    // ------------------------------------------------------------------
 
     /// <summary>A tracing of the real map at (1000, 2000), 60 × 50: sand, a band of water (rows 2020…2024), a tree and a wall,
     /// around the town "Villa Prueba" (1030, 2025); and one for floor −1: rock with a hall of dirt.</summary>
@@ -769,7 +769,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 87
+    // ------------------------------------------------------------------
 
     [Fact]
     public void ANewDraftTakesTheTracingsGroundOnItsFloorsAndCopiesItAgainOnConfirm()
@@ -812,7 +812,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 88
+    // ------------------------------------------------------------------
 
     [Fact]
     public void AnotherMapOpensFromTheListAskingFirstIfThereAreChanges()
@@ -837,7 +837,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 89
+    // ------------------------------------------------------------------
 
     [Fact]
     public void SavingWritesTheOpenMapOnlyAndSaysWhere()
@@ -867,7 +867,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 90
+    // ------------------------------------------------------------------
 
     [Fact]
     public void PlayTestSavesAndPlaysTheOpenMapOffline()
@@ -889,7 +889,7 @@ public sealed class EditorTests : GameTest, IDisposable
         Assert.Empty(Errors);
     }
 
-    // ------------------------------------------------------------------ 91
+    // ------------------------------------------------------------------
 
     [Fact]
     public void LeavingAsksFirstIfThereAreChanges()

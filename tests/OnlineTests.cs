@@ -18,7 +18,7 @@ using JuegoMmo.Net;
 
 namespace Elderfalls.Tests;
 
-/// <summary>Los trabajos en línea (cuenta, personajes, grupo, amigos, mensajes, --server=) con el cliente tal como lo
+/// <summary>El juego en línea (cuenta, personajes, grupo, amigos, mensajes, --server=) con el cliente tal como lo
 /// arranca el anfitrión, contra el servidor de prueba en 127.0.0.1; el segundo jugador habla el protocolo directamente.</summary>
 [Collection("GameData")]
 public sealed class OnlineTests : GameTest, IDisposable
