@@ -50,7 +50,7 @@ public sealed class VoiceTests : GameTest, IDisposable
             int n = decoder.Decode(Convert.FromBase64String(f), pcm, 960, false);
             return pcm.Take(n);
         }).ToArray();
-        Assert.InRange(Pitch(heard[1920..], Rate) / 440, 0.97, 1.03);
+        Assert.InRange(Pitch(heard[1920..], Rate) / Microphone.Pitch, 0.97, 1.03);
 
         // El otro habla: un tono de 523 Hz llega al generador que suena sobre su personaje.
         var encoder = OpusCodecFactory.CreateEncoder(Rate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
