@@ -50,7 +50,7 @@ public sealed class VoiceTests : GameTest, IDisposable
             int n = decoder.Decode(Convert.FromBase64String(f), pcm, 960, false);
             return pcm.Take(n);
         }).ToArray();
-        Assert.InRange(Pitch(heard[1920..], Rate) / 440, 0.97, 1.03);
+        Assert.InRange(Pitch(heard[1920..], Rate) / Microphone.Pitch, 0.97, 1.03);
 
         // El otro habla: un tono de 523 Hz llega al generador que suena sobre su personaje.
         var encoder = OpusCodecFactory.CreateEncoder(Rate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
@@ -91,7 +91,7 @@ public sealed class VoiceTests : GameTest, IDisposable
         Start("--voiceloop");
         Run("press Entrar al juego", "press Jugar sin conexión", "press Jugar sin conexión");
         Frames(45);
-        var me = (Node)Tree.GetFirstNodeInGroup("player");
+        var me = Tree.GetFirstNodeInGroup("player");
         var playback = Playback(me);
         Assert.True(me.FindChildren("*", "AudioStreamPlayer3D", true, false).Cast<AudioStreamPlayer3D>().Single().Playing);
         Assert.True(playback.FramesPushed >= 4 * 3840);
