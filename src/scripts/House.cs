@@ -88,9 +88,9 @@ public partial class House : Node3D
                 float d = door.Value;
                 Run(batch, start, along, from, d - 0.5f, rotDeg);
                 Run(batch, start, along, d + 0.5f, to, rotDeg);
-                var lintel = start + along * d + Vector3.Up * (WallHeight - 0.5f);
-                batch.Add(WindowWall, Piece(lintel, rotDeg, new(1.0f, 0.5f, Thickness), WindowSize));
-                AddDoorLeaf(start + along * (d - 0.5f + 0.04f), along, 0.92f, WallHeight - 0.5f);
+                var lintel = start + along * d + Vector3.Up * (WallHeight - LintelHeight);
+                batch.Add(WindowWall, Piece(lintel, rotDeg, new(DoorGap, LintelHeight, Thickness), WindowSize));
+                AddDoorLeaf(start + along * (d - 0.5f + 0.04f), along, 0.92f, WallHeight - LintelHeight);
             }
             else
             {

@@ -43,7 +43,7 @@ public partial class World : Node3D
                 Enumerable.Range(0, t.Tiles.Length / 2).Select(i => new Vector2I(t.Tiles[2 * i], t.Tiles[2 * i + 1]))).ToHashSet());
         if (_placedTorches.TryGetValue(floor, out var placed))
             return placed.Contains(tile) ? TorchFacing(ground, tile, floor) : null;
-        const int span = 6;
+        const int span = WallTorchCell;
         var zone = new Vector2I(tile.X / span, tile.Y / span);
         uint hash = (uint)(zone.X * 73856093 ^ zone.Y * 19349663);
         int chosen = (int)(hash % (span * span));
@@ -78,7 +78,7 @@ public partial class World : Node3D
     private void AddWallTorch(Node3D chunk, InstanceBatch batch, Vector3 wallCenter, Vector2I facing)
     {
         var outward = new Vector3(facing.X, 0, facing.Y);
-        float yaw = Mathf.RadToDeg(Mathf.Atan2(outward.X, outward.Z)) + 0;
+        float yaw = Mathf.RadToDeg(Mathf.Atan2(outward.X, outward.Z)) + WallTorchTurn;
         var mount = wallCenter + outward * 0.7f + Vector3.Up * 1.05f;
         batch.Add(WallTorchPath, ModelLibrary.Placement(mount, 1, yaw));
         var flame = Flame.Make(1);
@@ -137,20 +137,20 @@ public partial class World : Node3D
             stone.SetShaderParameter("top_shade", WallThickness);
             stone.SetShaderParameter("warp", 0.32f);
             stone.SetShaderParameter("only_if_hiding", true);
-            stone.SetShaderParameter("box_height", 2.2f);
+            stone.SetShaderParameter("box_height", CaveWallHeight);
             caveRock = stone;
         }
         else
             caveRock = Tint(TextureMaterial("cobblestone_floor_01", 0.35f), new Color(0.42f, 0.38f, 0.34f));
         // The open mouth faces the shaft and stays black however the slab is viewed.
         _caveRock = new StandardMaterial3D { AlbedoColor = new Color(0.035f, 0.03f, 0.028f), Roughness = 1 };
-        var cave = new BoxMesh { Size = new Vector3(1.02f, 2.2f, 1.02f) };
+        var cave = new BoxMesh { Size = new Vector3(1.02f, CaveWallHeight, 1.02f) };
         cave.Material = caveRock;
-        var caveCutaway = Stylized ? new BoxMesh { Size = new Vector3(1, 2.2f, 1), SubdivideWidth = 3, SubdivideDepth = 3, SubdivideHeight = 3 } : cave;
+        var caveCutaway = Stylized ? new BoxMesh { Size = new Vector3(1, CaveWallHeight, 1), SubdivideWidth = 3, SubdivideDepth = 3, SubdivideHeight = 3 } : cave;
         caveCutaway.Material = caveRock;
         ModelLibrary.Register(CaveWallPath, new()
         {
-            new(caveCutaway, new(Basis.Identity, Vector3.Up * 2.2f / 2)),
+            new(caveCutaway, new(Basis.Identity, Vector3.Up * CaveWallHeight / 2)),
         });
         Material cliffRock;
         if (Stylized)
@@ -174,11 +174,11 @@ public partial class World : Node3D
             RegisterStairModels();
             return;
         }
-        var sewerRock = DungeonBrick(2.2f);
+        var sewerRock = DungeonBrick(CaveWallHeight);
         sewerRock.SetShaderParameter("top_shade", WallThickness);
         ModelLibrary.Register(SewerWallPath, new()
         {
-            new(new BoxMesh { Size = cave.Size, Material = sewerRock }, new(Basis.Identity, Vector3.Up * 2.2f / 2)),
+            new(new BoxMesh { Size = cave.Size, Material = sewerRock }, new(Basis.Identity, Vector3.Up * CaveWallHeight / 2)),
         });
         RegisterStairModels();
         RegisterRailing();

@@ -143,9 +143,9 @@ public partial class World : Node3D
             {
                 int i = y * Map.Width + x;
                 if (px[i] != 0) continue;
-                if (x > 0 && px[i - 1] == 7 || x < Map.Width - 1 && px[i + 1] == 7 || y > 0 && px[i - Map.Width] == 7 || y < Map.Height - 1 && px[i + Map.Width] == 7) px[i] = 254;
+                if (x > 0 && px[i - 1] == PaveValue || x < Map.Width - 1 && px[i + 1] == PaveValue || y > 0 && px[i - Map.Width] == PaveValue || y < Map.Height - 1 && px[i + Map.Width] == PaveValue) px[i] = 254;
             }
-        for (int i = 0; i < px.Length; i++) if (px[i] == 254) px[i] = 7;
+        for (int i = 0; i < px.Length; i++) if (px[i] == 254) px[i] = PaveValue;
         // Cada píxel es 1:1 con una celda del mapa. Si el tamaño no cambió se reemplazan los datos.
         var img = Image.CreateFromData(Map.Width, Map.Height, false, Image.Format.R8, px);
         if (tex != null && tex.GetSize() == new Vector2(Map.Width, Map.Height)) tex.Update(img);

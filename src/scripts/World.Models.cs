@@ -15,7 +15,7 @@ namespace JuegoMmo
 
             void RegisterWall(string style, Material mat)
             {
-                foreach (var (suffix, from, height) in new[] { ("", 0f, 2.2f), ("_ext", -2.3f, 2.3f) })
+                foreach (var (suffix, from, height) in new[] { ("", 0f, WallHeight), ("_ext", -2.3f, 2.3f) })
                 {
                     ModelLibrary.Register("proc://" + style + "_post" + suffix, new()
                     {
@@ -111,7 +111,7 @@ namespace JuegoMmo
                     null, 0.6f));
                 RegisterWall("sandstone", CutawayStone("res://assets/fab/fantastic_village/models/T_stonebrick_02_BC.png",
                     tint: new Color(1.3f, 1.12f, 0.82f)));
-                RegisterWall("dungeon", DungeonBrick(2.2f));
+                RegisterWall("dungeon", DungeonBrick(WallHeight));
 
                 var hull = Tint(Styled("res://assets/fab/fantastic_village/models/T_wood_planks_06_BC.png",
                     null, 0.6f), new Color(0.62f, 0.48f, 0.38f));

@@ -65,7 +65,7 @@ public partial class World
         void Chest(int x, int y, int level)
         {
             At(x, y).Props.Add(new PropDef("fab_dungeon", "MOD_Column_01_cap", x, y, 0.8f, 0, level, 0, 0, 0, 0, 0));
-            At(x, y).Props.Add(new PropDef("tripo", "furn_chest", x, y, 0.8f, 0, level, 0, 0, 0.53f, 0, 0));
+            At(x, y).Props.Add(new PropDef("tripo", "furn_chest", x, y, 0.8f, 0, level, 0, 0, ChestBeacons.PedestalHeight, 0, 0));
         }
         content.Clear();
         foreach (var tree in Map.Trees) if (tree.Level == floor) At(tree.X, tree.Y).Trees.Add(tree);
@@ -91,7 +91,7 @@ public partial class World
         int r = _streamRadius = Mathf.CeilToInt(reach / ChunkSize);
         var maxChunk = new Vector2I((Map.Width - 1) / ChunkSize, (Map.Height - 1) / ChunkSize);
         Godot.Collections.Array<Plane> frustum = _urgent || (InMap(home, maxChunk) && !_main.Chunks.ContainsKey(home)) ? cam.GetFrustum() : null;
-        int budget = _streamAll ? int.MaxValue : frustum is not null ? 0 : 3;
+        int budget = _streamAll ? int.MaxValue : frustum is not null ? 0 : BuildsPerFrame;
         bool patient = !_streamAll;
         _streamAll = _urgent = false;
         foreach (var layer in Layers) StreamLayer(layer, home, r, maxChunk, ref budget, frustum, patient);
@@ -104,7 +104,7 @@ public partial class World
         {
             if (Mathf.Max(Mathf.Abs(chunk.X - center.X), Mathf.Abs(chunk.Y - center.Y)) <= r + 1) continue;
             if (_keep.Contains((layer.Floor, chunk))) continue;
-            if ((stale ??= []).Count < 4) stale.Add(chunk);
+            if ((stale ??= []).Count < FreesPerFrame) stale.Add(chunk);
         }
         // At most four per call.
         if (stale is not null) foreach (var chunk in stale)

@@ -167,7 +167,7 @@ public partial class World
                         new Color(0.55f, 0.40f, 0.30f));
         var thickness = 0.34f;
         var depth = 0.35f;
-        foreach (var (suffix, elevation, height) in new[] { ("", 0f, 2.2f), ("_ext", -2.3f, 2.3f) })
+        foreach (var (suffix, elevation, height) in new[] { ("", 0f, WallHeight), ("_ext", -2.3f, 2.3f) })
         {
             var postKey = "proc://plaster_post" + suffix;
             var railKey = "proc://plaster_arm" + suffix;
