@@ -80,7 +80,7 @@ public partial class ChestBeacons : Node3D
             Height = 32,
         };
 
-        var particles = new GpuParticles3D
+        return new GpuParticles3D
         {
             Amount = 14,
             Lifetime = 1.8,
@@ -113,7 +113,6 @@ public partial class ChestBeacons : Node3D
                 },
             },
         };
-        return particles;
     }
 
     /// Tile of the visible beacon whose mark projects within `radius` of an on-screen

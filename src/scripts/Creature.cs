@@ -262,8 +262,8 @@ public partial class Creature : Node3D
 		if (Visible != show) Visible = show;
 		if (Hover && !IsDead)
 		{
-			float phase = (float)Time.GetTicksMsec() / 1000f + (float)((int)(GetInstanceId() % 100));
-			var m = _model; var mp = _model.Position; mp.Y = 0.6f + Mathf.Sin(phase * 2.2f) * 0.12f; m.Position = mp;
+			float phase = (float)Time.GetTicksMsec() / 1000f + (float)(GetInstanceId() % 100);
+			var mp = _model.Position; mp.Y = 0.6f + Mathf.Sin(phase * 2.2f) * 0.12f; _model.Position = mp;
 		}
 		UpdateSeat();
 		float idleSway = 0f;

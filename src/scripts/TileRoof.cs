@@ -91,7 +91,7 @@ public partial class TileRoof : Node3D
     // Per-building tone off the anchor cell's position hash: buildings read apart,
     // no per-tile pattern.
     var anchor = _cells.OrderBy(c => c.Y).ThenBy(c => c.X).First();
-    float tone = 0.88f + (int)((anchor.X * 73 + anchor.Y * 151) % 25) / 100f;
+    float tone = 0.88f + ((anchor.X * 73 + anchor.Y * 151) % 25) / 100f;
     _mat.AlbedoColor = new Color(tone, tone, tone);
     _mat.CullMode = BaseMaterial3D.CullModeEnum.Disabled; // faces are seen from inside and outside
 
