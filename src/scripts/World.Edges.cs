@@ -65,10 +65,10 @@ public partial class World : Node3D
             return null;
         foreach (var dir in Sides)
         {
-            var ground2 = t + dir;
-            if (Map.InBounds(ground2.X, ground2.Y)
-                && ground[ground2.Y * Map.Width + ground2.X] == Ground.Street
-                && !Map.IsBlocked(ground2.X, ground2.Y, floor))
+            var next = t + dir;
+            if (Map.InBounds(next.X, next.Y)
+                && ground[next.Y * Map.Width + next.X] == Ground.Street
+                && !Map.IsBlocked(next.X, next.Y, floor))
                 return dir;
         }
         return null;

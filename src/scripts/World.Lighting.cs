@@ -52,35 +52,35 @@ public partial class World : Node3D
 
         // Escalera de subida: ocho escalones, cada uno más alto que el anterior, y
         // barandillas a los lados.
-        List<ModelLibrary.Part> ladder = [];
+        List<ModelLibrary.Part> stairsUp = [];
         for (int step = 0; step < 8; step++)
         {
             float depth = WallThickness * (step + 1);
             Vector3 center = new(0, depth / 2, 0.4375f - step * 0.125f);
-            ladder.Add(Box(new Vector3(0.82f, depth, 0.125f), center, stoneCut));
+            stairsUp.Add(Box(new Vector3(0.82f, depth, 0.125f), center, stoneCut));
             foreach (float side in new[] { -0.45f, 0.45f })
             {
-                ladder.Add(Box(new Vector3(0.1f, depth + 0.25f, 0.125f),
+                stairsUp.Add(Box(new Vector3(0.1f, depth + 0.25f, 0.125f),
                     new Vector3(side, (depth + 0.25f) / 2f, center.Z), shade));
             }
         }
-        ModelLibrary.Register(StairsUpPath, ladder);
+        ModelLibrary.Register(StairsUpPath, stairsUp);
 
         // Escalera de mano: dos largueros inclinados y siete peldaños.
-        List<ModelLibrary.Part> ladderDown = [];
+        List<ModelLibrary.Part> ladder = [];
         var d = Basis.FromEuler(new Vector3(-0.62f, 0, 0));
         StandardMaterial3D reed = Shade(wood, 1.25f);
         foreach (float x in new[] { -0.24f, 0.24f })
         {
-            ladderDown.Add(Box(new Vector3(0.1f, 2.4f, 0.1f), d * new Vector3(x, 1.2f, 0) + new Vector3(0, 0, 0.42f),
+            ladder.Add(Box(new Vector3(0.1f, 2.4f, 0.1f), d * new Vector3(x, 1.2f, 0) + new Vector3(0, 0, 0.42f),
                 reed, d));
         }
         for (int rung = 0; rung < 7; rung++)
         {
-            ladderDown.Add(Box(new Vector3(0.48f, 0.07f, 0.08f),
+            ladder.Add(Box(new Vector3(0.48f, 0.07f, 0.08f),
                 d * new Vector3(0, 0.25f + rung * 0.32f, 0) + new Vector3(0, 0, 0.42f), reed, d));
         }
-        ModelLibrary.Register(LadderPath, ladderDown);
+        ModelLibrary.Register(LadderPath, ladder);
 
         // Escalera de bajada: cuatro escalones que se oscurecen hacia el fondo y un borde
         // de piedra alrededor.
@@ -154,7 +154,7 @@ public partial class World : Node3D
         }
         ModelLibrary.Register(GratePath, grate);
 
-        var portaler = new StandardMaterial3D { AlbedoColor = new Color(0.4f, 0.85f, 1, 0.55f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, CullMode = BaseMaterial3D.CullModeEnum.Disabled };
+        var portalGlow = new StandardMaterial3D { AlbedoColor = new Color(0.4f, 0.85f, 1, 0.55f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, CullMode = BaseMaterial3D.CullModeEnum.Disabled };
 
         var anillo = new TorusMesh { InnerRadius = 0.78f, OuterRadius = 0.95f, Rings = 24, RingSegments = 8, Material = stone };
 
@@ -166,19 +166,19 @@ public partial class World : Node3D
         {
             new(anillo, new Transform3D(new Basis(Vector3.Right, Mathf.Pi / 2), Vector3.Up * 1.0f)),
         };
-        portalParts.Add(new(new CylinderMesh { TopRadius = 0.8f, BottomRadius = 0.8f, Height = 0.02f, Material = portaler }, new Transform3D(new Basis(Vector3.Right, Mathf.Pi / 2), Vector3.Up * 1.0f)));
-        portalParts.Add(new(new CylinderMesh { TopRadius = 0.5f, BottomRadius = 0.55f, Height = 0.06f, Material = portaler }, new Transform3D(Basis.Identity, Vector3.Up * 0.03f)));
+        portalParts.Add(new(new CylinderMesh { TopRadius = 0.8f, BottomRadius = 0.8f, Height = 0.02f, Material = portalGlow }, new Transform3D(new Basis(Vector3.Right, Mathf.Pi / 2), Vector3.Up * 1.0f)));
+        portalParts.Add(new(new CylinderMesh { TopRadius = 0.5f, BottomRadius = 0.55f, Height = 0.06f, Material = portalGlow }, new Transform3D(Basis.Identity, Vector3.Up * 0.03f)));
         ModelLibrary.Register(portalPath, portalParts);
 
         // El punto de la soga: un disco de luz en el suelo, el palo inclinado y el aro.
-        var simulatedStick = new CylinderMesh { TopRadius = 0.045f, BottomRadius = 0.045f, Height = 2.6f, Material = new StandardMaterial3D { AlbedoColor = new Color(0.76f, 0.6f, 0.38f) } };
-        var simulatedMoon = new TorusMesh { InnerRadius = 0.1f, OuterRadius = 0.22f, Material = new StandardMaterial3D { AlbedoColor = new Color(0.62f, 0.48f, 0.3f) } };
-        var simulatedKnot = new CylinderMesh { TopRadius = 0.45f, BottomRadius = 0.45f, Height = 0.01f, Material = new StandardMaterial3D { AlbedoColor = new Color(1, 0.92f, 0.7f, 0.35f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded } };
+        var stick = new CylinderMesh { TopRadius = 0.045f, BottomRadius = 0.045f, Height = 2.6f, Material = new StandardMaterial3D { AlbedoColor = new Color(0.76f, 0.6f, 0.38f) } };
+        var hoop = new TorusMesh { InnerRadius = 0.1f, OuterRadius = 0.22f, Material = new StandardMaterial3D { AlbedoColor = new Color(0.62f, 0.48f, 0.3f) } };
+        var glow = new CylinderMesh { TopRadius = 0.45f, BottomRadius = 0.45f, Height = 0.01f, Material = new StandardMaterial3D { AlbedoColor = new Color(1, 0.92f, 0.7f, 0.35f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded } };
         ModelLibrary.Register(RopeSpotPath, new List<ModelLibrary.Part>
         {
-            new(simulatedKnot, new Transform3D(Basis.Identity, Vector3.Up * 0.015f)),
-            new(simulatedStick, new Transform3D(Basis.FromEuler(new Vector3(-0.45f, 0, 0)), new Vector3(0, 1.2f, -0.55f))),
-            new(simulatedMoon, new Transform3D(Basis.Identity, Vector3.Up * 0.07f)),
+            new(glow, new Transform3D(Basis.Identity, Vector3.Up * 0.015f)),
+            new(stick, new Transform3D(Basis.FromEuler(new Vector3(-0.45f, 0, 0)), new Vector3(0, 1.2f, -0.55f))),
+            new(hoop, new Transform3D(Basis.Identity, Vector3.Up * 0.07f)),
         });
     }
 

@@ -210,7 +210,7 @@ public partial class World
             foreach (var d in Map.Houses) { var key = (d.Level, new Vector2I(d.X + d.W / 2, d.Y + d.H / 2) / ChunkSize); if (_keep.Contains(key)) Add(_keepHouses, key, d); }
             foreach (var r in Map.Roofs) if (r.Tiles.Length >= 2) { var key = (r.Level, new Vector2I(r.Tiles[0], r.Tiles[1]) / ChunkSize); if (_keep.Contains(key)) Add(_keepRoofs, key, r); }
         }
-        int cleared = 0;
+        int skipped = 0;
         foreach (var (floor, chunk) in _prewarm)
         {
             if (!Map.HasLevel(floor)) continue;
@@ -224,7 +224,7 @@ public partial class World
             if (!layer.Chunks.ContainsKey(chunk))
             {
                 // Up to three chunks that can't build yet are skipped.
-                if ((!PropsReady(layer, chunk) || !BuildChunk(chunk, layer, true)) && ++cleared < 3) continue;
+                if ((!PropsReady(layer, chunk) || !BuildChunk(chunk, layer, true)) && ++skipped < 3) continue;
                 return;
             }
             if (_keepHouses.GetValueOrDefault((floor, chunk)) is { } held) foreach (var d in held) if (!layer.Houses.ContainsKey(d)) { BuildHouse(d, layer); return; }

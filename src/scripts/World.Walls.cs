@@ -148,7 +148,7 @@ public partial class World
             }
             return WallStyle.Brick;
         }
-        bool Outdoor = false;
+        bool nearDeck = false;
         foreach (var (dx, dy) in new[] { (0, -1), (1, 0), (0, 1), (-1, 0), (0, -2), (2, 0), (0, 2), (-2, 0) })
         {
             if (!Map.InBounds(x + dx, y + dy) || Map.ObstacleAt(x + dx, y + dy, floor)
@@ -156,9 +156,9 @@ public partial class World
                 continue;
             var g = Map.GroundAt(x + dx, y + dy, floor);
             if (g == Ground.Hall) return WallStyle.Ashlar;
-            if (g == Ground.Deck) Outdoor = true;
+            if (g == Ground.Deck) nearDeck = true;
         }
-        return Outdoor ? WallStyle.Plaster : WallStyle.Brick;
+        return nearDeck ? WallStyle.Plaster : WallStyle.Brick;
     }
 
     static void AddTimberFrame()
