@@ -41,7 +41,7 @@ public static class Flame
             FillTo = new Vector2(0.5f, 0f),
             Width = 64, Height = 64,
         };
-        var mesh = new StandardMaterial3D
+        var material = new StandardMaterial3D
         {
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
@@ -60,7 +60,7 @@ public static class Flame
             Emitting = false,
             LocalCoords = false,
             ProcessMaterial = mat,
-            DrawPass1 = new QuadMesh { Size = Vector2.One * 0.17f * size, Material = mesh },
+            DrawPass1 = new QuadMesh { Size = Vector2.One * 0.17f * size, Material = material },
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
         };
     }

@@ -57,9 +57,9 @@ public partial class GroundView : Node3D
                 }
             }
 
-            foreach (var kind in _objects.Values)
+            foreach (var entry in _objects.Values)
             {
-                kind.node.Visible = kind.obj.Floor == World.ViewFloor;
+                entry.node.Visible = entry.obj.Floor == World.ViewFloor;
             }
 
             if (OpenId is int id)
@@ -110,9 +110,9 @@ public partial class GroundView : Node3D
 
         public void Remove(int id)
         {
-            if (_objects.Remove(id, out var node))
+            if (_objects.Remove(id, out var old))
             {
-                node.node.QueueFree();
+                old.node.QueueFree();
             }
 
             if (OpenId == id)
@@ -317,20 +317,20 @@ public partial class GroundView : Node3D
             var c = Local.AddCorpse(type.Kind, tile.X, tile.Y, floor, items, gold - picked, 1, Now);
             Show(new GroundObject(c.Id, "corpse", c.Kind, c.X, c.Y, c.Floor));
 
-            var dbg = new List<string>();
+            var parts = new List<string>();
             if (picked > 0)
             {
-                dbg.Add($"{Coins(picked)} (a tu mochila)");
+                parts.Add($"{Coins(picked)} (a tu mochila)");
             }
 
             if (c.Gold > 0)
             {
-                dbg.Add(Coins(c.Gold));
+                parts.Add(Coins(c.Gold));
             }
 
-            dbg.AddRange(c.Items.Select(ItemText));
+            parts.AddRange(c.Items.Select(ItemText));
             var rare = c.Items.Any(i => Elderfalls.Shared.Items.Get(i) is { Rarity: >= Rarity.Rare });
-            GameLog.Post($"Botín de {type.Name.ToLowerInvariant()}: {(dbg.Count > 0 ? string.Join(", ", dbg) : "nada")}.", rare ? GameLog.Rare : GameLog.Loot);
+            GameLog.Post($"Botín de {type.Name.ToLowerInvariant()}: {(parts.Count > 0 ? string.Join(", ", parts) : "nada")}.", rare ? GameLog.Rare : GameLog.Loot);
         }
 
         private static string ItemText(string i) => i switch

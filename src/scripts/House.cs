@@ -247,13 +247,13 @@ public partial class House : Node3D
         for (int i = 0; i < mi.Mesh.GetSurfaceCount(); i++)
             if (mi.Mesh.SurfaceGetMaterial(i) is BaseMaterial3D m && m.AlbedoTexture?.ResourcePath.Contains("T_RoundTiles") == true)
             {
-                if (!RoofTints.TryGetValue((m, Roof), out var clr))
+                if (!RoofTints.TryGetValue((m, Roof), out var tinted))
                 {
                     var custom = (BaseMaterial3D)m.Duplicate();          // comparte el material original pero no se le puede tocar la textura
                     custom.AlbedoTexture = GD.Load<Texture2D>(tex);
-                    RoofTints[(m, Roof)] = clr = custom;
+                    RoofTints[(m, Roof)] = tinted = custom;
                 }
-                mi.SetSurfaceOverrideMaterial(i, clr);
+                mi.SetSurfaceOverrideMaterial(i, tinted);
             }
     }
 

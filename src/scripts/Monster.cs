@@ -279,8 +279,8 @@ public partial class Monster : Creature
         Player hunter = killer as Player ?? (killer as Helper)?.Owner;
         if (hunter != null)
         {
-            if (Rules.Monsters.TryGetValue(Kind, out MonsterType corpse))
-                GroundView.Instance?.AddLocalCorpse(corpse, Tile, Floor, Rng);
+            if (Rules.Monsters.TryGetValue(Kind, out MonsterType type))
+                GroundView.Instance?.AddLocalCorpse(type, Tile, Floor, Rng);
             hunter.AddExperience(Experience);
             Quests.OnKill(hunter, Kind);
             hunter.HuntKill(Kind);

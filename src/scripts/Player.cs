@@ -1506,23 +1506,23 @@ public partial class Player : Creature, IQuestHolder
         ApplyLevelStats();
         GameLog.Post($"Has muerto. Pierdes {lost} puntos de experiencia ({loss:P0}).", GameLog.Warning);
         if (Level < before) GameLog.Post($"Has bajado al nivel {Level}.", GameLog.Warning);
-        var kept = new List<string>();
+        var dropped = new List<string>();
         if (Sheet.Vocation != Vocation.None)               // los novatos no pierden nada
         {
             for (int slot = 1; slot < Inventory.SlotCount; slot++)
                 if (Inventory.Equipped[slot] is { } it && Creature.Rng.NextDouble() < 0.1)
                 {
                     GameLog.Post($"Has perdido {Elderfalls.Shared.Items.Get(it)?.Name.ToLowerInvariant()}.", GameLog.Warning);
-                    kept.Add(it);
+                    dropped.Add(it);
                     Inventory.Equipped[slot] = null;
                 }
             if (Inventory.Bag.Count > 0)
                 GameLog.Post($"Has perdido tu mochila ({Inventory.Bag.Count} objetos). Está en tus restos.", GameLog.Warning);
-            kept.AddRange(Inventory.Bag);
+            dropped.AddRange(Inventory.Bag);
             Inventory.Bag.Clear();
             OnInventoryChanged();
         }
-        GroundView.Instance?.AddLocalPlayerCorpse(kept, Tile, Floor);
+        GroundView.Instance?.AddLocalPlayerCorpse(dropped, Tile, Floor);
         SaveGame();
     }
 

@@ -28,11 +28,11 @@ public partial class SitPose : SkeletonModifier3D
         var sk = model.FindChildren("*", "Skeleton3D") is { Count: > 0 } found
                  ? (Skeleton3D)found[0] : null;
         if (sk == null) return null;
-        int ph(string name) { int i = sk.FindBone("mixamorig:" + name); return i >= 0 ? i : sk.FindBone("mixamorig_" + name); }
+        int Bone(string name) { int i = sk.FindBone("mixamorig:" + name); return i >= 0 ? i : sk.FindBone("mixamorig_" + name); }
         var m = new SitPose
         {
-            _hips = ph("Hips"), _lUp = ph("LeftUpLeg"), _lLeg = ph("LeftLeg"), _lFoot = ph("LeftFoot"), _lToe = ph("LeftToeBase"),
-            _rUp = ph("RightUpLeg"), _rLeg = ph("RightLeg"), _rFoot = ph("RightFoot"),
+            _hips = Bone("Hips"), _lUp = Bone("LeftUpLeg"), _lLeg = Bone("LeftLeg"), _lFoot = Bone("LeftFoot"), _lToe = Bone("LeftToeBase"),
+            _rUp = Bone("RightUpLeg"), _rLeg = Bone("RightLeg"), _rFoot = Bone("RightFoot"),
             Influence = 0f
         };
         if (m._hips < 0 || m._lUp < 0 || m._lLeg < 0 || m._lFoot < 0 || m._lToe < 0 || m._rUp < 0 || m._rLeg < 0 || m._rFoot < 0)

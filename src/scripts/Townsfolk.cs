@@ -44,12 +44,12 @@ public partial class Townsfolk : Creature
         var figure = new Townsfolk { _home = home, _radius = Mathf.Max(0, radius) };
         figure._rng.Seed = (ulong)(home.X * 92821 + home.Y * 68917 + role.GetHashCode());
         figure._role = Roles.TryGetValue(role, out var r) ? r : Roles["aldeano"];
-        int body = figure._role.Body != 0 ? figure._rng.RandiRange(0, 1) : 0;
-        int outfit = figure._role.Body != 0 && PlayerLooks.Available(body, 1) ? 1 : 0;
-        figure.ModelPath = PlayerLooks.ModelFor(body, outfit);
+        int gender = figure._role.Body != 0 ? figure._rng.RandiRange(0, 1) : 0;
+        int body = figure._role.Body != 0 && PlayerLooks.Available(gender, 1) ? 1 : 0;
+        figure.ModelPath = PlayerLooks.ModelFor(gender, body);
         figure.AnimationDonor = "res://assets/characters/tripo/hero_knight.glb";
-        figure.ModelScale = PlayerLooks.ScaleFor(body, outfit);
-        figure.HeadHeight = PlayerLooks.HeadFor(body, outfit);
+        figure.ModelScale = PlayerLooks.ScaleFor(gender, body);
+        figure.HeadHeight = PlayerLooks.HeadFor(gender, body);
         figure.UseTripoAnimations();
         string name = Names[figure._rng.RandiRange(0, Names.Length - 1)];
         figure.DisplayName = figure._role.Title.Length > 0 ? $"{name}, {figure._role.Title}" : name;

@@ -106,14 +106,14 @@ public static class ItemVisuals
 
         float yMin = float.MaxValue, yMax = float.MinValue;
         foreach (var v in verts) { yMin = Mathf.Min(yMin, v.Y); yMax = Mathf.Max(yMax, v.Y); }
-        float band = Mathf.Max(yMax - yMin, 0.001f);
+        float height = Mathf.Max(yMax - yMin, 0.001f);
         const int bands = 24;
         var lo = new Vector2[bands];
         var hi = new Vector2[bands];
         for (int i = 0; i < bands; i++) { lo[i] = new Vector2(float.MaxValue, float.MaxValue); hi[i] = new Vector2(float.MinValue, float.MinValue); }
         foreach (var v in verts)
         {
-            int b = Mathf.Clamp((int)((v.Y - yMin) / band * bands), 0, bands - 1);
+            int b = Mathf.Clamp((int)((v.Y - yMin) / height * bands), 0, bands - 1);
             lo[b] = new Vector2(Mathf.Min(lo[b].X, v.X), Mathf.Min(lo[b].Y, v.Z));
             hi[b] = new Vector2(Mathf.Max(hi[b].X, v.X), Mathf.Max(hi[b].Y, v.Z));
         }
@@ -137,7 +137,7 @@ public static class ItemVisuals
         }
         int gripBand = Mathf.Clamp((int)(gripNorm * bands), 0, bands - 1);
         var center = new Vector3((lo[gripBand].X + hi[gripBand].X) / 2f,
-                                 yMin + gripNorm * band,
+                                 yMin + gripNorm * height,
                                  (lo[gripBand].Y + hi[gripBand].Y) / 2f);
         if (hi[gripBand].X < lo[gripBand].X) center = new Vector3(0f, center.Y, 0f);
         var t = new Transform3D(Basis.Identity, -center) * model.Transform;
@@ -201,8 +201,8 @@ public static class ItemVisuals
                 break;
             case Slot.Head:
                 // Dome on a brim.
-                var lens = new MeshInstance3D { Mesh = new SphereMesh { Radius = 0.2f, Height = 0.2f, IsHemisphere = true }, MaterialOverride = Material(col, metal: true) };
-                node.AddChild(lens);
+                var dome = new MeshInstance3D { Mesh = new SphereMesh { Radius = 0.2f, Height = 0.2f, IsHemisphere = true }, MaterialOverride = Material(col, metal: true) };
+                node.AddChild(dome);
                 Box(node, new Vector3(0.42f, 0.04f, 0.42f), new Vector3(0, 0.01f, 0), col.Darkened(0.2f), metal: true);
                 if (glow) { Box(node, new Vector3(0.26f, 0.05f, 0.05f), new Vector3(0, 0.10f, 0.18f), rare, emissive: true); }
                 break;
