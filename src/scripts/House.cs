@@ -88,9 +88,9 @@ public partial class House : Node3D
                 float d = door.Value;
                 Run(batch, start, along, from, d - 0.5f, rotDeg);
                 Run(batch, start, along, d + 0.5f, to, rotDeg);
-                var lintel = start + along * d + Vector3.Up * (WallHeight - 0.5f);
-                batch.Add(WindowWall, Piece(lintel, rotDeg, new(1.0f, 0.5f, Thickness), WindowSize));
-                AddDoorLeaf(start + along * (d - 0.5f + 0.04f), along, 0.92f, WallHeight - 0.5f);
+                var lintel = start + along * d + Vector3.Up * (WallHeight - LintelHeight);
+                batch.Add(WindowWall, Piece(lintel, rotDeg, new(DoorGap, LintelHeight, Thickness), WindowSize));
+                AddDoorLeaf(start + along * (d - 0.5f + 0.04f), along, 0.92f, WallHeight - LintelHeight);
             }
             else
             {
@@ -247,13 +247,13 @@ public partial class House : Node3D
         for (int i = 0; i < mi.Mesh.GetSurfaceCount(); i++)
             if (mi.Mesh.SurfaceGetMaterial(i) is BaseMaterial3D m && m.AlbedoTexture?.ResourcePath.Contains("T_RoundTiles") == true)
             {
-                if (!RoofTints.TryGetValue((m, Roof), out var clr))
+                if (!RoofTints.TryGetValue((m, Roof), out var tinted))
                 {
                     var custom = (BaseMaterial3D)m.Duplicate();          // comparte el material original pero no se le puede tocar la textura
                     custom.AlbedoTexture = GD.Load<Texture2D>(tex);
-                    RoofTints[(m, Roof)] = clr = custom;
+                    RoofTints[(m, Roof)] = tinted = custom;
                 }
-                mi.SetSurfaceOverrideMaterial(i, clr);
+                mi.SetSurfaceOverrideMaterial(i, tinted);
             }
     }
 

@@ -65,7 +65,7 @@ public partial class World
         void Chest(int x, int y, int level)
         {
             At(x, y).Props.Add(new PropDef("fab_dungeon", "MOD_Column_01_cap", x, y, 0.8f, 0, level, 0, 0, 0, 0, 0));
-            At(x, y).Props.Add(new PropDef("tripo", "furn_chest", x, y, 0.8f, 0, level, 0, 0, 0.53f, 0, 0));
+            At(x, y).Props.Add(new PropDef("tripo", "furn_chest", x, y, 0.8f, 0, level, 0, 0, ChestBeacons.PedestalHeight, 0, 0));
         }
         content.Clear();
         foreach (var tree in Map.Trees) if (tree.Level == floor) At(tree.X, tree.Y).Trees.Add(tree);
@@ -91,7 +91,7 @@ public partial class World
         int r = _streamRadius = Mathf.CeilToInt(reach / ChunkSize);
         var maxChunk = new Vector2I((Map.Width - 1) / ChunkSize, (Map.Height - 1) / ChunkSize);
         Godot.Collections.Array<Plane> frustum = _urgent || (InMap(home, maxChunk) && !_main.Chunks.ContainsKey(home)) ? cam.GetFrustum() : null;
-        int budget = _streamAll ? int.MaxValue : frustum is not null ? 0 : 3;
+        int budget = _streamAll ? int.MaxValue : frustum is not null ? 0 : BuildsPerFrame;
         bool patient = !_streamAll;
         _streamAll = _urgent = false;
         foreach (var layer in Layers) StreamLayer(layer, home, r, maxChunk, ref budget, frustum, patient);
@@ -104,7 +104,7 @@ public partial class World
         {
             if (Mathf.Max(Mathf.Abs(chunk.X - center.X), Mathf.Abs(chunk.Y - center.Y)) <= r + 1) continue;
             if (_keep.Contains((layer.Floor, chunk))) continue;
-            if ((stale ??= []).Count < 4) stale.Add(chunk);
+            if ((stale ??= []).Count < FreesPerFrame) stale.Add(chunk);
         }
         // At most four per call.
         if (stale is not null) foreach (var chunk in stale)
@@ -210,7 +210,7 @@ public partial class World
             foreach (var d in Map.Houses) { var key = (d.Level, new Vector2I(d.X + d.W / 2, d.Y + d.H / 2) / ChunkSize); if (_keep.Contains(key)) Add(_keepHouses, key, d); }
             foreach (var r in Map.Roofs) if (r.Tiles.Length >= 2) { var key = (r.Level, new Vector2I(r.Tiles[0], r.Tiles[1]) / ChunkSize); if (_keep.Contains(key)) Add(_keepRoofs, key, r); }
         }
-        int cleared = 0;
+        int skipped = 0;
         foreach (var (floor, chunk) in _prewarm)
         {
             if (!Map.HasLevel(floor)) continue;
@@ -224,7 +224,7 @@ public partial class World
             if (!layer.Chunks.ContainsKey(chunk))
             {
                 // Up to three chunks that can't build yet are skipped.
-                if ((!PropsReady(layer, chunk) || !BuildChunk(chunk, layer, true)) && ++cleared < 3) continue;
+                if ((!PropsReady(layer, chunk) || !BuildChunk(chunk, layer, true)) && ++skipped < 3) continue;
                 return;
             }
             if (_keepHouses.GetValueOrDefault((floor, chunk)) is { } held) foreach (var d in held) if (!layer.Houses.ContainsKey(d)) { BuildHouse(d, layer); return; }
