@@ -28,8 +28,8 @@ public partial class Hud : CanvasLayer
 		{
 			AddNpcLog($"[color=#{hex}]{who.DisplayName}: {Keywords(text, hex)}[/color]");
 			if (Player != null && npc.Tile.DistanceTo(Player.Tile) <= 4f
-				&& _chatTabs.CurrentTab != 2)
-				_chatTabs.CurrentTab = 2; // spoken greeting: open the NPC tab
+				&& _chatTabs.CurrentTab != TabNpc)
+				_chatTabs.CurrentTab = TabNpc; // spoken greeting: open the NPC tab
 			return;
 		}
 		AddLog($"[color=#{hex}]{who.DisplayName}: {Clean(text)}[/color]");
@@ -52,9 +52,9 @@ public partial class Hud : CanvasLayer
 
 	private RichTextLabel LogOf(int tab) => tab switch
 	{
-		0 => _log,
-		1 => _serverLog,
-		2 => _npcLog,
+		TabLocal => _log,
+		TabLog => _serverLog,
+		TabNpc => _npcLog,
 		_ => _privates[tab - TabNames.Length].Log
 	};
 
@@ -120,13 +120,13 @@ public partial class Hud : CanvasLayer
 		Sfx.Play("talk");
 	}
 
-	private void AddNpcLog(string bbcode) => Append(_npcLog, 2, bbcode);
+	private void AddNpcLog(string bbcode) => Append(_npcLog, TabNpc, bbcode);
 
 	private void OnDamaged(Creature who, int amount)
 	{
 		Sfx.Play(amount > 0 ? "hit" : "block", who.GlobalPosition);
 		if (who is Player && amount > 0)
-			Append(_serverLog, 1, "[color=#dddddd]Pierdes " + amount + " puntos de vida"
+			Append(_serverLog, TabLog, "[color=#dddddd]Pierdes " + amount + " puntos de vida"
 				+ (who.LastAttacker != null && who.LastAttacker != who
 					? " por el ataque de " + Article(who.LastAttacker.DisplayName) : "")
 				+ ".[/color]");
@@ -162,7 +162,7 @@ public partial class Hud : CanvasLayer
 			Sfx.Play("pickup");
 		else if (color == GameLog.Warning)
 			Sfx.Play("error");
-		Append(_serverLog, 1, $"[color=#{color.ToHtml(false)}]{Clean(text)}[/color]");
+		Append(_serverLog, TabLog, $"[color=#{color.ToHtml(false)}]{Clean(text)}[/color]");
 		if (text.StartsWith("Pista:") || text.StartsWith("Bienvenido")
 			|| text.StartsWith("Conectado") || text.Contains("ha entrado en el mundo")
 			|| text.Contains("ha salido del mundo"))
@@ -209,7 +209,7 @@ public partial class Hud : CanvasLayer
 		_lastExp = p.Experience;
 	}
 
-	private void AddLog(string bbcode) => Append(_log, 0, bbcode);
+	private void AddLog(string bbcode) => Append(_log, TabLocal, bbcode);
 
 	private static string Clean(string text) =>
 		text.Replace("{", "").Replace("}", "").Replace("[", "(").Replace("]", ")");

@@ -489,7 +489,7 @@ public partial class Hud : CanvasLayer
 
         UpdateChatLook();
         AddLog("[color=#9be37f]Bienvenido a Elderfalls. ¿Perdido? Pulsa ? (abajo a la derecha, junto a la mochila) o haz clic derecho en Lira.[/color]");
-        Append(_serverLog, 1, "[color=#888888]Aquí van el botín, la experiencia y los avisos del juego.[/color]");
+        Append(_serverLog, TabLog, "[color=#888888]Aquí van el botín, la experiencia y los avisos del juego.[/color]");
     }
 
     internal static StyleBox Panel(float padding = 0.55f) => UiKit.Box("panel-inset", padding, 0f) ?? PanelStyle();
