@@ -17,7 +17,7 @@ public partial class Hud : CanvasLayer
             var player = Hud.Player;
             if (player == null)
                 return;
-            float x = GetViewportRect().Size.X - 236f + 16f;
+            float x = GetViewportRect().Size.X - SidebarWidth + 16f;
             float w = 204f;
             float y = Hud.SideTop;
             if (!Hud.ShowMinimap)

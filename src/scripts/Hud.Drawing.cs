@@ -31,7 +31,7 @@ namespace JuegoMmo
 
 				var vp = GetViewportRect().Size;
 				var box = new Vector2(size, sizeY) * cell;
-				var mrect = new Rect2(vp.X - 236 + 6, 6 + 6, 224 - 6, SidebarHeader - 6);
+				var mrect = new Rect2(vp.X - SidebarWidth + 6, 6 + 6, 224 - 6, SidebarHeader - 6);
 				DrawStyleBox(Panel(), mrect);
 
 				var origin = new Vector2(mrect.Position.X + (mrect.Size.X - box.X) / 2, mrect.Position.Y + 12);

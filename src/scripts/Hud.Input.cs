@@ -321,7 +321,7 @@ public partial class Hud : CanvasLayer
 
     void BuildToolbar()
     {
-        var bar = new PanelContainer { AnchorLeft = 0f, AnchorRight = 1f, OffsetBottom = 26f, OffsetRight = -236f };
+        var bar = new PanelContainer { AnchorLeft = 0f, AnchorRight = 1f, OffsetBottom = 26f, OffsetRight = -SidebarWidth };
         bar.AddThemeStyleboxOverride("panel", new StyleBoxEmpty { ContentMarginLeft = 6f, ContentMarginRight = 8f });
         bar.MouseFilter = Control.MouseFilterEnum.Ignore;
         AddChild(bar);

@@ -147,7 +147,7 @@ public partial class TutorialGuide : PanelContainer
         if (WelcomeWindow.Instance is { Visible: true } || RewardWindow.Instance is { Visible: true } || QuestDialog.Instance is { Visible: true })
         { Visible = false; return; }
         Visible = true;
-        Position = new Vector2((GetViewportRect().Size.X - 236 - Size.X) / 2f, 34);
+        Position = new Vector2((GetViewportRect().Size.X - Hud.SidebarWidth - Size.X) / 2f, 34);
 
         if (_doneFlash > 0)
         {
