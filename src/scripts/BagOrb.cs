@@ -35,7 +35,7 @@ namespace JuegoMmo
         public override void _Process(double delta)
         {
             int free = (GetTree().GetFirstNodeInGroup("player") is Player pl)
-                ? 20 - pl.Inventory.Bag.Count : -1;
+                ? Inventory.Capacity - pl.Inventory.Bag.Count : -1;
             var state = (IsOpen(), GetGlobalRect().HasPoint(GetGlobalMousePosition()), free);
             if (_drawn == state) return;
             _drawn = state;
@@ -68,7 +68,7 @@ namespace JuegoMmo
             // Contador de huecos libres bajo la mochila.
             if (GetTree().GetFirstNodeInGroup("player") is Player pl)
             {
-                int free = 20 - pl.Inventory.Bag.Count;
+                int free = Inventory.Capacity - pl.Inventory.Bag.Count;
                 var font = ThemeDB.FallbackFont;
                 Vector2 tp = new Vector2(0f, Size.Y - 8f);
                 DrawString(font, tp + new Vector2(1f, 1f), $"({free})", HorizontalAlignment.Center, Size.X, 15, Colors.Black);

@@ -36,7 +36,7 @@ public partial class Hud : CanvasLayer
             }
             DrawString(font, new Vector2(x, y + 63f), $"Nivel {player.Level} · {pct} %", HorizontalAlignment.Left, -1f, 11, new Color(0.9f, 0.86f, 0.75f, 1f));
             DrawString(font, new Vector2(x, y + 63f), $"{player.Gold} oro · {player.Potions} poc.", HorizontalAlignment.Right, w, 11, new Color(1f, 0.85f, 0.35f, 1f));
-            float satiety = (float)(player.Sheet.Satiety / 1200d);
+            float satiety = (float)(player.Sheet.Satiety / Elderfalls.Shared.Food.MaxSatiety);
             var meat = UiKit.Painted("136_meat");
             if (meat != null)
                 DrawTextureRect(meat, new Rect2(x, y + 67f, 11f, 11f), false);

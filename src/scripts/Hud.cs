@@ -234,7 +234,7 @@ public partial class Hud : CanvasLayer
             () => outfit.Visible = !outfit.Visible, () => outfit.Visible);
         _micro.Add("compendio", "Compendium: creatures and what they drop", Key.N,
             () => compendium.Visible = !compendium.Visible, () => compendium.Visible);
-        _micro.Add("mapa", "Mapa grande (también M)", 0, bigMap.Toggle,
+        _micro.Add("mapa", "Mapa grande (también M)", Key.None, bigMap.Toggle,
             () => bigMap.Visible);
         _micro.Add("ajustes", "Ajustes", Key.Comma,
             () => _settings.Toggle(), () => _settings.Visible);
