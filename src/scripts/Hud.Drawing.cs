@@ -301,12 +301,12 @@ namespace JuegoMmo
                     var col = leader ? new Color(1f, .82f, .25f) : PartyGreen;
                     var c = self ? me : net?.ById(m.Id);
                     if (c != null && !c.IsDead && c.Floor == me.World.ViewFloor
-                        && Hud.ToScreen(c.GlobalPosition, out var feet14))
+                        && Hud.ToScreen(c.GlobalPosition, out var feet))
                     {
                         // Cerco en el suelo: se ve siempre aunque esté de espaldas y de lejos.
                         Hud.ToScreen(c.GlobalPosition + new Vector3(.55f, 0, 0), out var rim);
-                        float ew = Mathf.Max(10f, (rim - feet14).Length());
-                        DrawSetTransform(feet14, 0f, new Vector2(1f, .45f));
+                        float ew = Mathf.Max(10f, (rim - feet).Length());
+                        DrawSetTransform(feet, 0f, new Vector2(1f, .45f));
                         DrawArc(Vector2.Zero, ew, 0f, Mathf.Tau, 40, col with { A = .9f }, 2.5f);
                         DrawArc(Vector2.Zero, ew + 3, 0f, Mathf.Tau, 40, col with { A = .25f }, 2f);
                         DrawSetTransform(Vector2.Zero, 0f, Vector2.One);

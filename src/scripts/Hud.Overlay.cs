@@ -12,7 +12,7 @@ public partial class Hud : CanvasLayer
     private long _lastExp = -1;
 
     private readonly List<(Creature Who, string Text, double Expires)> _speech = new();
-    private readonly List<(Vector3 at, string text, Color color, double expires)> _floating = new();
+    private readonly List<(Vector3 at, string text, Color color, double born)> _floating = new();
     private readonly List<(string Name, RichTextLabel Log)> _privates = new();
     private readonly List<(string Text, Color Color, double At)> _center = new();
 

@@ -218,8 +218,8 @@ public partial class Hud : CanvasLayer
                 _huntNew = false;
             }, () => hunts.Visible, () =>
             {
-                var lv = Player;
-                return lv == null || lv.Level >= HuntLevel ? null
+                var player = Player;
+                return player == null || player.Level >= HuntLevel ? null
                     : $"La cacería se desbloquea a nivel {HuntLevel}.";
             }, () => _huntNew);
         _micro.Add("grupo", "Grupo", Key.G,
