@@ -167,13 +167,13 @@ public partial class ActionSlot : Control
 
     private void DrawIcon(ActionBar.Icon icon, Vector2 c, Color col)
     {
-        var skull = col.Darkened(0.5f);
+        var neck = col.Darkened(0.5f);
         switch (icon)
         {
             case ActionBar.Icon.Potion:
                 DrawCircle(c + new Vector2(0, 4), 9, col);
                 DrawCircle(c + new Vector2(-3, 1), 3, new Color(1, 1, 1, 0.5f));
-                DrawRect(new Rect2(c.X - 3, c.Y - 11, 6, 8), skull);
+                DrawRect(new Rect2(c.X - 3, c.Y - 11, 6, 8), neck);
                 DrawRect(new Rect2(c.X - 4, c.Y - 13, 8, 3), new Color(0.6f, 0.45f, 0.3f));
                 break;
             case ActionBar.Icon.Heal:

@@ -1108,10 +1108,10 @@ public partial class Menu : Control
         foreach (var arg in OS.GetCmdlineUserArgs())
             if (arg.StartsWith("--tex="))
             {
-                var mat = GD.Load<Texture2D>(arg["--tex=".Length..]);
-                if (mat != null)
+                var tex = GD.Load<Texture2D>(arg["--tex=".Length..]);
+                if (tex != null)
                 {
-                    var sm = new StandardMaterial3D { AlbedoTexture = mat, Roughness = 0.85f,
+                    var sm = new StandardMaterial3D { AlbedoTexture = tex, Roughness = 0.85f,
                         TextureFilter = BaseMaterial3D.TextureFilterEnum.Nearest };
                     foreach (MeshInstance3D m in _previewModel.FindChildren("*", nameof(MeshInstance3D)))
                         m.MaterialOverride = sm;

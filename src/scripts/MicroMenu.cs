@@ -121,14 +121,14 @@ public partial class MicroMenu : HBoxContainer
             bool open = IsOpen();
             bool hover = GetGlobalRect().HasPoint(GetGlobalMousePosition());
             bool locked = Locked() != null;
-            if (Painted.TryGetValue(Icon, out var painted) && UiKit.Painted(painted) is { } letter
+            if (Painted.TryGetValue(Icon, out var painted) && UiKit.Painted(painted) is { } texture
                 && UiKit.DrawSlot(this, rect, open))
             {
                 var inner = rect.Grow(-Size.X * 0.16f);
                 var tint = locked ? new Color(0.40f, 0.40f, 0.42f, 1)
                     : open ? Colors.White
                     : hover ? new Color(1.1f, 1.1f, 1.1f) : new Color(0.82f, 0.82f, 0.82f);
-                DrawTextureRect(letter, inner, false, tint);
+                DrawTextureRect(texture, inner, false, tint);
                 if (locked)
                     if (UiKit.Painted("126_lock") is { } padlock)
                         DrawTextureRect(padlock, new Rect2(rect.End - new Vector2(15, 17),

@@ -119,10 +119,10 @@ public static class UiKit
             if (FileAccess.FileExists("res://assets/ui/kit/slices.json"))
             {
                 using var doc = JsonDocument.Parse(FileAccess.GetFileAsString("res://assets/ui/kit/slices.json"));
-                foreach (var env in doc.RootElement.GetProperty("elements").EnumerateObject())
+                foreach (var entry in doc.RootElement.GetProperty("elements").EnumerateObject())
                 {
-                    var b = env.Value.GetProperty("border");
-                    _borders[env.Name] = new[] { b.GetProperty("left").GetInt32(),
+                    var b = entry.Value.GetProperty("border");
+                    _borders[entry.Name] = new[] { b.GetProperty("left").GetInt32(),
                                                  b.GetProperty("top").GetInt32(),
                                                  b.GetProperty("right").GetInt32(),
                                                  b.GetProperty("bottom").GetInt32() };
