@@ -43,8 +43,7 @@ public partial class BattleList : PanelContainer
         _timer -= delta;
         if (_timer > 0 || !Visible) return;
         _timer = 0.15;
-        var node = GetTree().GetFirstNodeInGroup("player");
-        if (node is not Player player) return;
+        if (GetTree().GetFirstNodeInGroup("player") is not Player player) return;
         var nearby = Creature.All.Where(c => (c.IsHostile || c is RemotePlayer)
             && !c.IsDead && c.Floor == player.Floor
             && Mathf.Abs(c.Tile.X - player.Tile.X) <= ViewX && Mathf.Abs(c.Tile.Y - player.Tile.Y) <= ViewY)

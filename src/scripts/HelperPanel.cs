@@ -58,9 +58,7 @@ public partial class HelperPanel : PanelContainer
         (string label, string words)[] orders = { ("Luz", "luz"), ("Curar", "curar"), ("Atacar", "atacar"), ("Sígueme", "sígueme") };
         foreach (var order in orders)
         {
-            var label = order.label;
-            var words = order.words;
-            row.AddChild(Button(label, () => (GetTree().GetFirstNodeInGroup("player") as Player)?.Say(words)));
+            row.AddChild(Button(order.label, () => (GetTree().GetFirstNodeInGroup("player") as Player)?.Say(order.words)));
         }
         _body.AddChild(row);
         _body.AddChild(Text("También puedes escribírselo en el chat.", 10, Gray));

@@ -119,11 +119,10 @@ public partial class Hud : CanvasLayer
         // sus asientos, para repartirse los botones.
         // Altura fija: así la mochila (anclada a la parte de arriba de este
         // bloque) conserva su sitio.
-        var headerH = SidebarHeader;
         var sidebar = new Control
         {
             AnchorLeft = 1, AnchorRight = 1, OffsetLeft = -SidebarWidth,
-            OffsetBottom = headerH, MouseFilter = Control.MouseFilterEnum.Ignore
+            OffsetBottom = SidebarHeader, MouseFilter = Control.MouseFilterEnum.Ignore
         };
         AddChild(sidebar);
         _sidebar = sidebar;

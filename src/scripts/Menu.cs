@@ -1043,8 +1043,7 @@ public partial class Menu : Control
             _bodyButtons.Add(b);
         }
 
-        var args = OS.GetCmdlineUserArgs();
-        SelectGender(Array.IndexOf(args, "--mujer") >= 0 ? 1 : Settings.Current.Gender, save: false);
+        SelectGender(Array.IndexOf(OS.GetCmdlineUserArgs(), "--mujer") >= 0 ? 1 : Settings.Current.Gender, save: false);
         return col;
     }
 

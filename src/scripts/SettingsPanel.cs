@@ -164,9 +164,8 @@ public partial class SettingsPanel : PanelContainer
     // ---- construcción de controles ---------------------------------------
     static void Section(VBoxContainer box, string title)
     {
-        var t = Text(title, 13, Accent);
         box.AddChild(new Control { CustomMinimumSize = new Vector2(0, 4) });
-        box.AddChild(t);
+        box.AddChild(Text(title, 13, Accent));
     }
 
     void Check(VBoxContainer box, string text, Func<bool> get, Action<bool> set)
