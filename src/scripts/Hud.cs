@@ -119,11 +119,10 @@ public partial class Hud : CanvasLayer
         // sus asientos, para repartirse los botones.
         // Altura fija: así la mochila (anclada a la parte de arriba de este
         // bloque) conserva su sitio.
-        var headerH = SidebarHeader;
         var sidebar = new Control
         {
             AnchorLeft = 1, AnchorRight = 1, OffsetLeft = -SidebarWidth,
-            OffsetBottom = headerH, MouseFilter = Control.MouseFilterEnum.Ignore
+            OffsetBottom = SidebarHeader, MouseFilter = Control.MouseFilterEnum.Ignore
         };
         AddChild(sidebar);
         _sidebar = sidebar;
@@ -218,8 +217,8 @@ public partial class Hud : CanvasLayer
                 _huntNew = false;
             }, () => hunts.Visible, () =>
             {
-                var lv = Player;
-                return lv == null || lv.Level >= HuntLevel ? null
+                var player = Player;
+                return player == null || player.Level >= HuntLevel ? null
                     : $"La cacería se desbloquea a nivel {HuntLevel}.";
             }, () => _huntNew);
         _micro.Add("grupo", "Grupo", Key.G,
@@ -234,7 +233,7 @@ public partial class Hud : CanvasLayer
             () => outfit.Visible = !outfit.Visible, () => outfit.Visible);
         _micro.Add("compendio", "Compendium: creatures and what they drop", Key.N,
             () => compendium.Visible = !compendium.Visible, () => compendium.Visible);
-        _micro.Add("mapa", "Mapa grande (también M)", 0, bigMap.Toggle,
+        _micro.Add("mapa", "Mapa grande (también M)", Key.None, bigMap.Toggle,
             () => bigMap.Visible);
         _micro.Add("ajustes", "Ajustes", Key.Comma,
             () => _settings.Toggle(), () => _settings.Visible);
