@@ -292,9 +292,10 @@ public partial class MapWindow : PanelContainer
             if (NpcAt(p, _mouse) is { } hover && GameData.Npcs.TryGetValue(hover.Kind, out var hoverDef))
             {
                 var lines = new System.Collections.Generic.List<string> { hoverDef.Name };
+                var wares = hoverDef.Offers.Select(o => o.Name).Distinct().ToList();
                 if (hoverDef.Offers.Length > 0)
-                    lines.Add("Vende: " + string.Join(", ", hoverDef.Offers.Select(o => o.Name).Distinct().Take(5))
-                        + (hoverDef.Offers.Select(o => o.Name).Distinct().Count() > 5 ? "…" : ""));
+                    lines.Add("Vende: " + string.Join(", ", wares.Take(5))
+                        + (wares.Count > 5 ? "…" : ""));
 
                 // Qué significa su marca de misión y, si no tiene, que un clic lleva hasta allí.
                 var marker = Quests.Marker(p, hover.Kind);
